@@ -1,0 +1,86 @@
+/*
+ * Relates the mouse and keyboard focus to the open editor window. PanelPoint turns the screen
+ * cursor into the window panel's coordinates, and PointerOverWindow tests it against the window's
+ * bounds. Focused finds the element that has keyboard focus, and ReleaseTextFocus blurs it after a
+ * click outside the window. All of them read the open window from ChestDecorUI.WindowView and
+ * return false or null while it is missing.
+ */
+using ChestDecor.Core;
+using KydlCore.Common;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace ChestDecor.Presentation.Editor
+{
+    /// <summary>
+    /// The cursor and the text-box focus in relation to the window: whether the cursor is over it,
+    /// which element has the keyboard, and dropping that focus.
+    /// </summary>
+    static class EditorPointer
+    {
+        /// <summary>The cursor in the open window's panel coordinates.</summary>
+        static Vector2 PanelPoint(IPanel panel)
+        {
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint", 2.0, "EditorPointer.PanelPoint(panel=" + panel + ")");
+            var screen = Input.mousePosition;
+            // Input.mousePosition counts y from the bottom and the panel from the top, so y is
+            // flipped first. Example: screen height 1080 and mouse y 100 give 980.
+            var resultc = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", 2.0, "EditorPointer.PanelPoint: returns " + resultc + " (line 50)");
+            return resultc;
+        }
+
+        /// <summary>Whether the cursor is over the open window.</summary>
+        internal static bool PointerOverWindow()
+        {
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow", 2.0, "EditorPointer.PointerOverWindow: window open=" + (ChestDecorUI.WindowView != null));
+            // A window not attached to a panel has no coordinate space to test against, so the
+            // result is false.
+            if (!ChestDecorUI.IsOpen || ChestDecorUI.WindowView == null || ChestDecorUI.WindowView.Window.panel == null)
+            {
+                if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:57", 2.0, "EditorPointer.PointerOverWindow: returns false (line 57) - "
+                                 + "when !IsOpen || WindowView == null || "
+                                 + $"WindowView.Window.panel == null: IsOpen={ChestDecorUI.IsOpen}, "
+                                 + $"WindowView={ChestDecorUI.WindowView}");
+                return false;
+            }
+            var pointer = PanelPoint(ChestDecorUI.WindowView.Window.panel);
+            // worldBound is the window's rectangle in panel space, the same space as the converted
+            // pointer.
+            var resultc = ChestDecorUI.WindowView.Window.worldBound.Contains(pointer);
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", 2.0, "EditorPointer.PointerOverWindow: returns " + resultc + " (line 59)");
+            return resultc;
+        }
+
+        /// <summary>The element with the keyboard, while the window is open.</summary>
+        internal static VisualElement Focused()
+        {
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused", 2.0, "EditorPointer.Focused: window open=" + (ChestDecorUI.WindowView != null));
+            var panel = ChestDecorUI.WindowView != null ? ChestDecorUI.WindowView.Window.panel : null;
+            // The cast yields null when the focused item is not a VisualElement.
+            var resultc = panel != null && panel.focusController != null
+                          ? panel.focusController.focusedElement as VisualElement
+                          : null;
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", 2.0, "EditorPointer.Focused: returns " + resultc + " (line 66)");
+            return resultc;
+        }
+
+        /// <summary>Takes the keyboard from the focused element - for a click outside the window.</summary>
+        internal static bool ReleaseTextFocus()
+        {
+            var focused = Focused();
+            if (focused != null)
+            {
+                focused.Blur();
+                ModLog.Verbose("ChestDecorUI: text box lost the keyboard (click outside the window), typing "
+                               + $"now={ChestDecorUI.IsTyping}");
+            }
+            // The result comes from ChestDecorUI.IsTyping after the blur, not from whether
+            // anything was focused, so it is also true when nothing had the keyboard.
+            var resultc = !ChestDecorUI.IsTyping;
+            if (RuleLog.IsOn()) ModLog.Verbose("EditorPointer.ReleaseTextFocus: returns " + resultc + " (line 85) - a text box had the "
+                             + $"keyboard={focused != null}");
+            return resultc;
+        }
+    }
+}
