@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor

@@ -1,6 +1,6 @@
 using System;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ChestDecor
 {

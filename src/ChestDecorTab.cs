@@ -1,5 +1,4 @@
 using System;
-using Jotunn.Managers;
 using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
 using Object = UnityEngine.Object;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ChestDecor.Ui;
-using FensaroCore.Common;
-using FensaroCore.Features.Hub.Contracts;
+using KydlCore.Common;
+using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
 using UnityEngine.UIElements;
 

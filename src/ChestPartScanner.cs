@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using BepInEx.Configuration;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor

@@ -1,6 +1,5 @@
 using System;
 using BepInEx;
-using Jotunn.Managers;
 using KydlCore.Common;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -1,7 +1,7 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ChestDecor
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 using ItemData = ItemDrop.ItemData;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using FensaroCore.Common;
-using FensaroCore.Features.Items.Contracts;
+using KydlCore.Common;
+using KydlCore.Features.Items.Contracts;
 using UnityEngine;
 
 namespace ChestDecor

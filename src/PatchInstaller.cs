@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ChestDecor
 {

@@ -1,5 +1,5 @@
 using System;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor

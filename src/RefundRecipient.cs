@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor

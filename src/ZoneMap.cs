@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor

@@ -11,8 +11,8 @@ using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Camera.Infrastructure;
 using ChestDecor.Features.Colours.Infrastructure;
 using ChestDecor.Features.Decoration.Infrastructure;
-using FensaroCore.Common;
-using FensaroCore.Core;
+using KydlCore.Common;
+using KydlCore.Core;
 
 namespace ChestDecor.Bootstrap
 {

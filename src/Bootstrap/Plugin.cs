@@ -16,7 +16,7 @@ using ChestDecor.Features.Colours.Infrastructure;
 using ChestDecor.Integrations.Harmony;
 using ChestDecor.Presentation.Editor;
 using ChestDecor.Ui;
-using FensaroCore.Common;
+using KydlCore.Common;
 using HarmonyLib;
 
 namespace ChestDecor.Bootstrap

@@ -13,7 +13,7 @@ using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Colours.Infrastructure;
 using ChestDecor.Presentation.Editor;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor.Configuration

@@ -6,13 +6,13 @@
  */
 using BepInEx.Configuration;
 using ChestDecor.Bootstrap;
-using FensaroCore.Common;
-using FensaroCore.ServerSync;
+using KydlCore.Common;
+using KydlCore.ServerSync;
 
 namespace ChestDecor.Configuration
 {
     /// <summary>
-    /// Server sync registration for the plugin's settings (<see cref="FensaroCore.Common.KyNetwork" />).
+    /// Server sync registration for the plugin's settings (<see cref="KydlCore.Common.KyNetwork" />).
     /// </summary>
     internal static class ModSync
     {

@@ -3,8 +3,8 @@ using ChestDecor.Common;
 using ChestDecor.Services;
 using ChestDecor.Ui;
 using HarmonyLib;
-using FensaroCore.Common;
-using FensaroCore.Features.Hub.Contracts;
+using KydlCore.Common;
+using KydlCore.Features.Hub.Contracts;
 namespace ChestDecor.Testing
 {
     /// <summary>

@@ -8,31 +8,6 @@ using Object = UnityEngine.Object;
 
 namespace ChestDecor.Ui
 {
-    /// <summary>One part row: name, current colour, custom dot.</summary>
-    internal struct PartRowData
-    {
-        internal string Name;
-        internal Color Color;
-        /// <summary>
-        /// Marks a part with its own colour; the row shows a dot for it.
-        /// </summary>
-        internal bool Custom;
-    }
-
-    /// <summary>One attachment row: icon, name, cost line, state.</summary>
-    internal struct AttachRowData
-    {
-        internal Sprite Icon;
-        internal string Name;
-        internal string Cost;
-        /// <summary>
-        /// Affordable and CanAttach are separate: a row can be allowed to attach while the player
-        /// cannot pay.
-        /// </summary>
-        internal bool Affordable;
-        internal bool CanAttach;
-    }
-
     /// <summary>The editor's colour face, called by the page's declared controls.</summary>
     internal interface IColorsActions
     {

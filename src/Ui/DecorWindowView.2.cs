@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FensaroCore.Ui;
+using KydlCore.Ui;
 using UnityEngine;
 using UnityEngine.UIElements;
 namespace ChestDecor.Ui

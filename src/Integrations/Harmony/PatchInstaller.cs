@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using ChestDecor.Core;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ChestDecor.Integrations.Harmony
 {

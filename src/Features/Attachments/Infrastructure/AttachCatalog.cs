@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ChestDecor.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor.Features.Attachments.Infrastructure

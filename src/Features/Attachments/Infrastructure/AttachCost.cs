@@ -14,7 +14,7 @@ using ChestDecor.Configuration;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Domain;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ChestDecor.Features.Attachments.Infrastructure
 {

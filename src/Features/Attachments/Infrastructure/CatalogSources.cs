@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ChestDecor.Core;
+using ChestDecor.Features.Attachments.Domain;
 using KydlCore.Common;
 using UnityEngine;
 
@@ -406,5 +407,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             ModLog.Verbose("CatalogSources." + "AddBuildPiece: returns true - " + pieceGo.name + " listed " + listed + ", furniture " + furniture + ", light " + light);
             return true;
         }
+    }
+
+    // A raw item reported as a cast: category plus a reason for the log.
+    internal sealed class CastInfo
+    {
+        public AttachCategory Category;
+        public string Why;
     }
 }

@@ -12,7 +12,7 @@ using ChestDecor.Configuration;
 using ChestDecor.Core;
 using ChestDecor.Features.Decoration.Infrastructure;
 using ChestDecor.Presentation.Editor;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace ChestDecor.Features.Camera.Infrastructure

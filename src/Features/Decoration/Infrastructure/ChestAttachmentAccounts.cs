@@ -13,7 +13,7 @@ using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Colours.Infrastructure;
 using ChestDecor.Features.Decoration.Infrastructure;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 using ChestDecor.Core;
 
 namespace ChestDecor.Features.Decoration.Infrastructure
