@@ -14,7 +14,7 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId;
-        private readonly int _id = System.Threading.Interlocked.Increment(ref _nextId);
+        private int _id = System.Threading.Interlocked.Increment(ref _nextId);
         internal bool destroyed;
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
@@ -58,7 +58,7 @@ namespace UnityEngine
         internal virtual Object CloneObject(Transform parent)
         {
             var c = (Object)MemberwiseClone();
-            typeof(Object).GetField("_id", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(c, System.Threading.Interlocked.Increment(ref _nextId));
+            c._id = System.Threading.Interlocked.Increment(ref _nextId);
             c.name = name + "(Clone)";
             return c;
         }
@@ -141,7 +141,6 @@ namespace UnityEngine
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
             copy.transform.localScale = transform.localScale;
-            var map = new Dictionary<Component, Component>();
             foreach (var c in components.Where(c => !(c is Transform)))
             {
                 var cc = c.CopyComponent();
