@@ -29,7 +29,7 @@ namespace ChestDecor.Bootstrap
     public sealed class Plugin : BaseUnityPlugin, IDisposable
     {
         /// <summary>
-        /// Also the Harmony instance id, so UnpatchSelf removes only the patches made under it.
+        /// Also the Harmony instance id, so UnpatchAll(Id) removes only the patches made under it.
         /// </summary>
         internal const string ModGuid = "com.kydldev.chestdecor";
         internal const string ModName = "ChestDecor";
@@ -96,7 +96,7 @@ namespace ChestDecor.Bootstrap
             if (_cfgWatcher != null) { _cfgWatcher.Dispose(); _cfgWatcher = null; }
             if (_installer != null) { _installer.Uninstall(); _installer = null; }
             DecorOpener.Shutdown();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             _harmony = null;
             NeutralTextures.Clear();
             ZoneMap.Clear();

@@ -115,7 +115,7 @@ namespace ChestDecor.Ui
             page.Add(DecorWindowView.Notes(text, new[]
                 { "chestdecor_note_attach1", "chestdecor_note_attach2", "chestdecor_note_attach3" }));
 
-            UiLog.Verbose("AttachView: built");
+            KydlCore.Common.ModLog.Verbose("AttachView: built");
         }
 
         internal TextField SearchField { get; }

@@ -72,7 +72,7 @@ namespace ChestDecor.Ui
             page.Add(_status);
             page.Add(DecorWindowView.Notes(text, new[] { "chestdecor_note_tint", "chestdecor_note_full" }));
 
-            UiLog.Verbose("ColorsView: built");
+            KydlCore.Common.ModLog.Verbose("ColorsView: built");
         }
 
         private void OnPicked(string hex)

@@ -92,7 +92,7 @@ namespace ChestDecor.Ui
             }
             // notify is false here, so building the window does not call onTab.
             ShowTab(first, notify: false);
-            UiLog.Verbose("DecorWindowView: built for '" + chestName + "', first page " + first);
+            KydlCore.Common.ModLog.Verbose("DecorWindowView: built for '" + chestName + "', first page " + first);
         }
 
         // Shows page #tab (the tab bar repaints); returns whether it is the tab asked for.
@@ -127,7 +127,7 @@ namespace ChestDecor.Ui
 
             if (notify)
             {
-                UiLog.Verbose("DecorWindowView: tab " + _tab + " chosen");
+                KydlCore.Common.ModLog.Verbose("DecorWindowView: tab " + _tab + " chosen");
                 _onTab?.Invoke(_tab);
             }
             // This is false when clamping or the fallback moved the tab, as with ShowTab(5) or a

@@ -130,9 +130,9 @@ internal sealed class PositionView
         _status = DecorWindowView.Status(string.Empty);
         page.Add(_status);
 
-        page.Add(DecorWindowView.Notes(text, "chestdecor_note_pos1", "chestdecor_note_pos2"));
+        page.Add(DecorWindowView.Notes(text, new[] { "chestdecor_note_pos1", "chestdecor_note_pos2" }));
 
-        UiLog.Verbose("PositionView: built");
+        KydlCore.Common.ModLog.Verbose("PositionView: built");
     }
 
     /// <summary>

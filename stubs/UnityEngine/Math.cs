@@ -9,6 +9,7 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0, 0);
+        public float sqrMagnitude => x * x + y * y;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
@@ -253,6 +254,56 @@ namespace UnityEngine
         public static Vector3 insideUnitSphere
         {
             get { while (true) { var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); if (v.sqrMagnitude <= 1) return v; } }
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>Colours as HTML hex text ("#RRGGBB" or "#RRGGBBAA").</summary>
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string text, out Color color)
+        {
+            color = new Color(0f, 0f, 0f, 1f);
+            if (text == null || !text.StartsWith("#")) return false;
+            var hex = text.Substring(1);
+            if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
+            if (hex.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>A 4x4 transform; <c>a * b</c> applies b first, as in Unity.</summary>
+    public struct Matrix4x4
+    {
+        internal System.Numerics.Matrix4x4 m; // row-vector form: a point p maps to p * m
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4
+        {
+            m = System.Numerics.Matrix4x4.CreateScale(s.x, s.y, s.z)
+                * System.Numerics.Matrix4x4.CreateFromQuaternion(new System.Numerics.Quaternion(q.x, q.y, q.z, q.w))
+                * System.Numerics.Matrix4x4.CreateTranslation(pos.x, pos.y, pos.z)
+        };
+
+        public Matrix4x4 inverse { get { System.Numerics.Matrix4x4.Invert(m, out var inv); return new Matrix4x4 { m = inv }; } }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { m = b.m * a.m };
+
+        public Vector3 MultiplyPoint3x4(Vector3 p)
+        {
+            var v = System.Numerics.Vector3.Transform(new System.Numerics.Vector3(p.x, p.y, p.z), m);
+            return new Vector3(v.X, v.Y, v.Z);
         }
     }
 }

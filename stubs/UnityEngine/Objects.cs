@@ -115,6 +115,7 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive) => transform.SelfAndDescendants(includeInactive).SelectMany(t => t.gameObject.GetComponents<Component>()).FirstOrDefault(type.IsInstanceOfType);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();
 
@@ -242,7 +243,14 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) { EngineLoop.StartCoroutine(this, routine); return new Coroutine(); }
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
         public void Invoke(string method, float delay) => Call(method);
-        public void CancelInvoke() { }
+        /// <summary>Calls the method after <paramref name="time"/> seconds, then every <paramref name="repeatRate"/> seconds.</summary>
+        public void InvokeRepeating(string method, float time, float repeatRate) => EngineLoop.Repeat(this, method, time, repeatRate);
+        public void CancelInvoke() => EngineLoop.CancelRepeats(this);
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public sealed class Coroutine { }
@@ -300,6 +308,8 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
 
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -351,6 +361,10 @@ namespace UnityEngine
         internal static void Unregister(MonoBehaviour b) { Behaviours.Remove(b); Routines.RemoveAll(r => r.owner == (object)b); }
         internal static void StartCoroutine(MonoBehaviour b, IEnumerator r) { if (r.MoveNext()) Routines.Add((b, r)); }
         internal static void StopCoroutines(MonoBehaviour b) => Routines.RemoveAll(r => ReferenceEquals(r.owner, b));
+        private sealed class Repeating { internal MonoBehaviour Owner; internal string Method; internal float Due, Rate; }
+        private static readonly List<Repeating> Repeats = new List<Repeating>();
+        internal static void Repeat(MonoBehaviour b, string method, float time, float rate) => Repeats.Add(new Repeating { Owner = b, Method = method, Due = Time.time + time, Rate = rate });
+        internal static void CancelRepeats(MonoBehaviour b) => Repeats.RemoveAll(r => ReferenceEquals(r.Owner, b));
 
         /// <summary>Runs one frame of <paramref name="deltaTime"/> seconds.</summary>
         public static void Frame(float deltaTime = 1f / 60f)
@@ -360,6 +374,13 @@ namespace UnityEngine
             foreach (var b in Live()) b.Call("Update");
             foreach (var (owner, routine) in Routines.ToList())
                 if (!owner.destroyed && !routine.MoveNext()) Routines.Remove((owner, routine));
+            foreach (var r in Repeats.ToList())
+            {
+                if (r.Owner.destroyed) { Repeats.Remove(r); continue; }
+                if (Time.time < r.Due || !r.Owner.isActiveAndEnabled) continue;
+                r.Due += Mathf.Max(r.Rate, Time.deltaTime);
+                r.Owner.Call(r.Method);
+            }
             foreach (var b in Live()) b.Call("LateUpdate");
             Input.EndFrame();
         }
@@ -369,7 +390,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var g in GameObject.All.ToList()) if (g.transform.parent == null) Object.Destroy(g);
-            Behaviours.Clear(); Routines.Clear();
+            Behaviours.Clear(); Routines.Clear(); Repeats.Clear();
             Input.Clear();
         }
     }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -13,7 +14,6 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 
     public sealed class Shader : Object
     {
@@ -104,6 +104,47 @@ namespace UnityEngine
         public void SetPixels(Color[] pixels) => SetPixels32(pixels.Select(c => (Color32)c).ToArray());
         public void SetPixel(int x, int y, Color c) { CheckReadable(); data[y * width + x] = c; }
         public void Apply() { }
+
+        /// <summary>The pixels as a PNG file (8-bit RGBA, rows from the top).</summary>
+        public byte[] EncodeToPNG()
+        {
+            var raw = new System.IO.MemoryStream();
+            for (int y = height - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < width; x++) { var c = data[y * width + x]; raw.Write(new[] { c.r, c.g, c.b, c.a }, 0, 4); }
+            }
+            var packed = new System.IO.MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, true)) raw.WriteTo(z);
+            var png = new System.IO.MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8; header[9] = 6;
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", packed.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static void Chunk(System.IO.Stream s, string type, byte[] body)
+        {
+            var head = new byte[8];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(head, body.Length);
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
+            s.Write(head, 0, 8); s.Write(body, 0, body.Length);
+            var crc = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(crc, Crc(head.Skip(4).Concat(body)));
+            s.Write(crc, 0, 4);
+        }
+
+        private static uint Crc(IEnumerable<byte> bytes)
+        {
+            uint c = 0xFFFFFFFF;
+            foreach (var b in bytes) { c ^= b; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; }
+            return ~c;
+        }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; data = new Color32[w * h]; return true; }
         /// <summary>Copies from the active render texture.</summary>
@@ -257,4 +298,9 @@ namespace UnityEngine
         public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
         public void RecalculateBounds() { }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }

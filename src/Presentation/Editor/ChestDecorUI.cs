@@ -370,7 +370,7 @@ namespace ChestDecor.Presentation.Editor
             ModLog.Verbose($"ChestDecorUI: tab {(ChestDecorTab)tab}");
             // Any index other than Attachments or Position, including Colours, refreshes the
             // Colours page.
-            if (tab == (int)ChestDecorTab.Attachments) AttachPage.RefreshList();
+            if (tab == (int)ChestDecorTab.Attach) AttachPage.RefreshList();
             else if (tab == (int)ChestDecorTab.Position) PositionPage.Refresh();
             else ColorsPage.Refresh();
         }
@@ -537,7 +537,7 @@ namespace ChestDecor.Presentation.Editor
                 if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ModeClicked: returns (line 124) - inputs (full={full})");
                 return;
             }
-            ColorMode newMode = full ? ColorMode.Full : ColorMode.Fill;
+            ColorMode newMode = full ? ColorMode.Full : ColorMode.Tint;
             // The pending mode changes on every click, even when the selected part already has a
             // colour, so the next uncoloured part picked takes this mode.
             _pendingMode = newMode;

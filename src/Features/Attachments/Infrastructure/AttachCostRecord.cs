@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Domain;
 using ChestDecor.Presentation.Editor;
-using ChestDecor.Storage.Domain;
 using KydlCore.Common;
 using UnityEngine;
 

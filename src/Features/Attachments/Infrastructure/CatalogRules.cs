@@ -187,7 +187,7 @@ internal static class CatalogRules
     internal static AttachCategory GearCategory(ItemDrop.ItemData.SharedData shared)
     {
         var itemType = shared.m_itemType.ToString();
-        AttachCategory gear = AttachCatalog.ArmorTypes.Contains(itemType) ? AttachCategory.Gear : AttachCategory.None;
+        AttachCategory gear = AttachCatalog.ArmorTypes.Contains(itemType) ? AttachCategory.Armor : AttachCategory.None;
         // The weapon test is applied last, so a type found in both lists is a Weapon. A type in
         // neither list gives None.
         AttachCategory result = AttachCatalog.WeaponTypes.Contains(itemType) ? AttachCategory.Weapon : gear;

@@ -165,7 +165,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             return added;
         }
 
-        // A non-food result of an armour type counts as a dish, any other
+        // A non-food result of an armour type counts as armour, any other
         // non-food result as a trophy.
         internal static AttachCategory CastCategory(ItemDrop result)
         {
@@ -175,7 +175,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var cast = AttachCategory.None;
             if (info != null && !CatalogRules.IsFood(result.gameObject.name, info))
                 cast = AttachCatalog.ArmorTypes.Contains(info.m_itemType.ToString())
-                    ? AttachCategory.Dish : AttachCategory.Trophy;
+                    ? AttachCategory.Armor : AttachCategory.Trophy;
             if (RuleLog.IsOn()) ModLog.Every("FoodSources.CastCategory", 2.0, $"FoodSources.CastCategory: returns {cast} - result={result}, item data {info != null}");
             return cast;
         }

@@ -4,7 +4,7 @@
  */
 using ChestDecor.Configuration;
 using ChestDecor.Core;
-using ChestDecor.Patching;
+using ChestDecor.Integrations.Harmony;
 using KydlCore.Common;
 using KydlCore.Core;
 

@@ -6,7 +6,6 @@
 using System;
 using ChestDecor.Core;
 using KydlCore.Common;
-using KydlCore.Domain;
 using UnityEngine;
 
 namespace ChestDecor.Features.Colours.Infrastructure

@@ -344,8 +344,8 @@ namespace ChestDecor.Features.Colours.Infrastructure
             var has1 = zone1.HasValue;
             var rgb0 = has0 ? zone0.Value.Rgb : Color.white;
             var rgb1 = has1 ? zone1.Value.Rgb : Color.white;
-            var mode0 = has0 ? zone0.Value.Mode : ColorMode.Keep;
-            var mode1 = has1 ? zone1.Value.Mode : ColorMode.Keep;
+            var mode0 = has0 ? zone0.Value.Mode : ColorMode.Tint;
+            var mode1 = has1 ? zone1.Value.Mode : ColorMode.Tint;
 
             // Covers every texel, transparent ones too. output needs at least Pixels.Length
             // entries, and each source alpha is copied unchanged.
@@ -379,9 +379,9 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // that uses baseMul.
             if (!has)
             {
-                Color default1;
+                Color default1 = new Color(src.r * baseMul.r, src.g * baseMul.g, src.b * baseMul.b);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {default1 = new Color(src.r * baseMul.r, src.g * baseMul.g, src.b * baseMul.b)} (line 328)");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {default1} (line 328)");
                 return default1;
             }
 
@@ -392,15 +392,15 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 // Example with a flat zone: every curve entry is 0.75 and the gain is
                 // 1/0.75≈1.333. Their product is 1, so each texel gets exactly the picked colour.
                 var gain = _gain[zone] * _curve[zone][luma];
-                Color rgb2;
+                Color rgb2 = new Color(rgb.r * gain, rgb.g * gain, rgb.b * gain);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:333", 2, $"ZoneMap.ZoneColor: returns {rgb2 = new Color(rgb.r * gain, rgb.g * gain, rgb.b * gain)} (line 333)");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:333", 2, $"ZoneMap.ZoneColor: returns {rgb2} (line 333)");
                 return rgb2;
             }
 
-            Color default2;
+            Color default2 = new Color(src.r * rgb.r, src.g * rgb.g, src.b * rgb.b);
 
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {default2 = new Color(src.r * rgb.r, src.g * rgb.g, src.b * rgb.b)} (line 335)");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {default2} (line 335)");
             // Multiplicative tint: a source of (0.8,0.8,0.8) tinted by (1,0,0) becomes (0.8,0,0).
             // Dark source texels stay dark.
             return default2;
