@@ -1,0 +1,78 @@
+// The example host: builds the world, then reads commands from stdin (see the README).
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using KydlCore.Common;
+using KydlCore.Features.Hub.Contracts;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace ChestDecor.Example
+{
+    internal static class Program
+    {
+        static void Main()
+        {
+            var world = new World(Directory.GetCurrentDirectory());
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0) continue;
+                try
+                {
+                    switch (parts[0])
+                    {
+                        case "frames": for (int i = 0; i < (parts.Length > 1 ? int.Parse(parts[1]) : 1); i++) EngineLoop.Frame(); break;
+                        case "look": world.Player.m_hovering = GameObject.Find(parts[1]); break;
+                        case "key": Input.Tap(Enum.Parse<KeyCode>(parts[1])); EngineLoop.Frame(); break;
+                        case "click": Click(string.Join(" ", parts.Skip(1))); EngineLoop.Frame(); break;
+                        case "set": Set(parts[1], string.Join(" ", parts.Skip(2))); EngineLoop.Frame(); break;
+                        case "show": Show(world); break;
+                        case "destroy": GameObject.Find(parts[1]).GetComponent<WearNTear>().Destroy(null, false); break;
+                        case "hook": Console.WriteLine("hook " + parts[1] + " -> " + TestLabSupport.Call(parts[1], parts.Skip(2).ToArray())); break;
+                        case "quit": UnityEngine.Object.Destroy(world.Mod); return;
+                        default: Console.WriteLine("unknown command: " + parts[0]); break;
+                    }
+                }
+                catch (Exception e) { Console.WriteLine(parts[0] + " failed: " + e.GetType().Name + ": " + e.Message); }
+            }
+            UnityEngine.Object.Destroy(world.Mod);
+        }
+
+        static void Click(string text)
+        {
+            var button = KyUi.Root?.Descendants().OfType<Button>().FirstOrDefault(b => b.text == text)
+                ?? throw new InvalidOperationException("no button '" + text + "'");
+            Console.WriteLine("click '" + text + "': " + (button.Click() ? "done" : "disabled"));
+        }
+
+        static void Set(string name, string value)
+        {
+            var field = KyUi.Root?.Descendants().FirstOrDefault(e => e.name == name) ?? throw new InvalidOperationException("no control '" + name + "'");
+            if (field is TextField t) t.value = value;
+            else if (field is Slider s) s.value = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+            else if (field is Toggle g) g.value = bool.Parse(value);
+        }
+
+        static void Show(World world)
+        {
+            Console.WriteLine("== window");
+            if (KyUi.Root != null) Print(KyUi.Root, 0);
+            var zdo = world.Chest != null ? world.Chest.GetComponent<ZNetView>()?.GetZDO() : null;
+            Console.WriteLine("== chest " + (world.Chest != null ? "colours '" + zdo?.GetString(ChestDecor.Features.Decoration.Infrastructure.ChestDecorator.ZdoKey) + "'" : "gone"));
+            Console.WriteLine("== inventory");
+            foreach (var item in world.Player.GetInventory().m_inventory) Console.WriteLine("  " + item.m_shared.m_name + " x" + item.m_stack);
+            var cam = GameCamera.instance.transform;
+            Console.WriteLine("== camera " + cam.position + " " + cam.rotation.eulerAngles);
+        }
+
+        static void Print(VisualElement e, int depth)
+        {
+            Console.WriteLine(new string(' ', depth * 2) + e.GetType().Name + (string.IsNullOrEmpty(e.name) ? "" : " #" + e.name)
+                + (string.IsNullOrEmpty(e.DebugText) ? "" : " '" + e.DebugText + "'") + (e.enabledInHierarchy ? "" : " (disabled)"));
+            foreach (var c in e.Children()) Print(c, depth + 1);
+        }
+    }
+}

@@ -1,0 +1,110 @@
+// The host's part, and no more: as the loader it puts the core plug-in and ChestDecor's Plugin on
+// game objects with their config under BepInEx/config; as the game it sets up a small world (items,
+// a recipe, a piece, a player-built chest, the local player, camera, menu and HUD); as the engine
+// it runs frames and feeds input.
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using ChestDecor.Bootstrap;
+using KydlCore;
+using UnityEngine;
+
+namespace ChestDecor.Example
+{
+    internal sealed class World
+    {
+        internal GameObject Chest, Core, Mod;
+        internal Player Player;
+
+        internal World(string root)
+        {
+            EngineLoop.Reset();
+            Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
+            new ZNet(1L);
+            new ZDOMan();
+            var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            var wood = Item(db, scene, "Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50);
+            Item(db, scene, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
+            var sword = Item(db, scene, "SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_SwordBronze";
+            recipe.m_item = sword.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 2 } };
+            db.m_recipes.Add(recipe);
+            new GameObject("MessageHud").AddComponent<MessageHud>();
+            new GameObject("Menu").AddComponent<Menu>();
+            new GameObject("Chat").AddComponent<Chat>();
+            var cam = new GameObject("GameCamera") { tag = "MainCamera" };
+            cam.AddComponent<Camera>();
+            cam.AddComponent<GameCamera>();
+
+            var playerGo = new GameObject("Player");
+            playerGo.AddComponent<ZNetView>();
+            Player = playerGo.AddComponent<Player>();
+            Player.m_playerID = 42L;
+            Player.m_playerName = "Tester";
+            Player.transform.position = new Vector3(0f, 0f, -3f);
+            Player.m_localPlayer = Player;
+            Player.GetInventory().AddItem(wood, 20);
+
+            Chest = new GameObject("piece_chest_wood");
+            Chest.transform.position = Vector3.zero;
+            var view = Chest.AddComponent<ZNetView>();
+            view.GetZDO().Set("creator", Player.m_playerID);
+            var piece = Chest.AddComponent<Piece>();
+            piece.m_name = "$piece_chestwood";
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 10 } };
+            Chest.AddComponent<WearNTear>();
+            Chest.AddComponent<BoxCollider>();
+            Model(Chest, "body", new Color32(120, 80, 40, 255), new Color32(90, 90, 100, 255));
+            Chest.AddComponent<Container>().m_name = "$piece_chestwood";
+
+            Core = Load<CorePlugin>("KydlCore");
+            Mod = Load<Plugin>("ChestDecor");
+        }
+
+        static GameObject Load<T>(string name) where T : BaseUnityPlugin
+        {
+            var go = new GameObject(name);
+            var plugin = go.AddComponent<T>();
+            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            return go;
+        }
+
+        static GameObject Item(ObjectDB db, ZNetScene scene, string name, string shared, ItemDrop.ItemData.ItemType type, int stack)
+        {
+            var go = new GameObject(name);
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = shared;
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = stack;
+            drop.m_itemData.m_shared.m_icons = new[] { new Sprite() };
+            Model(go, "model", new Color32(200, 200, 200, 255), new Color32(150, 150, 150, 255));
+            go.SetActive(false);
+            db.m_items.Add(go);
+            scene.m_prefabs.Add(go);
+            return go;
+        }
+
+        /// <summary>A box mesh whose texture is two colours, left half and right half.</summary>
+        static void Model(GameObject owner, string name, Color32 left, Color32 right)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(owner.transform, false);
+            var mesh = new Mesh { name = name + "_mesh" };
+            mesh.vertices = new[] { new Vector3(-0.5f, 0, -0.3f), new Vector3(0.5f, 0, -0.3f), new Vector3(0.5f, 0.8f, -0.3f), new Vector3(-0.5f, 0.8f, -0.3f),
+                                    new Vector3(-0.5f, 0, 0.3f), new Vector3(0.5f, 0, 0.3f), new Vector3(0.5f, 0.8f, 0.3f), new Vector3(-0.5f, 0.8f, 0.3f) };
+            mesh.uv = new[] { new Vector2(0.1f, 0.1f), new Vector2(0.4f, 0.1f), new Vector2(0.4f, 0.9f), new Vector2(0.1f, 0.9f),
+                              new Vector2(0.6f, 0.1f), new Vector2(0.9f, 0.1f), new Vector2(0.9f, 0.9f), new Vector2(0.6f, 0.9f) };
+            mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7 };
+            var pixels = new Color32[16 * 16];
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = i % 16 < 8 ? left : right;
+            var material = new Material(Shader.Find("Standard"), "_Color", "_MainTex") { name = name + "_mat" };
+            material.SetTexture("_MainTex", new Texture2D(16, 16, pixels, true) { name = name + "_tex" });
+            material.SetColor("_Color", Color.white);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
+    }
+}
