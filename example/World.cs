@@ -20,6 +20,8 @@ namespace ChestDecor.Example
         {
             EngineLoop.Reset();
             Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
+            Core = Load<CorePlugin>("KydlCore");
+            Mod = Load<Plugin>("ChestDecor");
             new ZNet(1L);
             new ZDOMan();
             var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
@@ -59,9 +61,6 @@ namespace ChestDecor.Example
             Chest.AddComponent<BoxCollider>();
             Model(Chest, "body", new Color32(120, 80, 40, 255), new Color32(90, 90, 100, 255));
             Chest.AddComponent<Container>().m_name = "$piece_chestwood";
-
-            Core = Load<CorePlugin>("KydlCore");
-            Mod = Load<Plugin>("ChestDecor");
         }
 
         static GameObject Load<T>(string name) where T : BaseUnityPlugin

@@ -108,6 +108,7 @@ namespace UnityEngine.UIElements
             child.parent = host;
             host._children.Add(child);
         }
+        internal void AddOwn(VisualElement child) { child.parent = this; _children.Add(child); }
         public void Insert(int index, VisualElement child) { Add(child); var host = contentContainer; host._children.Remove(child); host._children.Insert(index, child); }
         public void Remove(VisualElement child) { if (contentContainer._children.Remove(child)) child.parent = null; }
         public void RemoveFromHierarchy() { parent?._children.Remove(this); parent = null; }
@@ -226,7 +227,7 @@ namespace UnityEngine.UIElements
     {
         private readonly VisualElement _content = new VisualElement { name = "unity-content-container" };
         public ScrollView() : this(ScrollViewMode.Vertical) { }
-        public ScrollView(ScrollViewMode mode) { base.Add(_content); this.mode = mode; }
+        public ScrollView(ScrollViewMode mode) { AddOwn(_content); this.mode = mode; }
         public ScrollViewMode mode { get; set; }
         public override VisualElement contentContainer => _content;
         public Vector2 scrollOffset { get; set; }
