@@ -80,7 +80,6 @@ namespace ChestDecor.Example
             drop.m_itemData.m_shared.m_maxStackSize = stack;
             drop.m_itemData.m_shared.m_icons = new[] { new Sprite() };
             Model(go, "model", new Color32(200, 200, 200, 255), new Color32(150, 150, 150, 255));
-            go.SetActive(false);
             db.m_items.Add(go);
             scene.m_prefabs.Add(go);
             return go;

@@ -48,14 +48,14 @@ internal static class InGameTests
     internal static string Startup_CoreLoaded()
     {
         // BepInEx keys loaded plugins by their GUID, so this is an exact key lookup.
-        var core = Chainloader.PluginInfos.ContainsKey("com.velvemex.KydlCore");
+        var core = Chainloader.PluginInfos.ContainsKey("com.kydldev.FensaroCore");
         ModLog.Verbose("InGameTests: Startup_CoreLoaded " + core);
         if (!core)
         {
-            return "FAIL: com.velvemex.KydlCore is not loaded (this mod requires it)";
+            return "FAIL: com.kydldev.FensaroCore is not loaded (this mod requires it)";
         }
 
-        return "PASS: com.velvemex.KydlCore is loaded";
+        return "PASS: com.kydldev.FensaroCore is loaded";
     }
 
     /// <summary>The UI root must be up at startup — the decorate window opens in it.</summary>

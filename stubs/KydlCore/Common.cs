@@ -77,7 +77,7 @@ namespace KydlCore.Common
     /// <summary>A setting declared before the config file exists; bound into the file the plug-in's settings are in.</summary>
     public sealed class Tunable<T>
     {
-        static readonly List<Tunable<T>> Pending = new List<Tunable<T>>();
+        static readonly List<Tunable<T>> All = new List<Tunable<T>>();
         readonly string _section, _key, _description;
         readonly T _default;
         readonly AcceptableValueBase _range;
@@ -88,7 +88,7 @@ namespace KydlCore.Common
         public Tunable(string section, string key, T defaultValue, string description)
         {
             _section = section; _key = key; _default = defaultValue; _description = description;
-            Pending.Add(this);
+            All.Add(this);
             TunableBinder.Register(BindPending);
         }
 
@@ -104,15 +104,16 @@ namespace KydlCore.Common
             set { if (_entry != null) _entry.Value = value; }
         }
 
+        /// <summary>Binds every Tunable not yet bound in this file (a plug-in started anew gets a new file).</summary>
         static void BindPending(ConfigFile config)
         {
-            foreach (var t in Pending)
+            foreach (var t in All)
             {
+                if (t._entry != null && t._entry.ConfigFile == config) continue;
                 t._entry = config.Bind(t._section, t._key, t._default, new ConfigDescription(t._description, t._range));
                 var tunable = t;
                 t._entry.SettingChanged += (s, e) => tunable.SettingChanged?.Invoke(tunable, e);
             }
-            Pending.Clear();
         }
     }
 

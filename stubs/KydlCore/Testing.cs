@@ -23,10 +23,16 @@ namespace KydlCore.Common
 
         /// <summary>The hook with this key in the loaded assemblies, or null.</summary>
         public static MethodInfo FindHook(string key) =>
-            AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
-                .SelectMany(t => t.GetMethods(Statics))
+            AppDomain.CurrentDomain.GetAssemblies().SelectMany(Methods)
                 .FirstOrDefault(m => m.GetCustomAttribute<TestHookAttribute>()?.Key == key);
+
+        /// <summary>The static methods of an assembly that refers to this library; none of one that can't be read.</summary>
+        static IEnumerable<MethodInfo> Methods(Assembly a)
+        {
+            if (!a.GetReferencedAssemblies().Any(r => r.Name == typeof(TestLabSupport).Assembly.GetName().Name)) return Enumerable.Empty<MethodInfo>();
+            try { return a.GetTypes().SelectMany(t => t.GetMethods(Statics)).ToList(); }
+            catch (Exception) { return Enumerable.Empty<MethodInfo>(); }
+        }
 
         /// <summary>
         /// Calls a hook; text arguments are converted to its parameter types (a GameObject by its

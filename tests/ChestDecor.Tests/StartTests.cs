@@ -7,6 +7,8 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ChestDecor.Tests
 {
     public class StartTests

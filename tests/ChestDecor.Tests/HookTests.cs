@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using ChestDecor.Example;
+using KydlCore.Common;
+using UnityEngine;
+using Xunit;
+
+namespace ChestDecor.Tests
+{
+    public class HookTests : IDisposable
+    {
+        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-hooks-" + Guid.NewGuid()));
+
+        public HookTests() { EngineLoop.Frame(); }
+        public void Dispose() => EngineLoop.Reset();
+
+        [Fact]
+        public void SelfTestPassesOnTheStartedPlugin()
+        {
+            var report = (string)TestLabSupport.Call("chestdecor.selftest");
+            Assert.DoesNotContain("FAIL", report);
+            Assert.Contains("4 passed, 0 failed", report);
+        }
+
+        [Fact]
+        public void PaintedColourIsSavedAndShownByAFreshChestObject()
+        {
+            Assert.Equal("Body mat (base), Body mat (trim)", TestLabSupport.Call("chestdecor.partNames", "piece_chest_wood"));
+            Assert.Equal(2, TestLabSupport.Call("chestdecor.paint", "piece_chest_wood", "FF0000"));
+            Assert.Equal("FF0000", TestLabSupport.Call("chestdecor.savedHex", "piece_chest_wood"));
+
+            var copy = UnityEngine.Object.Instantiate(_world.Chest);
+            copy.name = "chest_copy";
+            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
+            EngineLoop.Frame();
+            Assert.Equal(2, TestLabSupport.Call("chestdecor.savedCount", "chest_copy"));
+        }
+
+        [Fact]
+        public void PaintWithoutAChestReportsTheReason()
+        {
+            var e = Assert.Throws<InvalidOperationException>(() => TestLabSupport.Call("chestdecor.paint", "nothing", "FF0000"));
+            Assert.Contains("no chest", e.Message);
+        }
+    }
+}
