@@ -30,7 +30,7 @@ namespace ChestDecor.Example
                         case "click": Click(string.Join(" ", parts.Skip(1))); EngineLoop.Frame(); break;
                         case "set": Set(parts[1], string.Join(" ", parts.Skip(2))); EngineLoop.Frame(); break;
                         case "show": Show(world); break;
-                        case "destroy": GameObject.Find(parts[1]).GetComponent<WearNTear>().Destroy(null, false); break;
+                        case "destroy": GameObject.Find(parts[1]).GetComponent<WearNTear>().Destroy(null, false); foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) if (d.name.EndsWith("(Clone)")) Console.WriteLine("dropped " + d.name + " x" + d.m_itemData.m_stack); break;
                         case "hook": Console.WriteLine("hook " + parts[1] + " -> " + TestLabSupport.Call(parts[1], parts.Skip(2).ToArray())); break;
                         case "quit": UnityEngine.Object.Destroy(world.Mod); return;
                         default: Console.WriteLine("unknown command: " + parts[0]); break;

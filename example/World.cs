@@ -49,6 +49,7 @@ namespace ChestDecor.Example
             Player.transform.position = new Vector3(0f, 0f, -3f);
             Player.m_localPlayer = Player;
             Player.GetInventory().AddItem(wood, 20);
+            Player.m_knownRecipes.Add("$item_sword_bronze");
 
             Chest = new GameObject("piece_chest_wood");
             Chest.transform.position = Vector3.zero;

@@ -7,6 +7,9 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    /// <summary>Each instance holds its own item data (Unity copies it on Instantiate); the shared data stays shared.</summary>
+    void Awake() { m_itemData = (ItemData)m_itemData.MemberwiseCloneData(); }
+
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); }
 
     public class ItemData
@@ -15,6 +18,7 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public GameObject m_dropPrefab;
+        internal object MemberwiseCloneData() => MemberwiseClone();
 
         public enum ItemType
         {

@@ -1,0 +1,53 @@
+using System.IO;
+using System.Linq;
+using ChestDecor.Example;
+using KydlCore.Common;
+using KydlCore.Features.Hub.Contracts;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace ChestDecor.Tests
+{
+    public class AttachTests : System.IDisposable
+    {
+        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-attach-" + System.Guid.NewGuid()));
+
+        public AttachTests() { EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
+        public void Dispose() => EngineLoop.Reset();
+
+        static void Click(string text)
+        {
+            Assert.True(KyUi.Root.Descendants().OfType<Button>().First(b => b.text == text && b.enabledInHierarchy).Click());
+            EngineLoop.Frame();
+        }
+
+        static int Wood() => Player.m_localPlayer.GetInventory().CountItems("$item_wood");
+
+        [Fact]
+        public void AttachPaysFromTheInventoryAndDestroyingTheChestDropsTheCostBack()
+        {
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Click("Attach items");
+            Click("Attach");
+            Assert.Equal(18, Wood());
+            Assert.Equal(1, TestLabSupport.Call("chestdecor.attachCount", "piece_chest_wood"));
+            Assert.NotNull(_world.Chest.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "ChestDecor_SwordBronze"));
+
+            Input.Tap(KeyCode.Escape); EngineLoop.Frame();
+            _world.Chest.GetComponent<WearNTear>().Destroy(null, false);
+            var dropped = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("Wood(")).Sum(d => d.m_itemData.m_stack);
+            Assert.Equal(10 + 2, dropped);
+        }
+
+        [Fact]
+        public void AttachIsRefusedWhenTheRecipeIsUnknown()
+        {
+            Player.m_localPlayer.m_knownRecipes.Clear();
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Click("Attach items");
+            Assert.DoesNotContain(KyUi.Root.Descendants().OfType<Button>(), b => b.text == "Attach" && b.enabledInHierarchy && b.parent.style.display != DisplayStyle.None);
+            Assert.Equal(20, Wood());
+        }
+    }
+}
