@@ -27,6 +27,7 @@ namespace ChestDecor.Example
                         case "frames": for (int i = 0; i < (parts.Length > 1 ? int.Parse(parts[1]) : 1); i++) EngineLoop.Frame(); break;
                         case "look": world.Player.m_hovering = GameObject.Find(parts[1]); break;
                         case "key": Input.Tap(Enum.Parse<KeyCode>(parts[1])); EngineLoop.Frame(); break;
+                        case "hold": var held = Enum.Parse<KeyCode>(parts[1]); Input.Hold(held, true); for (int i = 0; i < int.Parse(parts[2]); i++) EngineLoop.Frame(); Input.Hold(held, false); break;
                         case "click": Click(string.Join(" ", parts.Skip(1))); EngineLoop.Frame(); break;
                         case "set": Set(parts[1], string.Join(" ", parts.Skip(2))); EngineLoop.Frame(); break;
                         case "show": Show(world); break;

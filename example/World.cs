@@ -37,6 +37,7 @@ namespace ChestDecor.Example
             new GameObject("MessageHud").AddComponent<MessageHud>();
             new GameObject("Menu").AddComponent<Menu>();
             new GameObject("Chat").AddComponent<Chat>();
+            new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
             var cam = new GameObject("GameCamera") { tag = "MainCamera" };
             cam.AddComponent<Camera>();
             cam.AddComponent<GameCamera>();
