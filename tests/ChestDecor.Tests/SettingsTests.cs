@@ -1,0 +1,45 @@
+using System.IO;
+using ChestDecor.Configuration;
+using ChestDecor.Example;
+using KydlCore.Features.Hub.Contracts;
+using UnityEngine;
+using Xunit;
+
+namespace ChestDecor.Tests
+{
+    public class SettingsTests : System.IDisposable
+    {
+        readonly string _root = Path.Combine(Path.GetTempPath(), "chestdecor-settings-" + System.Guid.NewGuid());
+        string Cfg => Path.Combine(_root, "BepInEx", "config", "com.kydldev.chestdecor.cfg");
+
+        public void Dispose() => EngineLoop.Reset();
+
+        [Fact]
+        public void OldKeysCarryOverUnlessTheNewKeyWasChanged()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Cfg));
+            File.WriteAllText(Cfg, "[General]\nLive Preview = true\nDefault Colour Mode = Tint\n\n[Colours]\nDefault Colour Mode = Full\n");
+            new World(_root);
+            Assert.True(ModSettings.LivePreview.Value);
+            Assert.Equal(ColorMode.Full, ModSettings.DefaultMode.Value);
+            var text = File.ReadAllText(Cfg);
+            Assert.DoesNotContain("[General]\n\nLive Preview", text.Replace("\r", ""));
+            Assert.Contains("Live Preview = true", text);
+        }
+
+        [Fact]
+        public void EditingTheFileWhileRunningReloadsIt()
+        {
+            var world = new World(_root);
+            EngineLoop.Frame();
+            File.WriteAllText(Cfg, File.ReadAllText(Cfg).Replace("Enable Mod = true", "Enable Mod = false"));
+            File.SetLastWriteTimeUtc(Cfg, System.DateTime.UtcNow.AddSeconds(5));
+            EngineLoop.Frame();
+            Assert.False(ModSettings.On);
+            world.Player.m_hovering = world.Chest;
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Assert.False(KyUi.AnyOpen);
+            Assert.True(KyHub.HasTab("com.velvemex.chestdecor", "settings"));
+        }
+    }
+}
