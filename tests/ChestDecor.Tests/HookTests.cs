@@ -36,6 +36,19 @@ namespace ChestDecor.Tests
             Assert.Equal(2, TestLabSupport.Call("chestdecor.savedCount", "chest_copy"));
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CatalogDumpIsWrittenOnlyWhileItsSettingIsOn(bool on)
+        {
+            ChestDecor.Configuration.ModSettings.DumpCatalog.Value = on;
+            ChestDecor.Features.Attachments.Infrastructure.AttachCatalog.Invalidate();
+            TestLabSupport.Call("chestdecor.selftest");
+            var dump = Path.Combine(BepInEx.Paths.CachePath, "ChestDecorDump", "AttachCatalog.txt");
+            Assert.Equal(on, File.Exists(dump));
+            if (on) Assert.Contains("SwordBronze", File.ReadAllText(dump));
+        }
+
         [Fact]
         public void PaintWithoutAChestReportsTheReason()
         {
