@@ -18,7 +18,8 @@ namespace ChestDecor.Example
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                var parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                // Words split on spaces; "a quoted text" stays one word.
+                var parts = System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
                 if (parts.Length == 0) continue;
                 try
                 {

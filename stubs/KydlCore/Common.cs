@@ -161,8 +161,13 @@ namespace KydlCore.Common
                 .GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c);
 
         /// <summary>The file's lines as they are before binding (a value that does not parse is lost by Bind).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string[] Capture(ConfigFile c)
         {
+            // The caller's Tunables are created now, so they are bound before DropRemoved drops the file's unbound keys.
+            foreach (var t in Assembly.GetCallingAssembly().GetTypes())
+                if (t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(Tunable<>)))
+                    System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
             TunableBinder.BindAll(c);
             return File.Exists(c.ConfigFilePath) ? File.ReadAllLines(c.ConfigFilePath) : new string[0];
         }
