@@ -301,7 +301,5 @@ namespace KydlCore.ServerSync
                 if (!Equals(entry.BoxedValue, serverValue)) entry.BoxedValue = serverValue;
             };
         }
-
-        public bool IsLocked(ConfigEntryBase entry) => _locked.Contains(entry) && !IsSourceOfTruth;
     }
 }

@@ -39,8 +39,6 @@ namespace KydlCore.Features.Hub.Contracts
 
         public static void RemoveTab(string modId, string id) => Tabs.RemoveAll(t => t.ModId == modId && t.Id == id);
         public static bool HasTab(string modId, string id) => Tabs.Any(t => t.ModId == modId && t.Id == id);
-        public static IEnumerable<KyTab> TabsOf(string modId) => Tabs.Where(t => t.ModId == modId).OrderBy(t => t.Order);
-        public static string TitleOf(string modId) => Titles.TryGetValue(modId, out var t) ? t : modId;
 
         /// <summary>A page with a row per entry of the file: its key and a field that sets its value.</summary>
         public static VisualElement ConfigEntries(ConfigFile config, params string[] sections)

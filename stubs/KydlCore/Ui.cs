@@ -14,7 +14,6 @@ namespace KydlCore.Ui
     {
         public static readonly Color Text = new Color(0.92f, 0.88f, 0.8f);
         public static readonly Color TextDim = new Color(0.6f, 0.58f, 0.54f);
-        public static readonly Color Gold = new Color(0.95f, 0.75f, 0.3f);
         public static readonly Color Border = new Color(0.35f, 0.3f, 0.22f);
         public static readonly Color PanelLight = new Color(0.2f, 0.18f, 0.15f);
         public static readonly Color OnDark = new Color(1f, 1f, 1f, 0.6f);
