@@ -1,0 +1,89 @@
+using System.IO;
+using System.Linq;
+using ChestDecor.Configuration;
+using ChestDecor.Example;
+using ChestDecor.Features.Decoration.Infrastructure;
+using KydlCore.Common;
+using KydlCore.Features.Hub.Contracts;
+using UnityEngine;
+using Xunit;
+
+namespace ChestDecor.Tests
+{
+    public class DecorationTests : System.IDisposable
+    {
+        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-decoration-" + System.Guid.NewGuid()));
+        readonly StringWriter _output = new StringWriter();
+        readonly TextWriter _console = System.Console.Out;
+
+        public DecorationTests() { System.Console.SetOut(_output); EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
+        public void Dispose() { System.Console.SetOut(_console); EngineLoop.Reset(); }
+
+        static void Press(KeyCode key) { Input.Tap(key); EngineLoop.Frame(); EngineLoop.Frame(); }
+
+        GameObject OtherClientsChest()
+        {
+            var copy = Object.Instantiate(_world.Chest);
+            copy.name = "chest_copy";
+            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
+            EngineLoop.Frame();
+            return copy;
+        }
+
+        long LockId() => _world.Chest.GetComponent<ZNetView>().GetZDO().GetLong(ChestEditLock.LockIdKey);
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void HoverTextHasTheHotkeyHintOnlyWhileItsSettingIsOn(bool on)
+        {
+            ModSettings.ShowHoverHint.Value = on;
+            var text = _world.Chest.GetComponent<Container>().GetHoverText();
+            Assert.StartsWith("$piece_chestwood", text);
+            Assert.Equal(on, text.Contains("[<color=yellow><b>K</b></color>] Decorate chest"));
+        }
+
+        [Fact]
+        public void OnlyOnePlayerAtATimeEditsAChestUntilTheLockIsReleasedOrStale()
+        {
+            Press(KeyCode.K);
+            Assert.Equal(42L, LockId());
+            OtherClientsChest();
+            var other = new GameObject("Other").AddComponent<Player>();
+            other.m_playerID = 43L;
+            other.m_playerName = "Other";
+            Player.m_localPlayer = other;
+            Assert.Equal("Busy", TestLabSupport.Call("chestdecor.lock", "chest_copy"));
+
+            Player.m_localPlayer = _world.Player;
+            Press(KeyCode.Escape);
+            Assert.Equal(0L, LockId());
+
+            Player.m_localPlayer = other;
+            Assert.Equal("Acquired (held)", TestLabSupport.Call("chestdecor.lock", "chest_copy"));
+            Player.m_localPlayer = _world.Player;
+            Press(KeyCode.K);
+            Assert.False(KyUi.AnyOpen);
+            Assert.Contains("Other is already editing this chest.", _output.ToString());
+
+            EngineLoop.Frame(11f);
+            Press(KeyCode.K);
+            Assert.True(KyUi.AnyOpen);
+            Assert.Equal(42L, LockId());
+        }
+
+        [Fact]
+        public void ColoursSavedByAnotherClientAreShownAfterThePoll()
+        {
+            string Look(GameObject chest) => string.Join(",", chest.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials)
+                .Select(m => ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? ColorUtility.ToHtmlStringRGB(t.GetPixels().Last()) : "")));
+            var before = Look(_world.Chest);
+            var copy = OtherClientsChest();
+            Assert.Equal(2, TestLabSupport.Call("chestdecor.paint", "chest_copy", "00FF00"));
+
+            for (int i = 0; i < 3; i++) EngineLoop.Frame(1f);
+            Assert.NotEqual(before, Look(_world.Chest));
+            Assert.Equal(Look(copy), Look(_world.Chest));
+        }
+    }
+}
