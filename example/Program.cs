@@ -64,6 +64,7 @@ namespace ChestDecor.Example
             if (KyUi.Root != null) Print(KyUi.Root, 0);
             var zdo = world.Chest != null ? world.Chest.GetComponent<ZNetView>()?.GetZDO() : null;
             Console.WriteLine("== chest " + (world.Chest != null ? "colours '" + zdo?.GetString(ChestDecor.Features.Decoration.Infrastructure.ChestDecorator.ZdoKey) + "'" : "gone"));
+            Console.WriteLine("== menu " + (Menu.IsVisible() ? "open" : "closed") + ", edit lock " + zdo?.GetLong(ChestDecor.Features.Decoration.Infrastructure.ChestEditLock.LockIdKey));
             Console.WriteLine("== inventory");
             foreach (var item in world.Player.GetInventory().m_inventory) Console.WriteLine("  " + item.m_shared.m_name + " x" + item.m_stack);
             var cam = GameCamera.instance.transform;

@@ -1,9 +1,13 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Logging;
+using ChestDecor.Configuration;
+using ChestDecor.Features.Decoration.Infrastructure;
 using ChestDecor.Example;
 using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace ChestDecor.Tests
@@ -33,12 +37,19 @@ namespace ChestDecor.Tests
                 Press(KeyCode.Escape);
                 Assert.False(KyUi.AnyOpen);
                 Assert.False(Menu.IsVisible());
+                Press(KeyCode.Escape);
+                Assert.True(Menu.IsVisible());
             }
             finally { ManualLogSource.LineWritten -= lines.Add; EngineLoop.Reset(); }
         }
 
-        [Fact]
-        public void ChestNotBuiltByAPlayerIsRefused()
+        [Theory]
+        [InlineData("not built", "Only chests built by players can be customized.")]
+        [InlineData("private chest", "You don't have access to this chest.")]
+        [InlineData("ward", "You don't have access to this chest.")]
+        [InlineData("nothing looked at", "Look at a chest to customize it.")]
+        [InlineData("pages off", "Chest Decor: colours and attachments are both switched off in the settings.")]
+        public void RefusedOpenTellsWhyAndOpensNothing(string refusal, string message)
         {
             var lines = new List<string>();
             var output = new StringWriter();
@@ -47,12 +58,39 @@ namespace ChestDecor.Tests
             try
             {
                 var world = Start(lines);
-                world.Chest.GetComponent<ZNetView>().GetZDO().Set("creator", 0L);
+                var zdo = world.Chest.GetComponent<ZNetView>().GetZDO();
+                switch (refusal)
+                {
+                    case "not built": zdo.Set("creator", 0L); break;
+                    case "private chest": zdo.Set("creator", 7L); world.Chest.GetComponent<Container>().m_privacy = Container.PrivacySetting.Private; break;
+                    case "ward": new GameObject("guard_stone").AddComponent<PrivateArea>().m_owner = 7L; break;
+                    case "nothing looked at": world.Player.m_hovering = null; break;
+                    case "pages off": ModSettings.ColoursEnable.Value = false; ModSettings.AttachmentsEnable.Value = false; break;
+                }
                 Press(KeyCode.K);
                 Assert.False(KyUi.AnyOpen);
-                Assert.Contains("Message (Center)", output.ToString());
+                Assert.Contains("Message (Center): " + message, output.ToString());
+                Assert.Equal(0L, zdo.GetLong(ChestEditLock.LockIdKey));
             }
             finally { System.Console.SetOut(console); ManualLogSource.LineWritten -= lines.Add; EngineLoop.Reset(); }
+        }
+
+        [Theory]
+        [InlineData(false, true, "Attach items,Position items")]
+        [InlineData(true, false, "Colours")]
+        public void ASwitchedOffFeatureHasNoTab(bool colours, bool attachments, string tabs)
+        {
+            var lines = new List<string>();
+            try
+            {
+                Start(lines);
+                ModSettings.ColoursEnable.Value = colours;
+                ModSettings.AttachmentsEnable.Value = attachments;
+                Press(KeyCode.K);
+                var names = KyUi.Root.Descendants().OfType<Button>().Select(b => b.text).Where(t => t == "Colours" || t.EndsWith(" items"));
+                Assert.Equal(tabs, string.Join(",", names));
+            }
+            finally { ManualLogSource.LineWritten -= lines.Add; EngineLoop.Reset(); }
         }
     }
 }
