@@ -64,6 +64,10 @@ namespace ChestDecor.Example
             if (KyUi.Root != null) Print(KyUi.Root, 0);
             var zdo = world.Chest != null ? world.Chest.GetComponent<ZNetView>()?.GetZDO() : null;
             Console.WriteLine("== chest " + (world.Chest != null ? "colours '" + zdo?.GetString(ChestDecor.Features.Decoration.Infrastructure.ChestDecorator.ZdoKey) + "'" : "gone"));
+            if (world.Chest != null)
+                foreach (var r in world.Chest.GetComponentsInChildren<Renderer>())
+                    foreach (var m in r.sharedMaterials)
+                        Console.WriteLine("  " + r.name + " " + m.name + " #" + ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? " texture " + string.Join(" ", t.GetPixels().Distinct().Select(ColorUtility.ToHtmlStringRGB)) : ""));
             Console.WriteLine("== menu " + (Menu.IsVisible() ? "open" : "closed") + ", edit lock " + zdo?.GetLong(ChestDecor.Features.Decoration.Infrastructure.ChestEditLock.LockIdKey));
             Console.WriteLine("== inventory");
             foreach (var item in world.Player.GetInventory().m_inventory) Console.WriteLine("  " + item.m_shared.m_name + " x" + item.m_stack);

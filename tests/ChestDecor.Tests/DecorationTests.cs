@@ -30,6 +30,9 @@ namespace ChestDecor.Tests
             return copy;
         }
 
+        internal static string Look(GameObject chest) => string.Join(",", chest.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials)
+            .Select(m => ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? ColorUtility.ToHtmlStringRGB(t.GetPixels().Last()) : "")));
+
         long LockId() => _world.Chest.GetComponent<ZNetView>().GetZDO().GetLong(ChestEditLock.LockIdKey);
 
         [Theory]
@@ -75,8 +78,6 @@ namespace ChestDecor.Tests
         [Fact]
         public void ColoursSavedByAnotherClientAreShownAfterThePoll()
         {
-            string Look(GameObject chest) => string.Join(",", chest.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials)
-                .Select(m => ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? ColorUtility.ToHtmlStringRGB(t.GetPixels().Last()) : "")));
             var before = Look(_world.Chest);
             var copy = OtherClientsChest();
             Assert.Equal(2, TestLabSupport.Call("chestdecor.paint", "chest_copy", "00FF00"));
