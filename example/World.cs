@@ -73,7 +73,7 @@ namespace ChestDecor.Example
             return go;
         }
 
-        static GameObject Item(ObjectDB db, ZNetScene scene, string name, string shared, ItemDrop.ItemData.ItemType type, int stack)
+        internal static GameObject Item(ObjectDB db, ZNetScene scene, string name, string shared, ItemDrop.ItemData.ItemType type, int stack)
         {
             var go = new GameObject(name);
             var drop = go.AddComponent<ItemDrop>();

@@ -49,5 +49,48 @@ namespace ChestDecor.Tests
             Assert.DoesNotContain(KyUi.Root.Descendants().OfType<Button>(), b => b.text == "Attach" && b.enabledInHierarchy && b.parent.style.display != DisplayStyle.None);
             Assert.Equal(20, Wood());
         }
+
+        static string[] Listed() => KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Button>().Where(b => b.text == "Attach" && b.parent.style.display != DisplayStyle.None)
+            .Select(b => ((Label)b.parent.Children().ElementAt(1)).text).ToArray();
+
+        [Fact]
+        public void TheListIsFilteredSearchedAndPaged()
+        {
+            foreach (var animal in new[] { "Deer", "Boar", "Neck", "Greydwarf", "Troll", "Wolf", "Lox", "Serpent" })
+                World.Item(ObjectDB.instance, ZNetScene.instance, "Trophy" + animal, "$item_trophy_" + animal.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Trophy, 20);
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Click("Attach items");
+            Assert.Equal(8, Listed().Length);
+            Click(">");
+            Assert.Single(Listed());
+            Click("Weapons");
+            Assert.Equal(new[] { "$item_sword_bronze" }, Listed());
+            Click("Trophies");
+            KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<TextField>().First().value = "troll";
+            EngineLoop.Frame();
+            Assert.Equal(new[] { "$item_trophy_troll" }, Listed());
+        }
+
+        [Theory]
+        [InlineData("free", 20, 2)]
+        [InlineData("too poor", 1, 0)]
+        [InlineData("chest full", 18, 1)]
+        public void TheCostRulesDecideWhatIsPaidAndWhetherItIsAttached(string rule, int woodAfter, int attached)
+        {
+            var inventory = Player.m_localPlayer.GetInventory();
+            switch (rule)
+            {
+                case "free": ChestDecor.Configuration.ModSettings.FreeAttachments.Value = true; break;
+                case "too poor": inventory.RemoveItem("$item_wood", 19); break;
+                case "chest full": ChestDecor.Configuration.ModSettings.MaxAttachments.Value = 1; break;
+            }
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Click("Attach items");
+            var attach = KyUi.Root.Descendants().OfType<Button>().First(b => b.text == "Attach");
+            attach.Click(); EngineLoop.Frame();
+            attach.Click(); EngineLoop.Frame();
+            Assert.Equal(woodAfter, Wood());
+            Assert.Equal(attached, TestLabSupport.Call("chestdecor.attachCount", "piece_chest_wood"));
+        }
     }
 }
