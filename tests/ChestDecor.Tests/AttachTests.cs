@@ -18,9 +18,14 @@ namespace ChestDecor.Tests
 
         static void Click(string text)
         {
-            Assert.True(KyUi.Root.Descendants().OfType<Button>().First(b => b.text == text && b.enabledInHierarchy).Click());
+            Assert.True(KyUi.Root.Descendants().OfType<Button>().First(b => b.text == text && b.enabledInHierarchy && Shown(b)).Click());
             EngineLoop.Frame();
         }
+
+        static bool Shown(VisualElement e) => e == null || (e.style.display != DisplayStyle.None && Shown(e.parent));
+
+        static int WoodAtThePlayer() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Where(d => d.name.StartsWith("Wood(") && Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position) < 2f).Sum(d => d.m_itemData.m_stack);
 
         static int Wood() => Player.m_localPlayer.GetInventory().CountItems("$item_wood");
 
@@ -91,6 +96,77 @@ namespace ChestDecor.Tests
             attach.Click(); EngineLoop.Frame();
             Assert.Equal(woodAfter, Wood());
             Assert.Equal(attached, TestLabSupport.Call("chestdecor.attachCount", "piece_chest_wood"));
+        }
+
+        void AttachSword()
+        {
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Click("Attach items");
+            Click("Attach");
+        }
+
+        static Transform Holder(GameObject chest) => chest.GetComponentsInChildren<Transform>().First(t => t.name == "ChestDecor_SwordBronze");
+
+        static void Slide(int axis, float value)
+        {
+            KyUi.Root.Q("chestdecor-page-2").Descendants().OfType<Slider>().ElementAt(axis).value = value;
+            EngineLoop.Frame();
+        }
+
+        [Fact]
+        public void PositionTabMovesSavesRevertsAndResetsAnAttachment()
+        {
+            AttachSword();
+            Click("Position items");
+            var start = Holder(_world.Chest).localPosition;
+            Slide(0, 0.3f);
+            var moved = Holder(_world.Chest).localPosition;
+            Assert.NotEqual(start, moved);
+            Click("Save");
+            Slide(0, -0.2f);
+            Assert.NotEqual(moved, Holder(_world.Chest).localPosition);
+            Click("Revert");
+            Assert.Equal(moved, Holder(_world.Chest).localPosition);
+
+            var copy = Object.Instantiate(_world.Chest);
+            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
+            EngineLoop.Frame();
+            Assert.Equal(moved, Holder(copy).localPosition);
+
+            Click("Reset item");
+            Assert.Equal(start, Holder(_world.Chest).localPosition);
+        }
+
+        [Fact]
+        public void PlacementIsHeldOutsideTheChestWithinTenCentimetres()
+        {
+            var chest = new Bounds(new Vector3(0f, 0.4f, 0f), new Vector3(1f, 0.8f, 0.6f));
+            Assert.Equal(0.6f, ChestDecor.Features.Attachments.Infrastructure.PlacementLimits.Clamp(new Vector3(5f, 0.4f, 0f), chest, 0, Vector3.zero).x, 4);
+            Assert.Equal(0.4f, ChestDecor.Features.Attachments.Infrastructure.PlacementLimits.Clamp(new Vector3(0.1f, 0.4f, 0f), chest, 0, new Vector3(0.6f, 0.4f, 0f)).x, 4);
+        }
+
+        [Theory]
+        [InlineData(true, 2)]
+        [InlineData(false, 0)]
+        public void RemovingAnAttachmentRefundsItsCostOnlyWithRefundOnRemove(bool refund, int woodBack)
+        {
+            ChestDecor.Configuration.ModSettings.RefundOnRemove.Value = refund;
+            AttachSword();
+            Click("Position items");
+            Click("Remove");
+            Assert.Equal(0, TestLabSupport.Call("chestdecor.attachCount", "piece_chest_wood"));
+            Assert.Equal(woodBack, WoodAtThePlayer());
+        }
+
+        [Fact]
+        public void HammerRemovalHandsTheCostToTheRemoverOnce()
+        {
+            AttachSword();
+            Input.Tap(KeyCode.Escape); EngineLoop.Frame();
+            var wear = _world.Chest.GetComponent<WearNTear>();
+            typeof(WearNTear).GetMethod("RPC_Remove", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(wear, new object[] { ZNet.GetUID(), false });
+            wear.Destroy(null, false);
+            Assert.Equal(2, WoodAtThePlayer());
         }
     }
 }
