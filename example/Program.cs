@@ -45,14 +45,17 @@ namespace ChestDecor.Example
 
         static void Click(string text)
         {
-            var button = KyUi.Root?.Descendants().OfType<Button>().FirstOrDefault(b => b.text == text)
+            var button = KyUi.Root?.Descendants().OfType<Button>().FirstOrDefault(b => b.text == text && Shown(b))
                 ?? throw new InvalidOperationException("no button '" + text + "'");
             Console.WriteLine("click '" + text + "': " + (button.Click() ? "done" : "disabled"));
         }
 
+        static bool Shown(VisualElement e) => e == null || (e.style.display != DisplayStyle.None && Shown(e.parent));
+
         static void Set(string name, string value)
         {
-            var field = KyUi.Root?.Descendants().FirstOrDefault(e => e.name == name) ?? throw new InvalidOperationException("no control '" + name + "'");
+            var field = KyUi.Root?.Descendants().FirstOrDefault(e => e.name == name)
+                ?? KyUi.Root?.Descendants().OfType<Label>().Where(l => l.text == name).Select(l => l.parent.Q<Slider>()).FirstOrDefault(x => x != null) ?? throw new InvalidOperationException("no control '" + name + "'");
             if (field is TextField t) t.value = value;
             else if (field is Slider s) s.value = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             else if (field is Toggle g) g.value = bool.Parse(value);
@@ -68,6 +71,9 @@ namespace ChestDecor.Example
                 foreach (var r in world.Chest.GetComponentsInChildren<Renderer>())
                     foreach (var m in r.sharedMaterials)
                         Console.WriteLine("  " + r.name + " " + m.name + " #" + ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? " texture " + string.Join(" ", t.GetPixels().Distinct().Select(ColorUtility.ToHtmlStringRGB)) : ""));
+            if (world.Chest != null)
+                foreach (var t in world.Chest.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("ChestDecor_")))
+                    Console.WriteLine("  attached " + t.name + " at " + t.localPosition + " " + t.localEulerAngles + " x" + t.localScale.x);
             Console.WriteLine("== menu " + (Menu.IsVisible() ? "open" : "closed") + ", edit lock " + zdo?.GetLong(ChestDecor.Features.Decoration.Infrastructure.ChestEditLock.LockIdKey));
             Console.WriteLine("== inventory");
             foreach (var item in world.Player.GetInventory().m_inventory) Console.WriteLine("  " + item.m_shared.m_name + " x" + item.m_stack);
@@ -78,7 +84,7 @@ namespace ChestDecor.Example
         static void Print(VisualElement e, int depth)
         {
             Console.WriteLine(new string(' ', depth * 2) + e.GetType().Name + (string.IsNullOrEmpty(e.name) ? "" : " #" + e.name)
-                + (string.IsNullOrEmpty(e.DebugText) ? "" : " '" + e.DebugText + "'") + (e.enabledInHierarchy ? "" : " (disabled)"));
+                + (string.IsNullOrEmpty(e.DebugText) ? "" : " '" + e.DebugText + "'") + (e.enabledInHierarchy ? "" : " (disabled)") + (e.style.display == DisplayStyle.None ? " (hidden)" : ""));
             foreach (var c in e.Children()) Print(c, depth + 1);
         }
     }
