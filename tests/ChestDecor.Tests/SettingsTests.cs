@@ -1,8 +1,10 @@
 using System.IO;
+using System.Linq;
 using ChestDecor.Configuration;
 using ChestDecor.Example;
 using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace ChestDecor.Tests
@@ -40,6 +42,32 @@ namespace ChestDecor.Tests
             Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
             Assert.False(KyUi.AnyOpen);
             Assert.True(KyHub.HasTab("com.velvemex.chestdecor", "settings"));
+        }
+
+        [Fact]
+        public void OnAClientTheServerDecidesSharedSettingsButNotTheHotkey()
+        {
+            new World(_root);
+            ZNet.instance.m_isServer = false;
+            ModSettings.MaxAttachments.Value = 8;
+            ModSettings.Hotkey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.J);
+            Assert.Equal(5, ModSettings.MaxAttachments.Value);
+            Assert.Equal(KeyCode.J, ModSettings.Hotkey.Value.MainKey);
+        }
+
+        [Fact]
+        public void AListSettingChangedWhileTheWindowIsOpenRebuildsTheList()
+        {
+            var world = new World(_root);
+            EngineLoop.Frame();
+            world.Player.m_hovering = world.Chest;
+            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            KyUi.Root.Descendants().OfType<Button>().First(b => b.text == "Attach items").Click();
+            Assert.Contains(KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Label>(), l => l.text == "2x $item_wood");
+            ModSettings.IgnoredIngredientsSetting.Value = "Wood";
+            EngineLoop.Frame();
+            Assert.Contains(KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Label>(), l => l.text == "No items");
+            ModSettings.IgnoredIngredientsSetting.Value = (string)ModSettings.IgnoredIngredientsSetting.DefaultValue;
         }
     }
 }
