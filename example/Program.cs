@@ -55,7 +55,7 @@ namespace ChestDecor.Example
         static void Set(string name, string value)
         {
             var field = KyUi.Root?.Descendants().FirstOrDefault(e => e.name == name)
-                ?? KyUi.Root?.Descendants().OfType<Label>().Where(l => l.text == name).Select(l => l.parent.Q<Slider>()).FirstOrDefault(x => x != null) ?? throw new InvalidOperationException("no control '" + name + "'");
+                ?? KyUi.Root?.Descendants().OfType<Label>().Where(l => l.text == name).Select(l => l.parent.Descendants().FirstOrDefault(c => c is Slider || c is TextField)).FirstOrDefault(x => x != null) ?? throw new InvalidOperationException("no control '" + name + "'");
             if (field is TextField t) t.value = value;
             else if (field is Slider s) s.value = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             else if (field is Toggle g) g.value = bool.Parse(value);
@@ -85,7 +85,7 @@ namespace ChestDecor.Example
         {
             Console.WriteLine(new string(' ', depth * 2) + e.GetType().Name + (string.IsNullOrEmpty(e.name) ? "" : " #" + e.name)
                 + (string.IsNullOrEmpty(e.DebugText) ? "" : " '" + e.DebugText + "'") + (e.enabledInHierarchy ? "" : " (disabled)") + (e.style.display == DisplayStyle.None ? " (hidden)" : ""));
-            foreach (var c in e.Children()) Print(c, depth + 1);
+            if (e.style.display != DisplayStyle.None) foreach (var c in e.Children()) Print(c, depth + 1);
         }
     }
 }

@@ -29,11 +29,28 @@ namespace ChestDecor.Example
             var wood = Item(db, scene, "Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50);
             Item(db, scene, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
             var sword = Item(db, scene, "SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.name = "Recipe_SwordBronze";
-            recipe.m_item = sword.GetComponent<ItemDrop>();
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 2 } };
-            db.m_recipes.Add(recipe);
+            Craft(db, sword, wood, 2);
+            Craft(db, Item(db, scene, "AxeBronze", "$item_axe_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1), wood, 3);
+            Craft(db, Item(db, scene, "ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 1), wood, 30);
+            var hammer = Item(db, scene, "Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+            Craft(db, hammer, wood, 1);
+            var table = hammer.AddComponent<PieceTable>();
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+            table.m_pieces.Add(BuildPiece("piece_bench", "$piece_bench", Piece.PieceCategory.Furniture, wood, 4));
+            table.m_pieces.Add(BuildPiece("piece_groundtorch", "$piece_groundtorch", Piece.PieceCategory.Misc, wood, 2));
+            table.m_pieces[1].AddComponent<Fireplace>();
+            var meat = Item(db, scene, "RawMeat", "$item_meat_raw", ItemDrop.ItemData.ItemType.Material, 20);
+            var cooked = Item(db, scene, "CookedMeat", "$item_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20);
+            cooked.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 30f;
+            var grill = new GameObject("piece_cookingstation").AddComponent<CookingStation>();
+            grill.m_conversion.Add(new CookingStation.ItemConversion { m_from = meat.GetComponent<ItemDrop>(), m_to = cooked.GetComponent<ItemDrop>() });
+            scene.m_prefabs.Add(grill.gameObject);
+            var cone = Item(db, scene, "PineCone", "$item_pinecone", ItemDrop.ItemData.ItemType.Material, 50);
+            var pine = new GameObject("Pine");
+            pine.AddComponent<TreeBase>();
+            var sapling = BuildPiece("PineTree_Sapling", "$prop_pinetree_sapling", Piece.PieceCategory.Misc, cone, 1);
+            sapling.AddComponent<Plant>().m_grownPrefabs = new[] { pine };
+            scene.m_prefabs.Add(sapling);
             new GameObject("MessageHud").AddComponent<MessageHud>();
             new GameObject("Menu").AddComponent<Menu>();
             new GameObject("Chat").AddComponent<Chat>();
@@ -51,6 +68,10 @@ namespace ChestDecor.Example
             Player.m_localPlayer = Player;
             Player.GetInventory().AddItem(wood, 20);
             Player.m_knownRecipes.Add("$item_sword_bronze");
+            Player.m_knownRecipes.Add("$item_shield_wood");
+            Player.m_knownRecipes.Add("$item_hammer");
+            Player.m_knownRecipes.Add("$piece_bench");
+            Player.m_knownRecipes.Add("$piece_groundtorch");
 
             Chest = new GameObject("piece_chest_wood");
             Chest.transform.position = Vector3.zero;
@@ -63,6 +84,26 @@ namespace ChestDecor.Example
             Chest.AddComponent<BoxCollider>();
             Model(Chest, "body", new Color32(120, 80, 40, 255), new Color32(90, 90, 100, 255));
             Chest.AddComponent<Container>().m_name = "$piece_chestwood";
+        }
+
+        static void Craft(ObjectDB db, GameObject item, GameObject wood, int amount)
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_" + item.name;
+            recipe.m_item = item.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = amount } };
+            db.m_recipes.Add(recipe);
+        }
+
+        static GameObject BuildPiece(string name, string shown, Piece.PieceCategory category, GameObject cost, int amount)
+        {
+            var go = new GameObject(name);
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = shown;
+            piece.m_category = category;
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = cost.GetComponent<ItemDrop>(), m_amount = amount } };
+            Model(go, "model", new Color32(160, 120, 60, 255), new Color32(110, 80, 40, 255));
+            return go;
         }
 
         static GameObject Load<T>(string name) where T : BaseUnityPlugin

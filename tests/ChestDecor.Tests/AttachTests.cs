@@ -61,19 +61,22 @@ namespace ChestDecor.Tests
         [Fact]
         public void TheListIsFilteredSearchedAndPaged()
         {
-            foreach (var animal in new[] { "Deer", "Boar", "Neck", "Greydwarf", "Troll", "Wolf", "Lox", "Serpent" })
-                World.Item(ObjectDB.instance, ZNetScene.instance, "Trophy" + animal, "$item_trophy_" + animal.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Trophy, 20);
             Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
             Click("Attach items");
             Assert.Equal(8, Listed().Length);
             Click(">");
-            Assert.Single(Listed());
+            Assert.Equal(new[] { "$prop_pinetree_sapling (plant)" }, Listed());
             Click("Weapons");
-            Assert.Equal(new[] { "$item_sword_bronze" }, Listed());
-            Click("Trophies");
-            KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<TextField>().First().value = "troll";
+            Assert.Equal(new[] { "$item_axe_bronze", "$item_shield_wood", "$item_sword_bronze" }, Listed());
+            Click("All");
+            KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<TextField>().First().value = "torch";
             EngineLoop.Frame();
-            Assert.Equal(new[] { "$item_trophy_troll" }, Listed());
+            Assert.Equal(new[] { "$piece_groundtorch" }, Listed());
+
+            ChestDecor.Configuration.ModSettings.IncludeTreeSaplings.Value = false;
+            KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<TextField>().First().value = "sapling";
+            EngineLoop.Frame();
+            Assert.Empty(Listed());
         }
 
         [Theory]
@@ -91,7 +94,7 @@ namespace ChestDecor.Tests
             }
             Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
             Click("Attach items");
-            var attach = KyUi.Root.Descendants().OfType<Button>().First(b => b.text == "Attach");
+            var attach = KyUi.Root.Descendants().OfType<Label>().First(l => l.text == "$item_sword_bronze").parent.Q<Button>();
             attach.Click(); EngineLoop.Frame();
             attach.Click(); EngineLoop.Frame();
             Assert.Equal(woodAfter, Wood());

@@ -63,10 +63,11 @@ namespace ChestDecor.Tests
             world.Player.m_hovering = world.Chest;
             Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
             KyUi.Root.Descendants().OfType<Button>().First(b => b.text == "Attach items").Click();
-            Assert.Contains(KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Label>(), l => l.text == "2x $item_wood");
+            System.Func<string[]> rows = () => KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Label>().Where(l => l.parent.style.display != DisplayStyle.None).Select(l => l.text).ToArray();
+            Assert.Contains("$item_sword_bronze", rows());
             ModSettings.IgnoredIngredientsSetting.Value = "Wood";
             EngineLoop.Frame();
-            Assert.Contains(KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Label>(), l => l.text == "No items");
+            Assert.DoesNotContain("$item_sword_bronze", rows());
             ModSettings.IgnoredIngredientsSetting.Value = (string)ModSettings.IgnoredIngredientsSetting.DefaultValue;
         }
     }
