@@ -39,6 +39,7 @@ namespace ChestDecor.Example
             table.m_pieces.Add(BuildPiece("piece_bench", "$piece_bench", Piece.PieceCategory.Furniture, wood, 4));
             table.m_pieces.Add(BuildPiece("piece_groundtorch", "$piece_groundtorch", Piece.PieceCategory.Misc, wood, 2));
             table.m_pieces[1].AddComponent<Fireplace>();
+            scene.m_prefabs.AddRange(table.m_pieces);
             var meat = Item(db, scene, "RawMeat", "$item_meat_raw", ItemDrop.ItemData.ItemType.Material, 20);
             var cooked = Item(db, scene, "CookedMeat", "$item_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20);
             cooked.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 30f;
