@@ -74,6 +74,7 @@ namespace ChestDecor.Example
             if (world.Chest != null)
                 foreach (var t in world.Chest.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("ChestDecor_")))
                     Console.WriteLine("  attached " + t.name + " at " + t.localPosition + " " + t.localEulerAngles + " x" + t.localScale.x);
+            Console.WriteLine("== hover " + world.Player.m_hovering?.GetComponent<Container>()?.GetHoverText().Replace("\n", " | "));
             Console.WriteLine("== menu " + (Menu.IsVisible() ? "open" : "closed") + ", edit lock " + zdo?.GetLong(ChestDecor.Features.Decoration.Infrastructure.ChestEditLock.LockIdKey));
             Console.WriteLine("== inventory");
             foreach (var item in world.Player.GetInventory().m_inventory) Console.WriteLine("  " + item.m_shared.m_name + " x" + item.m_stack);
