@@ -9,13 +9,8 @@ using Xunit;
 
 namespace ChestDecor.Tests
 {
-    public class AttachTests : System.IDisposable
+    public class AttachTests : ChestTest
     {
-        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-attach-" + System.Guid.NewGuid()));
-
-        public AttachTests() { EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
-        public void Dispose() => EngineLoop.Reset();
-
         static void Click(string text)
         {
             Assert.True(KyUi.Root.Descendants().OfType<Button>().First(b => b.text == text && b.enabledInHierarchy && Shown(b)).Click());
@@ -32,7 +27,7 @@ namespace ChestDecor.Tests
         [Fact]
         public void AttachPaysFromTheInventoryAndDestroyingTheChestDropsTheCostBack()
         {
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Click("Attach items");
             Click("Attach");
             Assert.Equal(18, Wood());
@@ -49,7 +44,7 @@ namespace ChestDecor.Tests
         public void AttachIsRefusedWhenTheRecipeIsUnknown()
         {
             Player.m_localPlayer.m_knownRecipes.Clear();
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Click("Attach items");
             Assert.DoesNotContain(KyUi.Root.Descendants().OfType<Button>(), b => b.text == "Attach" && b.enabledInHierarchy && b.parent.style.display != DisplayStyle.None);
             Assert.Equal(20, Wood());
@@ -61,7 +56,7 @@ namespace ChestDecor.Tests
         [Fact]
         public void TheListIsFilteredSearchedAndPaged()
         {
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Click("Attach items");
             Assert.Equal(8, Listed().Length);
             Click(">");
@@ -92,7 +87,7 @@ namespace ChestDecor.Tests
                 case "too poor": inventory.RemoveItem("$item_wood", 19); break;
                 case "chest full": ChestDecor.Configuration.ModSettings.MaxAttachments.Value = 1; break;
             }
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Click("Attach items");
             var attach = KyUi.Root.Descendants().OfType<Label>().First(l => l.text == "$item_sword_bronze").parent.Q<Button>();
             attach.Click(); EngineLoop.Frame();
@@ -103,7 +98,7 @@ namespace ChestDecor.Tests
 
         void AttachSword()
         {
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Click("Attach items");
             Click("Attach");
         }
@@ -131,9 +126,7 @@ namespace ChestDecor.Tests
             Click("Revert");
             Assert.Equal(moved, Holder(_world.Chest).localPosition);
 
-            var copy = Object.Instantiate(_world.Chest);
-            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
-            EngineLoop.Frame();
+            var copy = OtherClientsChest();
             Assert.Equal(moved, Holder(copy).localPosition);
 
             Click("Reset item");

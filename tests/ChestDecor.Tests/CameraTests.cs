@@ -6,13 +6,8 @@ using Xunit;
 
 namespace ChestDecor.Tests
 {
-    public class CameraTests : System.IDisposable
+    public class CameraTests : ChestTest
     {
-        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-camera-" + System.Guid.NewGuid()));
-
-        public CameraTests() { EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
-        public void Dispose() => EngineLoop.Reset();
-
         static void Hold(KeyCode key, int frames) { Input.Hold(key, true); for (int i = 0; i < frames; i++) EngineLoop.Frame(); Input.Hold(key, false); }
 
         [Fact]
@@ -20,7 +15,7 @@ namespace ChestDecor.Tests
         {
             var cam = GameCamera.instance.transform;
             var gameSpot = cam.position;
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Hold(KeyCode.D, 30);
             Assert.NotEqual(gameSpot, cam.position);
             Hold(KeyCode.E, 300);
@@ -36,7 +31,7 @@ namespace ChestDecor.Tests
         {
             ModSettings.FreeCameraEnabled.Value = false;
             var gameSpot = GameCamera.instance.transform.position;
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             Hold(KeyCode.D, 30);
             Assert.Equal(gameSpot, GameCamera.instance.transform.position);
         }

@@ -11,13 +11,8 @@ using Xunit;
 
 namespace ChestDecor.Tests
 {
-    public class ColoursTests : System.IDisposable
+    public class ColoursTests : ChestTest
     {
-        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-colours-" + System.Guid.NewGuid()));
-
-        public ColoursTests() { EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
-        public void Dispose() => EngineLoop.Reset();
-
         static void Click(string text, int nth = 0)
         {
             Assert.True(KyUi.Root.Descendants().OfType<Button>().Where(b => b.text == text).ElementAt(nth).Click());
@@ -36,7 +31,7 @@ namespace ChestDecor.Tests
         public void APickedColourShowsLiveOnlyWithLivePreviewAndOtherwiseOnPreview(bool live)
         {
             ModSettings.LivePreview.Value = live;
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             var natural = Look();
             Click("Body mat (trim)");
             Hex("00FF00");
@@ -50,7 +45,7 @@ namespace ChestDecor.Tests
         public void SavedColoursStayOnTheChestRevertDropsUnsavedOnesAndResetClearsThem()
         {
             ModSettings.LivePreview.Value = true;
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            Press(KeyCode.K);
             var natural = Look();
             Click("Body mat (trim)");
             Hex("00FF00");
@@ -64,9 +59,7 @@ namespace ChestDecor.Tests
             Click("Revert");
             Assert.Equal(saved, Look());
 
-            var copy = Object.Instantiate(_world.Chest);
-            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
-            EngineLoop.Frame();
+            var copy = OtherClientsChest();
             Assert.Equal(saved, DecorationTests.Look(copy));
 
             Click("Reset", 1);

@@ -10,25 +10,13 @@ using Xunit;
 
 namespace ChestDecor.Tests
 {
-    public class DecorationTests : System.IDisposable
+    public class DecorationTests : ChestTest
     {
-        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-decoration-" + System.Guid.NewGuid()));
         readonly StringWriter _output = new StringWriter();
         readonly TextWriter _console = System.Console.Out;
 
-        public DecorationTests() { System.Console.SetOut(_output); EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
-        public void Dispose() { System.Console.SetOut(_console); EngineLoop.Reset(); }
-
-        static void Press(KeyCode key) { Input.Tap(key); EngineLoop.Frame(); EngineLoop.Frame(); }
-
-        GameObject OtherClientsChest()
-        {
-            var copy = Object.Instantiate(_world.Chest);
-            copy.name = "chest_copy";
-            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
-            EngineLoop.Frame();
-            return copy;
-        }
+        public DecorationTests() { System.Console.SetOut(_output); }
+        public override void Dispose() { System.Console.SetOut(_console); base.Dispose(); }
 
         internal static string Look(GameObject chest) => string.Join(",", chest.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials)
             .Select(m => ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? ColorUtility.ToHtmlStringRGB(t.GetPixels().Last()) : "")));

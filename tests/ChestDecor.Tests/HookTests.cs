@@ -7,13 +7,8 @@ using Xunit;
 
 namespace ChestDecor.Tests
 {
-    public class HookTests : IDisposable
+    public class HookTests : ChestTest
     {
-        readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-hooks-" + Guid.NewGuid()));
-
-        public HookTests() { EngineLoop.Frame(); }
-        public void Dispose() => EngineLoop.Reset();
-
         [Fact]
         public void SelfTestPassesOnTheStartedPlugin()
         {
@@ -29,10 +24,7 @@ namespace ChestDecor.Tests
             Assert.Equal(2, TestLabSupport.Call("chestdecor.paint", "piece_chest_wood", "FF0000"));
             Assert.Equal("FF0000", TestLabSupport.Call("chestdecor.savedHex", "piece_chest_wood"));
 
-            var copy = UnityEngine.Object.Instantiate(_world.Chest);
-            copy.name = "chest_copy";
-            copy.GetComponent<ZNetView>().m_zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
-            EngineLoop.Frame();
+            OtherClientsChest();
             Assert.Equal(2, TestLabSupport.Call("chestdecor.savedCount", "chest_copy"));
         }
 
