@@ -84,6 +84,7 @@ namespace ChestDecor.Example
             Chest.AddComponent<WearNTear>();
             Chest.AddComponent<BoxCollider>();
             Model(Chest, "body", new Color32(120, 80, 40, 255), new Color32(90, 90, 100, 255));
+            Model(Chest, "lid", new Color32(100, 70, 40, 255), new Color32(100, 70, 40, 255));
             Chest.AddComponent<Container>().m_name = "$piece_chestwood";
         }
 

@@ -53,6 +53,7 @@ namespace ChestDecor.Tests
             Click("Save");
             Assert.Contains("00FF00", Saved());
             var saved = Look();
+            Assert.Equal(natural.Split(',')[1], saved.Split(',')[1]);
 
             Hex("0000FF");
             Assert.NotEqual(saved, Look());

@@ -68,7 +68,7 @@ namespace ChestDecor.Tests
         {
             var before = Look(_world.Chest);
             var copy = OtherClientsChest();
-            Assert.Equal(2, TestLabSupport.Call("chestdecor.paint", "chest_copy", "00FF00"));
+            Assert.Equal(3, TestLabSupport.Call("chestdecor.paint", "chest_copy", "00FF00"));
 
             for (int i = 0; i < 3; i++) EngineLoop.Frame(1f);
             Assert.NotEqual(before, Look(_world.Chest));

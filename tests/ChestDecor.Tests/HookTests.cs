@@ -20,12 +20,12 @@ namespace ChestDecor.Tests
         [Fact]
         public void PaintedColourIsSavedAndShownByAFreshChestObject()
         {
-            Assert.Equal("Body mat (base), Body mat (trim)", TestLabSupport.Call("chestdecor.partNames", "piece_chest_wood"));
-            Assert.Equal(2, TestLabSupport.Call("chestdecor.paint", "piece_chest_wood", "FF0000"));
+            Assert.Equal("Body mat (base), Body mat (trim), Lid mat", TestLabSupport.Call("chestdecor.partNames", "piece_chest_wood"));
+            Assert.Equal(3, TestLabSupport.Call("chestdecor.paint", "piece_chest_wood", "FF0000"));
             Assert.Equal("FF0000", TestLabSupport.Call("chestdecor.savedHex", "piece_chest_wood"));
 
             OtherClientsChest();
-            Assert.Equal(2, TestLabSupport.Call("chestdecor.savedCount", "chest_copy"));
+            Assert.Equal(3, TestLabSupport.Call("chestdecor.savedCount", "chest_copy"));
         }
 
         [Theory]
