@@ -50,7 +50,7 @@ namespace ChestDecor.Example
             Console.WriteLine("click '" + text + "': " + (button.Click() ? "done" : "disabled"));
         }
 
-        static bool Shown(VisualElement e) => e == null || (e.style.display != DisplayStyle.None && Shown(e.parent));
+        internal static bool Shown(VisualElement e) => e == null || (e.style.display != DisplayStyle.None && Shown(e.parent));
 
         static void Set(string name, string value)
         {
@@ -68,12 +68,13 @@ namespace ChestDecor.Example
             var zdo = world.Chest != null ? world.Chest.GetComponent<ZNetView>()?.GetZDO() : null;
             Console.WriteLine("== chest " + (world.Chest != null ? "colours '" + zdo?.GetString(ChestDecor.Features.Decoration.Infrastructure.ChestDecorator.ZdoKey) + "'" : "gone"));
             if (world.Chest != null)
+            {
                 foreach (var r in world.Chest.GetComponentsInChildren<Renderer>())
                     foreach (var m in r.sharedMaterials)
                         Console.WriteLine("  " + r.name + " " + m.name + " #" + ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? " texture " + string.Join(" ", t.GetPixels().Distinct().Select(ColorUtility.ToHtmlStringRGB)) : ""));
-            if (world.Chest != null)
                 foreach (var t in world.Chest.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("ChestDecor_")))
                     Console.WriteLine("  attached " + t.name + " at " + t.localPosition + " " + t.localEulerAngles + " x" + t.localScale.x);
+            }
             Console.WriteLine("== hover " + world.Player.m_hovering?.GetComponent<Container>()?.GetHoverText().Replace("\n", " | "));
             Console.WriteLine("== menu " + (Menu.IsVisible() ? "open" : "closed") + ", edit lock " + zdo?.GetLong(ChestDecor.Features.Decoration.Infrastructure.ChestEditLock.LockIdKey));
             Console.WriteLine("== inventory");

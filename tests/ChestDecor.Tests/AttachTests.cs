@@ -13,11 +13,9 @@ namespace ChestDecor.Tests
     {
         static void Click(string text)
         {
-            Assert.True(KyUi.Root.Descendants().OfType<Button>().First(b => b.text == text && b.enabledInHierarchy && Shown(b)).Click());
+            Assert.True(KyUi.Root.Descendants().OfType<Button>().First(b => b.text == text && b.enabledInHierarchy && Program.Shown(b)).Click());
             EngineLoop.Frame();
         }
-
-        static bool Shown(VisualElement e) => e == null || (e.style.display != DisplayStyle.None && Shown(e.parent));
 
         static int WoodAtThePlayer() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
             .Where(d => d.name.StartsWith("Wood(") && Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position) < 2f).Sum(d => d.m_itemData.m_stack);
@@ -50,7 +48,7 @@ namespace ChestDecor.Tests
             Assert.Equal(20, Wood());
         }
 
-        static string[] Listed() => KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Button>().Where(b => b.text == "Attach" && b.parent.style.display != DisplayStyle.None)
+        internal static string[] Listed() => KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Button>().Where(b => b.text == "Attach" && b.parent.style.display != DisplayStyle.None)
             .Select(b => ((Label)b.parent.Children().ElementAt(1)).text).ToArray();
 
         [Fact]

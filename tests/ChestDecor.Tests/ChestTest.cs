@@ -9,8 +9,12 @@ namespace ChestDecor.Tests
     {
         internal readonly World _world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-" + System.Guid.NewGuid()));
 
-        protected ChestTest() { EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
-        public virtual void Dispose() => EngineLoop.Reset();
+        /// <summary>What the game printed (its messages), captured for the test.</summary>
+        protected readonly StringWriter Output = new StringWriter();
+        readonly TextWriter _console = System.Console.Out;
+
+        protected ChestTest() { System.Console.SetOut(Output); EngineLoop.Frame(); _world.Player.m_hovering = _world.Chest; }
+        public void Dispose() { System.Console.SetOut(_console); EngineLoop.Reset(); }
 
         /// <summary>The same chest as another client's game shows it: a second object on the chest's ZDO.</summary>
         protected GameObject OtherClientsChest()
@@ -22,6 +26,6 @@ namespace ChestDecor.Tests
             return copy;
         }
 
-        protected static void Press(KeyCode key) { Input.Tap(key); EngineLoop.Frame(); EngineLoop.Frame(); }
+        internal static void Press(KeyCode key) { Input.Tap(key); EngineLoop.Frame(); EngineLoop.Frame(); }
     }
 }

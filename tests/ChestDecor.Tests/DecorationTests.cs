@@ -12,12 +12,6 @@ namespace ChestDecor.Tests
 {
     public class DecorationTests : ChestTest
     {
-        readonly StringWriter _output = new StringWriter();
-        readonly TextWriter _console = System.Console.Out;
-
-        public DecorationTests() { System.Console.SetOut(_output); }
-        public override void Dispose() { System.Console.SetOut(_console); base.Dispose(); }
-
         internal static string Look(GameObject chest) => string.Join(",", chest.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials)
             .Select(m => ColorUtility.ToHtmlStringRGB(m.color) + (m.mainTexture is Texture2D t ? ColorUtility.ToHtmlStringRGB(t.GetPixels().Last()) : "")));
 
@@ -55,7 +49,7 @@ namespace ChestDecor.Tests
             Player.m_localPlayer = _world.Player;
             Press(KeyCode.K);
             Assert.False(KyUi.AnyOpen);
-            Assert.Contains("Other is already editing this chest.", _output.ToString());
+            Assert.Contains("Other is already editing this chest.", Output.ToString());
 
             EngineLoop.Frame(11f);
             Press(KeyCode.K);

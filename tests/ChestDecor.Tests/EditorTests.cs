@@ -1,10 +1,6 @@
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using ChestDecor.Configuration;
 using ChestDecor.Features.Decoration.Infrastructure;
-using ChestDecor.Example;
 using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -12,35 +8,18 @@ using Xunit;
 
 namespace ChestDecor.Tests
 {
-    public class EditorTests
+    public class EditorTests : ChestTest
     {
-        static World Start(List<string> lines)
-        {
-            ManualLogSource.LineWritten += lines.Add;
-            var world = new World(Path.Combine(Path.GetTempPath(), "chestdecor-editor-" + System.Guid.NewGuid()));
-            EngineLoop.Frame();
-            world.Player.m_hovering = world.Chest;
-            return world;
-        }
-
-        static void Press(KeyCode key) { Input.Tap(key); EngineLoop.Frame(); EngineLoop.Frame(); }
-
         [Fact]
         public void HotkeyOpensTheWindowAndEscapeClosesItWithoutThePauseMenu()
         {
-            var lines = new List<string>();
-            try
-            {
-                Start(lines);
-                Press(KeyCode.K);
-                Assert.True(KyUi.IsOpen("com.velvemex.chestdecor", "editor"));
-                Press(KeyCode.Escape);
-                Assert.False(KyUi.AnyOpen);
-                Assert.False(Menu.IsVisible());
-                Press(KeyCode.Escape);
-                Assert.True(Menu.IsVisible());
-            }
-            finally { ManualLogSource.LineWritten -= lines.Add; EngineLoop.Reset(); }
+            Press(KeyCode.K);
+            Assert.True(KyUi.IsOpen("com.velvemex.chestdecor", "editor"));
+            Press(KeyCode.Escape);
+            Assert.False(KyUi.AnyOpen);
+            Assert.False(Menu.IsVisible());
+            Press(KeyCode.Escape);
+            Assert.True(Menu.IsVisible());
         }
 
         [Theory]
@@ -51,28 +30,19 @@ namespace ChestDecor.Tests
         [InlineData("pages off", "Chest Decor: colours and attachments are both switched off in the settings.")]
         public void RefusedOpenTellsWhyAndOpensNothing(string refusal, string message)
         {
-            var lines = new List<string>();
-            var output = new StringWriter();
-            var console = System.Console.Out;
-            System.Console.SetOut(output);
-            try
+            var zdo = _world.Chest.GetComponent<ZNetView>().GetZDO();
+            switch (refusal)
             {
-                var world = Start(lines);
-                var zdo = world.Chest.GetComponent<ZNetView>().GetZDO();
-                switch (refusal)
-                {
-                    case "not built": zdo.Set("creator", 0L); break;
-                    case "private chest": zdo.Set("creator", 7L); world.Chest.GetComponent<Container>().m_privacy = Container.PrivacySetting.Private; break;
-                    case "ward": new GameObject("guard_stone").AddComponent<PrivateArea>().m_owner = 7L; break;
-                    case "nothing looked at": world.Player.m_hovering = null; break;
-                    case "pages off": ModSettings.ColoursEnable.Value = false; ModSettings.AttachmentsEnable.Value = false; break;
-                }
-                Press(KeyCode.K);
-                Assert.False(KyUi.AnyOpen);
-                Assert.Contains("Message (Center): " + message, output.ToString());
-                Assert.Equal(0L, zdo.GetLong(ChestEditLock.LockIdKey));
+                case "not built": zdo.Set("creator", 0L); break;
+                case "private chest": zdo.Set("creator", 7L); _world.Chest.GetComponent<Container>().m_privacy = Container.PrivacySetting.Private; break;
+                case "ward": new GameObject("guard_stone").AddComponent<PrivateArea>().m_owner = 7L; break;
+                case "nothing looked at": _world.Player.m_hovering = null; break;
+                case "pages off": ModSettings.ColoursEnable.Value = false; ModSettings.AttachmentsEnable.Value = false; break;
             }
-            finally { System.Console.SetOut(console); ManualLogSource.LineWritten -= lines.Add; EngineLoop.Reset(); }
+            Press(KeyCode.K);
+            Assert.False(KyUi.AnyOpen);
+            Assert.Contains("Message (Center): " + message, Output.ToString());
+            Assert.Equal(0L, zdo.GetLong(ChestEditLock.LockIdKey));
         }
 
         [Theory]
@@ -80,17 +50,11 @@ namespace ChestDecor.Tests
         [InlineData(true, false, "Colours")]
         public void ASwitchedOffFeatureHasNoTab(bool colours, bool attachments, string tabs)
         {
-            var lines = new List<string>();
-            try
-            {
-                Start(lines);
-                ModSettings.ColoursEnable.Value = colours;
-                ModSettings.AttachmentsEnable.Value = attachments;
-                Press(KeyCode.K);
-                var names = KyUi.Root.Descendants().OfType<Button>().Select(b => b.text).Where(t => t == "Colours" || t.EndsWith(" items"));
-                Assert.Equal(tabs, string.Join(",", names));
-            }
-            finally { ManualLogSource.LineWritten -= lines.Add; EngineLoop.Reset(); }
+            ModSettings.ColoursEnable.Value = colours;
+            ModSettings.AttachmentsEnable.Value = attachments;
+            Press(KeyCode.K);
+            var names = KyUi.Root.Descendants().OfType<Button>().Select(b => b.text).Where(t => t == "Colours" || t.EndsWith(" items"));
+            Assert.Equal(tabs, string.Join(",", names));
         }
     }
 }

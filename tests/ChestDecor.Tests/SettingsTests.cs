@@ -39,7 +39,7 @@ namespace ChestDecor.Tests
             EngineLoop.Frame();
             Assert.False(ModSettings.On);
             world.Player.m_hovering = world.Chest;
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            ChestTest.Press(KeyCode.K);
             Assert.False(KyUi.AnyOpen);
             Assert.True(KyHub.HasTab("com.velvemex.chestdecor", "settings"));
         }
@@ -61,13 +61,12 @@ namespace ChestDecor.Tests
             var world = new World(_root);
             EngineLoop.Frame();
             world.Player.m_hovering = world.Chest;
-            Input.Tap(KeyCode.K); EngineLoop.Frame(); EngineLoop.Frame();
+            ChestTest.Press(KeyCode.K);
             KyUi.Root.Descendants().OfType<Button>().First(b => b.text == "Attach items").Click();
-            System.Func<string[]> rows = () => KyUi.Root.Q("chestdecor-page-1").Descendants().OfType<Label>().Where(l => l.parent.style.display != DisplayStyle.None).Select(l => l.text).ToArray();
-            Assert.Contains("$item_sword_bronze", rows());
+            Assert.Contains("$item_sword_bronze", AttachTests.Listed());
             ModSettings.IgnoredIngredientsSetting.Value = "Wood";
             EngineLoop.Frame();
-            Assert.DoesNotContain("$item_sword_bronze", rows());
+            Assert.DoesNotContain("$item_sword_bronze", AttachTests.Listed());
             ModSettings.IgnoredIngredientsSetting.Value = (string)ModSettings.IgnoredIngredientsSetting.DefaultValue;
         }
     }
