@@ -202,7 +202,7 @@ namespace ChestDecor
                 return;
             }
 
-            var mode = full ? ColorMode.Full : ColorMode.Colour;
+            var mode = full ? ColorMode.Full : ColorMode.Tint;
 
             // The pending mode also changes when the part has no colour yet, so the next colour
             // picked uses the chosen mode.

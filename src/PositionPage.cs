@@ -154,11 +154,12 @@ namespace ChestDecor
 
         public void Select(int index)
         {
-            if (index < 0 || index >= ChestDecorUI.WorkAtt.Count) return;
+            if (Decor == null || index < 0 || index >= ChestDecorUI.WorkAtt.Count) return;
             SelectedIndex = index;
             ModLog.Verbose("PositionPage: item " + index + " selected");
             ShowItems();
             RefreshSliders();
+            ShowStatus();
         }
 
         public void Remove(int index)

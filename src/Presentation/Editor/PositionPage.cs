@@ -63,12 +63,13 @@ namespace ChestDecor.Presentation.Editor
         internal static bool HasSelection=>SelectedIndex>=0&&SelectedIndex<ChestDecorUI.WorkAtt.Count;
 
         /// <summary>
-        /// Called from the view; an index outside WorkAtt is ignored and keeps the previous
-        /// selection, otherwise the list highlight and all seven sliders follow the new item.
+        /// Called from the view; without a chest, or with an index outside WorkAtt, it is ignored
+        /// and keeps the previous selection, otherwise the list highlight, all seven sliders and
+        /// the unsaved marker follow the new item.
         /// </summary>
         public void Select(int index)
         {
-            if(index<0||index>=ChestDecorUI.WorkAtt.Count)
+            if(Decor==null||index<0||index>=ChestDecorUI.WorkAtt.Count)
             {
                 if(RuleLog.IsOn())
                     ModLog.Every("PositionPage.Select:122",2,$"PositionPage.Select: returns (line 122) - inputs (index={index})");
@@ -78,6 +79,7 @@ namespace ChestDecor.Presentation.Editor
             ModLog.Verbose($"PositionPage: item {index} selected");
             ShowItems();
             RefreshSliders();
+            ShowStatus();
         }
 
         public void Remove(int index)

@@ -199,6 +199,11 @@ internal static class TestHooks
     [TestHook("chestdecor.decorTint")]
     private static string DecorTint(GameObject chest)
     {
+        if (chest == null)
+        {
+            throw new InvalidOperationException("no chest");
+        }
+
         var r = chest.GetComponentsInChildren<Renderer>(true);
 
         foreach (var renderer in r)
