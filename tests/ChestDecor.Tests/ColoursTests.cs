@@ -69,6 +69,19 @@ namespace ChestDecor.Tests
             Assert.DoesNotContain("00FF00", Saved());
         }
 
+        [Theory]
+        [InlineData("Tint", "FFFFFF005A00")]
+        [InlineData("Full colour", "FFFFFF00FF00")]
+        public void TintMultipliesThePartsTextureAndFullColourRepaintsIt(string mode, string trim)
+        {
+            Press(KeyCode.K);
+            Click("Body mat (trim)");
+            Click(mode);
+            Hex("00FF00");
+            Click("Save");
+            Assert.Equal(trim, Look().Split(',')[0]);
+        }
+
         [Fact]
         public void TwoColourGroupsSplitClearlyAndOneColourDoesNot()
         {
