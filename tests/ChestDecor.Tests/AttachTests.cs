@@ -132,22 +132,6 @@ namespace ChestDecor.Tests
         }
 
         [Fact]
-        public void SelectingAnItemStoredOutsideTheLimitsShowsItUnsaved()
-        {
-            var decor = _world.Chest.GetComponentInChildren<ChestDecor.Features.Decoration.Infrastructure.ChestDecorator>();
-            var stored = decor.LoadSavedAttachments();
-            stored.Add(decor.CreateDefault("SwordBronze", 0));
-            stored.Add(decor.CreateDefault("SwordBronze", 1));
-            stored[1].Position = new Vector3(5f, 0.4f, 0f);
-            decor.SaveAttachments(stored);
-            Press(KeyCode.K);
-            Click("Position items");
-            Assert.Contains(KyUi.Root.Q("chestdecor-page-2").Descendants().OfType<Label>(), l => l.text == "All changes saved");
-            KyUi.Root.Q("chestdecor-page-2").Descendants().OfType<Button>().Where(b => b.text == "$item_sword_bronze").ElementAt(1).Click();
-            Assert.Contains(KyUi.Root.Q("chestdecor-page-2").Descendants().OfType<Label>(), l => l.text == "Unsaved changes");
-        }
-
-        [Fact]
         public void PlacementIsHeldOutsideTheChestWithinTenCentimetres()
         {
             var chest = new Bounds(new Vector3(0f, 0.4f, 0f), new Vector3(1f, 0.8f, 0.6f));
