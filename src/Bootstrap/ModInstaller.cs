@@ -58,7 +58,7 @@ namespace ChestDecor.Bootstrap
             }
             // && short-circuits: if the page or any feature failed, Refresh is skipped here and
             // first runs on the next setting change.
-            var onInstallReturn = ok && all && Refresh(); if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Install: returns {onInstallReturn} (line 31)"); } return onInstallReturn;
+            var onInstallReturn = ok && all && Refresh(); if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Install: returns {onInstallReturn}"); } return onInstallReturn;
         }
 
         internal bool Refresh()
@@ -79,7 +79,7 @@ namespace ChestDecor.Bootstrap
             var r = Features.StopAll();
             bool pages = ChestDecor.Presentation.Hub.Registration.HubTabs.UnregisterModPage();
             if (Current == this) { Current = null; }
-            var onUninstallReturn = r.IsSuccess && pages; if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: returns {onUninstallReturn} (line 47)"); } return onUninstallReturn;
+            var onUninstallReturn = r.IsSuccess && pages; if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: returns {onUninstallReturn}"); } return onUninstallReturn;
         }
     }
 }

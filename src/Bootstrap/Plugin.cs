@@ -77,7 +77,7 @@ namespace ChestDecor.Bootstrap
             if (_cfgWatcher != null) { _cfgWatcher.Tick(); }
             // World watching runs even while the add-on is off.
             DecorOpener.WatchWorld();
-            if (!ModSettings.On) { if (RuleLog.IsOn()) { ModLog.Every("Plugin.Update:72", 2, $"Plugin.Update: returns (line 72) - when !ModSettings.On: ModSettings.On={ModSettings.On}"); } return; }   // mod off: hotkey / gamepad inert
+            if (!ModSettings.On) { if (RuleLog.IsOn()) { ModLog.Every("Plugin.Update:72", 2, $"Plugin.Update: returns - when !ModSettings.On: ModSettings.On={ModSettings.On}"); } return; }   // mod off: hotkey / gamepad inert
             DecorOpener.Tick();
         }
 

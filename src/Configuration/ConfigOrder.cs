@@ -24,7 +24,7 @@ internal static class ConfigOrder
     {
         if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ConfigOrder.First(description=" + description + ")");
         var returnValue = new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = FirstOrder });
-        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose($"ConfigOrder.First: returns {returnValue} (line 25)");
+        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose($"ConfigOrder.First: returns {returnValue}");
         return returnValue;
     }
 
@@ -32,7 +32,7 @@ internal static class ConfigOrder
     {
         if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ConfigOrder.Last(description=" + description + ")");
         var returnValue = new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = LastOrder });
-        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose($"ConfigOrder.Last: returns {returnValue} (line 31)");
+        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose($"ConfigOrder.Last: returns {returnValue}");
         return returnValue;
     }
 }

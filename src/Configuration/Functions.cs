@@ -41,12 +41,12 @@ internal static class Functions
     {
         if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage", RuleLog.StatusSeconds, $"Functions.FirstPage(pages={pages})");
         // A null array gives -1, the same as an array with no page shown.
-        if (pages == null) { if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:22", RuleLog.StatusSeconds, $"Functions.FirstPage: returns -1 (line 22) - inputs (pages={pages})"); return -1; }
+        if (pages == null) { if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:22", RuleLog.StatusSeconds, $"Functions.FirstPage: returns -1 - inputs (pages={pages})"); return -1; }
         for (int page = 0; page < pages.Length; page++)
         {
-            if (pages[page]) { int returnValue = page; if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:23", RuleLog.StatusSeconds, $"Functions.FirstPage: returns {returnValue} (line 23)"); return returnValue; }
+            if (pages[page]) { int returnValue = page; if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:23", RuleLog.StatusSeconds, $"Functions.FirstPage: returns {returnValue}"); return returnValue; }
         }
-        if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:24", RuleLog.StatusSeconds, $"Functions.FirstPage: returns -1 (line 24) - inputs (pages={pages})");
+        if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:24", RuleLog.StatusSeconds, $"Functions.FirstPage: returns -1 - inputs (pages={pages})");
         return -1;
     }
 

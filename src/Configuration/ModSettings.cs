@@ -137,8 +137,8 @@ namespace ChestDecor.Configuration
             // The orphan dictionary is keyed by ConfigDefinition, so the lookup key is built from
             // the same section and key.
             var k = new ConfigDefinition(section, key);
-            if (rem != null && rem.Contains(k) && float.TryParse((rem[k] as string ?? "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v)) { var onOldFloatReturn = v; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {onOldFloatReturn} (line 83)"); } return onOldFloatReturn; }
-            var onOldFloatReturn1 = fallback; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {onOldFloatReturn1} (line 86)"); } return onOldFloatReturn1;
+            if (rem != null && rem.Contains(k) && float.TryParse((rem[k] as string ?? "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v)) { var onOldFloatReturn = v; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {onOldFloatReturn}"); } return onOldFloatReturn; }
+            var onOldFloatReturn1 = fallback; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {onOldFloatReturn1}"); } return onOldFloatReturn1;
         }
 
         /// <summary>
@@ -161,10 +161,10 @@ namespace ChestDecor.Configuration
                 // tried.
                 if (rem.Contains(k) && bool.TryParse((rem[k] as string ?? "").Trim(), out bool b))
                 {
-                    var onOldReturn = b; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns {onOldReturn} (line 103)"); } return onOldReturn;
+                    var onOldReturn = b; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns {onOldReturn}"); } return onOldReturn;
                 }
             }
-            if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns true (line 107) - inputs (c={c})"); }
+            if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns true - inputs (c={c})"); }
             // True, so switches whose default comes from old keys start on when no old value
             // exists.
             return true;

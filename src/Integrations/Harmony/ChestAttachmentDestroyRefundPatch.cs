@@ -34,9 +34,9 @@ namespace ChestDecor.Integrations.Harmony
             try
             {
                 Container container=__instance!=null?__instance.GetComponent<Container>():null;
-                if(container==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentDestroyRefundPatch.DestroyPrefix: returns (line 30) - inputs (__instance={__instance}, hitData={hitData}, blockDrop={blockDrop})"); return; }
+                if(container==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentDestroyRefundPatch.DestroyPrefix: returns - inputs (__instance={__instance}, hitData={hitData}, blockDrop={blockDrop})"); return; }
                 ChestDecorator decorator=container.GetComponent<ChestDecorator>();
-                if(decorator==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentDestroyRefundPatch.DestroyPrefix: returns (line 33) - inputs (__instance={__instance}, hitData={hitData}, blockDrop={blockDrop})"); return; }
+                if(decorator==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentDestroyRefundPatch.DestroyPrefix: returns - inputs (__instance={__instance}, hitData={hitData}, blockDrop={blockDrop})"); return; }
 
                 // The description produced alongside the recipient is handed with it to the
                 // decorator's refund.

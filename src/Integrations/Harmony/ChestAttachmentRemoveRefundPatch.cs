@@ -33,9 +33,9 @@ namespace ChestDecor.Integrations.Harmony
             try
             {
                 Container container=__instance!=null?__instance.GetComponent<Container>():null;
-                if(container==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentRemoveRefundPatch.RpcRemovePrefix: returns (line 23) - inputs (__instance={__instance}, sender={sender}, blockDrop={blockDrop})"); return; }
+                if(container==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentRemoveRefundPatch.RpcRemovePrefix: returns - inputs (__instance={__instance}, sender={sender}, blockDrop={blockDrop})"); return; }
                 ChestDecorator decorator=container.GetComponent<ChestDecorator>();
-                if(decorator==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentRemoveRefundPatch.RpcRemovePrefix: returns (line 26) - inputs (__instance={__instance}, sender={sender}, blockDrop={blockDrop})"); return; }
+                if(decorator==null){ if(RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentRemoveRefundPatch.RpcRemovePrefix: returns - inputs (__instance={__instance}, sender={sender}, blockDrop={blockDrop})"); return; }
 
                 // sender is the id that sent the remove request; both refund patches end in the
                 // same RefundAttachmentsOnDestroy call.

@@ -48,10 +48,10 @@ namespace ChestDecor.Integrations.Harmony
         {
             if(RuleLog.IsOn())
                 ModLog.Every("ContainerHoverPatch.Postfix",2,$"ContainerHoverPatch.Postfix(__instance={__instance}, __result={__result})");
-            if(!ModSettings.AnyEditorPage||!ModSettings.ShowHoverHint.Value){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:31",2,$"ContainerHoverPatch.Postfix: returns (line 31) - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(!ModSettings.AnyEditorPage||!ModSettings.ShowHoverHint.Value){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:31",2,$"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
             Player player=Player.m_localPlayer;
-            if(player==null){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:34",2,$"ContainerHoverPatch.Postfix: returns (line 34) - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
-            if(!ShowFor(__instance,player)){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:35",2,$"ContainerHoverPatch.Postfix: returns (line 35) - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(player==null){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:34",2,$"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(!ShowFor(__instance,player)){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:35",2,$"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
             // The hint begins with a newline, so it appears as its own line under the game's text.
             __result+=Hint();
         }
@@ -66,7 +66,7 @@ namespace ChestDecor.Integrations.Harmony
             // Example: the first hover of a chest at t=10.0 computes the result and keeps it until
             // 10.5; calls before then for the same chest reuse it, while another chest recomputes
             // at once.
-            if(id==_containerId&&now<_validUntil){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.ShowFor:45",2,$"ContainerHoverPatch.ShowFor: returns {_show} (line 45)"); return _show; }
+            if(id==_containerId&&now<_validUntil){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.ShowFor:45",2,$"ContainerHoverPatch.ShowFor: returns {_show}"); return _show; }
             var decorator=container.GetComponent<ChestDecorator>();
             // All three must hold: a ChestDecorator on the chest, its CanBeDecorated flag, and
             // DecorOpener allowing this player to customize it.
@@ -75,7 +75,7 @@ namespace ChestDecor.Integrations.Harmony
             _validUntil=now+CacheSeconds;
             _show=show;
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.ShowFor:53",2,$"ContainerHoverPatch.ShowFor: returns {show} (line 53)");
+                ModLog.Every("ContainerHoverPatch.ShowFor:53",2,$"ContainerHoverPatch.ShowFor: returns {show}");
             return show;
         }
 
@@ -104,7 +104,7 @@ namespace ChestDecor.Integrations.Harmony
             }
             string hint=_hint;
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.Hint:65",2,$"ContainerHoverPatch.Hint: returns {hint} (line 65)");
+                ModLog.Every("ContainerHoverPatch.Hint:65",2,$"ContainerHoverPatch.Hint: returns {hint}");
             return hint;
         }
     }

@@ -55,7 +55,7 @@ namespace ChestDecor.Integrations.Harmony
         {
             if(RuleLog.IsOn())
                 ModLog.Verbose($"MenuUpdatePatch.ShowUnlessEditing(menu={menu})");
-            if(ChestDecorUI.BlocksMenu){ if(RuleLog.IsOn()) ModLog.Verbose($"MenuUpdatePatch.ShowUnlessEditing: returns (line 56) - inputs (menu={menu})"); return; }
+            if(ChestDecorUI.BlocksMenu){ if(RuleLog.IsOn()) ModLog.Verbose($"MenuUpdatePatch.ShowUnlessEditing: returns - inputs (menu={menu})"); return; }
             menu.Show();
         }
     }

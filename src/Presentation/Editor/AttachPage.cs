@@ -216,11 +216,11 @@ namespace ChestDecor.Presentation.Editor
             // Rows refresh only while the page exists, has been built and the Attach tab is
             // active.
             if (_page == null || !_page._built || ChestDecorUI.Tab != ChestDecorTab.Attach)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:53", 2d, "AttachPage.Tick: returns (line 53) - when _page == null || !_page._built || ChestDecorUI.Tab " + "!= ChestDecorTab.Attach: _page=" + _page + ", ChestDecorUI.Tab=" + ChestDecorUI.Tab + ", " + "ChestDecorTab.Attach=" + ChestDecorTab.Attach); return; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:53", 2d, "AttachPage.Tick: returns - when _page == null || !_page._built || ChestDecorUI.Tab " + "!= ChestDecorTab.Attach: _page=" + _page + ", ChestDecorUI.Tab=" + ChestDecorUI.Tab + ", " + "ChestDecorTab.Attach=" + ChestDecorTab.Attach); return; }
             // Limits the timed refresh to once per AttachRefreshSeconds; a RefreshRows call
             // triggered by an action also restarts this wait.
             if (Time.unscaledTime < _page._nextRefresh)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:54", 2d, "AttachPage.Tick: returns (line 54) - when Time.unscaledTime < _page._nextRefresh: " + "Time.unscaledTime=" + Time.unscaledTime + ", _page._nextRefresh=" + _page._nextRefresh); return; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:54", 2d, "AttachPage.Tick: returns - when Time.unscaledTime < _page._nextRefresh: " + "Time.unscaledTime=" + Time.unscaledTime + ", _page._nextRefresh=" + _page._nextRefresh); return; }
             RefreshRows();
         }
 
@@ -230,17 +230,17 @@ namespace ChestDecor.Presentation.Editor
             // The KY-Items id lies outside the parallel arrays and is handled first; any unknown
             // id falls back to None, meaning no category filter.
             if (id == KyFilterId)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:61", 2d, "AttachPage.CategoryOf: returns " + AttachCategory.KyItems + " (line 61)"); return AttachCategory.KyItems; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:61", 2d, "AttachPage.CategoryOf: returns " + AttachCategory.KyItems); return AttachCategory.KyItems; }
             int at = Array.IndexOf(FilterIds, id);
             AttachCategory category = at >= 0 ? FilterValues[at] : AttachCategory.None;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:63", 2d, "AttachPage.CategoryOf: returns " + category + " (line 63)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:63", 2d, "AttachPage.CategoryOf: returns " + category);
             return category;
         }
 
         internal static int RefreshList()
         {
             if (_page == null || Decor == null)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:69", 2d, "AttachPage.RefreshList: returns 0 (line 69) - when _page == null || Decor == null: " + "_page=" + _page + ", Decor=" + Decor); return 0; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:69", 2d, "AttachPage.RefreshList: returns 0 - when _page == null || Decor == null: " + "_page=" + _page + ", Decor=" + Decor); return 0; }
             AttachPage page = _page;
             page._built = true;
             bool hasKy = AttachCatalog.HasKyItems;
@@ -269,7 +269,7 @@ namespace ChestDecor.Presentation.Editor
                            (hasKy ? " (KY-Items button shown, " + AttachCatalog.KyListed + " item(s))" : ""));
             RefreshRows();
             int count = page._filtered.Count;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:96", 2d, "AttachPage.RefreshList: returns " + count + " (line 96)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:96", 2d, "AttachPage.RefreshList: returns " + count);
             // The number of matching entries across all pages, not the rows shown.
             return count;
         }
@@ -326,7 +326,7 @@ namespace ChestDecor.Presentation.Editor
             if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows", 2d, "AttachPage.RefreshRows: page open=" + (_page != null) +
                 ", refresh every " + ModSettings.AttachRefreshSeconds.Value + " s");
             if (_page == null || Decor == null || !_page._built)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:103", 2d, "AttachPage.RefreshRows: returns 0 (line 103) - when _page == null || Decor == null || " + "!_page._built: _page=" + _page + ", Decor=" + Decor); return 0; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:103", 2d, "AttachPage.RefreshRows: returns 0 - when _page == null || Decor == null || " + "!_page._built: _page=" + _page + ", Decor=" + Decor); return 0; }
             AttachPage page = _page;
             // Set first, so every call, whether from Tick or an action, restarts the timed wait.
             page._nextRefresh = Time.unscaledTime + ModSettings.AttachRefreshSeconds.Value;
@@ -349,7 +349,7 @@ namespace ChestDecor.Presentation.Editor
             int filled = page._view.ShowRows(rows, PerPage);
             page._view.ShowCount(ChestDecorUI.SavedAtt.Count, limit);
             int result = filled;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:127", 2d, "AttachPage.RefreshRows: returns " + result + " (line 127)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:127", 2d, "AttachPage.RefreshRows: returns " + result);
             // Returns whatever ShowRows reports as filled.
             return result;
         }

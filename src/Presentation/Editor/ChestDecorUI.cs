@@ -254,7 +254,7 @@ namespace ChestDecor.Presentation.Editor
             // does nothing.
             if (!IsOpen)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Close:140", 2, $"ChestDecorUI.Close: returns (line 140) - when !IsOpen: IsOpen={IsOpen}");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Close:140", 2, $"ChestDecorUI.Close: returns - when !IsOpen: IsOpen={IsOpen}");
                 return;
             }
             // Teardown gets no fallback here; it releases the chest held in Decor.
@@ -272,7 +272,7 @@ namespace ChestDecor.Presentation.Editor
             // that close returns here instead of running Teardown a second time.
             if (_win == null)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorUI.OnWindowClosed: returns (line 147) - when _win == null: _win={_win}");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorUI.OnWindowClosed: returns - when _win == null: _win={_win}");
                 return;
             }
             ModLog.Verbose($"ChestDecorUI: Core closed the window (Escape), window open={WindowView != null}");
@@ -341,7 +341,7 @@ namespace ChestDecor.Presentation.Editor
             // Only an open window is guarded and ticked.
             if (!IsOpen)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Tick:187", 2, $"ChestDecorUI.Tick: returns (line 187) - when !IsOpen: IsOpen={IsOpen}");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Tick:187", 2, $"ChestDecorUI.Tick: returns - when !IsOpen: IsOpen={IsOpen}");
                 return;
             }
             // A null reason means editing can go on; any other string names why the window must
@@ -397,7 +397,7 @@ namespace ChestDecor.Presentation.Editor
             // current catalog.
             if (!IsOpen)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorUI.CatalogChanged: returns (line 275) - when !IsOpen: IsOpen={IsOpen}");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorUI.CatalogChanged: returns - when !IsOpen: IsOpen={IsOpen}");
                 return;
             }
             // Only the Attachments list depends on the catalog, so only that list is rebuilt.
@@ -411,7 +411,7 @@ namespace ChestDecor.Presentation.Editor
         internal static void SettingsChanged(string what)
         {
             // A settings change while the window is closed is only logged.
-            if (!IsOpen) { if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorUI.SettingsChanged: returns (line 282) - inputs (what={what})"); return; }
+            if (!IsOpen) { if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorUI.SettingsChanged: returns - inputs (what={what})"); return; }
             ModLog.Verbose($"ChestDecorUI: '{what}' changed - open window refreshed");
             // Both pages are refreshed whichever setting changed; what names it only in the log.
             AttachPage.RefreshList();
@@ -493,7 +493,7 @@ namespace ChestDecor.Presentation.Editor
             // Only the displayed rows can be reset; an index at or past _count is ignored.
             if (Decor == null || index < 0 || index >= _count)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ResetPart: returns (line 104) - inputs (index={index})");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ResetPart: returns - inputs (index={index})");
                 return;
             }
             // Remove answers false when the part had no working colour, and the live apply below
@@ -513,7 +513,7 @@ namespace ChestDecor.Presentation.Editor
             // The mode never changes on a colour pick.
             if (Decor == null || _count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ColorPicked: returns (line 113) - inputs (c={c})");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ColorPicked: returns - inputs (c={c})");
                 return;
             }
             // Alpha is forced to fully opaque, so a translucent pick is stored as solid.
@@ -534,7 +534,7 @@ namespace ChestDecor.Presentation.Editor
         {
             if (Decor == null || _count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ModeClicked: returns (line 124) - inputs (full={full})");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ModeClicked: returns - inputs (full={full})");
                 return;
             }
             ColorMode newMode = full ? ColorMode.Full : ColorMode.Tint;
@@ -564,7 +564,7 @@ namespace ChestDecor.Presentation.Editor
         {
             if (Decor == null || _count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ModeToAll: returns (line 137) - when Decor == null || _count == 0: Decor={Decor}, _count={_count}");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.ModeToAll: returns - when Decor == null || _count == 0: Decor={Decor}, _count={_count}");
                 return;
             }
             // The mode is read once before the loop, from the selected part or else the pending
@@ -587,7 +587,7 @@ namespace ChestDecor.Presentation.Editor
         /// <summary> The Preview button - shows the working colours on the chest. </summary>
         public void Preview()
         {
-            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Preview: returns (line 149) - when Decor == null: Decor={Decor}"); return; }
+            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Preview: returns - when Decor == null: Decor={Decor}"); return; }
             // Preview applies the working set whatever the Live preview setting is, so with Live
             // preview off this is how edits reach the chest before saving.
             Decor.Apply(_working);
@@ -599,7 +599,7 @@ namespace ChestDecor.Presentation.Editor
         {
             // When the guards refuse a write, the save is skipped with no toast; only the RuleLog
             // line records it.
-            if (Decor == null || !EditorGuards.CanWriteToChest()) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Save: returns (line 157) - when Decor == null || !EditorGuards.CanWriteToChest(): " + string.Format("Decor={0}", Decor)); return; }
+            if (Decor == null || !EditorGuards.CanWriteToChest()) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Save: returns - when Decor == null || !EditorGuards.CanWriteToChest(): " + string.Format("Decor={0}", Decor)); return; }
             if (Decor.Save(_working))
             {
                 // After a successful save the saved set is rebuilt from the working set, so
@@ -623,7 +623,7 @@ namespace ChestDecor.Presentation.Editor
         /// </summary>
         public void Revert()
         {
-            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Revert: returns (line 175) - when Decor == null: Decor={Decor}"); return; }
+            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Revert: returns - when Decor == null: Decor={Decor}"); return; }
             // The working set is rebuilt from the saved set, and the saved colours are applied to
             // the chest whatever the Live preview setting is.
             _working = ChestColorData.Clone(_saved);
@@ -699,7 +699,7 @@ namespace ChestDecor.Presentation.Editor
             // A part with no working colour shows its original colour, so a Reset puts the swatch
             // back to the chest's own colour.
             Color result = _working.TryGetValue(slot.Key, out picked) ? picked.Rgb : slot.OriginalColor;
-            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ColorOf:62", 2, $"ColorsPage.ColorOf: returns {result} (line 62)");
+            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ColorOf:62", 2, $"ColorsPage.ColorOf: returns {result}");
             return result;
         }
 
@@ -731,7 +731,7 @@ namespace ChestDecor.Presentation.Editor
         private void Select(int index)
         {
             if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select", 2, $"ColorsPage.Select(index={index})");
-            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select:82", 2, $"ColorsPage.Select: returns (line 82) - inputs (index={index})"); return; }
+            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select:82", 2, $"ColorsPage.Select: returns - inputs (index={index})"); return; }
             // The index is clamped to the rows. For example, 12 with 10 rows selects row 9, and -1
             // selects row 0; with no rows the selection is 0.
             _selected = _count > 0 ? Mathf.Clamp(index, 0, _count - 1) : 0;
@@ -748,7 +748,7 @@ namespace ChestDecor.Presentation.Editor
         {
             // With Live preview off nothing is applied here, and the chest changes only when
             // Preview or Revert applies the colours.
-            if (!ModSettings.LivePreview.Value) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.LiveApply: returns (line 90) - inputs (why={why})"); return; }
+            if (!ModSettings.LivePreview.Value) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.LiveApply: returns - inputs (why={why})"); return; }
             Decor.Apply(_working);
             ModLog.Verbose($"ColorsPage: live preview applied ({why})");
         }

@@ -170,7 +170,7 @@ namespace ChestDecor.Presentation.Editor
             ModLog.Verbose("DecorOpener: not opened - " + why);
             ChestDecorUI.Toast(toast);
             var open = ChestDecorUI.IsOpen;
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.Refuse:73", 2.0, "DecorOpener.Refuse: returns " + open + " (line 73)");
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.Refuse:73", 2.0, "DecorOpener.Refuse: returns " + open);
             return open;
         }
 
@@ -208,7 +208,7 @@ namespace ChestDecor.Presentation.Editor
                 var holder = decorator.LockHolderName();
                 decorator.Unlock();
                 Refuse((holder ?? "Another player") + " is already editing this chest.", "lost the lock race to " + (holder ?? "?"));
-                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.FinishOpen:95", 2.0, "DecorOpener.FinishOpen: returns (line 95) - lock held by " + (holder ?? "nobody"));
+                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.FinishOpen:95", 2.0, "DecorOpener.FinishOpen: returns - lock held by " + (holder ?? "nobody"));
                 return;
             }
             ChestDecorUI.Open(decorator);
@@ -229,14 +229,14 @@ namespace ChestDecor.Presentation.Editor
             var scene = ZNetScene.instance;
             // Without a scene the ID is 0, so leaving a world reads as a change back to 0.
             var id = scene != null ? scene.GetInstanceID() : 0;
-            if (id == _worldId) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:110", 2.0, "DecorOpener.WatchWorld: returns false (line 110) - when id == _worldId: id=" + id + ", " + "_worldId=" + _worldId); return false; }
+            if (id == _worldId) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:110", 2.0, "DecorOpener.WatchWorld: returns false - when id == _worldId: id=" + id + ", " + "_worldId=" + _worldId); return false; }
 
             // Example: 0 -> 1234 on first entry only records the baseline; 1234 -> 0 on leaving
             // has hadWorld true and clears the caches.
             var hadWorld = _worldId != 0;
             ModLog.Verbose("DecorOpener: world changed (scene id " + _worldId + " -> " + id + ")");
             _worldId = id;
-            if (!hadWorld) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:114", 2.0, "DecorOpener.WatchWorld: returns false (line 114) - when !hadWorld: hadWorld=" + hadWorld); return false; } // the first one just sets the baseline
+            if (!hadWorld) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:114", 2.0, "DecorOpener.WatchWorld: returns false - when !hadWorld: hadWorld=" + hadWorld); return false; } // the first one just sets the baseline
 
             try
             {
@@ -269,7 +269,7 @@ namespace ChestDecor.Presentation.Editor
             }
             ChestDecorUI.Close();
             var done = _pending == null && !ChestDecorUI.IsOpen;
-            if (RuleLog.IsOn()) ModLog.Verbose("DecorOpener.Shutdown: returns " + done + " (line 125)");
+            if (RuleLog.IsOn()) ModLog.Verbose("DecorOpener.Shutdown: returns " + done);
             return done;
         }
 
@@ -282,14 +282,14 @@ namespace ChestDecor.Presentation.Editor
                 try
                 {
                     var canAct = (bool)TakeInputMethod.Invoke(player, null);
-                    if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:132", 2.0, "DecorOpener.PlayerCanAct: returns " + canAct + " (line 132)");
+                    if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:132", 2.0, "DecorOpener.PlayerCanAct: returns " + canAct);
                     return canAct;
                 }
                 catch (TargetInvocationException e)
                 { ModLog.Verbose("DecorOpener: TakeInput check failed: " + (e.InnerException?.Message)); }
             }
             var inChat = Chat.instance != null && Chat.instance.HasFocus();
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:136", 2.0, "DecorOpener.PlayerCanAct: returns " + !inChat + " (line 136)");
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:136", 2.0, "DecorOpener.PlayerCanAct: returns " + !inChat);
             return !inChat;
         }
 
@@ -301,7 +301,7 @@ namespace ChestDecor.Presentation.Editor
             // GetComponentInParent also finds the container when the crosshair is on a child
             // object of the chest.
             var resultc = hover != null ? hover.GetComponentInParent<Container>() : null;
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer:143", 2.0, "DecorOpener.GetLookedAtContainer: returns " + resultc + " (line 143)");
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer:143", 2.0, "DecorOpener.GetLookedAtContainer: returns " + resultc);
             return resultc;
         }
 
@@ -323,7 +323,7 @@ namespace ChestDecor.Presentation.Editor
             if (!ModSettings.RequireAccess.Value)
             {
                 var result = container != null;
-                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:149", 2.0, "DecorOpener.CanCustomize: returns " + result + " (line 149)");
+                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:149", 2.0, "DecorOpener.CanCustomize: returns " + result);
                 return result;
             }
             var asContainer = ContainerAccess(container, player);

@@ -108,7 +108,7 @@ namespace ChestDecor.Presentation.Editor
                     || (ChestDecorUI.Decor.Heartbeat() && ChestDecorUI.Decor.HoldsLock())))
             {
                 var holds = ChestDecorUI.Decor.HoldsLock();
-                if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.CanWriteToChest: returns " + holds + " (line 224)");
+                if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.CanWriteToChest: returns " + holds);
                 return holds;
             }
             var holder = ChestDecorUI.Decor != null ? ChestDecorUI.Decor.LockHolderName() : null;
@@ -119,7 +119,7 @@ namespace ChestDecor.Presentation.Editor
             ModLog.Info("ChestDecorUI: write refused - lock held by " + (holder ?? "nobody"));
             ChestDecorUI.Close();
             var result = ChestDecorUI.IsOpen;
-            if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.CanWriteToChest: returns " + result + " (line 229)");
+            if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.CanWriteToChest: returns " + result);
             return result;
         }
 
@@ -138,7 +138,7 @@ namespace ChestDecor.Presentation.Editor
             var same = ChestAttachment.Same(onChest, saved);
             if (same)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.AttachmentsUnchanged: returns " + same + " (line 243)");
+                if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.AttachmentsUnchanged: returns " + same);
                 return same;
             }
             ModLog.Warn("ChestDecorUI: attachments on the chest changed behind the window ("
@@ -151,7 +151,7 @@ namespace ChestDecor.Presentation.Editor
             AttachPage.RefreshRows();
             PositionPage.Refresh();
             ChestDecorUI.Toast(ChestDecorUI.T("chestdecor_toast_changed_elsewhere"));
-            if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.AttachmentsUnchanged: returns " + same + " (line 251)");
+            if (RuleLog.IsOn()) ModLog.Verbose("EditorGuards.AttachmentsUnchanged: returns " + same);
             return same;
         }
 
@@ -175,13 +175,13 @@ namespace ChestDecor.Presentation.Editor
             // "Chest".
             if (string.IsNullOrEmpty(raw))
             {
-                if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:261", 2.0, "EditorGuards.ChestName: returns \"Chest\" (line 261) - no container name "
+                if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:261", 2.0, "EditorGuards.ChestName: returns \"Chest\" - no container name "
                                  + $"(decor={ChestDecorUI.Decor != null})");
                 return "Chest";
             }
             // When the game has no Localization instance yet, the raw name is shown as it is.
             var resultc = Localization.instance != null ? Localization.instance.Localize(raw) : raw;
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:262", 2.0, "EditorGuards.ChestName: returns " + resultc + " (line 262)");
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:262", 2.0, "EditorGuards.ChestName: returns " + resultc);
             return resultc;
         }
     }

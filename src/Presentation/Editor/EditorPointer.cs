@@ -26,7 +26,7 @@ namespace ChestDecor.Presentation.Editor
             // Input.mousePosition counts y from the bottom and the panel from the top, so y is
             // flipped first. Example: screen height 1080 and mouse y 100 give 980.
             var resultc = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", 2.0, "EditorPointer.PanelPoint: returns " + resultc + " (line 50)");
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", 2.0, "EditorPointer.PanelPoint: returns " + resultc);
             return resultc;
         }
 
@@ -38,7 +38,7 @@ namespace ChestDecor.Presentation.Editor
             // result is false.
             if (!ChestDecorUI.IsOpen || ChestDecorUI.WindowView == null || ChestDecorUI.WindowView.Window.panel == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:57", 2.0, "EditorPointer.PointerOverWindow: returns false (line 57) - "
+                if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:57", 2.0, "EditorPointer.PointerOverWindow: returns false - "
                                  + "when !IsOpen || WindowView == null || "
                                  + $"WindowView.Window.panel == null: IsOpen={ChestDecorUI.IsOpen}, "
                                  + $"WindowView={ChestDecorUI.WindowView}");
@@ -48,7 +48,7 @@ namespace ChestDecor.Presentation.Editor
             // worldBound is the window's rectangle in panel space, the same space as the converted
             // pointer.
             var resultc = ChestDecorUI.WindowView.Window.worldBound.Contains(pointer);
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", 2.0, "EditorPointer.PointerOverWindow: returns " + resultc + " (line 59)");
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", 2.0, "EditorPointer.PointerOverWindow: returns " + resultc);
             return resultc;
         }
 
@@ -61,7 +61,7 @@ namespace ChestDecor.Presentation.Editor
             var resultc = panel != null && panel.focusController != null
                           ? panel.focusController.focusedElement as VisualElement
                           : null;
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", 2.0, "EditorPointer.Focused: returns " + resultc + " (line 66)");
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", 2.0, "EditorPointer.Focused: returns " + resultc);
             return resultc;
         }
 
@@ -78,7 +78,7 @@ namespace ChestDecor.Presentation.Editor
             // The result comes from ChestDecorUI.IsTyping after the blur, not from whether
             // anything was focused, so it is also true when nothing had the keyboard.
             var resultc = !ChestDecorUI.IsTyping;
-            if (RuleLog.IsOn()) ModLog.Verbose("EditorPointer.ReleaseTextFocus: returns " + resultc + " (line 85) - a text box had the "
+            if (RuleLog.IsOn()) ModLog.Verbose("EditorPointer.ReleaseTextFocus: returns " + resultc + " - a text box had the "
                              + $"keyboard={focused != null}");
             return resultc;
         }

@@ -72,7 +72,7 @@ namespace ChestDecor.Presentation.Editor
             if(Decor==null||index<0||index>=ChestDecorUI.WorkAtt.Count)
             {
                 if(RuleLog.IsOn())
-                    ModLog.Every("PositionPage.Select:122",2,$"PositionPage.Select: returns (line 122) - inputs (index={index})");
+                    ModLog.Every("PositionPage.Select:122",2,$"PositionPage.Select: returns - inputs (index={index})");
                 return;
             }
             SelectedIndex=index;
@@ -98,7 +98,7 @@ namespace ChestDecor.Presentation.Editor
             if(Decor==null||!HasSelection)
             {
                 if(RuleLog.IsOn())
-                    ModLog.Verbose($"PositionPage.Slider: returns (line 133) - inputs (axis={axis}, value={value})");
+                    ModLog.Verbose($"PositionPage.Slider: returns - inputs (axis={axis}, value={value})");
                 return;
             }
             ChestAttachment a=ChestDecorUI.WorkAtt[SelectedIndex];
@@ -120,7 +120,7 @@ namespace ChestDecor.Presentation.Editor
             if(Decor==null||!EditorGuards.CanChangeAttachments())
             {
                 if(RuleLog.IsOn())
-                    ModLog.Verbose($"PositionPage.Save: returns (line 163) - when Decor == null || !EditorGuards.CanChangeAttachments(): Decor={Decor}");
+                    ModLog.Verbose($"PositionPage.Save: returns - when Decor == null || !EditorGuards.CanChangeAttachments(): Decor={Decor}");
                 return;
             }
             if(Decor.SaveAttachments(ChestDecorUI.WorkAtt))
@@ -143,7 +143,7 @@ namespace ChestDecor.Presentation.Editor
             if(Decor==null)
             {
                 if(RuleLog.IsOn())
-                    ModLog.Verbose($"PositionPage.Revert: returns (line 176) - when Decor == null: Decor={Decor}");
+                    ModLog.Verbose($"PositionPage.Revert: returns - when Decor == null: Decor={Decor}");
                 return;
             }
             // Rebuilds the working list from the saved one; Refresh then clamps the selection in
@@ -160,7 +160,7 @@ namespace ChestDecor.Presentation.Editor
             if(Decor==null||!HasSelection)
             {
                 if(RuleLog.IsOn())
-                    ModLog.Verbose($"PositionPage.ResetItem: returns (line 186) - when Decor == null || !HasSelection: Decor={Decor}, HasSelection={HasSelection}");
+                    ModLog.Verbose($"PositionPage.ResetItem: returns - when Decor == null || !HasSelection: Decor={Decor}, HasSelection={HasSelection}");
                 return;
             }
             ChestAttachment a=ChestDecorUI.WorkAtt[SelectedIndex];
@@ -256,7 +256,7 @@ namespace ChestDecor.Presentation.Editor
             {
                 bool none=HasSelection&&_page!=null;
                 if(RuleLog.IsOn())
-                    ModLog.Every("PositionPage.Refresh:40",2,$"PositionPage.Refresh: returns {none} (line 40)");
+                    ModLog.Every("PositionPage.Refresh:40",2,$"PositionPage.Refresh: returns {none}");
                 return none;
             }
             // Keeps the selection valid after the list changed, e.g. 3 items with SelectedIndex 5
@@ -270,7 +270,7 @@ namespace ChestDecor.Presentation.Editor
             _page.ShowStatus();
             bool selected=HasSelection;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Refresh:45",2,$"PositionPage.Refresh: returns {selected} (line 45)");
+                ModLog.Every("PositionPage.Refresh:45",2,$"PositionPage.Refresh: returns {selected}");
             return selected;
         }
 
@@ -307,7 +307,7 @@ namespace ChestDecor.Presentation.Editor
             // the raw prefab name.
             string name=entry!=null&&!string.IsNullOrEmpty(entry.DisplayName)?entry.DisplayName:prefab;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.NameOf:62",2,$"PositionPage.NameOf: returns {name} (line 62)");
+                ModLog.Every("PositionPage.NameOf:62",2,$"PositionPage.NameOf: returns {name}");
             return name;
         }
 
@@ -360,7 +360,7 @@ namespace ChestDecor.Presentation.Editor
             if(PlacementLimits.Allowed(a.Position,chest))
             {
                 if(RuleLog.IsOn())
-                    ModLog.Every("PositionPage.KeepInsideLimits:94",2,$"PositionPage.KeepInsideLimits: returns true (line 94) - inputs (a={a}, chest={chest})");
+                    ModLog.Every("PositionPage.KeepInsideLimits:94",2,$"PositionPage.KeepInsideLimits: returns true - inputs (a={a}, chest={chest})");
                 return true;
             }
             Vector3 from=a.Position;
@@ -372,7 +372,7 @@ namespace ChestDecor.Presentation.Editor
             Decor.ShowAttachments(ChestDecorUI.WorkAtt);
             bool edited=PlacementLimits.Allowed(a.Position,chest);
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.KeepInsideLimits:99",2,$"PositionPage.KeepInsideLimits: returns {edited} (line 99)");
+                ModLog.Every("PositionPage.KeepInsideLimits:99",2,$"PositionPage.KeepInsideLimits: returns {edited}");
             return edited;
         }
 

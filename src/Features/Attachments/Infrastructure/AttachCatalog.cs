@@ -51,11 +51,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find", 2.0, $"AttachCatalog.Find(prefab={prefab})");
             // A null or empty name returns null without building.
-            if (string.IsNullOrEmpty(prefab)) { if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:94", 2.0, $"AttachCatalog.Find: returns null (line 94) - inputs (prefab={prefab})"); return null; }
+            if (string.IsNullOrEmpty(prefab)) { if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:94", 2.0, $"AttachCatalog.Find: returns null - inputs (prefab={prefab})"); return null; }
             EnsureBuilt();
             // The dictionary ignores case, so "Amber" and "amber" give the same entry.
             var _Result_AttachCatalog_Find_line96 = _byName.TryGetValue(prefab, out var entry) ? entry : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:96", 2.0, $"AttachCatalog.Find: returns {_Result_AttachCatalog_Find_line96} (line 96)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:96", 2.0, $"AttachCatalog.Find: returns {_Result_AttachCatalog_Find_line96}");
             return _Result_AttachCatalog_Find_line96;
         }
 
@@ -68,9 +68,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt(prefab={prefab})");
             // Never rebuilds, so this returns null until a build has run with the current scene,
             // even when the ObjectDB is ready.
-            if (string.IsNullOrEmpty(prefab) || !IsBuilt) { if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns null (line 117) - inputs (prefab={prefab})"); return null; }
+            if (string.IsNullOrEmpty(prefab) || !IsBuilt) { if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns null - inputs (prefab={prefab})"); return null; }
             var _Result_AttachCatalog_FindIfBuilt_line118 = _byName.TryGetValue(prefab, out var entry) ? entry : null;
-            if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns {_Result_AttachCatalog_FindIfBuilt_line118} (line 118)");
+            if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns {_Result_AttachCatalog_FindIfBuilt_line118}");
             return _Result_AttachCatalog_FindIfBuilt_line118;
         }
 
@@ -81,7 +81,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Null or empty text gives false; an empty part matches any non-empty text, since
             // IndexOf of an empty string returns 0.
             var _Result_AttachCatalog_Contains_line176 = !string.IsNullOrEmpty(text) && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains:176", 2.0, $"AttachCatalog.Contains: returns {_Result_AttachCatalog_Contains_line176} (line 176)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains:176", 2.0, $"AttachCatalog.Contains: returns {_Result_AttachCatalog_Contains_line176}");
             return _Result_AttachCatalog_Contains_line176;
         }
 
@@ -148,7 +148,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Before any build the stored scene is null, so this is false until EnsureBuilt has
             // run with a live scene.
             bool ready = scene != null && scene == _builtForScene;
-            if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.SceneReady: returns {ready} (line 229)");
+            if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.SceneReady: returns {ready}");
             return ready;
         }
 
@@ -159,7 +159,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // With no items there is nothing to list, and any earlier catalog is kept as it is.
             if (db == null || db.m_items == null || db.m_items.Count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:235", 2.0, "AttachCatalog.EnsureBuilt: returns (line 235) - when db == null || db.m_items == null || "
+                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:235", 2.0, "AttachCatalog.EnsureBuilt: returns - when db == null || db.m_items == null || "
                                                                                       + $"db.m_items.Count == 0: db={db}");
                 return;
             }
@@ -169,7 +169,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool sceneUnchanged = ZNetScene.instance == null || ZNetScene.instance == _builtForScene;
             if (_builtFor == db && _byName.Count > 0 && sceneUnchanged)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:240", 2.0, $"AttachCatalog.EnsureBuilt: returns (line 240) - already built, {_byName.Count} entries");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:240", 2.0, $"AttachCatalog.EnsureBuilt: returns - already built, {_byName.Count} entries");
                 return;
             }
             _builtFor = db;

@@ -233,27 +233,27 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (ModSettings.FreeAttachments.Value)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:351", 2.0, "AttachCost.IsFree: returns true (line 351) - inputs (player=" + player + ")");
+                    ModLog.Every("AttachCost.IsFree:351", 2.0, "AttachCost.IsFree: returns true - inputs (player=" + player + ")");
                 return true;
             }
             if (NoCostM == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:352", 2.0, "AttachCost.IsFree: returns false (line 352) - inputs (player=" + player + ")");
+                    ModLog.Every("AttachCost.IsFree:352", 2.0, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
                 return false;
             }
             try
             {
                 bool result = (bool)NoCostM.Invoke(player, null);
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:353", 2.0, "AttachCost.IsFree: returns " + result + " (line 353)");
+                    ModLog.Every("AttachCost.IsFree:353", 2.0, "AttachCost.IsFree: returns " + result);
                 return result;
             }
             catch (Exception e)
             {
                 ModLog.Verbose("AttachCost.IsFree: " + e.GetType().FullName + ": " + e.Message + " while asking the player about free crafting - treating as not free");
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:354", 2.0, "AttachCost.IsFree: returns false (line 354) - inputs (player=" + player + ")");
+                    ModLog.Every("AttachCost.IsFree:354", 2.0, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
                 return false;
             }
         }
@@ -269,13 +269,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (string.IsNullOrEmpty(sharedName))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.Count:360", 2.0, "AttachCost.Count: returns 0 (line 360) - inputs (player=" + player + ", sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCost.Count:360", 2.0, "AttachCost.Count: returns 0 - inputs (player=" + player + ", sharedName=" + sharedName + ")");
                 return 0;
             }
             Inventory inventory = player.GetInventory();
             int returnValue = inventory != null ? inventory.CountItems(sharedName, AnyQuality, true) : 0;
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.Count:362", 2.0, "AttachCost.Count: returns " + returnValue + " (line 362)");
+                ModLog.Every("AttachCost.Count:362", 2.0, "AttachCost.Count: returns " + returnValue);
             return returnValue;
         }
 
@@ -287,7 +287,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 case CostKind.Coins:
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseName:102", 2.0, "AttachCost.LooseName: returns $item_coins (line 102)");
+                        ModLog.Every("AttachCost.LooseName:102", 2.0, "AttachCost.LooseName: returns $item_coins");
                     return CoinsName;
                 case CostKind.Material:
                     // Returns null when CostItem lacks an ItemDrop or item data. Count then yields
@@ -299,7 +299,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 default:
                     string returnValue = entry.SharedName;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseName:108", 2.0, "AttachCost.LooseName: returns " + returnValue + " (line 108)");
+                        ModLog.Every("AttachCost.LooseName:108", 2.0, "AttachCost.LooseName: returns " + returnValue);
                     return returnValue;
             }
         }
@@ -317,16 +317,16 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 case CostKind.Coins:
                     int returnValue = entry.CoinPrice;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:118", 2.0, "AttachCost.LooseAmount: returns " + returnValue + " (line 118)");
+                        ModLog.Every("AttachCost.LooseAmount:118", 2.0, "AttachCost.LooseAmount: returns " + returnValue);
                     return returnValue;
                 case CostKind.Material:
                     int returnValue0 = entry.CostAmount;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:119", 2.0, "AttachCost.LooseAmount: returns " + returnValue0 + " (line 119)");
+                        ModLog.Every("AttachCost.LooseAmount:119", 2.0, "AttachCost.LooseAmount: returns " + returnValue0);
                     return returnValue0;
                 default:
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:120", 2.0, "AttachCost.LooseAmount: returns 1 (line 120) - inputs (entry=" + entry + ")");
+                        ModLog.Every("AttachCost.LooseAmount:120", 2.0, "AttachCost.LooseAmount: returns 1 - inputs (entry=" + entry + ")");
                     return 1;
             }
         }

@@ -30,16 +30,16 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Every("AttachCostChecks.CheckPiece", 2.0, "AttachCostChecks.CheckPiece(player=" + player + ", entry=" + entry + ")");
             reason = null;
             Piece piece = entry.Piece;
-            if (piece == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:166", 2.0, "AttachCostChecks.CheckPiece: returns false (line 166) - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            if (piece == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:166", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
 
             if (ModSettings.RequireKnown.Value && !HavePiece(player, piece, "IsKnown"))
-            { reason = "Not discovered yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:171", 2.0, "AttachCostChecks.CheckPiece: returns false (line 171) - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Not discovered yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:171", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
 
             if (!HavePiece(player, piece, AttachCost.CanBuildMode))
-            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:178", 2.0, "AttachCostChecks.CheckPiece: returns false (line 178) - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:178", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
 
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.CheckPiece:180", 2.0, "AttachCostChecks.CheckPiece: returns true (line 180) - inputs (player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCostChecks.CheckPiece:180", 2.0, "AttachCostChecks.CheckPiece: returns true - inputs (player=" + player + ", entry=" + entry + ")");
             return true;
         }
 
@@ -49,18 +49,18 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Every("AttachCostChecks.CheckRecipe", 2.0, "AttachCostChecks.CheckRecipe(player=" + player + ", entry=" + entry + ")");
             reason = null;
             Recipe recipe = entry.Recipe;
-            if (recipe == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:188", 2.0, "AttachCostChecks.CheckRecipe: returns false (line 188) - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            if (recipe == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:188", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
 
             // Knowledge is looked up by the entry's SharedName, not by a name read from the
             // recipe.
             if (ModSettings.RequireKnown.Value && !IsRecipeKnown(player, entry.SharedName))
-            { reason = "Recipe not known yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:193", 2.0, "AttachCostChecks.CheckRecipe: returns false (line 193) - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Recipe not known yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:193", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
 
             if (!HaveRecipeItems(player, recipe))
-            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:200", 2.0, "AttachCostChecks.CheckRecipe: returns false (line 200) - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:200", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
 
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.CheckRecipe:202", 2.0, "AttachCostChecks.CheckRecipe: returns true (line 202) - inputs (player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCostChecks.CheckRecipe:202", 2.0, "AttachCostChecks.CheckRecipe: returns true - inputs (player=" + player + ", entry=" + entry + ")");
             return true;
         }
 
@@ -76,21 +76,21 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 WarnOnce("Player.IsRecipeKnown was not found, so 'Require Known Recipe' treats every recipe as unknown.");
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:215", 2.0, "AttachCostChecks.IsRecipeKnown: returns false (line 215) - inputs (player=" + player + ", " + "sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:215", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", " + "sharedName=" + sharedName + ")");
                 return false;
             }
             try
             {
                 bool result = (bool)AttachCost.RecipeKnownM.Invoke(player, new object[] { sharedName });
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:218", 2.0, "AttachCostChecks.IsRecipeKnown: returns " + result + " (line 218)");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:218", 2.0, "AttachCostChecks.IsRecipeKnown: returns " + result);
                 return result;
             }
             catch (Exception e)
             {
                 WarnOnce("Recipe known check failed, treating the recipe as unknown: " + e.Message);
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:222", 2.0, "AttachCostChecks.IsRecipeKnown: returns false (line 222) - inputs (player=" + player + ", " + "sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:222", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", " + "sharedName=" + sharedName + ")");
                 return false;
             }
         }
@@ -122,7 +122,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 {
                     bool returnValue = (bool)AttachCost.HaveRecipeItemsM.Invoke(player, AttachCostReflection.BuildArgs(AttachCost.HaveRecipeItemsM, recipe, AttachCost.CanBuildMode));
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCostChecks.HaveRecipeItems:239", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue + " (line 239)");
+                        ModLog.Every("AttachCostChecks.HaveRecipeItems:239", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue);
                     return returnValue;
                 }
                 catch (Exception e)
@@ -139,7 +139,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Also reached directly when the reflected method was not found.
             bool returnValue0 = HaveByHand(player, recipe.m_resources, skipIgnored);
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.HaveRecipeItems:243", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue0 + " (line 243)");
+                ModLog.Every("AttachCostChecks.HaveRecipeItems:243", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue0);
             return returnValue0;
         }
 

@@ -37,7 +37,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (entry == null)
             {
                 List<PaidMaterial> r0 = result;
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:166", 2, $"AttachCostRecord.CostOf: returns {r0} (line 166)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:166", 2, $"AttachCostRecord.CostOf: returns {r0}");
                 return r0;
             }
             switch (entry.Cost)
@@ -96,7 +96,7 @@ return requirements;
         {
                         if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements", 2, $"AttachCostRecord.AddRequirements(list={list}, requirements={requirements})");
 if (requirements == null) {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", 2, $"AttachCostRecord.AddRequirements: returns (line 196) - inputs (list={list}, " + $"requirements={requirements})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", 2, $"AttachCostRecord.AddRequirements: returns - inputs (list={list}, " + $"requirements={requirements})");
 return; }
             // Requirements are filtered first. Null requirements, missing items and zero or
             // negative amounts are then skipped rather than recorded as zero.
@@ -120,7 +120,7 @@ return; }
 // A null or empty name, or a zero or negative amount, leaves the list unchanged, so the merged
 // amounts stay positive.
 if (string.IsNullOrEmpty(prefab) || amount <= 0) {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", 2, $"AttachCostRecord.AddMaterial: returns (line 209) - inputs (list={list}, prefab={prefab}, " + $"amount={amount})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, " + $"amount={amount})");
 return; }
             for (var i = 0; i < list.Count; i++)
             {
@@ -130,7 +130,7 @@ return; }
                     // The entry is replaced by a new PaidMaterial with the summed amount rather
                     // than being changed in place.
                     list[i] = new PaidMaterial(list[i].Prefab, list[i].Amount + amount);
-                    if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", 2, $"AttachCostRecord.AddMaterial: returns (line 215) - inputs (list={list}, prefab={prefab}, " + $"amount={amount})");
+                    if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, " + $"amount={amount})");
 return;
                 }
             }
@@ -148,7 +148,7 @@ return;
             if (attachment == null || !attachment.Paid)
             {
                 List<PaidMaterial> r0 = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:232", 2, $"AttachCostRecord.OwedMaterials: returns {r0} (line 232)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:232", 2, $"AttachCostRecord.OwedMaterials: returns {r0}");
                 return r0;
             }
 
@@ -157,7 +157,7 @@ return;
                 // A new list is returned, so removing or replacing items in it leaves the stored
                 // Cost list as it was.
                 var result = new List<PaidMaterial>(attachment.Cost);
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:233", 2, $"AttachCostRecord.OwedMaterials: returns {result} (line 233)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:233", 2, $"AttachCostRecord.OwedMaterials: returns {result}");
                 return result;
             }
 
@@ -170,12 +170,12 @@ return;
                 // list and so hands out nothing.
                 ModLog.Warn("Could not refund attachment '" + attachment.Prefab + "': its cost was not stored (older save) and it is no longer in the catalog.");
                 List<PaidMaterial> r2 = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:240", 2, $"AttachCostRecord.OwedMaterials: returns {r2} (line 240)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:240", 2, $"AttachCostRecord.OwedMaterials: returns {r2}");
                 return r2;
             }
 
             List<PaidMaterial> entryCost = CostOf(entry);
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:242", 2, $"AttachCostRecord.OwedMaterials: returns {entryCost} (line 242)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:242", 2, $"AttachCostRecord.OwedMaterials: returns {entryCost}");
             return entryCost;
         }
     }
@@ -367,14 +367,14 @@ return result;
             try
             {
                 var localised = Localization.instance.Localize(key);
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:339", 2, $"AttachCostText.Loc: returns " + localised + " (line 339)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:339", 2, $"AttachCostText.Loc: returns " + localised);
                 return localised;
             }
             catch (Exception ex)
             {
                 ModLog.Verbose("AttachCostText.Loc: " + ex.GetType().FullName + ": " + ex.Message + " while localising " + key + " - using the key as text");
                 var r1 = key;
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, $"AttachCostText.Loc: returns " + r1 + " (line 340)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, $"AttachCostText.Loc: returns " + r1);
                 return r1;
             }
         }
@@ -429,11 +429,11 @@ return result;
                         if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry", 2, $"AttachFilters.IsTestEntry(entry={entry})");
 // A null entry counts as neither test nor hidden, so this filter never removes it.
 if (entry == null) {
-                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:129", 2, $"AttachFilters.IsTestEntry: returns false (line 129) - inputs (entry={entry})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:129", 2, $"AttachFilters.IsTestEntry: returns false - inputs (entry={entry})");
 return false; }
             var r1 = AttachCatalog.Contains(entry.Prefab, "test")
                 || AttachCatalog.Contains(entry.DisplayName, "test");
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", 2, $"AttachFilters.IsTestEntry: returns {r1} (line 130)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", 2, $"AttachFilters.IsTestEntry: returns {r1}");
             return r1;
         }
 
@@ -443,7 +443,7 @@ return false; }
         {
                         if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry", 2, $"AttachFilters.IsHiddenEntry(entry={entry})");
 if (entry == null) {
-                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:153", 2, $"AttachFilters.IsHiddenEntry: returns false (line 153) - inputs (entry={entry})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:153", 2, $"AttachFilters.IsHiddenEntry: returns false - inputs (entry={entry})");
 return false; }
             // Both names are normalised the same way as the tokens, so matching is a plain
             // substring check against each cached token.
@@ -484,12 +484,12 @@ return AttachCatalog.HiddenTokenCache;
                         if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund", 2, $"AttachHandOut.Refund(player={player}, position={position}, attachment={attachment})");
 if (attachment == null) {
                 var r0 = new System.Collections.Generic.List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", 2, $"AttachHandOut.Refund: returns {r0} (line 254)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", 2, $"AttachHandOut.Refund: returns {r0}");
                 return r0; }
             // The owed list comes from OwedMaterials, and the prefab name serves only as the label
             // in warnings.
             var r1 = Give(attachment.Prefab, AttachCostRecord.OwedMaterials(attachment), player, position);
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:255", 2, $"AttachHandOut.Refund: returns {r1} (line 255)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:255", 2, $"AttachHandOut.Refund: returns {r1}");
             return r1;
         }
 
@@ -504,7 +504,7 @@ if (attachment == null) {
             // returned for the caller to report or keep.
             if (unstacked.Count > 0) unstacked = HandOut(label, unstacked, player, position);
             var r2 = unstacked;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give:270", 2, $"AttachHandOut.Give: returns {r2} (line 270)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give:270", 2, $"AttachHandOut.Give: returns {r2}");
             return r2;
         }
 
@@ -516,7 +516,7 @@ if (attachment == null) {
             if (materials == null)
             {
                 System.Collections.Generic.List<PaidMaterial> r0 = unfitted;
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", 2, $"AttachHandOut.HandOut: returns {r0} (line 276)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", 2, $"AttachHandOut.HandOut: returns {r0}");
                 return r0;
             }
 
@@ -551,7 +551,7 @@ if (attachment == null) {
             }
 
             System.Collections.Generic.List<PaidMaterial> r1 = unfitted;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:303", 2, $"AttachHandOut.HandOut: returns {r1} (line 303)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:303", 2, $"AttachHandOut.HandOut: returns {r1}");
             return r1;
         }
 
@@ -566,7 +566,7 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
             // Anything without an ItemDrop component resolves to null, so HandOut treats it as no
             // longer existing. This includes an Item-kind cost whose own prefab is not an item.
             var r1 = prefab != null && prefab.GetComponent<ItemDrop>() != null ? prefab : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab:312", 2, $"AttachHandOut.ResolveItemPrefab: returns {r1} (line 312)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab:312", 2, $"AttachHandOut.ResolveItemPrefab: returns {r1}");
             return r1;
         }
 
@@ -603,7 +603,7 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
             // A null prefab or a non-positive amount spawns nothing and reports 0 handed out.
             if (prefab == null || amount <= 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:321", 2, $"AttachHandOut.SpawnDrop: returns 0 (line 321) - inputs (label={label}, player={player}, " + $"center={center}, prefab={prefab}, amount={amount})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:321", 2, $"AttachHandOut.SpawnDrop: returns 0 - inputs (label={label}, player={player}, " + $"center={center}, prefab={prefab}, amount={amount})");
                 return 0; }
             var spawned = 0;
             try
@@ -636,7 +636,7 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
                     + $"({ex.GetType().FullName}: {ex.Message}) in AttachHandOut.SpawnDrop - the rest stays owed.");
             }
             int r2 = spawned;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:354", 2, $"AttachHandOut.SpawnDrop: returns {r2} (line 354)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:354", 2, $"AttachHandOut.SpawnDrop: returns {r2}");
             return r2;
         }
     }

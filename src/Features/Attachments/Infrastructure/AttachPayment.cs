@@ -29,13 +29,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (player == null || entry == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:25", 2.0, $"AttachPayment.Pay: returns false (line 25) - inputs (player={player}, entry={entry})");return false;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:25", 2.0, $"AttachPayment.Pay: returns false - inputs (player={player}, entry={entry})");return false;
             }
 
             // AttachCost.IsFree decides. When it is true, nothing is taken and nothing is checked.
             if (AttachCost.IsFree(player))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:26", 2.0, $"AttachPayment.Pay: returns true (line 26) - inputs (player={player}, entry={entry})");return true;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:26", 2.0, $"AttachPayment.Pay: returns true - inputs (player={player}, entry={entry})");return true;
             }
 
             try
@@ -110,14 +110,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // treated the same way just below.
             if (requirements == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:61", 2.0, $"AttachPayment.Consume: returns true (line 61) - inputs (player={player}, "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:61", 2.0, $"AttachPayment.Consume: returns true - inputs (player={player}, "
                 + $"requirements={requirements})");return true;
             }
 
             Dictionary<string, int> needed = Needed(requirements);
             if (needed.Count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:64", 2.0, $"AttachPayment.Consume: returns true (line 64) - inputs (player={player}, "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:64", 2.0, $"AttachPayment.Consume: returns true - inputs (player={player}, "
                 + $"requirements={requirements})");return true;
             }
 
@@ -157,7 +157,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (requirements == null)
             {
                 Dictionary<string, int> return_value = needed;
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:85", 2.0, $"AttachPayment.Needed: returns {return_value} (line 85)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:85", 2.0, $"AttachPayment.Needed: returns {return_value}");
                 return return_value;
             }
 
@@ -178,7 +178,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
             {
     Dictionary<string, int> return_value = needed;
-    if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:95", 2.0, $"AttachPayment.Needed: returns {return_value} (line 95)");return return_value;
+    if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:95", 2.0, $"AttachPayment.Needed: returns {return_value}");return return_value;
 }
         }
 
@@ -211,7 +211,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
             if (!shortfall)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeAndVerify:118", 2.0, $"AttachPayment.TakeAndVerify: returns true (line 118) - inputs (player={player}, "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeAndVerify:118", 2.0, $"AttachPayment.TakeAndVerify: returns true - inputs (player={player}, "
                 + $"needed={needed}, take={take})");return true;
             }
 
@@ -237,7 +237,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // failure.
             if (AttachCost.ConsumeM == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, $"AttachPayment.ConsumeIsPatchedByAnotherMod: returns false (line 135) - when ConsumeM == null: "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, $"AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeM == null: "
                 + $"ConsumeM={AttachCost.ConsumeM}");return false;
             }
 

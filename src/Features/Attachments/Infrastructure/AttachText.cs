@@ -21,19 +21,19 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize", 2.0, $"AttachText.Localize(key={key}, fallback={fallback})");if (string.IsNullOrEmpty(key))
             {
-                string return_value = fallback;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:412", 2.0, $"AttachText.Localize: returns {return_value} (line 412)");return return_value;
+                string return_value = fallback;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:412", 2.0, $"AttachText.Localize: returns {return_value}");return return_value;
             }
 
             try
             {
                 string text = Localization.instance.Localize(key);
 
-                string return_value = string.IsNullOrEmpty(text) ? fallback : text;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:416", 2.0, $"AttachText.Localize: returns {return_value} (line 416)");return return_value;
+                string return_value = string.IsNullOrEmpty(text) ? fallback : text;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:416", 2.0, $"AttachText.Localize: returns {return_value}");return return_value;
             }
             catch (System.Exception ex)
             {
                 ModLog.Verbose($"AttachText.Localize: {ex.GetType().FullName}: {ex.Message} while localising {key} - using the fallback text");
-                string return_value = fallback;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:418", 2.0, $"AttachText.Localize: returns {return_value} (line 418)");return return_value;
+                string return_value = fallback;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:418", 2.0, $"AttachText.Localize: returns {return_value}");return return_value;
             }
         }
 
@@ -59,7 +59,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 }
             {
     string return_value = sb.ToString();
-    if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature:437", 2.0, $"AttachText.RowSignature: returns {return_value} (line 437)");return return_value;
+    if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature:437", 2.0, $"AttachText.RowSignature: returns {return_value}");return return_value;
 }
         }
 
@@ -68,14 +68,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize", 2.0, $"AttachText.Normalize(text={text})");if (string.IsNullOrEmpty(text))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:443", 2.0, $"AttachText.Normalize: returns \"\" (line 443) - inputs (text={text})");return "";
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:443", 2.0, $"AttachText.Normalize: returns \"\" - inputs (text={text})");return "";
             }
             var sb = new StringBuilder(text.Length);
     foreach (char c in text)
                 if (char.IsLetterOrDigit(c)) sb.Append(char.ToLowerInvariant(c));
             {
     string return_value = sb.ToString();
-    if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:448", 2.0, $"AttachText.Normalize: returns {return_value} (line 448)");return return_value;
+    if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:448", 2.0, $"AttachText.Normalize: returns {return_value}");return return_value;
 }
         }
 
@@ -88,10 +88,10 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten", 2.0, $"AttachText.Shorten(names={names}, max={max})");if (names.Count <= max)
             {
-                string return_value = string.Join(", ", names);if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:454", 2.0, $"AttachText.Shorten: returns {return_value} (line 454)");return return_value;
+                string return_value = string.Join(", ", names);if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:454", 2.0, $"AttachText.Shorten: returns {return_value}");return return_value;
             }
 
-            string shortened = string.Join(", ", names.GetRange(0, max)) + $" +{names.Count - max} more";if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:455", 2.0, $"AttachText.Shorten: returns {shortened} (line 455)");return shortened;
+            string shortened = string.Join(", ", names.GetRange(0, max)) + $" +{names.Count - max} more";if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:455", 2.0, $"AttachText.Shorten: returns {shortened}");return shortened;
         }
     }
 }

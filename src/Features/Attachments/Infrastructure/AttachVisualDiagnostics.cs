@@ -106,7 +106,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
 
             parts.Reverse();
-            string path = string.Join("/", parts.ToArray());if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath:181", 2.0, $"AttachVisualDiagnostics.GetTransformPath: returns {path} (line 181)");return path;
+            string path = string.Join("/", parts.ToArray());if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath:181", 2.0, $"AttachVisualDiagnostics.GetTransformPath: returns {path}");return path;
         }
     }
 }

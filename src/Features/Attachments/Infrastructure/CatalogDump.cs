@@ -25,7 +25,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // A missing setting counts as off, so nothing is written.
             if (ModSettings.DumpCatalog == null || !ModSettings.DumpCatalog.Value)
             {
-                if (RuleLog.IsOn()) ModLog.Every("CatalogDump.WriteDump:27", 2.0, $"CatalogDump.WriteDump: returns (line 27) - inputs (entries={entries})");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogDump.WriteDump:27", 2.0, $"CatalogDump.WriteDump: returns - inputs (entries={entries})");
                 return;
             }
             try

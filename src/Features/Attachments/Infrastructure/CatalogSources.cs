@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 Dictionary<string, Recipe> emptyRecipes = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CatalogSources." + "CollectRecipes:128", 2.0, "CatalogSources." + "CollectRecipes: returns " + emptyRecipes + " (line 128)");
+                    ModLog.Every("CatalogSources." + "CollectRecipes:128", 2.0, "CatalogSources." + "CollectRecipes: returns " + emptyRecipes);
                 }
                 return emptyRecipes;
             }

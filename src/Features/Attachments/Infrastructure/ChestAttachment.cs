@@ -93,7 +93,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "Serialize:80", 2.0, "ChestAttachment." + "Serialize: returns \"\" (line 80) - inputs (list=" + list + ")");
+                    ModLog.Every("ChestAttachment." + "Serialize:80", 2.0, "ChestAttachment." + "Serialize: returns \"\" - inputs (list=" + list + ")");
                 }
                 return "";
             }
@@ -104,7 +104,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             string clReturn = sb.ToString();
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Serialize:94", 2.0, "ChestAttachment." + "Serialize: returns " + clReturn + " (line 94)");
+                ModLog.Every("ChestAttachment." + "Serialize:94", 2.0, "ChestAttachment." + "Serialize: returns " + clReturn);
             }
             return clReturn;
         }
@@ -161,7 +161,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             string clReturn = sb.ToString();
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "SerializeCost:109", 2.0, "ChestAttachment." + "SerializeCost: returns " + clReturn + " (line 109)");
+                ModLog.Every("ChestAttachment." + "SerializeCost:109", 2.0, "ChestAttachment." + "SerializeCost: returns " + clReturn);
             }
             return clReturn;
         }
@@ -178,7 +178,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 List<PaidMaterial> emptyList = list;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "ParseCost:116", 2.0, "ChestAttachment." + "ParseCost: returns " + emptyList + " (line 116)");
+                    ModLog.Every("ChestAttachment." + "ParseCost:116", 2.0, "ChestAttachment." + "ParseCost: returns " + emptyList);
                 }
                 return emptyList;
             }
@@ -199,7 +199,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<PaidMaterial> resultList = list;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "ParseCost:133", 2.0, "ChestAttachment." + "ParseCost: returns " + resultList + " (line 133)");
+                ModLog.Every("ChestAttachment." + "ParseCost:133", 2.0, "ChestAttachment." + "ParseCost: returns " + resultList);
             }
             return resultList;
         }
@@ -215,7 +215,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Verbose("ChestAttachment.CopyPaymentFrom: returns (line 56) - inputs (other=" + other + ")");
+                    ModLog.Verbose("ChestAttachment.CopyPaymentFrom: returns - inputs (other=" + other + ")");
                 }
                 return;
             }
@@ -239,7 +239,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             ChestAttachment clReturn = chestAttachment;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Clone:49", 2.0, "ChestAttachment." + "Clone: returns " + clReturn + " (line 49)");
+                ModLog.Every("ChestAttachment." + "Clone:49", 2.0, "ChestAttachment." + "Clone: returns " + clReturn);
             }
             return clReturn;
         }
@@ -255,7 +255,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 List<ChestAttachment> emptyResult = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "CloneList:65", 2.0, "ChestAttachment." + "CloneList: returns " + emptyResult + " (line 65)");
+                    ModLog.Every("ChestAttachment." + "CloneList:65", 2.0, "ChestAttachment." + "CloneList: returns " + emptyResult);
                 }
                 return emptyResult;
             }
@@ -265,7 +265,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<ChestAttachment> clReturn = result;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "CloneList:67", 2.0, "ChestAttachment." + "CloneList: returns " + clReturn + " (line 67)");
+                ModLog.Every("ChestAttachment." + "CloneList:67", 2.0, "ChestAttachment." + "CloneList: returns " + clReturn);
             }
             return clReturn;
         }
@@ -297,7 +297,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 List<ChestAttachment> emptyResult = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "Parse:145", 2.0, "ChestAttachment." + "Parse: returns " + emptyResult + " (line 145)");
+                    ModLog.Every("ChestAttachment." + "Parse:145", 2.0, "ChestAttachment." + "Parse: returns " + emptyResult);
                 }
                 return emptyResult;
             }
@@ -317,7 +317,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<ChestAttachment> clReturn = result;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Parse:172", 2.0, "ChestAttachment." + "Parse: returns " + clReturn + " (line 172)");
+                ModLog.Every("ChestAttachment." + "Parse:172", 2.0, "ChestAttachment." + "Parse: returns " + clReturn);
             }
             return clReturn;
         }
@@ -403,7 +403,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = string.Equals(Serialize(a), Serialize(b), System.StringComparison.Ordinal);
             if (RuleLog.IsOn())
             {
-                ModLog.Verbose("ChestAttachment.Same: returns " + result + " (line 188)");
+                ModLog.Verbose("ChestAttachment.Same: returns " + result);
             }
             return result;
         }

@@ -146,7 +146,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (_showBuffer.Count == 0 && _attachHolders.Count == 0)
             {
                 if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAttachments:43", 2.0,
-                    $"ChestAttachmentView.ShowAttachments: returns (line 43) - inputs (list={list})");
+                    $"ChestAttachmentView.ShowAttachments: returns - inputs (list={list})");
                 return;
             }
             // The container must exist before BuildHolder parents new models to it.
@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (_attachRoot != null)
             {
                 if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.EnsureAttachRoot:77", 2.0,
-                    $"ChestAttachmentView.EnsureAttachRoot: returns (line 77) - when _attachRoot != null: " +
+                    $"ChestAttachmentView.EnsureAttachRoot: returns - when _attachRoot != null: " +
                     $"_attachRoot={_attachRoot}");
                 return;
             }
@@ -278,7 +278,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (holder == null)
             {
                 if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.PlaceHolder:114", 2.0,
-                    $"ChestAttachmentView.PlaceHolder: returns (line 114) - inputs (holder={holder}, a={a})");
+                    $"ChestAttachmentView.PlaceHolder: returns - inputs (holder={holder}, a={a})");
                 return;
             }
             holder.localPosition = a.Position;
@@ -298,15 +298,15 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf", 2.0,
                 $"ChestAttachmentView.ExtentOf(a={a})");
             Bounds r;
-            if (a == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:171", 2.0, $"ChestAttachmentView.ExtentOf: returns {r} (line 171)"); return r; }
+            if (a == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:171", 2.0, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             var prefab = AttachCatalog.ResolvePrefab(a.Prefab);
-            if (prefab == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:174", 2.0, $"ChestAttachmentView.ExtentOf: returns {r} (line 174)"); return r; }
+            if (prefab == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:174", 2.0, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             var model = AttachVisuals.GetModel(prefab);
-            if (!model.Valid) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:177", 2.0, $"ChestAttachmentView.ExtentOf: returns {r} (line 177)"); return r; }
+            if (!model.Valid) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:177", 2.0, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             float scale = Mathf.Clamp(a.Scale, 0.05f, 2f);
             Bounds result = model.ExtentAround(Quaternion.Euler(a.Euler), scale);
             if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:181", 2.0,
-                $"ChestAttachmentView.ExtentOf: returns {result} (line 181)");
+                $"ChestAttachmentView.ExtentOf: returns {result}");
             return result;
         }
         // A default spot and size for an attachment: on top of the chest,
@@ -346,7 +346,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 (a.Position == proposed ? "" : " (lowered from " + proposed.ToString("F3") + " by the placement limit)"));
             var result = a;
             if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.CreateDefault:217", 2.0,
-                $"ChestAttachmentView.CreateDefault: returns {result} (line 217)");
+                $"ChestAttachmentView.CreateDefault: returns {result}");
             return result;
         }
     }

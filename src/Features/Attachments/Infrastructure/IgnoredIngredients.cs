@@ -111,13 +111,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (string.IsNullOrEmpty(key))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("IgnoredIngredients.StripKey:62", 2.0, $"IgnoredIngredients.StripKey: returns \"\" (line 62) - inputs (key={key})");
+                    ModLog.Every("IgnoredIngredients.StripKey:62", 2.0, $"IgnoredIngredients.StripKey: returns \"\" - inputs (key={key})");
                 return "";
             }
             var s = key.TrimStart('$');
             var outcome = s.StartsWith("item_", StringComparison.OrdinalIgnoreCase) ? s.Substring(5) : s;
             if (RuleLog.IsOn())
-                ModLog.Every("IgnoredIngredients.StripKey:65", 2.0, $"IgnoredIngredients.StripKey: returns {outcome} (line 65)");
+                ModLog.Every("IgnoredIngredients.StripKey:65", 2.0, $"IgnoredIngredients.StripKey: returns {outcome}");
             return outcome;
         }
 

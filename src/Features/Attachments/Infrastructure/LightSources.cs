@@ -85,7 +85,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (piece == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("LightSources.IsLightPiece:69", 2.0, $"LightSources.IsLightPiece: returns false (line 69) - inputs (piece={piece}, shownName={shownName})");
+                    ModLog.Every("LightSources.IsLightPiece:69", 2.0, $"LightSources.IsLightPiece: returns false - inputs (piece={piece}, shownName={shownName})");
                 return false;
             }
             // The Fireplace and Light searches include inactive children. The machine exclusion
@@ -95,7 +95,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     || HasLight(piece))
                 && !IsMachine(piece);
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.IsLightPiece:74", 2.0, $"LightSources.IsLightPiece: returns {isLight} (line 74)");
+                ModLog.Every("LightSources.IsLightPiece:74", 2.0, $"LightSources.IsLightPiece: returns {isLight}");
             return isLight;
         }
 
@@ -110,11 +110,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 if (light != null && (light.type == LightType.Point || light.type == LightType.Spot) && light.range > 0f)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("LightSources.HasLight:85", 2.0, $"LightSources.HasLight: returns true (line 85) - inputs (go={go})");
+                        ModLog.Every("LightSources.HasLight:85", 2.0, $"LightSources.HasLight: returns true - inputs (go={go})");
                     return true;
                 }
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.HasLight:87", 2.0, $"LightSources.HasLight: returns false (line 87) - inputs (go={go})");
+                ModLog.Every("LightSources.HasLight:87", 2.0, $"LightSources.HasLight: returns false - inputs (go={go})");
             return false;
         }
 

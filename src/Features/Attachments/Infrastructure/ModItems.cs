@@ -84,7 +84,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Every("Found.IsOwnGuid", 2.0, $"Found.IsOwnGuid(guid={guid})");
             var isOwn = !string.IsNullOrEmpty(guid) && string.Equals(guid, "com.velvemex.chestdecor", StringComparison.OrdinalIgnoreCase);
             if (RuleLog.IsOn())
-                ModLog.Every("Found.IsOwnGuid:58", 2.0, $"Found.IsOwnGuid: returns {isOwn} (line 58)");
+                ModLog.Every("Found.IsOwnGuid:58", 2.0, $"Found.IsOwnGuid: returns {isOwn}");
             return isOwn;
         }
 
@@ -96,7 +96,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // a user GUID, whatever the registry says.
             var isUser = !IsOwnGuid(guid) && KydlCore.Features.Items.Contracts.KyItems.IsUserGuid(guid);
             if (RuleLog.IsOn())
-                ModLog.Verbose($"Found.IsUserGuid: returns {isUser} (line 65)");
+                ModLog.Verbose($"Found.IsUserGuid: returns {isUser}");
             return isUser;
         }
     }

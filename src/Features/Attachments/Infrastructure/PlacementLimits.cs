@@ -62,7 +62,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 if (low >= high)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("PlacementLimits.TooDeep:42", 2.0, $"PlacementLimits.TooDeep: returns false (line 42) - inputs (p={p}, chest={chest})");
+                        ModLog.Every("PlacementLimits.TooDeep:42", 2.0, $"PlacementLimits.TooDeep: returns false - inputs (p={p}, chest={chest})");
                     return false;
                 }
                 // Eps widens each inner edge, so a point at 0.1003 against an inner low of 0.1
@@ -70,12 +70,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 if (p[axis] <= low + Eps || p[axis] >= high - Eps)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("PlacementLimits.TooDeep:43", 2.0, $"PlacementLimits.TooDeep: returns false (line 43) - inputs (p={p}, chest={chest})");
+                        ModLog.Every("PlacementLimits.TooDeep:43", 2.0, $"PlacementLimits.TooDeep: returns false - inputs (p={p}, chest={chest})");
                     return false;
                 }
             }
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.TooDeep:45", 2.0, $"PlacementLimits.TooDeep: returns true (line 45) - inputs (p={p}, chest={chest})");
+                ModLog.Every("PlacementLimits.TooDeep:45", 2.0, $"PlacementLimits.TooDeep: returns true - inputs (p={p}, chest={chest})");
             return true;
         }
 
@@ -88,7 +88,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 p[axis] = Mathf.Clamp(p[axis], Low(chest, axis), High(chest, axis));
             var outcome = p;
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.ClampToRange:54", 2.0, $"PlacementLimits.ClampToRange: returns {outcome} (line 54)");
+                ModLog.Every("PlacementLimits.ClampToRange:54", 2.0, $"PlacementLimits.ClampToRange: returns {outcome}");
             return outcome;
         }
 
@@ -123,7 +123,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:70", 2.0, $"PlacementLimits.Clamp: returns {outcome} (line 70)");
+                    ModLog.Every("PlacementLimits.Clamp:70", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
                 return outcome;
             }
             // changedAxis must be 0, 1 or 2; the Bounds and Vector3 indexers throw for anything
@@ -146,7 +146,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 p[fix] = next;
                 var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:83", 2.0, $"PlacementLimits.Clamp: returns {outcome} (line 83)");
+                    ModLog.Every("PlacementLimits.Clamp:83", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
                 return outcome;
             }
         }
@@ -161,7 +161,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:92", 2.0, $"PlacementLimits.Clamp: returns {outcome} (line 92)");
+                    ModLog.Every("PlacementLimits.Clamp:92", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
                 return outcome;
             }
             // TooDeep was true, so every inner box here is non-empty. The loop finds the nearest
@@ -194,7 +194,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:112", 2.0, $"PlacementLimits.Clamp: returns {outcome} (line 112)");
+                    ModLog.Every("PlacementLimits.Clamp:112", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
                 return outcome;
             }
         }

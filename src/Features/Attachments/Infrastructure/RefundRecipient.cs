@@ -27,7 +27,7 @@ internal static class RefundRecipient
         if (hit == null)
         {
             cause = "destroyed without an attacker (collapse, decay or another mod)";
-            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns null (line 29) - inputs (hit={hit})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns null - inputs (hit={hit})");
             return null;
         }
 
@@ -39,14 +39,14 @@ internal static class RefundRecipient
         {
             cause = "destroyed by " + killer.GetPlayerName();
             Player returnValue = killer;
-            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns {returnValue} (line 37)");
+            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns {returnValue}");
             return returnValue;
         }
 
         cause = attacker != null
             ? "destroyed by " + attacker.name
             : "destroyed by damage without an attacker";
-        if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns null (line 41) - inputs (hit={hit})");
+        if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns null - inputs (hit={hit})");
         return null;
     }
 
@@ -60,7 +60,7 @@ internal static class RefundRecipient
         // A zero sender is treated as no sender, and no lookup is tried.
         if (sender == 0L)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromRpcSender: returns null (line 54) - inputs (sender={sender})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromRpcSender: returns null - inputs (sender={sender})");
             return null;
         }
 
@@ -72,7 +72,7 @@ internal static class RefundRecipient
         if (removedBy == null) removedBy = FindByPeer(sender);
         if (removedBy != null) cause = "removed by " + removedBy.GetPlayerName();
         Player returnValue = removedBy;
-        if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromRpcSender: returns {returnValue} (line 67)");
+        if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromRpcSender: returns {returnValue}");
         return returnValue;
     }
 
@@ -86,13 +86,13 @@ internal static class RefundRecipient
         try
         {
             bool localPeer = peerId == ZNet.GetUID();
-            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.IsThisMachine: returns {localPeer} (line 73)");
+            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.IsThisMachine: returns {localPeer}");
             return localPeer;
         }
         catch (System.Exception exception)
         {
             ModLog.Verbose($"RefundRecipient.IsThisMachine: {exception.GetType().FullName}: {exception.Message} (peerId={peerId}) - not this machine");
-            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.IsThisMachine: returns false (line 74) - inputs (peerId={peerId})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.IsThisMachine: returns false - inputs (peerId={peerId})");
             return false;
         }
     }

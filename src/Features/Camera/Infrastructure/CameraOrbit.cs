@@ -43,7 +43,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             Vector3 o = new Vector3(-Mathf.Sin(y) * cos, Mathf.Sin(p), -Mathf.Cos(y) * cos);
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.Offset:29", 2.0, string.Format("CameraOrbit.Offset: returns {0} (line 29)", o));
+                ModLog.Every("CameraOrbit.Offset:29", 2.0, string.Format("CameraOrbit.Offset: returns {0}", o));
             }
 
             return o;
@@ -77,7 +77,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             float r = length < 0.00001f ? 0f : ClampPitch(Mathf.Asin(Mathf.Clamp(offset.y / length, -1f, 1f)) * Mathf.Rad2Deg);
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.PitchOf:41", 2.0, string.Format("CameraOrbit.PitchOf: returns {0} (line 41)", r));
+                ModLog.Every("CameraOrbit.PitchOf:41", 2.0, string.Format("CameraOrbit.PitchOf: returns {0}", r));
             }
 
             return r;
@@ -132,7 +132,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             float r = Mathf.Sqrt(d2);
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.BoxDistance:59", 2.0, string.Format("CameraOrbit.BoxDistance: returns {0} (line 59)", r));
+                ModLog.Every("CameraOrbit.BoxDistance:59", 2.0, string.Format("CameraOrbit.BoxDistance: returns {0}", r));
             }
 
             return r;
@@ -170,7 +170,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             float r = outside;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.ReachFor:78", 2.0, string.Format("CameraOrbit.ReachFor: returns {0} (line 78)", r));
+                ModLog.Every("CameraOrbit.ReachFor:78", 2.0, string.Format("CameraOrbit.ReachFor: returns {0}", r));
             }
 
             return r;

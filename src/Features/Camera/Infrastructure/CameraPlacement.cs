@@ -114,7 +114,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             bool r = !Mathf.Approximately(yaw, FreeCamera.ViewYaw) || !Mathf.Approximately(pitch, FreeCamera.ViewPitch) || !Mathf.Approximately(zoom, FreeCamera.ViewZoom);
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraPlacement.Moved:207", 2.0, string.Format("CameraPlacement.Moved: returns {0} (line 207)", r));
+                ModLog.Every("CameraPlacement.Moved:207", 2.0, string.Format("CameraPlacement.Moved: returns {0}", r));
             }
 
             return r;
@@ -142,7 +142,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             {
                 if (Core.RuleLog.IsOn())
                 {
-                    ModLog.Every("CameraPlacement.Free:219", 2.0, "CameraPlacement.Free: returns (line 219) - when StoppedBy == null: StoppedBy=" + FreeCamera.StoppedBy);
+                    ModLog.Every("CameraPlacement.Free:219", 2.0, "CameraPlacement.Free: returns - when StoppedBy == null: StoppedBy=" + FreeCamera.StoppedBy);
                 }
 
                 return;
@@ -160,7 +160,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             {
                 if (Core.RuleLog.IsOn())
                 {
-                    ModLog.Every("CameraPlacement.Stopped:227", 2.0, "CameraPlacement.Stopped: returns (line 227) - inputs (why=" + why + ")");
+                    ModLog.Every("CameraPlacement.Stopped:227", 2.0, "CameraPlacement.Stopped: returns - inputs (why=" + why + ")");
                 }
 
                 return;
@@ -200,7 +200,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                         FreeCamera.ViewZoom = dist;
                         if (Core.RuleLog.IsOn())
                         {
-                            ModLog.Every("CameraPlacement.FindFreeSpot:265", 2.0, string.Format("CameraPlacement.FindFreeSpot: returns true (line 265) - inputs (spot={0}, ", spot) + string.Format("yaw={0}, ", yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
+                            ModLog.Every("CameraPlacement.FindFreeSpot:265", 2.0, string.Format("CameraPlacement.FindFreeSpot: returns true - inputs (spot={0}, ", spot) + string.Format("yaw={0}, ", yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
                         }
 
                         return true;
@@ -211,7 +211,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             pos = Vector3.zero;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraPlacement.FindFreeSpot:268", 2.0, string.Format("CameraPlacement.FindFreeSpot: returns false (line 268) - inputs (spot={0}, yaw={1}, ", spot, yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
+                ModLog.Every("CameraPlacement.FindFreeSpot:268", 2.0, string.Format("CameraPlacement.FindFreeSpot: returns false - inputs (spot={0}, yaw={1}, ", spot, yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
             }
 
             return false;

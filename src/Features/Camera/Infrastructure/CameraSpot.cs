@@ -68,7 +68,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 why = "the terrain (" + (pos.y - ground).ToString("0.00") + " m above it)";
                 if (Core.RuleLog.IsOn())
                 {
-                    ModLog.Every("Spot.TryPlace:300", 2.0, string.Format("Spot.TryPlace: returns false (line 300) - inputs (yaw={0}, pitch={1}, ", yaw, pitch) + string.Format("zoom={0})", zoom));
+                    ModLog.Every("Spot.TryPlace:300", 2.0, string.Format("Spot.TryPlace: returns false - inputs (yaw={0}, pitch={1}, ", yaw, pitch) + string.Format("zoom={0})", zoom));
                 }
 
                 return false;
@@ -80,7 +80,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             bool r = why == null;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.TryPlace:303", 2.0, string.Format("Spot.TryPlace: returns {0} (line 303)", r));
+                ModLog.Every("Spot.TryPlace:303", 2.0, string.Format("Spot.TryPlace: returns {0}", r));
             }
 
             return r;
@@ -100,7 +100,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             {
                 if (Core.RuleLog.IsOn())
                 {
-                    ModLog.Every("Spot.Blocker:312", 2.0, string.Format("Spot.Blocker: returns null (line 312) - inputs (from={0}, to={1})", from, to));
+                    ModLog.Every("Spot.Blocker:312", 2.0, string.Format("Spot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
                 }
 
                 return null;
@@ -117,7 +117,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                     string s = Describe(Hits[a].collider) + " between the camera and the chest";
                     if (Core.RuleLog.IsOn())
                     {
-                        ModLog.Every("Spot.Blocker:315", 2.0, "Spot.Blocker: returns " + s + " (line 315)");
+                        ModLog.Every("Spot.Blocker:315", 2.0, "Spot.Blocker: returns " + s);
                     }
 
                     return s;
@@ -126,7 +126,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Blocker:316", 2.0, string.Format("Spot.Blocker: returns null (line 316) - inputs (from={0}, to={1})", from, to));
+                ModLog.Every("Spot.Blocker:316", 2.0, string.Format("Spot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
             }
 
             return null;
@@ -147,7 +147,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                     string s = Describe(Overlaps[a]) + " closer than " + (CameraOrbit.Clearance * 100f).ToString("0") + " cm to the camera";
                     if (Core.RuleLog.IsOn())
                     {
-                        ModLog.Every("Spot.Crowded:325", 2.0, "Spot.Crowded: returns " + s + " (line 325)");
+                        ModLog.Every("Spot.Crowded:325", 2.0, "Spot.Crowded: returns " + s);
                     }
 
                     return s;
@@ -156,7 +156,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Crowded:326", 2.0, string.Format("Spot.Crowded: returns null (line 326) - inputs (pos={0})", pos));
+                ModLog.Every("Spot.Crowded:326", 2.0, string.Format("Spot.Crowded: returns null - inputs (pos={0})", pos));
             }
 
             return null;
@@ -192,7 +192,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             int r = _blockMask;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Mask:336", 2.0, string.Format("Spot.Mask: returns {0} (line 336)", r));
+                ModLog.Every("Spot.Mask:336", 2.0, string.Format("Spot.Mask: returns {0}", r));
             }
 
             return r;
@@ -213,7 +213,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             string s = "'" + name.Replace("(Clone)", "") + "' (layer " + LayerMask.LayerToName(c.gameObject.layer) + ")";
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Describe:345", 2.0, "Spot.Describe: returns " + s + " (line 345)");
+                ModLog.Every("Spot.Describe:345", 2.0, "Spot.Describe: returns " + s);
             }
 
             return s;

@@ -303,7 +303,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                             + $"camera stays (zoom={zoom}, yaw={yaw}, pitch={pitch})");
                 ChestDecorUI.Toast(ChestDecorUI.T("chestdecor_toast_no_camera_room"));
                 IsEngaged = false;
-                if (RuleLog.IsOn()) ModLog.Every("FreeCamera.Engage:245", 2.0, $"FreeCamera.Engage: returns false (line 245) - inputs (cam={cam}, spot={spot}, max={max})");
+                if (RuleLog.IsOn()) ModLog.Every("FreeCamera.Engage:245", 2.0, $"FreeCamera.Engage: returns false - inputs (cam={cam}, spot={spot}, max={max})");
                 return false;
             }
             IsEngaged = true;

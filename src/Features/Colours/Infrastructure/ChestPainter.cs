@@ -152,7 +152,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // original material.
       if (!colors.TryGetValue(key, out var c))
       {
-        if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:104", 2, $"ChestPainter.BuildReplacement: returns null (line 104) - inputs (key={key}, "
+        if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:104", 2, $"ChestPainter.BuildReplacement: returns null - inputs (key={key}, "
             + $"original={original}, colors={colors})");
         return null;
       }
@@ -161,7 +161,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       var material = GetClone(original);
       ConfigureClone(material, original, c);
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:108", 2, $"ChestPainter.BuildReplacement: returns {material} (line 108)");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:108", 2, $"ChestPainter.BuildReplacement: returns {material}");
       return material;
     }
 
@@ -297,7 +297,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         _clones[original] = clone;
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.GetClone:183", 2, $"ChestPainter.GetClone: returns {clone} (line 183)");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.GetClone:183", 2, $"ChestPainter.GetClone: returns {clone}");
       return clone;
     }
 

@@ -203,13 +203,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
     {
       if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf(t={t}, root={root})");
 
-      if (t == root) { var returnTrue = t.name; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {returnTrue} (line 125)"); return returnTrue; }
+      if (t == root) { var returnTrue = t.name; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {returnTrue}"); return returnTrue; }
       var path = t.name;
       // Walks up to root but leaves it out: for Lid under Body under the root, the result is
       // "Body/Lid". A transform outside root walks up to the top of the hierarchy.
       for (var p = t.parent; p != null && p != root; p = p.parent)
         path = p.name + "/" + path;
-      var returnValue = path; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {returnValue} (line 129)"); return returnValue;
+      var returnValue = path; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {returnValue}"); return returnValue;
     }
 
     internal static string MeshNameOf(Renderer r)
@@ -225,7 +225,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         var mf = r.GetComponent<MeshFilter>();
         if (mf != null) mesh = mf.sharedMesh;
       }
-      var returnValue = mesh ? mesh.name : "?"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.MeshNameOf: returns {returnValue} (line 143)"); return returnValue;
+      var returnValue = mesh ? mesh.name : "?"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.MeshNameOf: returns {returnValue}"); return returnValue;
     }
 
     internal static string ShaderNameOf(Material m) { var returnValue = m.shader ? m.shader.name : "?"; if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ShaderNameOf:218", 2, $"ChestPartScanner.ShaderNameOf: returns {returnValue}"); return returnValue; }
@@ -235,9 +235,9 @@ namespace ChestDecor.Features.Colours.Infrastructure
     {
       if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex(m={m})");
 
-      if (!m.HasProperty("_MainTex")) { var returnTrue = "(no _MainTex)"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns \"(no _MainTex)\" (line 151) - inputs (m={m})"); return returnTrue; }
+      if (!m.HasProperty("_MainTex")) { var returnTrue = "(no _MainTex)"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns \"(no _MainTex)\" - inputs (m={m})"); return returnTrue; }
       var tex = m.GetTexture("_MainTex");
-      var returnValue = tex ? "_MainTex '" + tex.name + "' " + tex.width + "x" + tex.height : "(_MainTex empty)"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns {returnValue} (line 153)"); return returnValue;
+      var returnValue = tex ? "_MainTex '" + tex.name + "' " + tex.width + "x" + tex.height : "(_MainTex empty)"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns {returnValue}"); return returnValue;
     }
 
     // The captured original must not carry an exaggerated alpha; that is only a draw hint.
@@ -264,7 +264,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // stripped in a loop: "Wood (Instance) (Instance)" gives "Wood".
       while (name.EndsWith(" (Instance)", StringComparison.Ordinal))
         name = name.Substring(0, name.Length - " (Instance)".Length);
-      var returnValue = name.Trim(); if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.StripInstance: returns {returnValue} (line 164)"); return returnValue;
+      var returnValue = name.Trim(); if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.StripInstance: returns {returnValue}"); return returnValue;
     }
 
     internal static string KeyOf(Material m)
@@ -275,7 +275,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // "Chest;Trim (Instance)" becomes "chest_trim".
       var returnValue = StripInstance(m.name).ToLowerInvariant()
           .Replace(';', '_').Replace('=', '_');
-      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.KeyOf: returns {returnValue} (line 172)"); return returnValue;
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.KeyOf: returns {returnValue}"); return returnValue;
     }
 
     internal static string PrettyName(string materialName)
@@ -284,9 +284,9 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
       // "chest_wood (Instance)" becomes "Chest wood"; a name left empty becomes "Part".
       var n = StripInstance(materialName).Replace('_', ' ').Trim();
-      if (n.Length == 0) { var returnTrue = "Part"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns \"Part\" (line 179) - inputs (materialName={materialName})"); return returnTrue; }
+      if (n.Length == 0) { var returnTrue = "Part"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns \"Part\" - inputs (materialName={materialName})"); return returnTrue; }
       var returnValue = char.ToUpperInvariant(n[0]) + n.Substring(1);
-      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns {returnValue} (line 180)"); return returnValue;
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns {returnValue}"); return returnValue;
     }
   }
 }

@@ -154,7 +154,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
             if (tex == null)
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"ZoneMap.TryGetSplit: returns null (line 54) - inputs (source={source})");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ZoneMap.TryGetSplit: returns null - inputs (source={source})");
                 return null;
             }
 
@@ -184,7 +184,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // so the caller bakes a plain tint from the original pixels, untouched.
             var result = map != null && map.Zones == 2 ? map : null;
 
-            if (RuleLog.IsOn()) ModLog.Verbose($"ZoneMap.TryGetSplit: returns {result} (line 71)");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ZoneMap.TryGetSplit: returns {result}");
             return result;
         }
 
@@ -381,7 +381,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             {
                 Color default1 = new Color(src.r * baseMul.r, src.g * baseMul.g, src.b * baseMul.b);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {default1} (line 328)");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {default1}");
                 return default1;
             }
 
@@ -394,13 +394,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 var gain = _gain[zone] * _curve[zone][luma];
                 Color rgb2 = new Color(rgb.r * gain, rgb.g * gain, rgb.b * gain);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:333", 2, $"ZoneMap.ZoneColor: returns {rgb2} (line 333)");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:333", 2, $"ZoneMap.ZoneColor: returns {rgb2}");
                 return rgb2;
             }
 
             Color default2 = new Color(src.r * rgb.r, src.g * rgb.g, src.b * rgb.b);
 
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {default2} (line 335)");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {default2}");
             // Multiplicative tint: a source of (0.8,0.8,0.8) tinted by (1,0,0) becomes (0.8,0,0).
             // Dark source texels stay dark.
             return default2;

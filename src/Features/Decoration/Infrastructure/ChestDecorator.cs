@@ -257,7 +257,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             if (_scanned)
             {
-                if (RuleLog.IsOn()) ModLog.Every("Slot.EnsureScanned:154", 2f, $"Slot.EnsureScanned: returns (line 154) - when _scanned: _scanned={_scanned}");
+                if (RuleLog.IsOn()) ModLog.Every("Slot.EnsureScanned:154", 2f, $"Slot.EnsureScanned: returns - when _scanned: _scanned={_scanned}");
                 return;
             }
 
@@ -293,7 +293,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             // once scanned, even an empty set goes on to the painter.
             if (!_scanned && (colors == null || colors.Count == 0))
             {
-                if (RuleLog.IsOn()) ModLog.Every("Slot.Apply:174", 2f, $"Slot.Apply: returns (line 174) - inputs (colors={colors})");
+                if (RuleLog.IsOn()) ModLog.Every("Slot.Apply:174", 2f, $"Slot.Apply: returns - inputs (colors={colors})");
                 return;
             }
 

@@ -55,7 +55,7 @@ internal static class HubTabs
         var removed = !KyHub.HasTab("com.velvemex.chestdecor", SettingsId);
         if (RuleLog.IsOn())
         {
-            ModLog.Verbose(string.Format("HubTabs.UnregisterModPage: returns {0} (line 24)", removed));
+            ModLog.Verbose(string.Format("HubTabs.UnregisterModPage: returns {0}", removed));
         }
 
         return removed;
