@@ -68,7 +68,7 @@ namespace ChestDecor
             {
                 _hintKey = key;
                 _hint = string.Format(
-                    "\n[<color=yellow><b>{0}</b></color>] " + "Decorate chest", key);
+                    "\n[<color=yellow><b>{0}</b></color>] Decorate chest", key);
             }
             return _hint;
         }

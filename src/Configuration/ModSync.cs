@@ -25,7 +25,7 @@ namespace ChestDecor.Configuration
         internal static void Start()
         {
             ModLog.Verbose("ModSync.Start: network check active for " + Sync.Name + " " + Sync.CurrentVersion +
-                           " (required on every player: " + $"{Sync.ModRequired})");
+                           $" (required on every player: {Sync.ModRequired})");
         }
 
         internal static ConfigEntry<T> Share<T>(ConfigEntry<T> entry)

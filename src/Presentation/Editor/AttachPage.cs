@@ -216,11 +216,11 @@ namespace ChestDecor.Presentation.Editor
             // Rows refresh only while the page exists, has been built and the Attach tab is
             // active.
             if (_page == null || !_page._built || ChestDecorUI.Tab != ChestDecorTab.Attach)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:53", 2d, "AttachPage.Tick: returns - when _page == null || !_page._built || ChestDecorUI.Tab " + "!= ChestDecorTab.Attach: _page=" + _page + ", ChestDecorUI.Tab=" + ChestDecorUI.Tab + ", " + "ChestDecorTab.Attach=" + ChestDecorTab.Attach); return; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:53", 2d, "AttachPage.Tick: returns - when _page == null || !_page._built || ChestDecorUI.Tab != ChestDecorTab.Attach: _page=" + _page + ", ChestDecorUI.Tab=" + ChestDecorUI.Tab + ", ChestDecorTab.Attach=" + ChestDecorTab.Attach); return; }
             // Limits the timed refresh to once per AttachRefreshSeconds; a RefreshRows call
             // triggered by an action also restarts this wait.
             if (Time.unscaledTime < _page._nextRefresh)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:54", 2d, "AttachPage.Tick: returns - when Time.unscaledTime < _page._nextRefresh: " + "Time.unscaledTime=" + Time.unscaledTime + ", _page._nextRefresh=" + _page._nextRefresh); return; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:54", 2d, "AttachPage.Tick: returns - when Time.unscaledTime < _page._nextRefresh: Time.unscaledTime=" + Time.unscaledTime + ", _page._nextRefresh=" + _page._nextRefresh); return; }
             RefreshRows();
         }
 
@@ -240,7 +240,7 @@ namespace ChestDecor.Presentation.Editor
         internal static int RefreshList()
         {
             if (_page == null || Decor == null)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:69", 2d, "AttachPage.RefreshList: returns 0 - when _page == null || Decor == null: " + "_page=" + _page + ", Decor=" + Decor); return 0; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:69", 2d, "AttachPage.RefreshList: returns 0 - when _page == null || Decor == null: _page=" + _page + ", Decor=" + Decor); return 0; }
             AttachPage page = _page;
             page._built = true;
             bool hasKy = AttachCatalog.HasKyItems;
@@ -326,7 +326,7 @@ namespace ChestDecor.Presentation.Editor
             if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows", 2d, "AttachPage.RefreshRows: page open=" + (_page != null) +
                 ", refresh every " + ModSettings.AttachRefreshSeconds.Value + " s");
             if (_page == null || Decor == null || !_page._built)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:103", 2d, "AttachPage.RefreshRows: returns 0 - when _page == null || Decor == null || " + "!_page._built: _page=" + _page + ", Decor=" + Decor); return 0; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:103", 2d, "AttachPage.RefreshRows: returns 0 - when _page == null || Decor == null || !_page._built: _page=" + _page + ", Decor=" + Decor); return 0; }
             AttachPage page = _page;
             // Set first, so every call, whether from Tick or an action, restarts the timed wait.
             page._nextRefresh = Time.unscaledTime + ModSettings.AttachRefreshSeconds.Value;

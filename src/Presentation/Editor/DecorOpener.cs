@@ -229,7 +229,7 @@ namespace ChestDecor.Presentation.Editor
             var scene = ZNetScene.instance;
             // Without a scene the ID is 0, so leaving a world reads as a change back to 0.
             var id = scene != null ? scene.GetInstanceID() : 0;
-            if (id == _worldId) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:110", 2.0, "DecorOpener.WatchWorld: returns false - when id == _worldId: id=" + id + ", " + "_worldId=" + _worldId); return false; }
+            if (id == _worldId) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:110", 2.0, "DecorOpener.WatchWorld: returns false - when id == _worldId: id=" + id + ", _worldId=" + _worldId); return false; }
 
             // Example: 0 -> 1234 on first entry only records the baseline; 1234 -> 0 on leaving
             // has hadWorld true and clears the caches.

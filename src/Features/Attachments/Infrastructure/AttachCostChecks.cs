@@ -30,13 +30,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Every("AttachCostChecks.CheckPiece", 2.0, "AttachCostChecks.CheckPiece(player=" + player + ", entry=" + entry + ")");
             reason = null;
             Piece piece = entry.Piece;
-            if (piece == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:166", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            if (piece == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:166", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (ModSettings.RequireKnown.Value && !HavePiece(player, piece, "IsKnown"))
-            { reason = "Not discovered yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:171", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Not discovered yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:171", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (!HavePiece(player, piece, AttachCost.CanBuildMode))
-            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:178", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:178", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (RuleLog.IsOn())
                 ModLog.Every("AttachCostChecks.CheckPiece:180", 2.0, "AttachCostChecks.CheckPiece: returns true - inputs (player=" + player + ", entry=" + entry + ")");
@@ -49,15 +49,15 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Every("AttachCostChecks.CheckRecipe", 2.0, "AttachCostChecks.CheckRecipe(player=" + player + ", entry=" + entry + ")");
             reason = null;
             Recipe recipe = entry.Recipe;
-            if (recipe == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:188", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            if (recipe == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:188", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             // Knowledge is looked up by the entry's SharedName, not by a name read from the
             // recipe.
             if (ModSettings.RequireKnown.Value && !IsRecipeKnown(player, entry.SharedName))
-            { reason = "Recipe not known yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:193", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Recipe not known yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:193", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (!HaveRecipeItems(player, recipe))
-            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:200", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", " + "entry=" + entry + ")"); return false; }
+            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:200", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (RuleLog.IsOn())
                 ModLog.Every("AttachCostChecks.CheckRecipe:202", 2.0, "AttachCostChecks.CheckRecipe: returns true - inputs (player=" + player + ", entry=" + entry + ")");
@@ -76,7 +76,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 WarnOnce("Player.IsRecipeKnown was not found, so 'Require Known Recipe' treats every recipe as unknown.");
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:215", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", " + "sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:215", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", sharedName=" + sharedName + ")");
                 return false;
             }
             try
@@ -90,7 +90,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 WarnOnce("Recipe known check failed, treating the recipe as unknown: " + e.Message);
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:222", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", " + "sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:222", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", sharedName=" + sharedName + ")");
                 return false;
             }
         }

@@ -96,7 +96,7 @@ return requirements;
         {
                         if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements", 2, $"AttachCostRecord.AddRequirements(list={list}, requirements={requirements})");
 if (requirements == null) {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", 2, $"AttachCostRecord.AddRequirements: returns - inputs (list={list}, " + $"requirements={requirements})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", 2, $"AttachCostRecord.AddRequirements: returns - inputs (list={list}, requirements={requirements})");
 return; }
             // Requirements are filtered first. Null requirements, missing items and zero or
             // negative amounts are then skipped rather than recorded as zero.
@@ -120,7 +120,7 @@ return; }
 // A null or empty name, or a zero or negative amount, leaves the list unchanged, so the merged
 // amounts stay positive.
 if (string.IsNullOrEmpty(prefab) || amount <= 0) {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, " + $"amount={amount})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
 return; }
             for (var i = 0; i < list.Count; i++)
             {
@@ -130,7 +130,7 @@ return; }
                     // The entry is replaced by a new PaidMaterial with the summed amount rather
                     // than being changed in place.
                     list[i] = new PaidMaterial(list[i].Prefab, list[i].Amount + amount);
-                    if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, " + $"amount={amount})");
+                    if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
 return;
                 }
             }
@@ -603,7 +603,7 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
             // A null prefab or a non-positive amount spawns nothing and reports 0 handed out.
             if (prefab == null || amount <= 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:321", 2, $"AttachHandOut.SpawnDrop: returns 0 - inputs (label={label}, player={player}, " + $"center={center}, prefab={prefab}, amount={amount})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:321", 2, $"AttachHandOut.SpawnDrop: returns 0 - inputs (label={label}, player={player}, center={center}, prefab={prefab}, amount={amount})");
                 return 0; }
             var spawned = 0;
             try

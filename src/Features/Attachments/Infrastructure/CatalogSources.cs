@@ -93,7 +93,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 result[name] = perUnit;
             }
             AddOnce(sellers, name, traderName);
-            ModLog.Verbose("CatalogSources." + "AddTradeItem: " + "returns true - " + name + " " + perUnit + " coin(s) per unit at " + traderName);
+            ModLog.Verbose("CatalogSources.AddTradeItem: returns true - " + name + " " + perUnit + " coin(s) per unit at " + traderName);
             return true;
         }
 
@@ -117,7 +117,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // The log message is assembled only when RuleLog.IsOn() returns true.
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "AddOnce", 2.0, "CatalogSources." + "AddOnce: " + key + " <- " + who + ", added " + added + ", " + names.Count + " now");
+                ModLog.Every("CatalogSources.AddOnce", 2.0, "CatalogSources.AddOnce: " + key + " <- " + who + ", added " + added + ", " + names.Count + " now");
             }
         }
 
@@ -132,8 +132,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool nonPhysical = byName || SharedNameIsNonPhysical(item, prefabName);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "IsNonPhysicalTradeItem", 2.0, "CatalogSources." + "IsNonPhysicalTradeItem: "
-                    + "returns " + nonPhysical + " - item=" + item.m_name + ", " + "prefab=" + prefabName + ", by name " + byName);
+                ModLog.Every("CatalogSources.IsNonPhysicalTradeItem", 2.0, "CatalogSources.IsNonPhysicalTradeItem: "
+                    + "returns " + nonPhysical + " - item=" + item.m_name + ", prefab=" + prefabName + ", by name " + byName);
             }
             return nonPhysical;
         }
@@ -153,7 +153,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Verbose("CatalogSources.SharedNameIsNonPhysical: " + ex.GetType().FullName + ": " + ex.Message
                     + " (item data not ready, prefab=" + prefabName + ") - the names have to do");
             }
-            ModLog.Verbose("CatalogSources." + "SharedNameIsNonPhysical: " + "returns " + result + " - prefab=" + prefabName);
+            ModLog.Verbose("CatalogSources.SharedNameIsNonPhysical: returns " + result + " - prefab=" + prefabName);
             return result;
         }
 
@@ -196,7 +196,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "AddDropTable", 2.0, "CatalogSources." + "AddDropTable: " + "returns " + added + " - prefab=" + prefab + ", " + "drop table " + (drops != null));
+                ModLog.Every("CatalogSources.AddDropTable", 2.0, "CatalogSources.AddDropTable: returns " + added + " - prefab=" + prefab + ", drop table " + (drops != null));
             }
             return added;
         }
@@ -209,7 +209,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = drop != null && drop.m_prefab != null && drop.m_chance > 0f && drop.m_amountMax > 0 && drop.m_prefab.GetComponent<ItemDrop>() != null;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "CanDropItem", 2.0, "CatalogSources." + "CanDropItem: " + "returns " + result + " - prefab=" + (drop != null ? drop.m_prefab : null));
+                ModLog.Every("CatalogSources.CanDropItem", 2.0, "CatalogSources.CanDropItem: returns " + result + " - prefab=" + (drop != null ? drop.m_prefab : null));
             }
             return result;
         }
@@ -219,7 +219,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "CollectRecipes", 2.0, "CatalogSources." + "CollectRecipes(db=" + db + ")");
+                ModLog.Every("CatalogSources.CollectRecipes", 2.0, "CatalogSources.CollectRecipes(db=" + db + ")");
             }
             Dictionary<string, Recipe> result = new Dictionary<string, Recipe>(StringComparer.OrdinalIgnoreCase);
             // A database without a recipe array yields an empty map.
@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 Dictionary<string, Recipe> emptyRecipes = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CatalogSources." + "CollectRecipes:128", 2.0, "CatalogSources." + "CollectRecipes: returns " + emptyRecipes);
+                    ModLog.Every("CatalogSources.CollectRecipes:128", 2.0, "CatalogSources.CollectRecipes: returns " + emptyRecipes);
                 }
                 return emptyRecipes;
             }
@@ -248,7 +248,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "CollectRecipes:returns", 2.0, "CatalogSources." + "CollectRecipes: returns " + result.Count + " craftable recipe(s)");
+                ModLog.Every("CatalogSources.CollectRecipes:returns", 2.0, "CatalogSources.CollectRecipes: returns " + result.Count + " craftable recipe(s)");
             }
             return result;
         }
@@ -262,7 +262,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 && HasIcon(r.m_item) && !StationDisabled(r);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "IsCraftable", 2.0, "CatalogSources." + "IsCraftable: " + "returns " + result + " - recipe=" + r);
+                ModLog.Every("CatalogSources.IsCraftable", 2.0, "CatalogSources.IsCraftable: returns " + result + " - recipe=" + r);
             }
             return result;
         }
@@ -275,7 +275,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = shared != null && shared.m_icons != null && shared.m_icons.Length > 0;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "HasIcon", 2.0, "CatalogSources." + "HasIcon: " + "returns " + result + " - item=" + item);
+                ModLog.Every("CatalogSources.HasIcon", 2.0, "CatalogSources.HasIcon: returns " + result + " - item=" + item);
             }
             return result;
         }
@@ -297,7 +297,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Verbose("CatalogSources.StationDisabled: " + ex.GetType().FullName + ": " + ex.Message
                     + " while reading the crafting station of " + r + " - treating the recipe as craftable");
             }
-            ModLog.Verbose("CatalogSources." + "StationDisabled: " + "returns " + result + " - recipe=" + r);
+            ModLog.Verbose("CatalogSources.StationDisabled: returns " + result + " - recipe=" + r);
             return result;
         }
 
@@ -317,7 +317,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources." + "HasIngredients", 2.0, "CatalogSources." + "HasIngredients: " + "returns " + result + " - "
+                ModLog.Every("CatalogSources.HasIngredients", 2.0, "CatalogSources.HasIngredients: returns " + result + " - "
                     + (requirements != null ? requirements.Length : 0) + " requirement(s)");
             }
             return result;
@@ -340,7 +340,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     AddBuildPiece(result, pieceGo, table.Value);
                 }
             }
-            ModLog.Verbose("CatalogSources." + "CollectBuildPieces: returns " + result.Count + " piece(s) from " + tables.Count + " " + "build table(s)");
+            ModLog.Verbose("CatalogSources.CollectBuildPieces: returns " + result.Count + " piece(s) from " + tables.Count + " build table(s)");
             return result;
         }
 
@@ -368,7 +368,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // later false does not reset it.
                 tables[table] = tables.TryGetValue(table, out prior) ? prior || usable : usable;
             }
-            ModLog.Verbose("CatalogSources." + "UsableTables: returns " + tables.Count + " table(s)");
+            ModLog.Verbose("CatalogSources.UsableTables: returns " + tables.Count + " table(s)");
             return tables;
         }
 
@@ -379,7 +379,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CatalogSources." + "AddBuildPiece", 2.0, "CatalogSources." + "AddBuildPiece: " + "returns false - " + pieceGo + " is no enabled piece");
+                    ModLog.Every("CatalogSources.AddBuildPiece", 2.0, "CatalogSources.AddBuildPiece: returns false - " + pieceGo + " is no enabled piece");
                 }
                 return false;
             }
@@ -404,7 +404,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // The first visit to a piece name stores its GameObject and this visit's flags.
                 result[pieceGo.name] = new AttachPieceInfo { Object = pieceGo, Furniture = furniture, Light = light, Listed = listed };
             }
-            ModLog.Verbose("CatalogSources." + "AddBuildPiece: returns true - " + pieceGo.name + " listed " + listed + ", furniture " + furniture + ", light " + light);
+            ModLog.Verbose("CatalogSources.AddBuildPiece: returns true - " + pieceGo.name + " listed " + listed + ", furniture " + furniture + ", light " + light);
             return true;
         }
     }

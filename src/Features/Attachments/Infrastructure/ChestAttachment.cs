@@ -85,7 +85,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Serialize", 2.0, "ChestAttachment." + "Serialize(list=" + list + ")");
+                ModLog.Every("ChestAttachment.Serialize", 2.0, "ChestAttachment.Serialize(list=" + list + ")");
             }
             // A null or empty list becomes the empty string, which Parse reads back as an empty
             // list.
@@ -93,7 +93,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "Serialize:80", 2.0, "ChestAttachment." + "Serialize: returns \"\" - inputs (list=" + list + ")");
+                    ModLog.Every("ChestAttachment.Serialize:80", 2.0, "ChestAttachment.Serialize: returns \"\" - inputs (list=" + list + ")");
                 }
                 return "";
             }
@@ -104,7 +104,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             string clReturn = sb.ToString();
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Serialize:94", 2.0, "ChestAttachment." + "Serialize: returns " + clReturn);
+                ModLog.Every("ChestAttachment.Serialize:94", 2.0, "ChestAttachment.Serialize: returns " + clReturn);
             }
             return clReturn;
         }
@@ -135,7 +135,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (a.Cost != null) sb.Append('|').Append(SerializeCost(a.Cost));
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "AppendEntry", 2.0, "ChestAttachment." + "AppendEntry: returns true - " + a.Prefab + ", cost recorded " + (a.Cost != null));
+                ModLog.Every("ChestAttachment.AppendEntry", 2.0, "ChestAttachment.AppendEntry: returns true - " + a.Prefab + ", cost recorded " + (a.Cost != null));
             }
             return true;
         }
@@ -144,7 +144,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "SerializeCost", 2.0, "ChestAttachment." + "SerializeCost(cost=" + cost + ")");
+                ModLog.Every("ChestAttachment.SerializeCost", 2.0, "ChestAttachment.SerializeCost(cost=" + cost + ")");
             }
             StringBuilder sb = new StringBuilder();
             foreach (PaidMaterial m in cost)
@@ -161,7 +161,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             string clReturn = sb.ToString();
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "SerializeCost:109", 2.0, "ChestAttachment." + "SerializeCost: returns " + clReturn);
+                ModLog.Every("ChestAttachment.SerializeCost:109", 2.0, "ChestAttachment.SerializeCost: returns " + clReturn);
             }
             return clReturn;
         }
@@ -170,7 +170,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "ParseCost", 2.0, "ChestAttachment." + "ParseCost(text=" + text + ")");
+                ModLog.Every("ChestAttachment.ParseCost", 2.0, "ChestAttachment.ParseCost(text=" + text + ")");
             }
             List<PaidMaterial> list = new List<PaidMaterial>();
             if (string.IsNullOrEmpty(text))
@@ -178,7 +178,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 List<PaidMaterial> emptyList = list;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "ParseCost:116", 2.0, "ChestAttachment." + "ParseCost: returns " + emptyList);
+                    ModLog.Every("ChestAttachment.ParseCost:116", 2.0, "ChestAttachment.ParseCost: returns " + emptyList);
                 }
                 return emptyList;
             }
@@ -199,7 +199,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<PaidMaterial> resultList = list;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "ParseCost:133", 2.0, "ChestAttachment." + "ParseCost: returns " + resultList);
+                ModLog.Every("ChestAttachment.ParseCost:133", 2.0, "ChestAttachment.ParseCost: returns " + resultList);
             }
             return resultList;
         }
@@ -230,7 +230,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Clone", 2.0, "ChestAttachment." + "Clone: cost entries=" + (Cost != null ? Cost.Count : 0));
+                ModLog.Every("ChestAttachment.Clone", 2.0, "ChestAttachment.Clone: cost entries=" + (Cost != null ? Cost.Count : 0));
             }
             // MemberwiseClone copies the Cost reference too; replacing it with a new list keeps
             // the two objects from sharing one list.
@@ -239,7 +239,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             ChestAttachment clReturn = chestAttachment;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Clone:49", 2.0, "ChestAttachment." + "Clone: returns " + clReturn);
+                ModLog.Every("ChestAttachment.Clone:49", 2.0, "ChestAttachment.Clone: returns " + clReturn);
             }
             return clReturn;
         }
@@ -247,7 +247,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "CloneList", 2.0, "ChestAttachment." + "CloneList(source=" + source + ")");
+                ModLog.Every("ChestAttachment.CloneList", 2.0, "ChestAttachment.CloneList(source=" + source + ")");
             }
             List<ChestAttachment> result = new List<ChestAttachment>();
             if (source == null)
@@ -255,7 +255,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 List<ChestAttachment> emptyResult = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "CloneList:65", 2.0, "ChestAttachment." + "CloneList: returns " + emptyResult);
+                    ModLog.Every("ChestAttachment.CloneList:65", 2.0, "ChestAttachment.CloneList: returns " + emptyResult);
                 }
                 return emptyResult;
             }
@@ -265,7 +265,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<ChestAttachment> clReturn = result;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "CloneList:67", 2.0, "ChestAttachment." + "CloneList: returns " + clReturn);
+                ModLog.Every("ChestAttachment.CloneList:67", 2.0, "ChestAttachment.CloneList: returns " + clReturn);
             }
             return clReturn;
         }
@@ -274,7 +274,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Append", 2.0, "ChestAttachment." + "Append(sb=" + sb + ", value=" + value + ")");
+                ModLog.Every("ChestAttachment.Append", 2.0, "ChestAttachment.Append(sb=" + sb + ", value=" + value + ")");
             }
             // '0.####' rounds to four decimals and drops trailing zeros, e.g. 0.123456 writes as
             // 0.1235 and 2.0 as 2. Invariant culture keeps '.' as the decimal mark, so Read, also
@@ -297,7 +297,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 List<ChestAttachment> emptyResult = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment." + "Parse:145", 2.0, "ChestAttachment." + "Parse: returns " + emptyResult);
+                    ModLog.Every("ChestAttachment.Parse:145", 2.0, "ChestAttachment.Parse: returns " + emptyResult);
                 }
                 return emptyResult;
             }
@@ -317,7 +317,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<ChestAttachment> clReturn = result;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Parse:172", 2.0, "ChestAttachment." + "Parse: returns " + clReturn);
+                ModLog.Every("ChestAttachment.Parse:172", 2.0, "ChestAttachment.Parse: returns " + clReturn);
             }
             return clReturn;
         }
@@ -356,7 +356,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             };
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "ParseEntry", 2.0, "ChestAttachment." + "ParseEntry: returns " + result.Prefab + " - " + t.Length + " field(s), paid " + result.Paid);
+                ModLog.Every("ChestAttachment.ParseEntry", 2.0, "ChestAttachment.ParseEntry: returns " + result.Prefab + " - " + t.Length + " field(s), paid " + result.Paid);
             }
             return result;
         }
@@ -370,7 +370,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             Vector3 clReturn = new Vector3(v[start], v[start + YOffset], v[start + ZOffset]);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Vec", 2.0, "ChestAttachment." + "Vec: returns " + clReturn + " - start " + start);
+                ModLog.Every("ChestAttachment.Vec", 2.0, "ChestAttachment.Vec: returns " + clReturn + " - start " + start);
             }
             return clReturn;
         }
@@ -383,7 +383,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment." + "Read", 2.0, "ChestAttachment." + "Read(text=" + text + ")");
+                ModLog.Every("ChestAttachment.Read", 2.0, "ChestAttachment.Read(text=" + text + ")");
             }
 
             // NumberStyles.Float accepts exponents; NaN and Infinity are rejected.

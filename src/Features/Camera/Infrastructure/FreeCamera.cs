@@ -169,7 +169,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 cam.SetPositionAndRotation(position.Value, Quaternion.LookRotation(Current.Centre - position.Value, Vector3.up));
             if (RuleLog.IsOn())
                 ModLog.Every("FreeCamera.Apply", 2.0, "FreeCamera.Apply: camera " + (position.HasValue ? "placed at " + position.Value : "left to the game")
-                                                   + " " + $"(idle: {idle ?? "no"}, engaged {IsEngaged})");
+                                                   + $" (idle: {idle ?? "no"}, engaged {IsEngaged})");
         }
 
         /// <summary>The reason the free camera does not drive this frame, or null when it does.</summary>

@@ -28,7 +28,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize) + ":25", 2.0,
-                        nameof(ChestColorData) + "." + nameof(Serialize) + ": returns" + " \"\" - inputs (colors={0})", new object[] { colors });
+                        nameof(ChestColorData) + "." + nameof(Serialize) + ": returns \"\" - inputs (colors={0})", new object[] { colors });
                 return "";
             }
 
@@ -52,7 +52,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             string ret = sb.ToString();
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize) + ":38", 2.0,
-                    nameof(ChestColorData) + "." + nameof(Serialize) + ": returns" + " {0}", new object[] { ret });
+                    nameof(ChestColorData) + "." + nameof(Serialize) + ": returns {0}", new object[] { ret });
             return ret;
         }
 
@@ -67,7 +67,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 var ret = colors;
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":45", 2.0,
-                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns" + " {0}", new object[] { ret });
+                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { ret });
                 return ret;
             }
             // Each entry is read on its own, and a malformed entry is skipped rather than failing
@@ -100,7 +100,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 var ret = colors;
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":67", 2.0,
-                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns" + " {0}", new object[] { ret });
+                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { ret });
                 return ret;
             }
         }
@@ -115,7 +115,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             var ret = string.Equals(Serialize(a), Serialize(b), StringComparison.Ordinal);
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestColorData) + "." + nameof(SameColors) + ":73", 2.0,
-                    nameof(ChestColorData) + "." + nameof(SameColors) + ": returns" + " {0}", new object[] { ret });
+                    nameof(ChestColorData) + "." + nameof(SameColors) + ": returns {0}", new object[] { ret });
             return ret;
         }
 
@@ -131,7 +131,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 : new Dictionary<string, PartColor>(source);
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestColorData) + "." + nameof(Clone) + ":79", 2.0,
-                    nameof(ChestColorData) + "." + nameof(Clone) + ": returns" + " {0}", new object[] { ret });
+                    nameof(ChestColorData) + "." + nameof(Clone) + ": returns {0}", new object[] { ret });
             return ret;
         }
     }

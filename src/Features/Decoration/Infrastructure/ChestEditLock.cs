@@ -74,7 +74,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":52", 2.0,
-                        nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns" + " false - inputs (zdo={0}, me={1})", new object[] { zdo, me });
+                        nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns false - inputs (zdo={0}, me={1})", new object[] { zdo, me });
                 return false;
             }
             // Age in seconds of the stored heartbeat, with a missing beat read as 0. Example: now
@@ -87,7 +87,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":56", 2.0,
-                        nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns" + " false - inputs (zdo={0}, me={1})", new object[] { zdo, me });
+                        nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns false - inputs (zdo={0}, me={1})", new object[] { zdo, me });
                 return false;
             }
 
@@ -98,7 +98,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 holder = "another player";
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":60", 2.0,
-                    nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns" + " true - inputs (zdo={0}, me={1})", new object[] { zdo, me });
+                    nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns true - inputs (zdo={0}, me={1})", new object[] { zdo, me });
             return true;
         }
 
@@ -169,7 +169,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 _lockId != 0L && _owner.ValidZdo && _owner.NView.GetZDO().GetLong(LockIdKey, 0L) == _lockId;
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestEditLock) + "." + nameof(HoldsLock) + ":100", 2.0,
-                    nameof(ChestEditLock) + "." + nameof(HoldsLock) + ": returns" + " {0}", new object[] { ret });
+                    nameof(ChestEditLock) + "." + nameof(HoldsLock) + ": returns {0}", new object[] { ret });
             return ret;
         }
 
@@ -183,7 +183,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName) + ":107", 2.0,
-                        nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": returns" + " null - when !_owner.ValidZdo: " + "_owner.ValidZdo={0}", new object[] { _owner.ValidZdo });
+                        nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": returns null - when !_owner.ValidZdo: _owner.ValidZdo={0}", new object[] { _owner.ValidZdo });
                 return null;
             }
             // Passing _lockId as the caller hides our own lock. With _lockId 0, any fresh lock is
@@ -192,7 +192,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 ? holder : null;
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName) + ":108", 2.0,
-                    nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": returns" + " {0}", new object[] { ret });
+                    nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": returns {0}", new object[] { ret });
             return ret;
         }
 
@@ -207,7 +207,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":115", 2.0,
-                        nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns" + " false - when _lockId == 0L || !_owner.ValidZdo: " + "_lockId={0}, _owner.ValidZdo={1}", new object[] { _lockId, _owner.ValidZdo });
+                        nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns false - when _lockId == 0L || !_owner.ValidZdo: _lockId={0}, _owner.ValidZdo={1}", new object[] { _lockId, _owner.ValidZdo });
                 return false;
             }
             // A fresh lock under another ID means our lock lapsed and was taken over; clearing
@@ -217,7 +217,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 _lockId = 0L;
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":120", 2.0,
-                        nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns" + " false - another player took the chest over, " + "lockId reset to {0}", new object[] { _lockId });
+                        nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns false - another player took the chest over, lockId reset to {0}", new object[] { _lockId });
                 return false;
             }
             // Otherwise the slot is ours or free, which includes a foreign lock that has gone
@@ -226,7 +226,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             WriteLock(_owner.NView.GetZDO(), _lockId, null);
             if (RuleLog.IsOn())
                 ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":125", 2.0,
-                    nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns" + " true - lock {0} renewed", new object[] { _lockId });
+                    nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns true - lock {0} renewed", new object[] { _lockId });
             return true;
         }
 
@@ -240,7 +240,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":133", 2.0,
-                        nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns" + " - when me == 0L: me={0}", new object[] { me });
+                        nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns - when me == 0L: me={0}", new object[] { me });
                 return;
             }
             try
@@ -249,7 +249,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 {
                     if (RuleLog.IsOn())
                         ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":137", 2.0,
-                            nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns" + " - when !_owner.ValidZdo: " + "_owner.ValidZdo={0}", new object[] { _owner.ValidZdo });
+                            nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns - when !_owner.ValidZdo: _owner.ValidZdo={0}", new object[] { _owner.ValidZdo });
                     return;
                 }
                 ZDO zdo = _owner.NView.GetZDO();
@@ -259,7 +259,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 {
                     if (RuleLog.IsOn())
                         ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":139", 2.0,
-                            nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns" + " - when zdo.GetLong(LockIdKey, 0L) != me: " + "LockIdKey={0}, me={1}", new object[] { LockIdKey, me });
+                            nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns - when zdo.GetLong(LockIdKey, 0L) != me: LockIdKey={0}, me={1}", new object[] { LockIdKey, me });
                     return;
                 }
                 // All three values go back to their empty defaults, which HeldByOther reads as

@@ -28,7 +28,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 if (RuleLog.IsOn())
                     ModLog.Every("Slot." + nameof(Attach) + ":skipped", 2.0,
-                        "Slot." + nameof(Attach) + ": returns" + ", not a placed chest (container={0}, candidate={1})",
+                        "Slot." + nameof(Attach) + ": returns, not a placed chest (container={0}, candidate={1})",
                         new object[] { container, candidate });
                 return;
             }
@@ -46,7 +46,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool ret = !IsVehicle(container) && !incinerator && !IsCargoCrate(container);
             if (RuleLog.IsOn())
                 ModLog.Every("Slot." + nameof(IsChest), 2.0,
-                    "Slot." + nameof(IsChest) + ": returns" + " {0} (incinerator {1}) - container=" + "{2}", new object[] { ret, incinerator, container });
+                    "Slot." + nameof(IsChest) + ": returns {0} (incinerator {1}) - container={2}", new object[] { ret, incinerator, container });
             return ret;
         }
 
@@ -57,7 +57,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool ret = cart || container.GetComponentInParent<Ship>() != null;
             if (RuleLog.IsOn())
                 ModLog.Every("Slot." + nameof(IsVehicle), 2.0,
-                    "Slot." + nameof(IsVehicle) + ": returns" + " {0} (cart {1}) - container=" + "{2}", new object[] { ret, cart, container });
+                    "Slot." + nameof(IsVehicle) + ": returns {0} (cart {1}) - container={2}", new object[] { ret, cart, container });
             return ret;
         }
 
@@ -71,7 +71,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool ret = name.IndexOf("cargocrate", StringComparison.OrdinalIgnoreCase) >= 0;
             if (RuleLog.IsOn())
                 ModLog.Every("Slot." + nameof(IsCargoCrate), 2.0,
-                    "Slot." + nameof(IsCargoCrate) + ": returns" + " {0} for '{1}'", new object[] { ret, name });
+                    "Slot." + nameof(IsCargoCrate) + ": returns {0} for '{1}'", new object[] { ret, name });
             return ret;
         }
     }
