@@ -599,7 +599,7 @@ namespace ChestDecor.Presentation.Editor
         {
             // When the guards refuse a write, the save is skipped with no toast; only the RuleLog
             // line records it.
-            if (Decor == null || !EditorGuards.CanWriteToChest()) { if (RuleLog.IsOn()) ModLog.Verbose($"ColorsPage.Save: returns - when Decor == null || !EditorGuards.CanWriteToChest(): " + string.Format("Decor={0}", Decor)); return; }
+            if (Decor == null || !EditorGuards.CanWriteToChest()) { if (RuleLog.IsOn()) ModLog.Verbose("ColorsPage.Save: returns - when Decor == null || !EditorGuards.CanWriteToChest(): " + string.Format("Decor={0}", Decor)); return; }
             if (Decor.Save(_working))
             {
                 // After a successful save the saved set is rebuilt from the working set, so

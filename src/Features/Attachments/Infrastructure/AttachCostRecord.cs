@@ -363,18 +363,18 @@ return result;
         /// </summary>
         internal static string Loc(string key)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc", 2, $"AttachCostText.Loc(key=" + key + ")");
+                        if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc", 2, "AttachCostText.Loc(key=" + key + ")");
             try
             {
                 var localised = Localization.instance.Localize(key);
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:339", 2, $"AttachCostText.Loc: returns " + localised);
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:339", 2, "AttachCostText.Loc: returns " + localised);
                 return localised;
             }
             catch (Exception ex)
             {
                 ModLog.Verbose("AttachCostText.Loc: " + ex.GetType().FullName + ": " + ex.Message + " while localising " + key + " - using the key as text");
                 var r1 = key;
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, $"AttachCostText.Loc: returns " + r1);
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, "AttachCostText.Loc: returns " + r1);
                 return r1;
             }
         }
@@ -559,7 +559,7 @@ if (attachment == null) {
         // lookup (AttachCatalog.ResolvePrefab); null for anything without an ItemDrop.
         internal static GameObject ResolveItemPrefab(string name)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab", 2, $"AttachHandOut.ResolveItemPrefab(name=" + name + ")");
+                        if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab", 2, "AttachHandOut.ResolveItemPrefab(name=" + name + ")");
 // The object database is skipped while ObjectDB.instance is null.
 var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
             if (prefab == null) prefab = AttachCatalog.ResolvePrefab(name);

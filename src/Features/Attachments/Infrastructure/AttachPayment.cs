@@ -237,7 +237,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // failure.
             if (AttachCost.ConsumeM == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, $"AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeM == null: "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, "AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeM == null: "
                 + $"ConsumeM={AttachCost.ConsumeM}");return false;
             }
 

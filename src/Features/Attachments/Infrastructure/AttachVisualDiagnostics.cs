@@ -39,7 +39,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 reason = "renderer-type-not-supported-by-collector";
 
             if (mesh == null) reasons.Add(reason);
-            ModLog.Verbose($"AttachVisualDiagnostics.DiagnoseMesh: returns "
+            ModLog.Verbose("AttachVisualDiagnostics.DiagnoseMesh: returns "
                       + $"{(mesh != null ? mesh.name : "null")} - {r.name}");return mesh;
         }
 

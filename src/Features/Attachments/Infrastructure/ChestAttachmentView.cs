@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (_attachRoot != null)
             {
                 if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.EnsureAttachRoot:77", 2.0,
-                    $"ChestAttachmentView.EnsureAttachRoot: returns - when _attachRoot != null: " +
+                    "ChestAttachmentView.EnsureAttachRoot: returns - when _attachRoot != null: " +
                     $"_attachRoot={_attachRoot}");
                 return;
             }

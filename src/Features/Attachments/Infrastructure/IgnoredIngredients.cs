@@ -135,7 +135,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 : requirements;
             if (RuleLog.IsOn())
                 ModLog.Every("IgnoredIngredients.Filter", 2.0, $"IgnoredIngredients.Filter: returns {(filtered != null ? filtered.Length : 0)} of {(requirements != null ? requirements.Length : 0)} " +
-                                                               $"requirement(s)");
+                                                               "requirement(s)");
             return filtered;
         }
 
