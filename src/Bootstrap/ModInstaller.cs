@@ -11,6 +11,7 @@ using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Camera.Infrastructure;
 using ChestDecor.Features.Colours.Infrastructure;
 using ChestDecor.Features.Decoration.Infrastructure;
+using ChestDecor.Presentation.Hub.Registration;
 using KydlCore.Common;
 using KydlCore.Core;
 
@@ -37,7 +38,7 @@ namespace ChestDecor.Bootstrap
         internal bool Install()
         {
             Current = this;
-            bool ok = ChestDecor.Presentation.Hub.Registration.HubTabs.RegisterModPage(_config);
+            bool ok = HubTabs.RegisterModPage(_config);
             bool all = true;
             foreach (var f in new IFeature[]
             {
@@ -58,7 +59,7 @@ namespace ChestDecor.Bootstrap
             }
             // && short-circuits: if the page or any feature failed, Refresh is skipped here and
             // first runs on the next setting change.
-            var onInstallReturn = ok && all && Refresh(); if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Install: returns {onInstallReturn}"); } return onInstallReturn;
+            var installed = ok && all && Refresh(); if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Install: returns {installed}"); } return installed;
         }
 
         internal bool Refresh()
@@ -77,9 +78,9 @@ namespace ChestDecor.Bootstrap
             // Features are stopped and the page removed whatever each step returns; the result is
             // true only if both succeeded.
             var r = Features.StopAll();
-            bool pages = ChestDecor.Presentation.Hub.Registration.HubTabs.UnregisterModPage();
+            bool pages = HubTabs.UnregisterModPage();
             if (Current == this) { Current = null; }
-            var onUninstallReturn = r.IsSuccess && pages; if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: returns {onUninstallReturn}"); } return onUninstallReturn;
+            var removed = r.IsSuccess && pages; if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: returns {removed}"); } return removed;
         }
     }
 }

@@ -3,6 +3,8 @@
  * and Last with -1000, so an Order-based sort puts them at opposite ends from entries left unset.
  */
 using BepInEx.Configuration;
+using ChestDecor.Core;
+using KydlCore.Common;
 
 namespace ChestDecor.Configuration;
 
@@ -22,17 +24,17 @@ internal static class ConfigOrder
 
     internal static ConfigDescription First(string description)
     {
-        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ConfigOrder.First(description=" + description + ")");
+        if (RuleLog.IsOn()) ModLog.Verbose("ConfigOrder.First(description=" + description + ")");
         var returnValue = new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = FirstOrder });
-        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose($"ConfigOrder.First: returns {returnValue}");
+        if (RuleLog.IsOn()) ModLog.Verbose($"ConfigOrder.First: returns {returnValue}");
         return returnValue;
     }
 
     internal static ConfigDescription Last(string description)
     {
-        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ConfigOrder.Last(description=" + description + ")");
+        if (RuleLog.IsOn()) ModLog.Verbose("ConfigOrder.Last(description=" + description + ")");
         var returnValue = new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = LastOrder });
-        if (ChestDecor.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose($"ConfigOrder.Last: returns {returnValue}");
+        if (RuleLog.IsOn()) ModLog.Verbose($"ConfigOrder.Last: returns {returnValue}");
         return returnValue;
     }
 }

@@ -44,7 +44,7 @@ internal static class Functions
         if (pages == null) { if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:22", RuleLog.StatusSeconds, $"Functions.FirstPage: returns -1 - inputs (pages={pages})"); return -1; }
         for (int page = 0; page < pages.Length; page++)
         {
-            if (pages[page]) { int returnValue = page; if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:23", RuleLog.StatusSeconds, $"Functions.FirstPage: returns {returnValue}"); return returnValue; }
+            if (pages[page]) { if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:23", RuleLog.StatusSeconds, $"Functions.FirstPage: returns {page}"); return page; }
         }
         if (RuleLog.IsOn()) ModLog.Every("Functions.FirstPage:24", RuleLog.StatusSeconds, $"Functions.FirstPage: returns -1 - inputs (pages={pages})");
         return -1;

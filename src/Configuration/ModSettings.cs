@@ -137,8 +137,8 @@ namespace ChestDecor.Configuration
             // The orphan dictionary is keyed by ConfigDefinition, so the lookup key is built from
             // the same section and key.
             var k = new ConfigDefinition(section, key);
-            if (rem != null && rem.Contains(k) && float.TryParse((rem[k] as string ?? "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v)) { var onOldFloatReturn = v; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {onOldFloatReturn}"); } return onOldFloatReturn; }
-            var onOldFloatReturn1 = fallback; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {onOldFloatReturn1}"); } return onOldFloatReturn1;
+            if (rem != null && rem.Contains(k) && float.TryParse((rem[k] as string ?? "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v)) { if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {v}"); } return v; }
+            if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.OldFloat: returns {fallback}"); } return fallback;
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace ChestDecor.Configuration
                 // tried.
                 if (rem.Contains(k) && bool.TryParse((rem[k] as string ?? "").Trim(), out bool b))
                 {
-                    var onOldReturn = b; if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns {onOldReturn}"); } return onOldReturn;
+                    if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns {b}"); } return b;
                 }
             }
             if (RuleLog.IsOn()) { ModLog.Verbose($"ModSettings.Old: returns true - inputs (c={c})"); }
@@ -220,7 +220,7 @@ namespace ChestDecor.Configuration
             // it runs once per Bind.
             HookChanges();
             ModLog.Verbose($"Config: bound (Enable Mod {EnableMod.Value}, hotkey {Hotkey.Value}, max attachments {MaxAttachments.Value}, colours {ColoursEnable.Value}, attachments {AttachmentsEnable.Value}, camera {FreeCameraEnabled.Value}, debug log {DebugLog.Value})");
-            var onBindReturn = EnableMod != null && Hotkey != null && FreeCameraLookSpeed != null && DebugLog != null; ModLog.Verbose($"ModSettings.Bind: returns {onBindReturn}"); return onBindReturn;
+            var bound = EnableMod != null && Hotkey != null && FreeCameraLookSpeed != null && DebugLog != null; ModLog.Verbose($"ModSettings.Bind: returns {bound}"); return bound;
         }
 
         private static void BindColours(ConfigFile c)

@@ -32,10 +32,10 @@ namespace ChestDecor.Configuration
         {
             // The entry KyNetwork.Share returns is what the caller gets; the log line runs only
             // after this call returns.
-            var onShareReturn = KyNetwork.Share(Sync, entry);
+            var shared = KyNetwork.Share(Sync, entry);
             ModLog.Verbose("ModSync.Share: [" + entry.Definition.Section + "] " + entry.Definition.Key +
                            $" is decided by the server (mod version {Plugin.ModVersion})");
-            return onShareReturn;
+            return shared;
         }
 
         /// <summary>Marks the admin-only settings of the file as decided by the server.</summary>
