@@ -89,10 +89,10 @@ namespace ChestDecor.Integrations.Harmony
             if(ZInput.IsGamepadActive())
             {
                 string pad=ModSettings.DecorPad.Glyphs();
-                string hint2="\n[<color=yellow><b>"+pad+"</b></color>] Decorate chest";
+                string padHint="\n[<color=yellow><b>"+pad+"</b></color>] Decorate chest";
                 if(RuleLog.IsOn())
-                    ModLog.Every("ContainerHoverPatch.Hint:pad",2,$"ContainerHoverPatch.Hint: returns {hint2} (gamepad)");
-                return hint2;
+                    ModLog.Every("ContainerHoverPatch.Hint:pad",2,$"ContainerHoverPatch.Hint: returns {padHint} (gamepad)");
+                return padHint;
             }
             KeyboardShortcut shortcut=ModSettings.Hotkey.Value;
             // Rebuilt when the shortcut no longer equals the one the cached text was made from;

@@ -348,10 +348,9 @@ namespace ChestDecor.Presentation.Editor
             }
             int filled = page._view.ShowRows(rows, PerPage);
             page._view.ShowCount(ChestDecorUI.SavedAtt.Count, limit);
-            int result = filled;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:127", 2d, "AttachPage.RefreshRows: returns " + result);
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:127", 2d, "AttachPage.RefreshRows: returns " + filled);
             // Returns whatever ShowRows reports as filled.
-            return result;
+            return filled;
         }
     }
 }

@@ -300,9 +300,9 @@ namespace ChestDecor.Presentation.Editor
             var hover = player.GetHoverObject();
             // GetComponentInParent also finds the container when the crosshair is on a child
             // object of the chest.
-            var resultc = hover != null ? hover.GetComponentInParent<Container>() : null;
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer:143", 2.0, "DecorOpener.GetLookedAtContainer: returns " + resultc);
-            return resultc;
+            var container = hover != null ? hover.GetComponentInParent<Container>() : null;
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer:143", 2.0, "DecorOpener.GetLookedAtContainer: returns " + container);
+            return container;
         }
 
         /// <summary>
@@ -331,11 +331,11 @@ namespace ChestDecor.Presentation.Editor
             // A container that answers false gives false, because the caller's container is never
             // null; a true or unknown answer defers to the PrivateArea ward check at the chest's
             // position.
-            var result2 = asContainer == false
+            var allowed = asContainer == false
                               ? noChest // the container refused: no access
                               : PrivateArea.CheckAccess(container.transform.position, 0f, false, false);
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:result", 2.0, "DecorOpener.CanCustomize: returns " + result2 + " (container access " + (asContainer == null ? "unknown" : asContainer.ToString()) + ")");
-            return result2;
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:result", 2.0, "DecorOpener.CanCustomize: returns " + allowed + " (container access " + (asContainer == null ? "unknown" : asContainer.ToString()) + ")");
+            return allowed;
         }
 
         /// <summary>The container's own answer, or null when that can't be asked.</summary>

@@ -180,9 +180,9 @@ namespace ChestDecor.Presentation.Editor
                 return "Chest";
             }
             // When the game has no Localization instance yet, the raw name is shown as it is.
-            var resultc = Localization.instance != null ? Localization.instance.Localize(raw) : raw;
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:262", 2.0, "EditorGuards.ChestName: returns " + resultc);
-            return resultc;
+            var name = Localization.instance != null ? Localization.instance.Localize(raw) : raw;
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:262", 2.0, "EditorGuards.ChestName: returns " + name);
+            return name;
         }
     }
 }

@@ -25,9 +25,9 @@ namespace ChestDecor.Presentation.Editor
             var screen = Input.mousePosition;
             // Input.mousePosition counts y from the bottom and the panel from the top, so y is
             // flipped first. Example: screen height 1080 and mouse y 100 give 980.
-            var resultc = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", 2.0, "EditorPointer.PanelPoint: returns " + resultc);
-            return resultc;
+            var point = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", 2.0, "EditorPointer.PanelPoint: returns " + point);
+            return point;
         }
 
         /// <summary>Whether the cursor is over the open window.</summary>
@@ -47,9 +47,9 @@ namespace ChestDecor.Presentation.Editor
             var pointer = PanelPoint(ChestDecorUI.WindowView.Window.panel);
             // worldBound is the window's rectangle in panel space, the same space as the converted
             // pointer.
-            var resultc = ChestDecorUI.WindowView.Window.worldBound.Contains(pointer);
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", 2.0, "EditorPointer.PointerOverWindow: returns " + resultc);
-            return resultc;
+            var over = ChestDecorUI.WindowView.Window.worldBound.Contains(pointer);
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", 2.0, "EditorPointer.PointerOverWindow: returns " + over);
+            return over;
         }
 
         /// <summary>The element with the keyboard, while the window is open.</summary>
@@ -58,11 +58,11 @@ namespace ChestDecor.Presentation.Editor
             if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused", 2.0, "EditorPointer.Focused: window open=" + (ChestDecorUI.WindowView != null));
             var panel = ChestDecorUI.WindowView != null ? ChestDecorUI.WindowView.Window.panel : null;
             // The cast yields null when the focused item is not a VisualElement.
-            var resultc = panel != null && panel.focusController != null
+            var focused = panel != null && panel.focusController != null
                           ? panel.focusController.focusedElement as VisualElement
                           : null;
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", 2.0, "EditorPointer.Focused: returns " + resultc);
-            return resultc;
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", 2.0, "EditorPointer.Focused: returns " + focused);
+            return focused;
         }
 
         /// <summary>Takes the keyboard from the focused element - for a click outside the window.</summary>
@@ -77,10 +77,10 @@ namespace ChestDecor.Presentation.Editor
             }
             // The result comes from ChestDecorUI.IsTyping after the blur, not from whether
             // anything was focused, so it is also true when nothing had the keyboard.
-            var resultc = !ChestDecorUI.IsTyping;
-            if (RuleLog.IsOn()) ModLog.Verbose("EditorPointer.ReleaseTextFocus: returns " + resultc + " - a text box had the "
+            var released = !ChestDecorUI.IsTyping;
+            if (RuleLog.IsOn()) ModLog.Verbose("EditorPointer.ReleaseTextFocus: returns " + released + " - a text box had the "
                              + $"keyboard={focused != null}");
-            return resultc;
+            return released;
         }
     }
 }

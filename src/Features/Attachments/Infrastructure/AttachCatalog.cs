@@ -54,9 +54,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (string.IsNullOrEmpty(prefab)) { if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:94", 2.0, $"AttachCatalog.Find: returns null - inputs (prefab={prefab})"); return null; }
             EnsureBuilt();
             // The dictionary ignores case, so "Amber" and "amber" give the same entry.
-            var _Result_AttachCatalog_Find_line96 = _byName.TryGetValue(prefab, out var entry) ? entry : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:96", 2.0, $"AttachCatalog.Find: returns {_Result_AttachCatalog_Find_line96}");
-            return _Result_AttachCatalog_Find_line96;
+            var found = _byName.TryGetValue(prefab, out var entry) ? entry : null;
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:96", 2.0, $"AttachCatalog.Find: returns {found}");
+            return found;
         }
 
         /// <summary>
@@ -69,9 +69,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Never rebuilds, so this returns null until a build has run with the current scene,
             // even when the ObjectDB is ready.
             if (string.IsNullOrEmpty(prefab) || !IsBuilt) { if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns null - inputs (prefab={prefab})"); return null; }
-            var _Result_AttachCatalog_FindIfBuilt_line118 = _byName.TryGetValue(prefab, out var entry) ? entry : null;
-            if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns {_Result_AttachCatalog_FindIfBuilt_line118}");
-            return _Result_AttachCatalog_FindIfBuilt_line118;
+            var found = _byName.TryGetValue(prefab, out var entry) ? entry : null;
+            if (RuleLog.IsOn()) ModLog.Verbose($"AttachCatalog.FindIfBuilt: returns {found}");
+            return found;
         }
 
         // Case-insensitive substring test.
@@ -80,9 +80,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains", 2.0, $"AttachCatalog.Contains(text={text}, part={part})");
             // Null or empty text gives false; an empty part matches any non-empty text, since
             // IndexOf of an empty string returns 0.
-            var _Result_AttachCatalog_Contains_line176 = !string.IsNullOrEmpty(text) && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains:176", 2.0, $"AttachCatalog.Contains: returns {_Result_AttachCatalog_Contains_line176}");
-            return _Result_AttachCatalog_Contains_line176;
+            var contains = !string.IsNullOrEmpty(text) && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains:176", 2.0, $"AttachCatalog.Contains: returns {contains}");
+            return contains;
         }
 
         internal static void Invalidate()

@@ -315,15 +315,15 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             switch (entry.Cost)
             {
                 case CostKind.Coins:
-                    int returnValue = entry.CoinPrice;
+                    int price = entry.CoinPrice;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:118", 2.0, "AttachCost.LooseAmount: returns " + returnValue);
-                    return returnValue;
+                        ModLog.Every("AttachCost.LooseAmount:118", 2.0, "AttachCost.LooseAmount: returns " + price);
+                    return price;
                 case CostKind.Material:
-                    int returnValue0 = entry.CostAmount;
+                    int amount = entry.CostAmount;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:119", 2.0, "AttachCost.LooseAmount: returns " + returnValue0);
-                    return returnValue0;
+                        ModLog.Every("AttachCost.LooseAmount:119", 2.0, "AttachCost.LooseAmount: returns " + amount);
+                    return amount;
                 default:
                     if (RuleLog.IsOn())
                         ModLog.Every("AttachCost.LooseAmount:120", 2.0, "AttachCost.LooseAmount: returns 1 - inputs (entry=" + entry + ")");

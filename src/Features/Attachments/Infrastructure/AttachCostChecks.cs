@@ -137,10 +137,10 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 }
             }
             // Also reached directly when the reflected method was not found.
-            bool returnValue0 = HaveByHand(player, recipe.m_resources, skipIgnored);
+            bool enough = HaveByHand(player, recipe.m_resources, skipIgnored);
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.HaveRecipeItems:243", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue0);
-            return returnValue0;
+                ModLog.Every("AttachCostChecks.HaveRecipeItems:243", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + enough);
+            return enough;
         }
 
         /// <summary>

@@ -36,9 +36,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var result = new List<PaidMaterial>();
             if (entry == null)
             {
-                List<PaidMaterial> r0 = result;
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:166", 2, $"AttachCostRecord.CostOf: returns {r0}");
-                return r0;
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:166", 2, $"AttachCostRecord.CostOf: returns {result}");
+                return result;
             }
             switch (entry.Cost)
             {
@@ -147,9 +146,9 @@ return;
             // cost.
             if (attachment == null || !attachment.Paid)
             {
-                List<PaidMaterial> r0 = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:232", 2, $"AttachCostRecord.OwedMaterials: returns {r0}");
-                return r0;
+                List<PaidMaterial> none = new List<PaidMaterial>();
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:232", 2, $"AttachCostRecord.OwedMaterials: returns {none}");
+                return none;
             }
 
             if (attachment.Cost != null)
@@ -169,9 +168,9 @@ return;
                 // The warning is the only trace of the lost refund; the caller receives an empty
                 // list and so hands out nothing.
                 ModLog.Warn("Could not refund attachment '" + attachment.Prefab + "': its cost was not stored (older save) and it is no longer in the catalog.");
-                List<PaidMaterial> r2 = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:240", 2, $"AttachCostRecord.OwedMaterials: returns {r2}");
-                return r2;
+                List<PaidMaterial> none = new List<PaidMaterial>();
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:240", 2, $"AttachCostRecord.OwedMaterials: returns {none}");
+                return none;
             }
 
             List<PaidMaterial> entryCost = CostOf(entry);
@@ -373,9 +372,8 @@ return result;
             catch (Exception ex)
             {
                 ModLog.Verbose("AttachCostText.Loc: " + ex.GetType().FullName + ": " + ex.Message + " while localising " + key + " - using the key as text");
-                var r1 = key;
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, "AttachCostText.Loc: returns " + r1);
-                return r1;
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, "AttachCostText.Loc: returns " + key);
+                return key;
             }
         }
     }
@@ -431,10 +429,10 @@ return result;
 if (entry == null) {
                 if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:129", 2, $"AttachFilters.IsTestEntry: returns false - inputs (entry={entry})");
 return false; }
-            var r1 = AttachCatalog.Contains(entry.Prefab, "test")
+            var isTest = AttachCatalog.Contains(entry.Prefab, "test")
                 || AttachCatalog.Contains(entry.DisplayName, "test");
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", 2, $"AttachFilters.IsTestEntry: returns {r1}");
-            return r1;
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", 2, $"AttachFilters.IsTestEntry: returns {isTest}");
+            return isTest;
         }
 
         // Entries on the hidden list, matched on the normalised prefab name and shown
@@ -450,10 +448,10 @@ return false; }
             var prefab = AttachText.Normalize(entry.Prefab);
             var shown = AttachText.Normalize(entry.DisplayName);
             // Any stops at the first token that appears in either name.
-            var r2 = System.Linq.Enumerable.Any(HiddenTokens(),
+            var hidden = System.Linq.Enumerable.Any(HiddenTokens(),
                 token => prefab.Contains(token) || shown.Contains(token));
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:returns", 2, $"AttachFilters.IsHiddenEntry: returns {r2} - inputs (entry={entry})");
-return r2;
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:returns", 2, $"AttachFilters.IsHiddenEntry: returns {hidden} - inputs (entry={entry})");
+return hidden;
         }
 
         // The hidden names normalised once and cached, empty ones dropped.
@@ -483,14 +481,14 @@ return AttachCatalog.HiddenTokenCache;
         {
                         if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund", 2, $"AttachHandOut.Refund(player={player}, position={position}, attachment={attachment})");
 if (attachment == null) {
-                var r0 = new System.Collections.Generic.List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", 2, $"AttachHandOut.Refund: returns {r0}");
-                return r0; }
+                var none = new System.Collections.Generic.List<PaidMaterial>();
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", 2, $"AttachHandOut.Refund: returns {none}");
+                return none; }
             // The owed list comes from OwedMaterials, and the prefab name serves only as the label
             // in warnings.
-            var r1 = Give(attachment.Prefab, AttachCostRecord.OwedMaterials(attachment), player, position);
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:255", 2, $"AttachHandOut.Refund: returns {r1}");
-            return r1;
+            var owed = Give(attachment.Prefab, AttachCostRecord.OwedMaterials(attachment), player, position);
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:255", 2, $"AttachHandOut.Refund: returns {owed}");
+            return owed;
         }
 
         // Hand materials out, retrying once what was not handed out; returns what is
@@ -503,9 +501,8 @@ if (attachment == null) {
             // Only what failed in the first pass is tried again, once. Anything failing twice is
             // returned for the caller to report or keep.
             if (unstacked.Count > 0) unstacked = HandOut(label, unstacked, player, position);
-            var r2 = unstacked;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give:270", 2, $"AttachHandOut.Give: returns {r2}");
-            return r2;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give:270", 2, $"AttachHandOut.Give: returns {unstacked}");
+            return unstacked;
         }
 
         // Spawn each material as drops; a material that no longer exists is reported and
@@ -515,9 +512,8 @@ if (attachment == null) {
             var unfitted = new System.Collections.Generic.List<PaidMaterial>();
             if (materials == null)
             {
-                System.Collections.Generic.List<PaidMaterial> r0 = unfitted;
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", 2, $"AttachHandOut.HandOut: returns {r0}");
-                return r0;
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", 2, $"AttachHandOut.HandOut: returns {unfitted}");
+                return unfitted;
             }
 
             foreach (var material in materials)
@@ -550,9 +546,8 @@ if (attachment == null) {
                 if (handedOut < material.Amount) unfitted.Add(new PaidMaterial(material.Prefab, material.Amount - handedOut));
             }
 
-            System.Collections.Generic.List<PaidMaterial> r1 = unfitted;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:303", 2, $"AttachHandOut.HandOut: returns {r1}");
-            return r1;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:303", 2, $"AttachHandOut.HandOut: returns {unfitted}");
+            return unfitted;
         }
 
         // An item prefab by name: the object database first, then the catalogue's
@@ -565,9 +560,9 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
             if (prefab == null) prefab = AttachCatalog.ResolvePrefab(name);
             // Anything without an ItemDrop component resolves to null, so HandOut treats it as no
             // longer existing. This includes an Item-kind cost whose own prefab is not an item.
-            var r1 = prefab != null && prefab.GetComponent<ItemDrop>() != null ? prefab : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab:312", 2, $"AttachHandOut.ResolveItemPrefab: returns {r1}");
-            return r1;
+            var item = prefab != null && prefab.GetComponent<ItemDrop>() != null ? prefab : null;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab:312", 2, $"AttachHandOut.ResolveItemPrefab: returns {item}");
+            return item;
         }
 
         // The largest stack the item is allowed, so the handed-back materials are spawned
@@ -579,9 +574,9 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
             bool hasData = itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null;
             // Clamped to at least 1, because a stack size of 0 would never reduce remaining in
             // SpawnDrop's loop.
-            int r2 = hasData ? Mathf.Max(1, itemDrop.m_itemData.m_shared.m_maxStackSize) : 1;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.MaxStack", 2, $"AttachHandOut.MaxStack: returns {r2} for {prefab.name} (item data {hasData})");
-            return r2;
+            int maxStack = hasData ? Mathf.Max(1, itemDrop.m_itemData.m_shared.m_maxStackSize) : 1;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.MaxStack", 2, $"AttachHandOut.MaxStack: returns {maxStack} for {prefab.name} (item data {hasData})");
+            return maxStack;
         }
 
         private static Vector3 DropPosition(Player player, Vector3 center)
@@ -589,11 +584,11 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
             // With a player, every stack lands at the same point 0.8 ahead of and 1.2 above them.
             // Without one, each stack gets its own random offset within 0.25 of a point one unit
             // above center.
-            Vector3 r2 = player != null
+            Vector3 position = player != null
                 ? player.transform.position + player.transform.forward * 0.8f + Vector3.up * 1.2f
                 : center + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.25f;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.DropPosition", 2, $"AttachHandOut.DropPosition: returns {r2} (player {player != null})");
-            return r2;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.DropPosition", 2, $"AttachHandOut.DropPosition: returns {position} (player {player != null})");
+            return position;
         }
 
         // Spawn `amount` of the item as drops no larger than its max stack, returning how
@@ -635,9 +630,8 @@ var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) :
                 ModLog.Warn($"Refunding '{label}': handing out '{prefab.name}' failed after {spawned} of {amount} "
                     + $"({ex.GetType().FullName}: {ex.Message}) in AttachHandOut.SpawnDrop - the rest stays owed.");
             }
-            int r2 = spawned;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:354", 2, $"AttachHandOut.SpawnDrop: returns {r2}");
-            return r2;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:354", 2, $"AttachHandOut.SpawnDrop: returns {spawned}");
+            return spawned;
         }
     }
 }

@@ -17,7 +17,7 @@ using UnityEngine;
 namespace ChestDecor.Features.Attachments.Infrastructure;
 
 /// <summary>
-/// Adds to the attach catalog: the configured extra decor prefabs (#CD-30) and the KY-Items models (#CD-34).
+/// Adds to the attach catalog: the configured extra decor prefabs and the KY-Items models.
 /// </summary>
 internal static class CatalogExtras
 {
@@ -188,7 +188,7 @@ internal static class CatalogExtras
                                                              $"buildable {buildable})");
     }
 
-    /// <summary>The KY-Items entry for a KY-Items piece model (#CD-35): listed as its build table says or, outside
+    /// <summary>The KY-Items entry for a KY-Items piece model: listed as its build table says or, outside
     /// one, when it has ingredients, and shown in the menu.</summary>
     private static AttachEntry KyPieceEntry(GameObject go, Dictionary<string, AttachPieceInfo> pieces)
     {

@@ -107,8 +107,8 @@ internal static class CatalogRules
         if (RuleLog.IsOn()) ModLog.Every("CatalogRules.TraderRules", 2.0, $"CatalogRules.TraderRules: {name} costs {price} coins, sellers {sold?.Count ?? 0}");
     }
 
-    /// <summary>The food term of an item or a build table piece: cast items, uncooked base foods and food words
-    /// (#CD-37). A trophy or a cast item is never food; the data sets may be absent.</summary>
+    /// <summary>The food term of an item or a build table piece: cast items, uncooked base foods and food words.
+    /// A trophy or a cast item is never food; the data sets may be absent.</summary>
     internal static void FoodRules(string name, ItemDrop.ItemData.SharedData shared, CatalogEntries.ItemLookups lookups, CatalogEntries.RuleHits found)
     {
         // The cast list is applied before the food check on purpose. Its category and source stay
@@ -133,7 +133,7 @@ internal static class CatalogRules
 
     /// <summary>
     /// Applies the cast item list: a listed item or build table piece gains the list's category and records why, and
-    /// is then never food (#CD-37). The list may be absent.
+    /// is then never food. The list may be absent.
     /// </summary>
     private static bool ApplyCast(string name, CatalogEntries.ItemLookups lookups, CatalogEntries.RuleHits found)
     {
@@ -166,21 +166,20 @@ internal static class CatalogRules
     }
 
     /// <summary>
-    /// Whether an item or a build table piece makes the catalog: some rule matched and a physical model is found
-    /// (#CD-35); otherwise the rule hits and sources are discarded and the exclusion is noted.
+    /// Whether an item or a build table piece makes the catalog: some rule matched and a physical model is found;
+    /// otherwise the rule hits and sources are discarded and the exclusion is noted.
     /// </summary>
     internal static bool Qualify(GameObject go, CatalogEntries.RuleHits found)
     {
         // With no rule bits set, this returns false at once, and no model lookup is made.
-        if (found.Rules == AttachCategory.None) { var result1 = found.Rules != AttachCategory.None; if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.Qualify:noRule", 2.0, $"CatalogEntries.ItemLookups.Qualify: returns {result1}, no rule matched (go={go})"); return result1; }
+        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.Qualify:noRule", 2.0, $"CatalogEntries.ItemLookups.Qualify: returns false, no rule matched (go={go})"); return false; }
 
         var visual = AttachVisuals.GetModel(go).Valid;
         // Clearing the rules and sources means a caller that reads found afterwards sees a
         // rejected object as matching nothing. The reason goes to the exclusion report.
         if (!visual) { AttachCatalog.Excluded.Add($"{go.name}: no physical model to show ({found.Rules})"); found.Rules = AttachCategory.None; found.Sources.Clear(); }
-        var result = visual;
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.Qualify:returns", 2.0, $"CatalogEntries.ItemLookups.Qualify: returns {result} (go={go})");
-        return result;
+        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.Qualify:returns", 2.0, $"CatalogEntries.ItemLookups.Qualify: returns {visual} (go={go})");
+        return visual;
     }
 
     /// <summary>The weapon or gear category of an item by its equipment type: a weapon is a weapon, an armor type is gear.</summary>

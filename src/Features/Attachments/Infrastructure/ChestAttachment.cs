@@ -175,12 +175,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<PaidMaterial> list = new List<PaidMaterial>();
             if (string.IsNullOrEmpty(text))
             {
-                List<PaidMaterial> emptyList = list;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.ParseCost:116", 2.0, "ChestAttachment.ParseCost: returns " + emptyList);
+                    ModLog.Every("ChestAttachment.ParseCost:116", 2.0, "ChestAttachment.ParseCost: returns " + list);
                 }
-                return emptyList;
+                return list;
             }
             foreach (string pair in text.Split(','))
             {
@@ -196,12 +195,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     CultureInfo.InvariantCulture, out amount) && amount > 0)
                     list.Add(new PaidMaterial(name, Mathf.Min(amount, MaxPaidAmount)));
             }
-            List<PaidMaterial> resultList = list;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.ParseCost:133", 2.0, "ChestAttachment.ParseCost: returns " + resultList);
+                ModLog.Every("ChestAttachment.ParseCost:133", 2.0, "ChestAttachment.ParseCost: returns " + list);
             }
-            return resultList;
+            return list;
         }
 
         // Carries the recorded payment (paid flag and a copy of the cost) over from another attachment.
@@ -236,12 +234,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // the two objects from sharing one list.
             ChestAttachment chestAttachment = (ChestAttachment)MemberwiseClone();
             if (Cost != null) chestAttachment.Cost = new List<PaidMaterial>(Cost);
-            ChestAttachment clReturn = chestAttachment;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Clone:49", 2.0, "ChestAttachment.Clone: returns " + clReturn);
+                ModLog.Every("ChestAttachment.Clone:49", 2.0, "ChestAttachment.Clone: returns " + chestAttachment);
             }
-            return clReturn;
+            return chestAttachment;
         }
         internal static List<ChestAttachment> CloneList(IList<ChestAttachment> source)
         {
@@ -252,22 +249,20 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<ChestAttachment> result = new List<ChestAttachment>();
             if (source == null)
             {
-                List<ChestAttachment> emptyResult = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.CloneList:65", 2.0, "ChestAttachment.CloneList: returns " + emptyResult);
+                    ModLog.Every("ChestAttachment.CloneList:65", 2.0, "ChestAttachment.CloneList: returns " + result);
                 }
-                return emptyResult;
+                return result;
             }
             // Each clone gets its own cost list, so the result can be changed without touching
             // source.
             foreach (ChestAttachment a in source) result.Add(a.Clone());
-            List<ChestAttachment> clReturn = result;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.CloneList:67", 2.0, "ChestAttachment.CloneList: returns " + clReturn);
+                ModLog.Every("ChestAttachment.CloneList:67", 2.0, "ChestAttachment.CloneList: returns " + result);
             }
-            return clReturn;
+            return result;
         }
 
         private static void Append(StringBuilder sb, float value)
@@ -294,12 +289,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             List<ChestAttachment> result = new List<ChestAttachment>();
             if (string.IsNullOrEmpty(data))
             {
-                List<ChestAttachment> emptyResult = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.Parse:145", 2.0, "ChestAttachment.Parse: returns " + emptyResult);
+                    ModLog.Every("ChestAttachment.Parse:145", 2.0, "ChestAttachment.Parse: returns " + result);
                 }
-                return emptyResult;
+                return result;
             }
             foreach (string entry in data.Split(';'))
             {
@@ -314,12 +308,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ChestAttachment a = ParseEntry(entry);
                 if (a != null) result.Add(a);
             }
-            List<ChestAttachment> clReturn = result;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Parse:172", 2.0, "ChestAttachment.Parse: returns " + clReturn);
+                ModLog.Every("ChestAttachment.Parse:172", 2.0, "ChestAttachment.Parse: returns " + result);
             }
-            return clReturn;
+            return result;
         }
 
         private static ChestAttachment ParseEntry(string entry)

@@ -344,10 +344,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             ModLog.Verbose("ChestAttachmentView: default spot for '" + prefab + "' at " + a.Position.ToString("F3") +
                 ", size " + mscale.ToString("0.00") +
                 (a.Position == proposed ? "" : " (lowered from " + proposed.ToString("F3") + " by the placement limit)"));
-            var result = a;
             if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.CreateDefault:217", 2.0,
-                $"ChestAttachmentView.CreateDefault: returns {result}");
-            return result;
+                $"ChestAttachmentView.CreateDefault: returns {a}");
+            return a;
         }
     }
 }

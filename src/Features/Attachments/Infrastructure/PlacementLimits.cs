@@ -86,10 +86,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Every("PlacementLimits.ClampToRange", 2.0, $"PlacementLimits.ClampToRange(p={p}, chest={chest})");
             for (var axis = 0; axis < Axes; axis++)
                 p[axis] = Mathf.Clamp(p[axis], Low(chest, axis), High(chest, axis));
-            var outcome = p;
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.ClampToRange:54", 2.0, $"PlacementLimits.ClampToRange: returns {outcome}");
-            return outcome;
+                ModLog.Every("PlacementLimits.ClampToRange:54", 2.0, $"PlacementLimits.ClampToRange: returns {p}");
+            return p;
         }
 
         /// <summary>
@@ -121,10 +120,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             p = ClampToRange(p, chest);
             if (!TooDeep(p, chest))
             {
-                var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:70", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
-                return outcome;
+                    ModLog.Every("PlacementLimits.Clamp:70", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                return p;
             }
             // changedAxis must be 0, 1 or 2; the Bounds and Vector3 indexers throw for anything
             // else.
@@ -144,10 +142,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // 0.3 is 0.2 from low and 0.6 from high, so it snaps to 0.1; a tie goes to high.
                 // Once on the edge, TooDeep is false for that axis.
                 p[fix] = next;
-                var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:83", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
-                return outcome;
+                    ModLog.Every("PlacementLimits.Clamp:83", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                return p;
             }
         }
 
@@ -159,10 +156,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             p = ClampToRange(p, chest);
             if (!TooDeep(p, chest))
             {
-                var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:92", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
-                return outcome;
+                    ModLog.Every("PlacementLimits.Clamp:92", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                return p;
             }
             // TooDeep was true, so every inner box here is non-empty. The loop finds the nearest
             // of the six inner planes, and strict comparisons let ties keep the earlier axis and
@@ -192,10 +188,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             p[axis] = snap;
             {
-                var outcome = p;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:112", 2.0, $"PlacementLimits.Clamp: returns {outcome}");
-                return outcome;
+                    ModLog.Every("PlacementLimits.Clamp:112", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                return p;
             }
         }
     }

@@ -38,9 +38,8 @@ internal static class RefundRecipient
         if (killer != null)
         {
             cause = "destroyed by " + killer.GetPlayerName();
-            Player returnValue = killer;
-            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns {returnValue}");
-            return returnValue;
+            if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromHit: returns {killer}");
+            return killer;
         }
 
         cause = attacker != null
@@ -71,9 +70,8 @@ internal static class RefundRecipient
         if (removedBy == null) removedBy = FindByCharacterOwner(sender);
         if (removedBy == null) removedBy = FindByPeer(sender);
         if (removedBy != null) cause = "removed by " + removedBy.GetPlayerName();
-        Player returnValue = removedBy;
-        if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromRpcSender: returns {returnValue}");
-        return returnValue;
+        if (RuleLog.IsOn()) ModLog.Verbose($"RefundRecipient.FromRpcSender: returns {removedBy}");
+        return removedBy;
     }
 
     /// <summary>

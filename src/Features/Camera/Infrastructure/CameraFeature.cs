@@ -30,10 +30,10 @@ namespace ChestDecor.Features.Camera.Infrastructure
         public bool IsEnabled()
         {
             // Both the master switch and the free-camera setting must be on.
-            var default1 = ModSettings.On && ModSettings.FreeCameraEnabled.Value;
+            var enabled = ModSettings.On && ModSettings.FreeCameraEnabled.Value;
 
-            if (RuleLog.IsOn()) ModLog.Every("CameraFeature.IsEnabled:17", 2, $"CameraFeature.IsEnabled: returns {default1}");
-            return default1;
+            if (RuleLog.IsOn()) ModLog.Every("CameraFeature.IsEnabled:17", 2, $"CameraFeature.IsEnabled: returns {enabled}");
+            return enabled;
         }
 
         /// <summary>Start the feature. Returns whether it is now running - the start/stop contract

@@ -167,13 +167,12 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // After 32 halvings the bracket is far below a millimetre, and returning the outer end
             // puts the camera at or just beyond the gap. With gap 0 or less, no midpoint is ever
             // closer than gap, so the result shrinks towards 0.
-            float r = outside;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.ReachFor:78", 2.0, string.Format("CameraOrbit.ReachFor: returns {0}", r));
+                ModLog.Every("CameraOrbit.ReachFor:78", 2.0, string.Format("CameraOrbit.ReachFor: returns {0}", outside));
             }
 
-            return r;
+            return outside;
         }
     }
 }

@@ -189,13 +189,12 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 _blockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
             }
 
-            int r = _blockMask;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Mask:336", 2.0, string.Format("Spot.Mask: returns {0}", r));
+                ModLog.Every("Spot.Mask:336", 2.0, string.Format("Spot.Mask: returns {0}", _blockMask));
             }
 
-            return r;
+            return _blockMask;
         }
 
         private static string Describe(Collider c)

@@ -196,10 +196,10 @@ namespace ChestDecor.Features.Colours.Domain
                 var dy = _maxY - _minY;
                 var dz = _maxZ - _minZ;
                 // The Euclidean length of the box's extent. A box holding a single point gives 0.
-                var default1 = (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                var diagonal = (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-                if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Box.Diagonal", 2, $"MeshIslands.Box.Diagonal: returns {default1}");
-                return default1;
+                if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Box.Diagonal", 2, $"MeshIslands.Box.Diagonal: returns {diagonal}");
+                return diagonal;
             }
         }
     }

@@ -369,10 +369,10 @@ namespace ChestDecor.Features.Colours.Domain
         private static float Dist2(float dx, float dy)
         {
             // Squared distance. Callers compare it or take its square root themselves.
-            var default1 = dx * dx + dy * dy;
+            var squared = dx * dx + dy * dy;
 
-            if (RuleLog.IsOn()) RuleLog.Every("TwoMeansSplit.Dist2", 2, $"TwoMeansSplit.Dist2: returns {default1}");
-            return default1;
+            if (RuleLog.IsOn()) RuleLog.Every("TwoMeansSplit.Dist2", 2, $"TwoMeansSplit.Dist2: returns {squared}");
+            return squared;
         }
     }
 }

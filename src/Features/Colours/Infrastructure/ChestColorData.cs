@@ -64,11 +64,10 @@ namespace ChestDecor.Features.Colours.Infrastructure
             var colors = new Dictionary<string, PartColor>();
             if (string.IsNullOrEmpty(data))
             {
-                var ret = colors;
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":45", 2.0,
-                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { ret });
-                return ret;
+                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { colors });
+                return colors;
             }
             // Each entry is read on its own, and a malformed entry is skipped rather than failing
             // the whole parse.
@@ -97,11 +96,10 @@ namespace ChestDecor.Features.Colours.Infrastructure
                     colors[key] = new PartColor(parsed, mode);
             }
             {
-                var ret = colors;
                 if (RuleLog.IsOn())
                     ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":67", 2.0,
-                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { ret });
-                return ret;
+                        nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { colors });
+                return colors;
             }
         }
 

@@ -379,10 +379,10 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // that uses baseMul.
             if (!has)
             {
-                Color default1 = new Color(src.r * baseMul.r, src.g * baseMul.g, src.b * baseMul.b);
+                Color multiplied = new Color(src.r * baseMul.r, src.g * baseMul.g, src.b * baseMul.b);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {default1}");
-                return default1;
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {multiplied}");
+                return multiplied;
             }
 
             // Full: the picked colour, shaded by the zone's brightness curve and gain. Otherwise the
@@ -398,22 +398,22 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 return rgb2;
             }
 
-            Color default2 = new Color(src.r * rgb.r, src.g * rgb.g, src.b * rgb.b);
+            Color tinted = new Color(src.r * rgb.r, src.g * rgb.g, src.b * rgb.b);
 
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {default2}");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {tinted}");
             // Multiplicative tint: a source of (0.8,0.8,0.8) tinted by (1,0,0) becomes (0.8,0,0).
             // Dark source texels stay dark.
-            return default2;
+            return tinted;
         }
 
         private static byte ToByte(float v)
         {
             // Clamps to 0..1, then rounds half up. For example, 0.5 gives 127.5+0.5=128, and 1.2
             // gives 255.
-            var default1 = (byte)(Mathf.Clamp01(v) * ByteMax + 0.5f);
+            var rounded = (byte)(Mathf.Clamp01(v) * ByteMax + 0.5f);
 
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ToByte:524", 2, $"ZoneMap.ToByte: returns {default1}");
-            return default1;
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ToByte:524", 2, $"ZoneMap.ToByte: returns {rounded}");
+            return rounded;
         }
 
         /// <summary>Optional texture dumps - the source texture plus the zone mask.</summary>
@@ -512,10 +512,10 @@ namespace ChestDecor.Features.Colours.Infrastructure
             internal Color Average()
             {
                 // Weighted mean per channel, scaled to 0..1.
-                var default1 = new Color((float)(_r / Weight / ByteMax), (float)(_g / Weight / ByteMax), (float)(_b / Weight / ByteMax));
+                var average = new Color((float)(_r / Weight / ByteMax), (float)(_g / Weight / ByteMax), (float)(_b / Weight / ByteMax));
 
-                ModLog.Verbose($"ZoneMap.ZoneStats.Average: returns {default1} - weight {Weight:F1}");
-                return default1;
+                ModLog.Verbose($"ZoneMap.ZoneStats.Average: returns {average} - weight {Weight:F1}");
+                return average;
             }
 
             // How much of the picked colour a texel at each brightness keeps. Each level's factor is its
