@@ -429,11 +429,11 @@ namespace ChestDecor
             Loose.Clear();
         }
 
-        internal static readonly MethodInfo HaveRecipeItemsM = Find(typeof(Player), "HaveRequirementItems", typeof(Recipe));
-        internal static readonly MethodInfo HavePieceM = Find(typeof(Player), "HaveRequirements", typeof(Piece));
-        internal static readonly MethodInfo ConsumeM = Find(typeof(Player), "ConsumeResources", typeof(Piece.Requirement[]));
-        internal static readonly MethodInfo NoCostM = Find(typeof(Player), "NoCostCheat", null);
-        internal static readonly MethodInfo RecipeKnownM = Find(typeof(Player), "IsRecipeKnown", typeof(string));
+        internal static readonly MethodInfo HaveRecipeItemsMethod = Find(typeof(Player), "HaveRequirementItems", typeof(Recipe));
+        internal static readonly MethodInfo HavePieceMethod = Find(typeof(Player), "HaveRequirements", typeof(Piece));
+        internal static readonly MethodInfo ConsumeMethod = Find(typeof(Player), "ConsumeResources", typeof(Piece.Requirement[]));
+        internal static readonly MethodInfo NoCostMethod = Find(typeof(Player), "NoCostCheat", null);
+        internal static readonly MethodInfo RecipeKnownMethod = Find(typeof(Player), "IsRecipeKnown", typeof(string));
 
         public static bool Evaluate(Player player, AttachEntry entry, out string reason)
         {
@@ -567,7 +567,7 @@ namespace ChestDecor
         // the game's own known-recipe check
         internal static bool IsRecipeKnown(Player player, string sharedName)
         {
-            if (RecipeKnownM == null)
+            if (RecipeKnownMethod == null)
             {
                 WarnOnce("Player.IsRecipeKnown was not found, so 'Require Known Recipe' "
                     + "treats every recipe as unknown.");
@@ -575,7 +575,7 @@ namespace ChestDecor
                 // while 'Require Known' is on.
                 return false;
             }
-            try { return (bool)RecipeKnownM.Invoke(player, new object[] { sharedName }); }
+            try { return (bool)RecipeKnownMethod.Invoke(player, new object[] { sharedName }); }
             catch (Exception ex)
             {
                 WarnOnce("Recipe known check failed, treating the recipe as unknown: " + ex.Message);
@@ -593,13 +593,13 @@ namespace ChestDecor
         // recipe ingredient check that honours the 'Ignore Ingredients' list when skipIgnored is set
         internal static bool HaveRecipeItems(Player player, Recipe recipe, bool skipIgnored = true)
         {
-            if (HaveRecipeItemsM != null)
+            if (HaveRecipeItemsMethod != null)
             {
                 // The shared recipe is only changed for the one call and restored in finally, even
                 // when the call throws.
                 var orig = recipe.m_resources;
                 if (skipIgnored) recipe.m_resources = IgnoredIngredients.Filter(orig);
-                try { return (bool)HaveRecipeItemsM.Invoke(player, BuildArgs(HaveRecipeItemsM, recipe)); }
+                try { return (bool)HaveRecipeItemsMethod.Invoke(player, BuildArgs(HaveRecipeItemsMethod, recipe)); }
                 catch (Exception ex)
                 {
                     ModLog.Verbose($"HaveRequirementItems failed, counting by hand: {ex.Message}");
@@ -614,7 +614,7 @@ namespace ChestDecor
         internal static bool HavePiece(Player player, Piece piece, string mode)
         {
             bool build = mode == "CanBuild";
-            if (HavePieceM == null)
+            if (HavePieceMethod == null)
             {
                 if (!build) WarnOnce("Player.HaveRequirements was not found, so 'Require Known "
                     + "Recipe' treats every piece as unknown.");
@@ -627,7 +627,7 @@ namespace ChestDecor
             // Clearing the station lets the build check count only materials; the station is put
             // back in finally.
             if (build) piece.m_craftingStation = null; // no station needed nearby
-            try { return (bool)HavePieceM.Invoke(player, BuildArgs(HavePieceM, piece, mode)); }
+            try { return (bool)HavePieceMethod.Invoke(player, BuildArgs(HavePieceMethod, piece, mode)); }
             catch (Exception ex)
             {
                 ModLog.Verbose($"HaveRequirements failed: {ex.Message}");
@@ -694,8 +694,8 @@ namespace ChestDecor
         {
             // The setting is checked before the cheat, so it holds even without the game method.
             if (ModSettings.FreeAttachments.Value) return true;
-            if (NoCostM == null) return false;
-            try { return (bool)NoCostM.Invoke(player, null); }
+            if (NoCostMethod == null) return false;
+            try { return (bool)NoCostMethod.Invoke(player, null); }
             catch { return false; }
         }
 

@@ -33,29 +33,29 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// Resolved once when the class loads. AttachCostChecks checks it for null and counts by
         /// hand when it is missing.
         /// </summary>
-        internal static readonly MethodInfo HaveRecipeItemsM =
+        internal static readonly MethodInfo HaveRecipeItemsMethod =
             AttachCostReflection.Find(typeof(Player), "HaveRequirementItems", typeof(Recipe));
 
         /// <summary>
         /// Null when not found; HavePiece then counts materials by hand and treats every piece as
         /// unknown.
         /// </summary>
-        internal static readonly MethodInfo HavePieceM =
+        internal static readonly MethodInfo HavePieceMethod =
             AttachCostReflection.Find(typeof(Player), "HaveRequirements", typeof(Piece));
 
-        internal static readonly MethodInfo ConsumeM =
+        internal static readonly MethodInfo ConsumeMethod =
             AttachCostReflection.Find(typeof(Player), "ConsumeResources", typeof(Piece.Requirement[]));
 
         /// <summary>
         /// Null when not found; IsFree then treats the player as paying.
         /// </summary>
-        internal static readonly MethodInfo NoCostM =
+        internal static readonly MethodInfo NoCostMethod =
             AttachCostReflection.Find(typeof(Player), "NoCostCheat", null);
 
         /// <summary>
         /// Null when not found; IsRecipeKnown then reports every recipe as unknown.
         /// </summary>
-        internal static readonly MethodInfo RecipeKnownM =
+        internal static readonly MethodInfo RecipeKnownMethod =
             AttachCostReflection.Find(typeof(Player), "IsRecipeKnown", typeof(string));
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     ModLog.Every("AttachCost.IsFree:351", 2.0, "AttachCost.IsFree: returns true - inputs (player=" + player + ")");
                 return true;
             }
-            if (NoCostM == null)
+            if (NoCostMethod == null)
             {
                 if (RuleLog.IsOn())
                     ModLog.Every("AttachCost.IsFree:352", 2.0, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
@@ -244,7 +244,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             try
             {
-                bool result = (bool)NoCostM.Invoke(player, null);
+                bool result = (bool)NoCostMethod.Invoke(player, null);
                 if (RuleLog.IsOn())
                     ModLog.Every("AttachCost.IsFree:353", 2.0, "AttachCost.IsFree: returns " + result);
                 return result;

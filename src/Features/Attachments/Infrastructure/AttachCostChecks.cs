@@ -72,7 +72,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
                 ModLog.Every("AttachCostChecks.IsRecipeKnown", 2.0, "AttachCostChecks.IsRecipeKnown(player=" + player + ", sharedName=" + sharedName + ")");
-            if (AttachCost.RecipeKnownM == null)
+            if (AttachCost.RecipeKnownMethod == null)
             {
                 WarnOnce("Player.IsRecipeKnown was not found, so 'Require Known Recipe' treats every recipe as unknown.");
                 if (RuleLog.IsOn())
@@ -81,7 +81,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             try
             {
-                bool result = (bool)AttachCost.RecipeKnownM.Invoke(player, new object[] { sharedName });
+                bool result = (bool)AttachCost.RecipeKnownMethod.Invoke(player, new object[] { sharedName });
                 if (RuleLog.IsOn())
                     ModLog.Every("AttachCostChecks.IsRecipeKnown:218", 2.0, "AttachCostChecks.IsRecipeKnown: returns " + result);
                 return result;
@@ -111,7 +111,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static bool HaveRecipeItems(Player player, Recipe recipe, bool skipIgnored = true)
         {
-            if (AttachCost.HaveRecipeItemsM != null)
+            if (AttachCost.HaveRecipeItemsMethod != null)
             {
                 // The array is kept so finally can restore it after the return value is computed
                 // and also after a failure.
@@ -120,7 +120,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     recipe.m_resources = IgnoredIngredients.Filter(original);
                 try
                 {
-                    bool returnValue = (bool)AttachCost.HaveRecipeItemsM.Invoke(player, AttachCostReflection.BuildArgs(AttachCost.HaveRecipeItemsM, recipe, AttachCost.CanBuildMode));
+                    bool returnValue = (bool)AttachCost.HaveRecipeItemsMethod.Invoke(player, AttachCostReflection.BuildArgs(AttachCost.HaveRecipeItemsMethod, recipe, AttachCost.CanBuildMode));
                     if (RuleLog.IsOn())
                         ModLog.Every("AttachCostChecks.HaveRecipeItems:239", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue);
                     return returnValue;
@@ -151,7 +151,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             bool canBuildMode = mode == AttachCost.CanBuildMode;
             bool returnValue;
-            if (AttachCost.HavePieceM == null)
+            if (AttachCost.HavePieceMethod == null)
             {
                 if (!canBuildMode)
                     WarnOnce("Player.HaveRequirements was not found, so 'Require Known Recipe' treats every piece as unknown.");
@@ -162,7 +162,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 returnValue = AskGameForPiece(player, piece, mode, canBuildMode);
             }
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.HavePiece", 2.0, "AttachCostChecks.HavePiece: returns " + returnValue + " - piece=" + piece.name + ", mode=" + mode + ", game method " + (AttachCost.HavePieceM != null));
+                ModLog.Every("AttachCostChecks.HavePiece", 2.0, "AttachCostChecks.HavePiece: returns " + returnValue + " - piece=" + piece.name + ", mode=" + mode + ", game method " + (AttachCost.HavePieceMethod != null));
             return returnValue;
         }
 
@@ -181,7 +181,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool returnValue;
             try
             {
-                returnValue = (bool)AttachCost.HavePieceM.Invoke(player, AttachCostReflection.BuildArgs(AttachCost.HavePieceM, piece, mode));
+                returnValue = (bool)AttachCost.HavePieceMethod.Invoke(player, AttachCostReflection.BuildArgs(AttachCost.HavePieceMethod, piece, mode));
             }
             catch (Exception e)
             {

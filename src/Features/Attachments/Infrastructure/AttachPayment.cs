@@ -134,11 +134,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             // When the consume method has been resolved, the game takes the items using arguments
             // built from the raw requirements. Otherwise each summed total is removed by name.
-            if (AttachCost.ConsumeM != null)
+            if (AttachCost.ConsumeMethod != null)
             {
-                AttachCost.ConsumeM.Invoke(player,
-                    AttachCostReflection.BuildArgs(AttachCost.ConsumeM, requirements, "CanBuild"));
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements:game", 2.0, $"AttachPayment.TakeRequirements: taken by the game's {AttachCost.ConsumeM.Name}, {needed.Count} material(s)");return;
+                AttachCost.ConsumeMethod.Invoke(player,
+                    AttachCostReflection.BuildArgs(AttachCost.ConsumeMethod, requirements, "CanBuild"));
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements:game", 2.0, $"AttachPayment.TakeRequirements: taken by the game's {AttachCost.ConsumeMethod.Name}, {needed.Count} material(s)");return;
             }
 
             // This uses the per-item totals, not the raw requirements, so repeated entries for one
@@ -235,15 +235,15 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             // With no resolved consume method there is nothing to inspect, so a shortfall stays a
             // failure.
-            if (AttachCost.ConsumeM == null)
+            if (AttachCost.ConsumeMethod == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, "AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeM == null: "
-                + $"ConsumeM={AttachCost.ConsumeM}");return false;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, "AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeMethod == null: "
+                + $"ConsumeMethod={AttachCost.ConsumeMethod}");return false;
             }
 
             try
             {
-                Patches info = Harmony.GetPatchInfo(AttachCost.ConsumeM);
+                Patches info = Harmony.GetPatchInfo(AttachCost.ConsumeMethod);
                 // A null patch info counts as no patches. A single prefix, postfix, transpiler or
                 // finalizer is enough to make the result true.
                 int patches = info == null
