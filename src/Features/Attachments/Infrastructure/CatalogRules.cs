@@ -26,12 +26,12 @@ internal static class CatalogRules
     /// <summary>True for an item whose prefab name or display name is among the valuable names.</summary>
     internal static bool IsTraderValuable(GameObject go, ItemDrop.ItemData.SharedData shared)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.IsTraderValuable", 2.0, $"CatalogEntries.ItemLookups.IsTraderValuable(go={go}, shared={shared})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsTraderValuable", 2.0, $"CatalogRules.IsTraderValuable(go={go}, shared={shared})");
         // Both the prefab name and the localized display name are normalized before the lookup,
         // and a match on either one is enough.
         var result = AttachCatalog.ValuableNames.Contains(AttachText.Normalize(go.name)) ||
                      AttachCatalog.ValuableNames.Contains(AttachText.Normalize(AttachText.Localize(shared.m_name, "")));
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.IsTraderValuable:returns", 2.0, $"CatalogEntries.ItemLookups.IsTraderValuable: returns {result}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsTraderValuable:returns", 2.0, $"CatalogRules.IsTraderValuable: returns {result}");
         return result;
     }
 
@@ -39,7 +39,7 @@ internal static class CatalogRules
     /// that, its "Arrow*" / "Bolt*" name.</summary>
     internal static bool IsCraftableArrowOrBolt(string name, ItemDrop.ItemData.SharedData shared, Dictionary<string, Recipe> recipes)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.IsCraftableArrowOrBolt", 2.0, $"CatalogEntries.ItemLookups.IsCraftableArrowOrBolt(name={name}, shared={shared}, recipes={recipes})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsCraftableArrowOrBolt", 2.0, $"CatalogRules.IsCraftableArrowOrBolt(name={name}, shared={shared}, recipes={recipes})");
         // Being craftable here means two things: the item type is Ammo, and a recipe is keyed by
         // the prefab name. Ammo with no recipe never passes.
         var craftable = shared.m_itemType.ToString() == "Ammo" && recipes.ContainsKey(name);
@@ -47,32 +47,32 @@ internal static class CatalogRules
         // "ArrowFire" with an empty ammo type still counts through its name.
         var ammo = IsArrowOrBoltType(shared.m_ammoType) || IsArrowOrBoltName(name);
         var result = craftable && ammo;
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.IsCraftableArrowOrBolt:returns", 2.0, $"CatalogEntries.ItemLookups.IsCraftableArrowOrBolt: returns {result}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsCraftableArrowOrBolt:returns", 2.0, $"CatalogRules.IsCraftableArrowOrBolt: returns {result}");
         return result;
     }
 
     /// <summary>True for an eatable: its name matches a food word of <see cref="AttachCatalog.FoodWords"/> (meadows excluded), or it is a real food (has food stats).</summary>
     internal static bool IsFood(string name, ItemDrop.ItemData.SharedData shared)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.IsFood", 2.0, $"CatalogEntries.ItemLookups.IsFood(name={name}, shared={shared})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsFood", 2.0, $"CatalogRules.IsFood(name={name}, shared={shared})");
         // Every "meadows" is cut out, in any case, before the food-word test, so that text can
         // never provide a food-word match. The food-stat test is unaffected.
         var foodName = Regex.Replace(name, "meadows", "", RegexOptions.IgnoreCase);
         // A name hit or real food stats each suffice alone, so a crop with no food stats can still
         // be food by its name.
         var result = AttachCatalog.FoodWords.Any(word => AttachCatalog.Contains(foodName, word)) || HasFoodStats(shared);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.IsFood:returns", 2.0, $"CatalogEntries.ItemLookups.IsFood: returns {result}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsFood:returns", 2.0, $"CatalogRules.IsFood: returns {result}");
         return result;
     }
 
     /// <summary>True for a real consumable that restores food, stamina or eitr (crafting ingredients and crops do not).</summary>
     internal static bool HasFoodStats(ItemDrop.ItemData.SharedData shared)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.HasFoodStats", 2.0, $"CatalogEntries.ItemLookups.HasFoodStats(shared={shared})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasFoodStats", 2.0, $"CatalogRules.HasFoodStats(shared={shared})");
         // A null shared block or a non-Consumable type returns false before Feeds reads any stat.
         var consumable = shared != null && shared.m_itemType.ToString() == "Consumable";
         var result = consumable && Feeds(shared);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.HasFoodStats:returns", 2.0, $"CatalogEntries.ItemLookups.HasFoodStats: returns {result} (consumable {consumable})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasFoodStats:returns", 2.0, $"CatalogRules.HasFoodStats: returns {result} (consumable {consumable})");
         return result;
     }
 
@@ -172,13 +172,13 @@ internal static class CatalogRules
     internal static bool Qualify(GameObject go, CatalogEntries.RuleHits found)
     {
         // With no rule bits set, this returns false at once, and no model lookup is made.
-        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.Qualify:noRule", 2.0, $"CatalogEntries.ItemLookups.Qualify: returns false, no rule matched (go={go})"); return false; }
+        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:noRule", 2.0, $"CatalogRules.Qualify: returns false, no rule matched (go={go})"); return false; }
 
         var visual = AttachVisuals.GetModel(go).Valid;
         // Clearing the rules and sources means a caller that reads found afterwards sees a
         // rejected object as matching nothing. The reason goes to the exclusion report.
         if (!visual) { AttachCatalog.Excluded.Add($"{go.name}: no physical model to show ({found.Rules})"); found.Rules = AttachCategory.None; found.Sources.Clear(); }
-        if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemLookups.Qualify:returns", 2.0, $"CatalogEntries.ItemLookups.Qualify: returns {visual} (go={go})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:returns", 2.0, $"CatalogRules.Qualify: returns {visual} (go={go})");
         return visual;
     }
 

@@ -30,7 +30,7 @@ internal static class ProduceWild
     // name.
     if (plant && pick == null) AddDecorativeBush(prefab, run);
     else if (plant) AddPickablePlant(prefab, pick!, isBush, run);
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.AddWildPlant", 2d, $"Sapling.AddWildPlant: {prefab} -> plant {plant} (bush {isBush}, pickable {pick != null})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddWildPlant", 2d, $"ProduceWild.AddWildPlant: {prefab} -> plant {plant} (bush {isBush}, pickable {pick != null})");
   }
 
   /// <summary> Whether a scene prefab is still eligible - not null, not taken already,
@@ -40,7 +40,7 @@ internal static class ProduceWild
     // Prefabs with a Plant were handled in the sapling pass. Names in Taken are already shown,
     // such as a sapling's grown plant.
     var eligible = prefab != null && !run.Taken.Contains(prefab.name) && prefab.GetComponent<Plant>() == null;
-    ModLog.Verbose($"Sapling.IsWildCandidate: returns {eligible} for {prefab}");
+    ModLog.Verbose($"ProduceWild.IsWildCandidate: returns {eligible} for {prefab}");
     return eligible;
   }
 
@@ -51,7 +51,7 @@ internal static class ProduceWild
     // Either a pickable or a bush name is enough. A TreeBase anywhere in the hierarchy, even on an
     // inactive child, rules the prefab out.
     var plant = (pick != null | isBush) && prefab.GetComponentInChildren<TreeBase>(true) == null;
-    ModLog.Verbose($"Sapling.IsWildPlant: returns {plant} for {prefab} (pickable {pick != null}, bush {isBush})");
+    ModLog.Verbose($"ProduceWild.IsWildPlant: returns {plant} for {prefab} (pickable {pick != null}, bush {isBush})");
     return plant;
   }
 
@@ -59,7 +59,7 @@ internal static class ProduceWild
   private static bool IsBushName(string name)
   {
     var bush = ProduceItems.Contains(name, "bush") || ProduceItems.Contains(name, "shrub");
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.IsBushName", 2d, $"Sapling.IsBushName: returns {bush} for {name}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.IsBushName", 2d, $"ProduceWild.IsBushName: returns {bush} for {name}");
     return bush;
   }
 
@@ -70,7 +70,7 @@ internal static class ProduceWild
     // For a non-bush, a Pickable counts only when it sits on the prefab itself. For a bush,
     // children are searched too, including inactive ones.
     if (pick == null && isBush) pick = prefab.GetComponentInChildren<Pickable>(true);
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.WildPick", 2d, $"Sapling.WildPick: returns {pick} for {prefab.name} (bush {isBush})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildPick", 2d, $"ProduceWild.WildPick: returns {pick} for {prefab.name} (bush {isBush})");
     return pick;
   }
 
@@ -106,7 +106,7 @@ internal static class ProduceWild
       }
     }
 
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.AddDecorativeBush", 2d, $"Sapling.AddDecorativeBush: {prefab.name} (item or creature {creature})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddDecorativeBush", 2d, $"ProduceWild.AddDecorativeBush: {prefab.name} (item or creature {creature})");
   }
 
   /// <summary> Adds a plant with a pickable when it is wanted: its cost is its harvest
@@ -127,7 +127,7 @@ internal static class ProduceWild
     var exclusion = wanted ? WildExclusion(prefab, plantCost) : null;
     if (exclusion != null) run.Excluded.Add(exclusion);
     else if (wanted) ProduceCatalog.AddPlant(run, WildInfo(prefab, harvest, plantCost, fruit));
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.AddPickablePlant", 2d, $"Sapling.AddPickablePlant: {prefab.name} gives {harvestName} (wanted {wanted}, fruit {fruit})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddPickablePlant", 2d, $"ProduceWild.AddPickablePlant: {prefab.name} gives {harvestName} (wanted {wanted}, fruit {fruit})");
   }
 
   /// <summary> Whether a plant belongs in the catalogue at all: a bush by name, or one
@@ -138,7 +138,7 @@ internal static class ProduceWild
     // produce that is not a mushroom. The fixed mushroom items do count as produce, but they land
     // here. harvestName is non-null whenever gives is true.
     var wanted = isBush || gives && !ProduceItems.Contains(harvestName!, "mushroom");
-    ModLog.Verbose($"Sapling.WantedWild: returns {wanted} for {harvestName} (gives {gives}, bush {isBush})");
+    ModLog.Verbose($"ProduceWild.WantedWild: returns {wanted} for {harvestName} (gives {gives}, bush {isBush})");
     return wanted;
   }
 
@@ -146,7 +146,7 @@ internal static class ProduceWild
   private static bool IsFruit(GameObject? harvest)
   {
     var food = harvest != null && ProduceItems.IsFood(harvest);
-    ModLog.Verbose($"Sapling.IsFruit: returns {food} for {harvest}");
+    ModLog.Verbose($"ProduceWild.IsFruit: returns {food} for {harvest}");
     return food;
   }
 
@@ -157,7 +157,7 @@ internal static class ProduceWild
     // The cost is checked before the model, so a prefab lacking both gets only the cost reason.
     if (plantCost == null) exclusion = prefab.name + ": no seed, fruit or Wood to use as the cost (plant)";
     else if (!AttachVisuals.GetModel(prefab).Valid) exclusion = prefab.name + ": no physical model to show (plant)";
-    ModLog.Verbose("Sapling.WildExclusion: returns " + (exclusion ?? "none") + " for " + prefab.name);
+    ModLog.Verbose("ProduceWild.WildExclusion: returns " + (exclusion ?? "none") + " for " + prefab.name);
     return exclusion;
   }
 
@@ -166,7 +166,7 @@ internal static class ProduceWild
   {
     // A null harvestName, from a pickable without an item prefab, gives false.
     var gives = harvestName != null && (run.Info.Items.Contains(harvestName) || run.Info.Seeds.Contains(harvestName));
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.GivesProduce", 2d, $"Sapling.GivesProduce: returns {gives} for {harvestName}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.GivesProduce", 2d, $"ProduceWild.GivesProduce: returns {gives} for {harvestName}");
     return gives;
   }
 
@@ -188,7 +188,7 @@ internal static class ProduceWild
         ? "wild; planting cost is its fruit, " + harvest!.name
         : "wild bush without a seed or fruit: 1 Wood"
     };
-    if (RuleLog.IsOn()) ModLog.Every("Sapling.WildInfo", 2d, $"Sapling.WildInfo: returns '{info.SharedName}' for {prefab.name}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildInfo", 2d, $"ProduceWild.WildInfo: returns '{info.SharedName}' for {prefab.name}");
     return info;
   }
 }

@@ -35,7 +35,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 Axis(KeyCode.E, KeyCode.None, KeyCode.Q, KeyCode.None));
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.ReadKeys:359", 2.0, string.Format("Spot.ReadKeys: returns {0}", r));
+                ModLog.Every("CameraInput.ReadKeys:359", 2.0, string.Format("CameraInput.ReadKeys: returns {0}", r));
             }
 
             return r;
@@ -49,7 +49,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             float axis = p - m;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Axis", 2.0, string.Format("Spot.Axis: returns {0} ({1} / {2})", axis, plus, minus));
+                ModLog.Every("CameraInput.Axis", 2.0, string.Format("CameraInput.Axis: returns {0} ({1} / {2})", axis, plus, minus));
             }
 
             return axis;

@@ -43,7 +43,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             Centre = root.TransformPoint(box.center);
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Set", 2.0, string.Format("Spot.Set(root={0}, box={1}, player={2})", root, box, player));
+                ModLog.Every("CameraSpot.Set", 2.0, string.Format("CameraSpot.Set(root={0}, box={1}, player={2})", root, box, player));
             }
         }
 
@@ -51,7 +51,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
         {
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.TryPlace", 2.0, string.Format("Spot.TryPlace(yaw={0}, pitch={1}, zoom={2})", yaw, pitch, zoom));
+                ModLog.Every("CameraSpot.TryPlace", 2.0, string.Format("CameraSpot.TryPlace(yaw={0}, pitch={1}, zoom={2})", yaw, pitch, zoom));
             }
 
             // The world-space orbit direction is turned into the chest's local frame, so the gap
@@ -68,7 +68,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 why = "the terrain (" + (pos.y - ground).ToString("0.00") + " m above it)";
                 if (Core.RuleLog.IsOn())
                 {
-                    ModLog.Every("Spot.TryPlace:300", 2.0, string.Format("Spot.TryPlace: returns false - inputs (yaw={0}, pitch={1}, ", yaw, pitch) + string.Format("zoom={0})", zoom));
+                    ModLog.Every("CameraSpot.TryPlace:300", 2.0, string.Format("CameraSpot.TryPlace: returns false - inputs (yaw={0}, pitch={1}, ", yaw, pitch) + string.Format("zoom={0})", zoom));
                 }
 
                 return false;
@@ -80,7 +80,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             bool r = why == null;
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.TryPlace:303", 2.0, string.Format("Spot.TryPlace: returns {0}", r));
+                ModLog.Every("CameraSpot.TryPlace:303", 2.0, string.Format("CameraSpot.TryPlace: returns {0}", r));
             }
 
             return r;
@@ -90,7 +90,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
         {
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Blocker", 2.0, string.Format("Spot.Blocker(from={0}, to={1})", from, to));
+                ModLog.Every("CameraSpot.Blocker", 2.0, string.Format("CameraSpot.Blocker(from={0}, to={1})", from, to));
             }
 
             Vector3 ray = to - from;
@@ -100,7 +100,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             {
                 if (Core.RuleLog.IsOn())
                 {
-                    ModLog.Every("Spot.Blocker:312", 2.0, string.Format("Spot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
+                    ModLog.Every("CameraSpot.Blocker:312", 2.0, string.Format("CameraSpot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
                 }
 
                 return null;
@@ -117,7 +117,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                     string s = Describe(Hits[a].collider) + " between the camera and the chest";
                     if (Core.RuleLog.IsOn())
                     {
-                        ModLog.Every("Spot.Blocker:315", 2.0, "Spot.Blocker: returns " + s);
+                        ModLog.Every("CameraSpot.Blocker:315", 2.0, "CameraSpot.Blocker: returns " + s);
                     }
 
                     return s;
@@ -126,7 +126,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Blocker:316", 2.0, string.Format("Spot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
+                ModLog.Every("CameraSpot.Blocker:316", 2.0, string.Format("CameraSpot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
             }
 
             return null;
@@ -136,7 +136,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
         {
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Crowded", 2.0, string.Format("Spot.Crowded(pos={0})", pos));
+                ModLog.Every("CameraSpot.Crowded", 2.0, string.Format("CameraSpot.Crowded(pos={0})", pos));
             }
 
             int found = Physics.OverlapSphereNonAlloc(pos, CameraOrbit.Clearance, Overlaps, Mask(), QueryTriggerInteraction.Ignore);
@@ -147,7 +147,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                     string s = Describe(Overlaps[a]) + " closer than " + (CameraOrbit.Clearance * 100f).ToString("0") + " cm to the camera";
                     if (Core.RuleLog.IsOn())
                     {
-                        ModLog.Every("Spot.Crowded:325", 2.0, "Spot.Crowded: returns " + s);
+                        ModLog.Every("CameraSpot.Crowded:325", 2.0, "CameraSpot.Crowded: returns " + s);
                     }
 
                     return s;
@@ -156,7 +156,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Crowded:326", 2.0, string.Format("Spot.Crowded: returns null - inputs (pos={0})", pos));
+                ModLog.Every("CameraSpot.Crowded:326", 2.0, string.Format("CameraSpot.Crowded: returns null - inputs (pos={0})", pos));
             }
 
             return null;
@@ -169,7 +169,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             bool r = c != null && !c.transform.IsChildOf(Root) && !c.transform.IsChildOf(Player);
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Counts:710", 2.0, string.Format("Spot.Counts: returns {0}", r));
+                ModLog.Every("CameraSpot.Counts:710", 2.0, string.Format("CameraSpot.Counts: returns {0}", r));
             }
 
             return r;
@@ -179,7 +179,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
         {
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Mask", 2.0, string.Format("Spot.Mask: cached mask={0}", _blockMask));
+                ModLog.Every("CameraSpot.Mask", 2.0, string.Format("CameraSpot.Mask: cached mask={0}", _blockMask));
             }
 
             // Zero marks the mask as not yet built; it is computed from the named layers and then
@@ -191,7 +191,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Mask:336", 2.0, string.Format("Spot.Mask: returns {0}", _blockMask));
+                ModLog.Every("CameraSpot.Mask:336", 2.0, string.Format("CameraSpot.Mask: returns {0}", _blockMask));
             }
 
             return _blockMask;
@@ -201,7 +201,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
         {
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Describe", 2.0, string.Format("Spot.Describe(c={0})", c));
+                ModLog.Every("CameraSpot.Describe", 2.0, string.Format("CameraSpot.Describe(c={0})", c));
             }
 
             Piece piece = c.GetComponentInParent<Piece>();
@@ -212,7 +212,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             string s = "'" + name.Replace("(Clone)", "") + "' (layer " + LayerMask.LayerToName(c.gameObject.layer) + ")";
             if (Core.RuleLog.IsOn())
             {
-                ModLog.Every("Spot.Describe:345", 2.0, "Spot.Describe: returns " + s);
+                ModLog.Every("CameraSpot.Describe:345", 2.0, "CameraSpot.Describe: returns " + s);
             }
 
             return s;

@@ -53,7 +53,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             // checked again on a later poll, for example once the lock is released.
             if (!CostCheckDue(data))
             {
-                if (RuleLog.IsOn()) ModLog.Verbose($"Slot.RecordUnrecordedCosts: returns, not due - inputs (zdo={zdo}, data={data})");
+                if (RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentAccounts.RecordUnrecordedCosts: returns, not due - inputs (zdo={zdo}, data={data})");
                 return;
             }
 
@@ -86,7 +86,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             // Only the owning client writes costs, and not while anyone holds the edit lock,
             // because that editor's save could replace the list.
             bool due = changed && AttachCatalog.IsBuilt && _owner.NView.IsOwner() && _owner.LockHolderName() == null;
-            if (RuleLog.IsOn()) ModLog.Verbose($"Slot.CostCheckDue: returns {due} (changed {changed}, catalog {AttachCatalog.IsBuilt})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ChestAttachmentAccounts.CostCheckDue: returns {due} (changed {changed}, catalog {AttachCatalog.IsBuilt})");
             return due;
         }
 
@@ -102,7 +102,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             List<ChestAttachment> toRefund = AttachmentsToRefund(out ZDO zdo, out string skipped);
             if (toRefund == null)
             {
-                ModLog.Verbose($"ChestDecorator.RefundAttachmentsOnDestroy: nothing to do ({skipped})"
+                ModLog.Verbose($"ChestAttachmentAccounts.RefundOnDestroy: nothing to do ({skipped})"
                     + $" - cause={cause}, recipient={recipient}");
                 return;
             }
@@ -171,7 +171,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 }
             }
 
-            ModLog.Verbose($"ChestDecorator.AttachmentsToRefund: returns {toRefund?.Count ?? 0} attachment(s) - skipped={skipped ?? "<no>"}");
+            ModLog.Verbose($"ChestAttachmentAccounts.AttachmentsToRefund: returns {toRefund?.Count ?? 0} attachment(s) - skipped={skipped ?? "<no>"}");
             return toRefund;
         }
 
@@ -194,7 +194,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 skipped = "not the owner";
             }
 
-            ModLog.Verbose($"ChestDecorator.RefundSkipReason: returns {skipped ?? "<none>"}");
+            ModLog.Verbose($"ChestAttachmentAccounts.RefundSkipReason: returns {skipped ?? "<none>"}");
             return skipped;
         }
     }

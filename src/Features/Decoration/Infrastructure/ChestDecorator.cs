@@ -202,7 +202,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
 
         private void Awake()
         {
-            if (RuleLog.IsOn()) ModLog.Verbose("Slot.Awake: chest " + gameObject.name);
+            if (RuleLog.IsOn()) ModLog.Verbose("ChestDecorator.Awake: chest " + gameObject.name);
 
             Container = GetComponent<Container>();
             // Taken from the parent, so the ZNetView can sit on this object or on any ancestor.
@@ -218,7 +218,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
 
         private void Start()
         {
-            if (RuleLog.IsOn()) ModLog.Verbose($"Slot.Start: chest {gameObject.name}, zdo view={NView != null}");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorator.Start: chest {gameObject.name}, zdo view={NView != null}");
             // Saved state is shown before the poll starts, and ApplySaved sets the seen strings,
             // so the first poll finds nothing new unless another player saved in between.
             ApplySaved();
@@ -257,7 +257,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             if (_scanned)
             {
-                if (RuleLog.IsOn()) ModLog.Every("Slot.EnsureScanned:154", 2f, $"Slot.EnsureScanned: returns - when _scanned: _scanned={_scanned}");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.EnsureScanned:154", 2f, $"ChestDecorator.EnsureScanned: returns - when _scanned: _scanned={_scanned}");
                 return;
             }
 
@@ -288,12 +288,12 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         /// </summary>
         public void Apply(IDictionary<string, PartColor> colors)
         {
-            if (RuleLog.IsOn()) ModLog.Every("Slot.Apply", 2f, $"Slot.Apply(colors={colors})");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Apply", 2f, $"ChestDecorator.Apply(colors={colors})");
             // Before any scan, an empty or null set has nothing to paint, so the scan is put off;
             // once scanned, even an empty set goes on to the painter.
             if (!_scanned && (colors == null || colors.Count == 0))
             {
-                if (RuleLog.IsOn()) ModLog.Every("Slot.Apply:174", 2f, $"Slot.Apply: returns - inputs (colors={colors})");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Apply:174", 2f, $"ChestDecorator.Apply: returns - inputs (colors={colors})");
                 return;
             }
 
@@ -460,7 +460,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         /// </summary>
         public void BeginEdit()
         {
-            if (RuleLog.IsOn()) ModLog.Verbose($"Slot.BeginEdit: was editing={_editing}");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ChestDecorator.BeginEdit: was editing={_editing}");
             // Keeps the poll from overwriting the local preview with the ZDO state while the menu
             // is open.
             _editing = true;
@@ -471,7 +471,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         /// </summary>
         public void EndEdit()
         {
-            if (RuleLog.IsOn()) ModLog.Every("Slot.EndEdit", 2f, $"Slot.EndEdit: was editing={_editing}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.EndEdit", 2f, $"ChestDecorator.EndEdit: was editing={_editing}");
             _editing = false;
             // Re-reads the ZDO, which both picks up other players' saves and replaces any preview
             // that was never saved.

@@ -27,15 +27,15 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             if (view == null || !view.IsValid() || container.GetComponentInParent<Piece>() == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("Slot." + nameof(Attach) + ":skipped", 2.0,
-                        "Slot." + nameof(Attach) + ": returns, not a placed chest (container={0}, candidate={1})",
+                    ModLog.Every("ContainerAttacher." + nameof(Attach) + ":skipped", 2.0,
+                        "ContainerAttacher." + nameof(Attach) + ": returns, not a placed chest (container={0}, candidate={1})",
                         new object[] { container, candidate });
                 return;
             }
             container.gameObject.AddComponent<ChestDecorator>();
             if (RuleLog.IsOn())
-                ModLog.Every("Slot." + nameof(Attach), 2.0,
-                    "Slot." + nameof(Attach) + ": decorator added to " + container.name);
+                ModLog.Every("ContainerAttacher." + nameof(Attach), 2.0,
+                    "ContainerAttacher." + nameof(Attach) + ": decorator added to " + container.name);
         }
 
         // Any container counts as a chest except vehicle containers, incinerators
@@ -45,8 +45,8 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool incinerator = container.GetComponentInParent<Incinerator>() != null;
             bool ret = !IsVehicle(container) && !incinerator && !IsCargoCrate(container);
             if (RuleLog.IsOn())
-                ModLog.Every("Slot." + nameof(IsChest), 2.0,
-                    "Slot." + nameof(IsChest) + ": returns {0} (incinerator {1}) - container={2}", new object[] { ret, incinerator, container });
+                ModLog.Every("ContainerAttacher." + nameof(IsChest), 2.0,
+                    "ContainerAttacher." + nameof(IsChest) + ": returns {0} (incinerator {1}) - container={2}", new object[] { ret, incinerator, container });
             return ret;
         }
 
@@ -56,8 +56,8 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool cart = container.m_wagon != null || container.GetComponentInParent<Vagon>() != null;
             bool ret = cart || container.GetComponentInParent<Ship>() != null;
             if (RuleLog.IsOn())
-                ModLog.Every("Slot." + nameof(IsVehicle), 2.0,
-                    "Slot." + nameof(IsVehicle) + ": returns {0} (cart {1}) - container={2}", new object[] { ret, cart, container });
+                ModLog.Every("ContainerAttacher." + nameof(IsVehicle), 2.0,
+                    "ContainerAttacher." + nameof(IsVehicle) + ": returns {0} (cart {1}) - container={2}", new object[] { ret, cart, container });
             return ret;
         }
 
@@ -70,8 +70,8 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             string name = piece != null ? piece.gameObject.name : container.gameObject.name;
             bool ret = name.IndexOf("cargocrate", StringComparison.OrdinalIgnoreCase) >= 0;
             if (RuleLog.IsOn())
-                ModLog.Every("Slot." + nameof(IsCargoCrate), 2.0,
-                    "Slot." + nameof(IsCargoCrate) + ": returns {0} for '{1}'", new object[] { ret, name });
+                ModLog.Every("ContainerAttacher." + nameof(IsCargoCrate), 2.0,
+                    "ContainerAttacher." + nameof(IsCargoCrate) + ": returns {0} for '{1}'", new object[] { ret, name });
             return ret;
         }
     }
