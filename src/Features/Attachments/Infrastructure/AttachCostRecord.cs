@@ -30,8 +30,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static List<PaidMaterial> CostOf(AttachEntry entry)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf", 2, $"AttachCostRecord.CostOf(entry={entry})");
-// What this attachment charges, itemised: the listed requirements of its piece or
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf", 2, $"AttachCostRecord.CostOf(entry={entry})");
+            // What this attachment charges, itemised: the listed requirements of its piece or
             // recipe, or else a loose cost (coins, a single material or the item itself).
             var result = new List<PaidMaterial>();
             if (entry == null)
@@ -51,7 +51,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
 
             if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:190", 2, $"AttachCostRecord.CostOf: returns {result.Count} material(s) for {entry.Prefab} ({entry.Cost})");
-return result;
+            return result;
         }
 
         /// <summary>
@@ -64,8 +64,8 @@ return result;
             var piece = entry.Piece != null ? entry.Piece.m_resources : null;
             var recipe = entry.Recipe != null ? entry.Recipe.m_resources : null;
             var requirements = entry.Cost == CostKind.Piece ? piece : recipe;
-                        if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.ListedRequirements", 2, $"AttachCostRecord.ListedRequirements: returns {(requirements != null ? requirements.Length : 0)} requirement(s) ({entry.Cost})");
-return requirements;
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.ListedRequirements", 2, $"AttachCostRecord.ListedRequirements: returns {(requirements != null ? requirements.Length : 0)} requirement(s) ({entry.Cost})");
+            return requirements;
         }
 
         /// <summary>
@@ -93,10 +93,12 @@ return requirements;
         // Record each consumed ingredient of a requirement list, merged by prefab name.
         internal static void AddRequirements(List<PaidMaterial> list, Piece.Requirement[] requirements)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements", 2, $"AttachCostRecord.AddRequirements(list={list}, requirements={requirements})");
-if (requirements == null) {
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements", 2, $"AttachCostRecord.AddRequirements(list={list}, requirements={requirements})");
+            if (requirements == null)
+            {
                 if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", 2, $"AttachCostRecord.AddRequirements: returns - inputs (list={list}, requirements={requirements})");
-return; }
+                return;
+            }
             // Requirements are filtered first. Null requirements, missing items and zero or
             // negative amounts are then skipped rather than recorded as zero.
             foreach (var req in IgnoredIngredients.Filter(requirements))
@@ -115,12 +117,14 @@ return; }
         /// </summary>
         internal static void AddMaterial(List<PaidMaterial> list, string prefab, int amount)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial", 2, $"AttachCostRecord.AddMaterial(list={list}, prefab={prefab}, amount={amount})");
-// A null or empty name, or a zero or negative amount, leaves the list unchanged, so the merged
-// amounts stay positive.
-if (string.IsNullOrEmpty(prefab) || amount <= 0) {
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial", 2, $"AttachCostRecord.AddMaterial(list={list}, prefab={prefab}, amount={amount})");
+            // A null or empty name, or a zero or negative amount, leaves the list unchanged, so the merged
+            // amounts stay positive.
+            if (string.IsNullOrEmpty(prefab) || amount <= 0)
+            {
                 if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
-return; }
+                return;
+            }
             for (var i = 0; i < list.Count; i++)
             {
                 // The match ignores case, and the first spelling seen is the one kept.
@@ -130,7 +134,7 @@ return; }
                     // than being changed in place.
                     list[i] = new PaidMaterial(list[i].Prefab, list[i].Amount + amount);
                     if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
-return;
+                    return;
                 }
             }
             // New names go to the end, so the list keeps the order in which materials first
@@ -294,7 +298,7 @@ return;
                 result = DescribeCost(entry);
             }
             if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Describe", 2, $"AttachCostText.Describe: returns '{result}' - entry={entry}, cost kind {entry?.Cost}");
-return result;
+            return result;
         }
 
         private static string DescribeCost(AttachEntry entry)
@@ -346,14 +350,14 @@ return result;
             // all skipped reads as free.
             var result = sb.Length > 0 ? sb.ToString() : FreeText();
             ModLog.Verbose($"AttachCostText.DescribeRequirements: returns '{result}' - {(reqs != null ? reqs.Length : 0)} requirement(s)");
-return result;
+            return result;
         }
 
         private static string FreeText()
         {
             var result = ChestDecorUI.T("chestdecor_cost_free");
             if (RuleLog.IsOn()) ModLog.Every("AttachCostText.FreeText", 2, "AttachCostText.FreeText: returns " + result);
-return result;
+            return result;
         }
 
         /// <summary>
@@ -362,7 +366,7 @@ return result;
         /// </summary>
         internal static string Loc(string key)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc", 2, "AttachCostText.Loc(key=" + key + ")");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc", 2, "AttachCostText.Loc(key=" + key + ")");
             try
             {
                 var localised = Localization.instance.Localize(key);
@@ -424,11 +428,13 @@ return result;
         // Test entries, matched on the prefab name and the shown name alike.
         internal static bool IsTestEntry(AttachEntry entry)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry", 2, $"AttachFilters.IsTestEntry(entry={entry})");
-// A null entry counts as neither test nor hidden, so this filter never removes it.
-if (entry == null) {
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry", 2, $"AttachFilters.IsTestEntry(entry={entry})");
+            // A null entry counts as neither test nor hidden, so this filter never removes it.
+            if (entry == null)
+            {
                 if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:129", 2, $"AttachFilters.IsTestEntry: returns false - inputs (entry={entry})");
-return false; }
+                return false;
+            }
             var isTest = AttachCatalog.Contains(entry.Prefab, "test")
                 || AttachCatalog.Contains(entry.DisplayName, "test");
             if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", 2, $"AttachFilters.IsTestEntry: returns {isTest}");
@@ -439,10 +445,12 @@ return false; }
         // name alike.
         internal static bool IsHiddenEntry(AttachEntry entry)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry", 2, $"AttachFilters.IsHiddenEntry(entry={entry})");
-if (entry == null) {
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry", 2, $"AttachFilters.IsHiddenEntry(entry={entry})");
+            if (entry == null)
+            {
                 if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:153", 2, $"AttachFilters.IsHiddenEntry: returns false - inputs (entry={entry})");
-return false; }
+                return false;
+            }
             // Both names are normalised the same way as the tokens, so matching is a plain
             // substring check against each cached token.
             var prefab = AttachText.Normalize(entry.Prefab);
@@ -451,7 +459,7 @@ return false; }
             var hidden = System.Linq.Enumerable.Any(HiddenTokens(),
                 token => prefab.Contains(token) || shown.Contains(token));
             if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:returns", 2, $"AttachFilters.IsHiddenEntry: returns {hidden} - inputs (entry={entry})");
-return hidden;
+            return hidden;
         }
 
         // The hidden names normalised once and cached, empty ones dropped.
@@ -468,7 +476,7 @@ return hidden;
                     token => token.Length > 0));
             }
             if (RuleLog.IsOn()) ModLog.Every("AttachFilters.HiddenTokens", 2, $"AttachFilters.HiddenTokens: returns {AttachCatalog.HiddenTokenCache.Length} token(s)");
-return AttachCatalog.HiddenTokenCache;
+            return AttachCatalog.HiddenTokenCache;
         }
     }
 
@@ -477,13 +485,15 @@ return AttachCatalog.HiddenTokenCache;
     {
         // Refund the materials a removed attachment paid for; returns what could not be
         // handed out.
-        internal static System.Collections.Generic.List<PaidMaterial> Refund(Player player, Vector3 position, ChestAttachment attachment)
+        internal static List<PaidMaterial> Refund(Player player, Vector3 position, ChestAttachment attachment)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund", 2, $"AttachHandOut.Refund(player={player}, position={position}, attachment={attachment})");
-if (attachment == null) {
-                var none = new System.Collections.Generic.List<PaidMaterial>();
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund", 2, $"AttachHandOut.Refund(player={player}, position={position}, attachment={attachment})");
+            if (attachment == null)
+            {
+                var none = new List<PaidMaterial>();
                 if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", 2, $"AttachHandOut.Refund: returns {none}");
-                return none; }
+                return none;
+            }
             // The owed list comes from OwedMaterials, and the prefab name serves only as the label
             // in warnings.
             var owed = Give(attachment.Prefab, AttachCostRecord.OwedMaterials(attachment), player, position);
@@ -493,9 +503,9 @@ if (attachment == null) {
 
         // Hand materials out, retrying once what was not handed out; returns what is
         // still owed.
-        internal static System.Collections.Generic.List<PaidMaterial> Give(string label, System.Collections.Generic.IList<PaidMaterial> owed, Player player, Vector3 position)
+        internal static List<PaidMaterial> Give(string label, IList<PaidMaterial> owed, Player player, Vector3 position)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give", 2, $"AttachHandOut.Give(label={label}, owed={owed}, player={player}, position={position})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give", 2, $"AttachHandOut.Give(label={label}, owed={owed}, player={player}, position={position})");
             // A first pass hands out everything owed.
             var unstacked = HandOut(label, owed, player, position);
             // Only what failed in the first pass is tried again, once. Anything failing twice is
@@ -507,9 +517,9 @@ if (attachment == null) {
 
         // Spawn each material as drops; a material that no longer exists is reported and
         // skipped, what failed otherwise is returned.
-        internal static System.Collections.Generic.List<PaidMaterial> HandOut(string label, System.Collections.Generic.IList<PaidMaterial> materials, Player player, Vector3 position)
+        internal static List<PaidMaterial> HandOut(string label, IList<PaidMaterial> materials, Player player, Vector3 position)
         {
-            var unfitted = new System.Collections.Generic.List<PaidMaterial>();
+            var unfitted = new List<PaidMaterial>();
             if (materials == null)
             {
                 if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", 2, $"AttachHandOut.HandOut: returns {unfitted}");
@@ -554,9 +564,9 @@ if (attachment == null) {
         // lookup (AttachCatalog.ResolvePrefab); null for anything without an ItemDrop.
         internal static GameObject ResolveItemPrefab(string name)
         {
-                        if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab", 2, "AttachHandOut.ResolveItemPrefab(name=" + name + ")");
-// The object database is skipped while ObjectDB.instance is null.
-var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab", 2, "AttachHandOut.ResolveItemPrefab(name=" + name + ")");
+            // The object database is skipped while ObjectDB.instance is null.
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
             if (prefab == null) prefab = AttachCatalog.ResolvePrefab(name);
             // Anything without an ItemDrop component resolves to null, so HandOut treats it as no
             // longer existing. This includes an Item-kind cost whose own prefab is not an item.

@@ -29,20 +29,23 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (player == null || entry == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:25", 2.0, $"AttachPayment.Pay: returns false - inputs (player={player}, entry={entry})");return false;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:25", 2.0, $"AttachPayment.Pay: returns false - inputs (player={player}, entry={entry})");
+                return false;
             }
 
             // AttachCost.IsFree decides. When it is true, nothing is taken and nothing is checked.
             if (AttachCost.IsFree(player))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:26", 2.0, $"AttachPayment.Pay: returns true - inputs (player={player}, entry={entry})");return true;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:26", 2.0, $"AttachPayment.Pay: returns true - inputs (player={player}, entry={entry})");
+                return true;
             }
 
             try
             {
                 bool paid = PayCost(player, entry);
 
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:paid", 2.0, $"AttachPayment.Pay: returns {paid} - {entry.Prefab} ({entry.Cost})");return paid;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:paid", 2.0, $"AttachPayment.Pay: returns {paid} - {entry.Prefab} ({entry.Cost})");
+                return paid;
             }
             catch (Exception ex)
             {
@@ -74,7 +77,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     break;
             }
 
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayCost", 2.0, $"AttachPayment.PayCost: returns {paid} - {entry.Prefab} ({entry.Cost})");return paid;
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayCost", 2.0, $"AttachPayment.PayCost: returns {paid} - {entry.Prefab} ({entry.Cost})");
+            return paid;
         }
 
         private static bool PayLoose(Player player, AttachEntry entry)
@@ -85,7 +89,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (recipe != null)
             {
                 bool consumed = Consume(player, recipe.m_resources);
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose:recipe", 2.0, $"AttachPayment.PayLoose: returns {consumed} - {entry.Prefab} through its recipe");return consumed;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose:recipe", 2.0, $"AttachPayment.PayLoose: returns {consumed} - {entry.Prefab} through its recipe");
+                return consumed;
             }
 
             string name = AttachCost.LooseName(entry);
@@ -98,7 +103,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                         || TakeAndVerify(player,
                                new Dictionary<string, int> { { name, amount } },
                                () => player.GetInventory().RemoveItem(name, amount, -1, true));
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose", 2.0, $"AttachPayment.PayLoose: returns {paid} - {amount}x {name} (nothing to take {noCost})");return paid;
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose", 2.0, $"AttachPayment.PayLoose: returns {paid} - {amount}x {name} (nothing to take {noCost})");
+            return paid;
         }
 
         // Takes the requirements from the player and checks that the inventory really lost
@@ -111,20 +117,23 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (requirements == null)
             {
                 if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:61", 2.0, $"AttachPayment.Consume: returns true - inputs (player={player}, "
-                + $"requirements={requirements})");return true;
+                + $"requirements={requirements})");
+                return true;
             }
 
             Dictionary<string, int> needed = Needed(requirements);
             if (needed.Count == 0)
             {
                 if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:64", 2.0, $"AttachPayment.Consume: returns true - inputs (player={player}, "
-                + $"requirements={requirements})");return true;
+                + $"requirements={requirements})");
+                return true;
             }
 
             // The take is wrapped in a lambda so TakeAndVerify can count the inventory before it
             // runs and again after.
             bool taken = TakeAndVerify(player, needed, () => TakeRequirements(player, requirements, needed));
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:taken", 2.0, $"AttachPayment.Consume: returns {taken} - {needed.Count} material(s)");return taken;
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:taken", 2.0, $"AttachPayment.Consume: returns {taken} - {needed.Count} material(s)");
+            return taken;
         }
 
         // Takes the requirements through the game's resolved consume method when there is
@@ -138,7 +147,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 AttachCost.ConsumeMethod.Invoke(player,
                     AttachCostReflection.BuildArgs(AttachCost.ConsumeMethod, requirements, "CanBuild"));
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements:game", 2.0, $"AttachPayment.TakeRequirements: taken by the game's {AttachCost.ConsumeMethod.Name}, {needed.Count} material(s)");return;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements:game", 2.0, $"AttachPayment.TakeRequirements: taken by the game's {AttachCost.ConsumeMethod.Name}, {needed.Count} material(s)");
+                return;
             }
 
             // This uses the per-item totals, not the raw requirements, so repeated entries for one
@@ -156,9 +166,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var needed = new Dictionary<string, int>();
             if (requirements == null)
             {
-                Dictionary<string, int> return_value = needed;
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:85", 2.0, $"AttachPayment.Needed: returns {return_value}");
-                return return_value;
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:85", 2.0, $"AttachPayment.Needed: returns {needed}");
+                return needed;
             }
 
             // Entries that are null, have no item, or have an amount of zero or less are dropped.
@@ -176,10 +185,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 needed[item] = current + req.m_amount;
             }
 
-            {
-    Dictionary<string, int> return_value = needed;
-    if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:95", 2.0, $"AttachPayment.Needed: returns {return_value}");return return_value;
-}
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:95", 2.0, $"AttachPayment.Needed: returns {needed}");
+            return needed;
         }
 
         // Measures, performs, measures again. The check is per item needed, never a
@@ -212,7 +219,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (!shortfall)
             {
                 if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeAndVerify:118", 2.0, $"AttachPayment.TakeAndVerify: returns true - inputs (player={player}, "
-                + $"needed={needed}, take={take})");return true;
+                + $"needed={needed}, take={take})");
+                return true;
             }
 
             // On a shortfall the result depends only on the patch check. Nothing that was already
@@ -238,7 +246,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (AttachCost.ConsumeMethod == null)
             {
                 if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, "AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeMethod == null: "
-                + $"ConsumeMethod={AttachCost.ConsumeMethod}");return false;
+                + $"ConsumeMethod={AttachCost.ConsumeMethod}");
+                return false;
             }
 
             try
@@ -249,18 +258,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 int patches = info == null
                     ? 0
                     : info.Prefixes.Count + info.Postfixes.Count + info.Transpilers.Count + info.Finalizers.Count;
-                bool return_value = patches > 0;
-                ModLog.Verbose($"AttachPayment.ConsumeIsPatchedByAnotherMod: returns {return_value} ({patches} patch(es))");
-                return return_value;
+                bool patched = patches > 0;
+                ModLog.Verbose($"AttachPayment.ConsumeIsPatchedByAnotherMod: returns {patched} ({patches} patch(es))");
+                return patched;
             }
             catch (Exception ex)
             {
                 // When the patch info cannot be read, the payment is accepted as if the method
                 // were patched.
-                bool return_value = true;
                 ModLog.Verbose($"Could not read the patches on ConsumeResources ({ex.GetType().FullName}: {ex.Message}) " +
-                          $"- assuming patched={return_value}.");
-                return return_value;
+                          "- assuming patched=True.");
+                return true;
             }
         }
     }

@@ -19,21 +19,26 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static string Localize(string key, string fallback)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize", 2.0, $"AttachText.Localize(key={key}, fallback={fallback})");if (string.IsNullOrEmpty(key))
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize", 2.0, $"AttachText.Localize(key={key}, fallback={fallback})");
+            if (string.IsNullOrEmpty(key))
             {
-                string return_value = fallback;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:412", 2.0, $"AttachText.Localize: returns {return_value}");return return_value;
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:412", 2.0, $"AttachText.Localize: returns {fallback}");
+                return fallback;
             }
 
             try
             {
                 string text = Localization.instance.Localize(key);
 
-                string return_value = string.IsNullOrEmpty(text) ? fallback : text;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:416", 2.0, $"AttachText.Localize: returns {return_value}");return return_value;
+                string localized = string.IsNullOrEmpty(text) ? fallback : text;
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:416", 2.0, $"AttachText.Localize: returns {localized}");
+                return localized;
             }
             catch (System.Exception ex)
             {
                 ModLog.Verbose($"AttachText.Localize: {ex.GetType().FullName}: {ex.Message} while localising {key} - using the fallback text");
-                string return_value = fallback;if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:418", 2.0, $"AttachText.Localize: returns {return_value}");return return_value;
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:418", 2.0, $"AttachText.Localize: returns {fallback}");
+                return fallback;
             }
         }
 
@@ -41,7 +46,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // requirements, so two entries that read alike still get different keys.
         internal static string RowSignature(AttachEntry entry)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature", 2.0, $"AttachText.RowSignature(entry={entry})");var sb = new StringBuilder();
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature", 2.0, $"AttachText.RowSignature(entry={entry})");
+            var sb = new StringBuilder();
             sb.Append(entry.DisplayName).Append('|');
             // The icon's instance ID separates entries that share a display name but have
             // different icons. With no icon, the prefab name stands in.
@@ -57,26 +63,26 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     // comma. Example: "Oak Bench|<icon id>|Woodx4,Ironx1,".
                     sb.Append(r.m_resItem.gameObject.name).Append('x').Append(r.m_amount).Append(',');
                 }
-            {
-    string return_value = sb.ToString();
-    if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature:437", 2.0, $"AttachText.RowSignature: returns {return_value}");return return_value;
-}
+            string signature = sb.ToString();
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature:437", 2.0, $"AttachText.RowSignature: returns {signature}");
+            return signature;
         }
 
         // Case- and punctuation-insensitive key: only letters and digits, lower-cased.
         internal static string Normalize(string text)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize", 2.0, $"AttachText.Normalize(text={text})");if (string.IsNullOrEmpty(text))
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize", 2.0, $"AttachText.Normalize(text={text})");
+            if (string.IsNullOrEmpty(text))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:443", 2.0, $"AttachText.Normalize: returns \"\" - inputs (text={text})");return "";
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:443", 2.0, $"AttachText.Normalize: returns \"\" - inputs (text={text})");
+                return "";
             }
             var sb = new StringBuilder(text.Length);
-    foreach (char c in text)
+            foreach (char c in text)
                 if (char.IsLetterOrDigit(c)) sb.Append(char.ToLowerInvariant(c));
-            {
-    string return_value = sb.ToString();
-    if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:448", 2.0, $"AttachText.Normalize: returns {return_value}");return return_value;
-}
+            string normalized = sb.ToString();
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:448", 2.0, $"AttachText.Normalize: returns {normalized}");
+            return normalized;
         }
 
         /// <summary>
@@ -86,12 +92,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static string Shorten(List<string> names, int max)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten", 2.0, $"AttachText.Shorten(names={names}, max={max})");if (names.Count <= max)
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten", 2.0, $"AttachText.Shorten(names={names}, max={max})");
+            if (names.Count <= max)
             {
-                string return_value = string.Join(", ", names);if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:454", 2.0, $"AttachText.Shorten: returns {return_value}");return return_value;
+                string joined = string.Join(", ", names);
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:454", 2.0, $"AttachText.Shorten: returns {joined}");
+                return joined;
             }
 
-            string shortened = string.Join(", ", names.GetRange(0, max)) + $" +{names.Count - max} more";if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:455", 2.0, $"AttachText.Shorten: returns {shortened}");return shortened;
+            string shortened = string.Join(", ", names.GetRange(0, max)) + $" +{names.Count - max} more";
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:455", 2.0, $"AttachText.Shorten: returns {shortened}");
+            return shortened;
         }
     }
 }

@@ -40,7 +40,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
             if (mesh == null) reasons.Add(reason);
             ModLog.Verbose("AttachVisualDiagnostics.DiagnoseMesh: returns "
-                      + $"{(mesh != null ? mesh.name : "null")} - {r.name}");return mesh;
+                      + $"{(mesh != null ? mesh.name : "null")} - {r.name}");
+            return mesh;
         }
 
         // Warns, renderer by renderer, why a model is invalid.
@@ -89,12 +90,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly)
                 reasons.Add("shadows-only");
             if (AttachVisualWalk.UnderAttach(r.transform, root)) reasons.Add("under-attach");
-            ModLog.Verbose($"AttachVisualDiagnostics.RejectReasons: returns {reasons.Count} reason(s) - {r.name}");return reasons;
+            ModLog.Verbose($"AttachVisualDiagnostics.RejectReasons: returns {reasons.Count} reason(s) - {r.name}");
+            return reasons;
         }
 
         private static string GetTransformPath(Transform t, Transform root)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath", 2.0, $"AttachVisualDiagnostics.GetTransformPath(t={t}, root={root})");var parts = new List<string>();
+            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath", 2.0, $"AttachVisualDiagnostics.GetTransformPath(t={t}, root={root})");
+            var parts = new List<string>();
             // Walks up through the parents and stops after adding the root. Example: root Chest
             // with a renderer on Chest/Lid/Mesh collects Mesh, Lid, Chest, which reverses to
             // "Chest/Lid/Mesh". A transform that is not under the root walks to the top of its
@@ -106,7 +109,9 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
 
             parts.Reverse();
-            string path = string.Join("/", parts.ToArray());if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath:181", 2.0, $"AttachVisualDiagnostics.GetTransformPath: returns {path}");return path;
+            string path = string.Join("/", parts.ToArray());
+            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath:181", 2.0, $"AttachVisualDiagnostics.GetTransformPath: returns {path}");
+            return path;
         }
     }
 }
