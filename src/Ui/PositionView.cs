@@ -114,7 +114,7 @@ internal sealed class PositionView
             var row = UiControls.Row(text(AxisKeys[axis]), _sliders[axis].Root);
 
             // A fixed label width so every slider begins at the same x.
-            row.Q<Label>()!.style.width = AxisLabelWidth;
+            row.Q<Label>().style.width = AxisLabelWidth;
 
             page.Add(row);
         }

@@ -100,7 +100,7 @@ internal static class CatalogExtras
     {
         var isPiece = pieces.TryGetValue(name, out var piece);
         // The entry's visibility comes from the build table's own Listed flag for that piece.
-        var entry = isPiece ? CatalogEntries.MakePieceEntry(piece!.Object, piece.Listed) : null;
+        var entry = isPiece ? CatalogEntries.MakePieceEntry(piece.Object, piece.Listed) : null;
         if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.ExtraPiece", 2.0, $"CatalogExtras.ExtraPiece: returns {entry?.Prefab ?? "null"} (in a build table {isPiece})");
         return entry;
     }
@@ -203,7 +203,7 @@ internal static class CatalogExtras
         var isPiece = pieces.TryGetValue(go.name, out var info);
         // A piece found in a build table takes its visibility from that table. Outside any table,
         // it is listed only when its resource list has ingredients.
-        var listed = isPiece ? info!.Listed : CatalogSources.HasIngredients(piece.m_resources);
+        var listed = isPiece ? info.Listed : CatalogSources.HasIngredients(piece.m_resources);
         var kyEntry = CatalogEntries.MakePieceEntry(go, listed);
         kyEntry.Categories = AttachCategory.KyItems;
         kyEntry.Qualified = true;                                                //      KY-Items: shown without the Full mode

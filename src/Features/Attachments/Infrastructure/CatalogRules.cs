@@ -120,7 +120,7 @@ internal static class CatalogRules
             return;
         }
 
-        string? rawBase = null;
+        string rawBase = null;
         // The uncooked-base lookup is skipped when that table is absent. rawBase is kept only to
         // name the base food in the source note.
         var uncooked = lookups.RawFood != null && lookups.RawFood.TryGetValue(name, out rawBase);
@@ -137,12 +137,12 @@ internal static class CatalogRules
     /// </summary>
     private static bool ApplyCast(string name, CatalogEntries.ItemLookups lookups, CatalogEntries.RuleHits found)
     {
-        CastInfo? cast = null;
+        CastInfo cast = null;
         // The cast table may be null, and then nothing is added and the result is false.
         var castItem = lookups.CastItems != null && lookups.CastItems.TryGetValue(name, out cast);
         // The cast entry supplies its own category bits, which may be any category, together with
         // the reason shown in the source note.
-        if (castItem) { found.Rules |= cast!.Category; found.Sources.Add("cast item (" + cast.Why + ")"); }
+        if (castItem) { found.Rules |= cast.Category; found.Sources.Add("cast item (" + cast.Why + ")"); }
 
         ModLog.Verbose($"CatalogRules.ApplyCast: returns {castItem} for {name}");
         return castItem;

@@ -49,7 +49,7 @@ internal static class ProduceCatalog
   /// used only to find the Wood prefab. With a null db, Wood is null, so a seedless sapling gets a
   /// null cost and AddPlant does not add it.
   /// </summary>
-  internal static ProduceInfo Collect(ObjectDB? db, List<string> excluded)
+  internal static ProduceInfo Collect(ObjectDB db, List<string> excluded)
   {
     if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect", 2d, $"ProduceCatalog.Collect(db={db}, excluded={excluded})");
     var info = new ProduceInfo();
@@ -72,10 +72,10 @@ internal static class ProduceCatalog
     // seeds. ToList runs it exactly once per prefab, so enumerating saplings twice below does not
     // repeat those entries.
     var saplings = scene.m_prefabs.Select(prefab => ReadSapling(prefab, run)).Where(sapling => sapling != null).ToList();
-    NoteHarvests(saplings!, info);
+    NoteHarvests(saplings, info);
     // Saplings are added before wild plants, so their shown models enter Taken first and win over
     // any wild prefab with the same name.
-    foreach (var sapling in saplings!) AddSaplingPlant(sapling!, run);
+    foreach (var sapling in saplings) AddSaplingPlant(sapling, run);
     // Every prefab is offered to the wild pass, and IsWildCandidate turns away the ones carrying a
     // Plant.
     foreach (var prefab in scene.m_prefabs) ProduceWild.AddWildPlant(prefab, run);
@@ -86,7 +86,7 @@ internal static class ProduceCatalog
 
   /// <summary> Reads one scene prefab as a sapling, or null when it is not one or
   /// when it is left out. </summary>
-  private static Sapling? ReadSapling(GameObject prefab, Collection run)
+  private static Sapling ReadSapling(GameObject prefab, Collection run)
   {
     // A null prefab is treated like one without a Plant.
     var plant = prefab != null ? prefab.GetComponent<Plant>() : null;
@@ -98,7 +98,7 @@ internal static class ProduceCatalog
 
     // prefab is non-null here because a Plant was found on it. A sapling without a Piece gets a
     // null cost item and an amount of 0 from FirstRequirement.
-    var piece = prefab!.GetComponent<Piece>();
+    var piece = prefab.GetComponent<Piece>();
     var sapling = new Sapling
     {
       Prefab = prefab,
@@ -120,17 +120,17 @@ internal static class ProduceCatalog
 
   /// <summary> Why a sapling is not taken, or null when it is kept. A tree's own
   /// CostItem is recorded as a seed, and its grown form and pickable are cleared. </summary>
-  private static string? LeftOut(Sapling sapling, Collection run)
+  private static string LeftOut(Sapling sapling, Collection run)
   {
-    string? excluded = null;
+    string excluded = null;
     // Trees are checked first. Even a kept tree sapling has Grown and Pick cleared, so it is shown
     // as the sapling itself and NoteHarvests records no harvest for it.
     if (sapling.Tree)
     {
       // The cost item is recorded as a seed whether or not the tree sapling is kept.
       if (sapling.CostItem != null) run.Info.Seeds.Add(sapling.CostItem.name);
-      sapling.Grown = null!;
-      sapling.Pick = null!;
+      sapling.Grown = null;
+      sapling.Pick = null;
       // The Collection reads a missing setting as on, so tree saplings are kept by default.
       excluded = run.IncludeTreeSaplings ? null : "sapling of a tree (the 'Include Tree Saplings' setting is off)";
     }
@@ -176,9 +176,9 @@ internal static class ProduceCatalog
     // recorded as an item first, so a cost item counts as a seed only when no sapling harvests it.
     // Example: a sapling costing X whose pickable gives X records X as an item, not a seed.
     foreach (var sapling in saplings.Where(s => s.Pick != null && s.Pick.m_itemPrefab != null))
-      info.Items.Add(sapling.Pick!.m_itemPrefab.name);
+      info.Items.Add(sapling.Pick.m_itemPrefab.name);
     foreach (var sapling in saplings.Where(s => s.CostItem != null && !info.Items.Contains(s.CostItem.name)))
-      info.Seeds.Add(sapling.CostItem!.name);
+      info.Seeds.Add(sapling.CostItem.name);
     ModLog.Verbose($"ProduceCatalog.NoteHarvests: {info.Items.Count} items, {info.Seeds.Count} seeds known");
   }
 
@@ -190,19 +190,19 @@ internal static class ProduceCatalog
     // When a real requirement was found, its amount is positive. Without one, the cost is a single
     // Wood.
     var hasSeed = sapling.CostItem != null;
-    var cost = hasSeed ? sapling.CostItem! : run.Wood;
+    var cost = hasSeed ? sapling.CostItem : run.Wood;
     var amount = hasSeed ? sapling.CostAmount : OneItem;
-    var note = hasSeed ? $"planted with {amount}x {cost!.name}" : "no seed or fruit to plant it with: 1 Wood";
+    var note = hasSeed ? $"planted with {amount}x {cost.name}" : "no seed or fruit to plant it with: 1 Wood";
     // A non-tree sapling is shown as its grown plant when that plant has a valid model. Otherwise,
     // for a tree or a grown plant without a model, the sapling prefab itself is shown. The !Tree
     // test comes first, so GetModel is never asked about a tree's cleared Grown.
-    var grown = !sapling.Tree && AttachVisuals.GetModel(sapling.Grown).Valid ? sapling.Grown! : sapling.Prefab;
+    var grown = !sapling.Tree && AttachVisuals.GetModel(sapling.Grown).Valid ? sapling.Grown : sapling.Prefab;
     // The chosen object is checked again, since the sapling prefab used as a fallback may have no
     // model either.
     var visible = AttachVisuals.GetModel(grown).Valid;
     if (visible)
     {
-      var info = SaplingInfo(sapling, grown, cost!, note);
+      var info = SaplingInfo(sapling, grown, cost, note);
       // CostAmount is set after SaplingInfo builds the entry, and AddPlant rejects an amount of 0.
       info.CostAmount = amount;
       AddPlant(run, info);
@@ -248,7 +248,7 @@ internal static class ProduceCatalog
     // Taken.Add runs only for complete entries. It returns false for a model name already taken,
     // ignoring case, so the first entry for a model wins and later ones are dropped without a
     // note.
-    var added = complete && run.Taken.Add(plant.Object!.name);
+    var added = complete && run.Taken.Add(plant.Object.name);
     if (added) run.Info.Plants.Add(plant);
     if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.AddPlant", 2d, $"ProduceCatalog.AddPlant: {plant.Object} added {added} (complete {complete})");
   }
@@ -267,14 +267,14 @@ internal static class ProduceCatalog
     /// Null when db was null or has no Wood prefab. Seedless saplings and wood-priced bushes then
     /// cannot be added.
     /// </summary>
-    internal readonly GameObject? Wood;
+    internal readonly GameObject Wood;
     /// <summary>
     /// Names of the objects already shown, compared case-insensitively. The wild pass also skips
     /// prefabs whose names are in it.
     /// </summary>
     internal readonly HashSet<string> Taken = new(System.StringComparer.OrdinalIgnoreCase);
 
-    internal Collection(ProduceInfo info, List<string> excluded, GameObject? wood)
+    internal Collection(ProduceInfo info, List<string> excluded, GameObject wood)
     {
       Info = info;
       Excluded = excluded;
@@ -294,15 +294,15 @@ internal static class ProduceCatalog
     /// The amount of the first real requirement, or 0 when CostItem is null.
     /// </summary>
     internal int CostAmount;
-    internal GameObject? CostItem;
+    internal GameObject CostItem;
     /// <summary>
     /// Grown and Pick are set together, and both are cleared for trees.
     /// </summary>
-    internal GameObject? Grown;
-    internal Pickable? Pick;
-    internal Piece? Piece;
-    internal Plant Plant = null!;
-    internal GameObject Prefab = null!;
+    internal GameObject Grown;
+    internal Pickable Pick;
+    internal Piece Piece;
+    internal Plant Plant;
+    internal GameObject Prefab;
     internal bool Tree;
   }
 }

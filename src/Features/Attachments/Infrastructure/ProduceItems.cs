@@ -18,7 +18,7 @@ internal static class ProduceItems
   /// <summary> The first requirement of a piece that is worth listing: an item with a
   /// positive amount that is not an ignored ingredient. Out is the quantity:
   /// 0 with no requirement. </summary>
-  internal static GameObject? FirstRequirement(Piece? piece, out int amount)
+  internal static GameObject FirstRequirement(Piece piece, out int amount)
   {
     // FirstOrDefault picks the first requirement that passes IsRealRequirement. It skips earlier
     // ones with no item, an amount of 0 or less, or an ignored ingredient. Example: resources [A
@@ -28,7 +28,7 @@ internal static class ProduceItems
     // The amount is 0 whenever no requirement qualified, and callers read a null item as having no
     // seed.
     amount = requirement != null ? requirement.m_amount : 0;
-    var item = requirement != null ? requirement.m_resItem.gameObject : null!;
+    var item = requirement != null ? requirement.m_resItem.gameObject : null;
     if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstRequirement", 2d, $"ProduceItems.FirstRequirement: returns {item} x{amount} (piece={piece})");
     return item;
   }
@@ -45,20 +45,20 @@ internal static class ProduceItems
 
   /// <summary> The shared name of an item off whichever thing names it: the piece,
   /// then the plant, then the fallback. </summary>
-  internal static string FirstName(string? pieceName, string? plantName, string fallback)
+  internal static string FirstName(string pieceName, string plantName, string fallback)
   {
     var name = fallback;
     // Empty strings count as missing, so an empty piece name falls through to the plant name. The
     // fallback is returned as it is, even if empty.
-    if (!string.IsNullOrEmpty(pieceName)) name = pieceName!;
-    else if (!string.IsNullOrEmpty(plantName)) name = plantName!;
+    if (!string.IsNullOrEmpty(pieceName)) name = pieceName;
+    else if (!string.IsNullOrEmpty(plantName)) name = plantName;
     if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstName", 2d, $"ProduceItems.FirstName: returns {name} - piece={pieceName}, plant={plantName}, fallback={fallback}");
     return name;
   }
 
   /// <summary> The piece's icon first, then the harvest's, then the cost's.
   /// Null when none has one. </summary>
-  internal static Sprite? FirstIcon(Sprite? pieceIcon, GameObject? harvest, GameObject? cost)
+  internal static Sprite FirstIcon(Sprite pieceIcon, GameObject harvest, GameObject cost)
   {
     var icon = pieceIcon;
     // Each step is taken only while no icon has been found, so the piece icon wins, then the
@@ -70,7 +70,7 @@ internal static class ProduceItems
   }
 
   /// <summary> An item prefab's shared data - the one place that prefab shape is read. </summary>
-  private static ItemDrop.ItemData.SharedData? SharedOf(GameObject? item)
+  private static ItemDrop.ItemData.SharedData SharedOf(GameObject item)
   {
     var drop = item != null ? item.GetComponent<ItemDrop>() : null;
     var shared = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
@@ -79,7 +79,7 @@ internal static class ProduceItems
   }
 
   /// <summary> An item prefab's own name, or null when it has none. </summary>
-  internal static string? ItemNameOf(GameObject? item)
+  internal static string ItemNameOf(GameObject item)
   {
     var name = SharedOf(item)?.m_name;
     var result = string.IsNullOrEmpty(name) ? null : name;
@@ -88,7 +88,7 @@ internal static class ProduceItems
   }
 
   /// <summary> An item prefab's first icon, or null when it carries none. </summary>
-  internal static Sprite? IconOf(GameObject? item)
+  internal static Sprite IconOf(GameObject item)
   {
     var icons = SharedOf(item)?.m_icons;
     // Only the first icon is used, and an empty icon array gives null.
@@ -98,13 +98,13 @@ internal static class ProduceItems
   }
 
   /// <summary> Whether an item prefab is a consumable that gives health, stamina or eitr. </summary>
-  internal static bool IsFood(GameObject? item)
+  internal static bool IsFood(GameObject item)
   {
     var shared = SharedOf(item);
     // The type is compared by its enum name. A consumable counts as food when any of its health,
     // stamina or eitr values is positive.
     var consumable = shared != null && shared.m_itemType.ToString() == "Consumable";
-    var food = consumable && (shared!.m_food > 0 || shared.m_foodStamina > 0 || shared.m_foodEitr > 0);
+    var food = consumable && (shared.m_food > 0 || shared.m_foodStamina > 0 || shared.m_foodEitr > 0);
     if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IsFood", 2d, $"ProduceItems.IsFood: returns {food} for {item} (consumable {consumable})");
     return food;
   }

@@ -29,7 +29,7 @@ internal static class ProduceWild
     // Only a bush can get here without a pickable, since IsWildPlant needs a pickable or a bush
     // name.
     if (plant && pick == null) AddDecorativeBush(prefab, run);
-    else if (plant) AddPickablePlant(prefab, pick!, isBush, run);
+    else if (plant) AddPickablePlant(prefab, pick, isBush, run);
     if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddWildPlant", 2d, $"ProduceWild.AddWildPlant: {prefab} -> plant {plant} (bush {isBush}, pickable {pick != null})");
   }
 
@@ -46,7 +46,7 @@ internal static class ProduceWild
 
   /// <summary> Whether the prefab holds a growing plant: a pickable, or a bush without
   /// one, and no tree anywhere. </summary>
-  private static bool IsWildPlant(GameObject prefab, Pickable? pick, bool isBush)
+  private static bool IsWildPlant(GameObject prefab, Pickable pick, bool isBush)
   {
     // Either a pickable or a bush name is enough. A TreeBase anywhere in the hierarchy, even on an
     // inactive child, rules the prefab out.
@@ -64,7 +64,7 @@ internal static class ProduceWild
   }
 
   /// <summary> The prefab's own pickable, or - only for a bush - one on a child. </summary>
-  private static Pickable? WildPick(GameObject prefab, bool isBush)
+  private static Pickable WildPick(GameObject prefab, bool isBush)
   {
     var pick = prefab.GetComponent<Pickable>();
     // For a non-bush, a Pickable counts only when it sits on the prefab itself. For a bush,
@@ -132,18 +132,18 @@ internal static class ProduceWild
 
   /// <summary> Whether a plant belongs in the catalogue at all: a bush by name, or one
   /// that gives produce - the mushrooms are not. </summary>
-  private static bool WantedWild(string? harvestName, bool gives, bool isBush)
+  private static bool WantedWild(string harvestName, bool gives, bool isBush)
   {
     // The && binds tighter than ||, so a bush is always wanted and a non-bush only when it gives
     // produce that is not a mushroom. The fixed mushroom items do count as produce, but they land
     // here. harvestName is non-null whenever gives is true.
-    var wanted = isBush || gives && !ProduceItems.Contains(harvestName!, "mushroom");
+    var wanted = isBush || gives && !ProduceItems.Contains(harvestName, "mushroom");
     ModLog.Verbose($"ProduceWild.WantedWild: returns {wanted} for {harvestName} (gives {gives}, bush {isBush})");
     return wanted;
   }
 
   /// <summary> Whether a harvest is food. </summary>
-  private static bool IsFruit(GameObject? harvest)
+  private static bool IsFruit(GameObject harvest)
   {
     var food = harvest != null && ProduceItems.IsFood(harvest);
     ModLog.Verbose($"ProduceWild.IsFruit: returns {food} for {harvest}");
@@ -151,9 +151,9 @@ internal static class ProduceWild
   }
 
   /// <summary> Why a bush is left out, or null: a cost and a model are both needed. </summary>
-  private static string? WildExclusion(GameObject prefab, GameObject? plantCost)
+  private static string WildExclusion(GameObject prefab, GameObject plantCost)
   {
-    string? exclusion = null;
+    string exclusion = null;
     // The cost is checked before the model, so a prefab lacking both gets only the cost reason.
     if (plantCost == null) exclusion = prefab.name + ": no seed, fruit or Wood to use as the cost (plant)";
     else if (!AttachVisuals.GetModel(prefab).Valid) exclusion = prefab.name + ": no physical model to show (plant)";
@@ -162,7 +162,7 @@ internal static class ProduceWild
   }
 
   /// <summary> Whether a harvest is a known produce item or seed. </summary>
-  private static bool GivesProduce(string? harvestName, ProduceCatalog.Collection run)
+  private static bool GivesProduce(string harvestName, ProduceCatalog.Collection run)
   {
     // A null harvestName, from a pickable without an item prefab, gives false.
     var gives = harvestName != null && (run.Info.Items.Contains(harvestName) || run.Info.Seeds.Contains(harvestName));
@@ -172,7 +172,7 @@ internal static class ProduceWild
 
   /// <summary> The catalogue entry for a kept bush: named by its harvest item or its
   /// prefab; the cost is its fruit or Wood. </summary>
-  private static PlantInfo WildInfo(GameObject prefab, GameObject? harvest, GameObject? plantCost, bool fruit)
+  private static PlantInfo WildInfo(GameObject prefab, GameObject harvest, GameObject plantCost, bool fruit)
   {
     // Wild entries always cost one item. The icon comes from the harvest and then the cost, since
     // there is no piece. When fruit is true the harvest is non-null, because GivesProduce and
@@ -185,7 +185,7 @@ internal static class ProduceWild
       CostItem = plantCost,
       CostAmount = ProduceCatalog.OneItem,
       Source = fruit
-        ? "wild; planting cost is its fruit, " + harvest!.name
+        ? "wild; planting cost is its fruit, " + harvest.name
         : "wild bush without a seed or fruit: 1 Wood"
     };
     if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildInfo", 2d, $"ProduceWild.WildInfo: returns '{info.SharedName}' for {prefab.name}");
