@@ -73,11 +73,11 @@ namespace ChestDecor.Bootstrap
 
         private void Update()
         {
-            if (RuleLog.IsOn()) { ModLog.Every("Plugin.Update", 2, $"Plugin.Update: tick - cfgWatcher={_cfgWatcher != null}, mod on={ModSettings.On}"); }
+            if (RuleLog.IsOn()) { ModLog.Every("Plugin.Update", RuleLog.StatusSeconds, $"Plugin.Update: tick - cfgWatcher={_cfgWatcher != null}, mod on={ModSettings.On}"); }
             if (_cfgWatcher != null) { _cfgWatcher.Tick(); }
             // World watching runs even while the add-on is off.
             DecorOpener.WatchWorld();
-            if (!ModSettings.On) { if (RuleLog.IsOn()) { ModLog.Every("Plugin.Update:72", 2, $"Plugin.Update: returns - when !ModSettings.On: ModSettings.On={ModSettings.On}"); } return; }   // mod off: hotkey / gamepad inert
+            if (!ModSettings.On) { if (RuleLog.IsOn()) { ModLog.Every("Plugin.Update:72", RuleLog.StatusSeconds, $"Plugin.Update: returns - when !ModSettings.On: ModSettings.On={ModSettings.On}"); } return; }   // mod off: hotkey / gamepad inert
             DecorOpener.Tick();
         }
 

@@ -47,11 +47,11 @@ namespace ChestDecor.Integrations.Harmony
         internal static void Postfix(Container __instance,ref string __result)
         {
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.Postfix",2,$"ContainerHoverPatch.Postfix(__instance={__instance}, __result={__result})");
-            if(!ModSettings.AnyEditorPage||!ModSettings.ShowHoverHint.Value){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:31",2,$"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+                ModLog.Every("ContainerHoverPatch.Postfix", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix(__instance={__instance}, __result={__result})");
+            if(!ModSettings.AnyEditorPage||!ModSettings.ShowHoverHint.Value){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:31", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
             Player player=Player.m_localPlayer;
-            if(player==null){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:34",2,$"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
-            if(!ShowFor(__instance,player)){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:35",2,$"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(player==null){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:34", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(!ShowFor(__instance,player)){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:35", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
             // The hint begins with a newline, so it appears as its own line under the game's text.
             __result+=Hint();
         }
@@ -60,13 +60,13 @@ namespace ChestDecor.Integrations.Harmony
         private static bool ShowFor(Container container,Player player)
         {
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.ShowFor",2,$"ContainerHoverPatch.ShowFor(container={container}, player={player})");
+                ModLog.Every("ContainerHoverPatch.ShowFor", RuleLog.StatusSeconds, $"ContainerHoverPatch.ShowFor(container={container}, player={player})");
             int id=container.GetInstanceID();
             float now=Time.unscaledTime;
             // Example: the first hover of a chest at t=10.0 computes the result and keeps it until
             // 10.5; calls before then for the same chest reuse it, while another chest recomputes
             // at once.
-            if(id==_containerId&&now<_validUntil){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.ShowFor:45",2,$"ContainerHoverPatch.ShowFor: returns {_show}"); return _show; }
+            if(id==_containerId&&now<_validUntil){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.ShowFor:45", RuleLog.StatusSeconds, $"ContainerHoverPatch.ShowFor: returns {_show}"); return _show; }
             var decorator=container.GetComponent<ChestDecorator>();
             // All three must hold: a ChestDecorator on the chest, its CanBeDecorated flag, and
             // DecorOpener allowing this player to customize it.
@@ -75,7 +75,7 @@ namespace ChestDecor.Integrations.Harmony
             _validUntil=now+CacheSeconds;
             _show=show;
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.ShowFor:53",2,$"ContainerHoverPatch.ShowFor: returns {show}");
+                ModLog.Every("ContainerHoverPatch.ShowFor:53", RuleLog.StatusSeconds, $"ContainerHoverPatch.ShowFor: returns {show}");
             return show;
         }
 
@@ -84,14 +84,14 @@ namespace ChestDecor.Integrations.Harmony
         private static string Hint()
         {
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.Hint",2,$"ContainerHoverPatch.Hint: hotkey={ModSettings.Hotkey.Value}");
+                ModLog.Every("ContainerHoverPatch.Hint", RuleLog.StatusSeconds, $"ContainerHoverPatch.Hint: hotkey={ModSettings.Hotkey.Value}");
             // The gamepad text is built on every call and is not cached.
             if(ZInput.IsGamepadActive())
             {
                 string pad=ModSettings.DecorPad.Glyphs();
                 string padHint="\n[<color=yellow><b>"+pad+"</b></color>] Decorate chest";
                 if(RuleLog.IsOn())
-                    ModLog.Every("ContainerHoverPatch.Hint:pad",2,$"ContainerHoverPatch.Hint: returns {padHint} (gamepad)");
+                    ModLog.Every("ContainerHoverPatch.Hint:pad", RuleLog.StatusSeconds, $"ContainerHoverPatch.Hint: returns {padHint} (gamepad)");
                 return padHint;
             }
             KeyboardShortcut shortcut=ModSettings.Hotkey.Value;
@@ -104,7 +104,7 @@ namespace ChestDecor.Integrations.Harmony
             }
             string hint=_hint;
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.Hint:65",2,$"ContainerHoverPatch.Hint: returns {hint}");
+                ModLog.Every("ContainerHoverPatch.Hint:65", RuleLog.StatusSeconds, $"ContainerHoverPatch.Hint: returns {hint}");
             return hint;
         }
     }

@@ -25,9 +25,9 @@ namespace ChestDecor.Integrations.Harmony
         internal static void Postfix(GameCamera __instance)
         {
             if(RuleLog.IsOn())
-                ModLog.Every("GameCameraLateUpdatePatch.Postfix",2,$"GameCameraLateUpdatePatch.Postfix(__instance={__instance})");
+                ModLog.Every("GameCameraLateUpdatePatch.Postfix", RuleLog.StatusSeconds, $"GameCameraLateUpdatePatch.Postfix(__instance={__instance})");
             // While disarmed, the game's own camera placement for the frame is left as it is.
-            if(!FreeCamera.IsArmed){ if(RuleLog.IsOn()) ModLog.Every("GameCameraLateUpdatePatch.Postfix:19",2,$"GameCameraLateUpdatePatch.Postfix: returns - inputs (__instance={__instance})"); return; }
+            if(!FreeCamera.IsArmed){ if(RuleLog.IsOn()) ModLog.Every("GameCameraLateUpdatePatch.Postfix:19", RuleLog.StatusSeconds, $"GameCameraLateUpdatePatch.Postfix: returns - inputs (__instance={__instance})"); return; }
             try
             { FreeCamera.Apply(__instance.transform); }
             catch(System.Exception ex)

@@ -33,7 +33,7 @@ namespace ChestDecor.Integrations.Harmony
         internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             if(RuleLog.IsOn())
-                ModLog.Every("MenuUpdatePatch.Transpiler",2,$"MenuUpdatePatch.Transpiler(instructions={instructions})");
+                ModLog.Every("MenuUpdatePatch.Transpiler", RuleLog.StatusSeconds, $"MenuUpdatePatch.Transpiler(instructions={instructions})");
             // Because this is an iterator, these checks and the final count check run when Harmony
             // enumerates the result, not when Transpiler is called.
             if(Show==null||GuardedShow==null)

@@ -97,13 +97,13 @@ namespace ChestDecor.Integrations.Harmony
                 // Harmony's own exceptions and every other exception take the same path: the
                 // failure is logged, the fallback runs and the class counts as one failure.
                 int result = PatchFailed(patchClass, consequence, onFailure, e);
-                if (RuleLog.IsOn()) ModLog.Every("PatchInstaller.TryPatch:42", 2f, $"PatchInstaller.TryPatch: returns {result}");
+                if (RuleLog.IsOn()) ModLog.Every("PatchInstaller.TryPatch:42", RuleLog.StatusSeconds, $"PatchInstaller.TryPatch: returns {result}");
                 return result;
             }
             catch (Exception e)
             {
                 int result = PatchFailed(patchClass, consequence, onFailure, e);
-                if (RuleLog.IsOn()) ModLog.Every("PatchInstaller.TryPatch:43", 2f, $"PatchInstaller.TryPatch: returns {result}");
+                if (RuleLog.IsOn()) ModLog.Every("PatchInstaller.TryPatch:43", RuleLog.StatusSeconds, $"PatchInstaller.TryPatch: returns {result}");
                 return result;
             }
         }

@@ -108,7 +108,7 @@ namespace ChestDecor.Presentation.Editor
             ChestAttachment attachment = null;
             if (entry != null && player != null && MayAttach(entry, player)) attachment = PayFor(entry, player);
             if (attachment != null) Store(entry, player, attachment);
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Attach", 2d,
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Attach", RuleLog.StatusSeconds,
                 "AttachPage.Attach: row " + row + ", '" + entry?.Prefab + "', paid and stored " + (attachment != null));
         }
 
@@ -133,7 +133,7 @@ namespace ChestDecor.Presentation.Editor
                 }
                 else ok = true;
             }
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.MayAttach", 2d,
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.MayAttach", RuleLog.StatusSeconds,
                 "AttachPage.MayAttach: returns " + ok + " - '" + entry.Prefab + "', reason " + (reason ?? "<none>"));
             return ok;
         }
@@ -157,7 +157,7 @@ namespace ChestDecor.Presentation.Editor
                 ModLog.Warn("AttachPage: paying for '" + entry.Prefab + "' failed");
                 ChestDecorUI.Toast(ChestDecorUI.T("chestdecor_toast_pay_failed").Replace("{0}", entry.DisplayName));
             }
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.PayFor", 2d, "AttachPage.PayFor: returns " + attachment +
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.PayFor", RuleLog.StatusSeconds, "AttachPage.PayFor: returns " + attachment +
                 " - '" + entry.Prefab + "', charged " + paid + ", " + cost.Count + " material(s)");
             return attachment;
         }
@@ -212,35 +212,35 @@ namespace ChestDecor.Presentation.Editor
 
         internal static void Tick()
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick", 2d, "AttachPage.Tick: page open=" + (_page != null));
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick", RuleLog.StatusSeconds, "AttachPage.Tick: page open=" + (_page != null));
             // Rows refresh only while the page exists, has been built and the Attach tab is
             // active.
             if (_page == null || !_page._built || ChestDecorUI.Tab != ChestDecorTab.Attach)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:53", 2d, "AttachPage.Tick: returns - when _page == null || !_page._built || ChestDecorUI.Tab != ChestDecorTab.Attach: _page=" + _page + ", ChestDecorUI.Tab=" + ChestDecorUI.Tab + ", ChestDecorTab.Attach=" + ChestDecorTab.Attach); return; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:53", RuleLog.StatusSeconds, "AttachPage.Tick: returns - when _page == null || !_page._built || ChestDecorUI.Tab != ChestDecorTab.Attach: _page=" + _page + ", ChestDecorUI.Tab=" + ChestDecorUI.Tab + ", ChestDecorTab.Attach=" + ChestDecorTab.Attach); return; }
             // Limits the timed refresh to once per AttachRefreshSeconds; a RefreshRows call
             // triggered by an action also restarts this wait.
             if (Time.unscaledTime < _page._nextRefresh)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:54", 2d, "AttachPage.Tick: returns - when Time.unscaledTime < _page._nextRefresh: Time.unscaledTime=" + Time.unscaledTime + ", _page._nextRefresh=" + _page._nextRefresh); return; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.Tick:54", RuleLog.StatusSeconds, "AttachPage.Tick: returns - when Time.unscaledTime < _page._nextRefresh: Time.unscaledTime=" + Time.unscaledTime + ", _page._nextRefresh=" + _page._nextRefresh); return; }
             RefreshRows();
         }
 
         private static AttachCategory CategoryOf(string id)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf", 2d, "AttachPage.CategoryOf(id=" + id + ")");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf", RuleLog.StatusSeconds, "AttachPage.CategoryOf(id=" + id + ")");
             // The KY-Items id lies outside the parallel arrays and is handled first; any unknown
             // id falls back to None, meaning no category filter.
             if (id == KyFilterId)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:61", 2d, "AttachPage.CategoryOf: returns " + AttachCategory.KyItems); return AttachCategory.KyItems; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:61", RuleLog.StatusSeconds, "AttachPage.CategoryOf: returns " + AttachCategory.KyItems); return AttachCategory.KyItems; }
             int at = Array.IndexOf(FilterIds, id);
             AttachCategory category = at >= 0 ? FilterValues[at] : AttachCategory.None;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:63", 2d, "AttachPage.CategoryOf: returns " + category);
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.CategoryOf:63", RuleLog.StatusSeconds, "AttachPage.CategoryOf: returns " + category);
             return category;
         }
 
         internal static int RefreshList()
         {
             if (_page == null || Decor == null)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:69", 2d, "AttachPage.RefreshList: returns 0 - when _page == null || Decor == null: _page=" + _page + ", Decor=" + Decor); return 0; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:69", RuleLog.StatusSeconds, "AttachPage.RefreshList: returns 0 - when _page == null || Decor == null: _page=" + _page + ", Decor=" + Decor); return 0; }
             AttachPage page = _page;
             page._built = true;
             bool hasKy = AttachCatalog.HasKyItems;
@@ -269,7 +269,7 @@ namespace ChestDecor.Presentation.Editor
                            (hasKy ? " (KY-Items button shown, " + AttachCatalog.KyListed + " item(s))" : ""));
             RefreshRows();
             int count = page._filtered.Count;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:96", 2d, "AttachPage.RefreshList: returns " + count);
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshList:96", RuleLog.StatusSeconds, "AttachPage.RefreshList: returns " + count);
             // The number of matching entries across all pages, not the rows shown.
             return count;
         }
@@ -292,7 +292,7 @@ namespace ChestDecor.Presentation.Editor
             // name or prefab is enough.
             bool matches = search.Length == 0 || Mentions(entry.DisplayName, search) || Mentions(entry.Prefab, search);
             bool passes = fits && matches;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Passes", 2d, "AttachPage.Passes: returns " + passes + " - '" + entry.Prefab +
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Passes", RuleLog.StatusSeconds, "AttachPage.Passes: returns " + passes + " - '" + entry.Prefab +
                 "', category " + fits + ", search " + matches);
             return passes;
         }
@@ -300,7 +300,7 @@ namespace ChestDecor.Presentation.Editor
         private static bool Mentions(string text, string search)
         {
             bool found = text.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0;
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Mentions", 2d, "AttachPage.Mentions: returns " + found + " - '" + search + "' in '" + text + "'");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.Mentions", RuleLog.StatusSeconds, "AttachPage.Mentions: returns " + found + " - '" + search + "' in '" + text + "'");
             return found;
         }
 
@@ -317,16 +317,16 @@ namespace ChestDecor.Presentation.Editor
                 Affordable = affordable,
                 CanAttach = affordable && !full
             };
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RowOf", 2d, "AttachPage.RowOf: returns '" + row.Name + "', affordable " + affordable + ", can attach " + row.CanAttach);
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RowOf", RuleLog.StatusSeconds, "AttachPage.RowOf: returns '" + row.Name + "', affordable " + affordable + ", can attach " + row.CanAttach);
             return row;
         }
 
         internal static int RefreshRows()
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows", 2d, "AttachPage.RefreshRows: page open=" + (_page != null) +
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows", RuleLog.StatusSeconds, "AttachPage.RefreshRows: page open=" + (_page != null) +
                 ", refresh every " + ModSettings.AttachRefreshSeconds.Value + " s");
             if (_page == null || Decor == null || !_page._built)
-            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:103", 2d, "AttachPage.RefreshRows: returns 0 - when _page == null || Decor == null || !_page._built: _page=" + _page + ", Decor=" + Decor); return 0; }
+            { if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:103", RuleLog.StatusSeconds, "AttachPage.RefreshRows: returns 0 - when _page == null || Decor == null || !_page._built: _page=" + _page + ", Decor=" + Decor); return 0; }
             AttachPage page = _page;
             // Set first, so every call, whether from Tick or an action, restarts the timed wait.
             page._nextRefresh = Time.unscaledTime + ModSettings.AttachRefreshSeconds.Value;
@@ -348,7 +348,7 @@ namespace ChestDecor.Presentation.Editor
             }
             int filled = page._view.ShowRows(rows, PerPage);
             page._view.ShowCount(ChestDecorUI.SavedAtt.Count, limit);
-            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:127", 2d, "AttachPage.RefreshRows: returns " + filled);
+            if (RuleLog.IsOn()) ModLog.Every("AttachPage.RefreshRows:127", RuleLog.StatusSeconds, "AttachPage.RefreshRows: returns " + filled);
             // Returns whatever ShowRows reports as filled.
             return filled;
         }

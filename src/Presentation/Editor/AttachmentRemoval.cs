@@ -32,7 +32,7 @@ namespace ChestDecor.Presentation.Editor
             // inside both lists, and the range is tested once more after it before TakeOff runs.
             bool ok = Decor != null && InRange(index) && EditorGuards.CanChangeAttachments() && InRange(index);
             if (ok) TakeOff(index);
-            if (RuleLog.IsOn()) ModLog.Every("AttachmentRemoval.Remove", 2d,
+            if (RuleLog.IsOn()) ModLog.Every("AttachmentRemoval.Remove", RuleLog.StatusSeconds,
                 "AttachmentRemoval.Remove: index " + index + ", removable " + ok);
         }
 
@@ -41,7 +41,7 @@ namespace ChestDecor.Presentation.Editor
             // The index must fit both lists, because TakeOff reads and removes the same position
             // from each.
             bool ok = index >= 0 && index < ChestDecorUI.SavedAtt.Count && index < ChestDecorUI.WorkAtt.Count;
-            if (RuleLog.IsOn()) ModLog.Every("AttachmentRemoval.InRange", 2d,
+            if (RuleLog.IsOn()) ModLog.Every("AttachmentRemoval.InRange", RuleLog.StatusSeconds,
                 "AttachmentRemoval.InRange: returns " + ok + " - index " + index + ", saved " + ChestDecorUI.SavedAtt.Count);
             return ok;
         }
@@ -105,7 +105,7 @@ namespace ChestDecor.Presentation.Editor
             List<PaidMaterial> outstanding = player != null
                 ? AttachHandOut.Refund(player, player.transform.position, removed)
                 : AttachCostRecord.OwedMaterials(removed);
-            if (RuleLog.IsOn()) ModLog.Every("AttachmentRemoval.Refund", 2d,
+            if (RuleLog.IsOn()) ModLog.Every("AttachmentRemoval.Refund", RuleLog.StatusSeconds,
                 "AttachmentRemoval.Refund: returns " + outstanding.Count + " outstanding - player " + (player != null));
             return outstanding;
         }

@@ -126,7 +126,7 @@ namespace ChestDecor.Presentation.Editor
         {
             // The key is looked up first, and the result is logged only while RuleLog is on.
             string value = Loc.T(key);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.T:69", 2, $"ChestDecorUI.T: returns {value}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.T:69", RuleLog.StatusSeconds, $"ChestDecorUI.T: returns {value}");
             return value;
         }
 
@@ -242,19 +242,19 @@ namespace ChestDecor.Presentation.Editor
             if (pages[0]) ColorsPage.Open(decor, WindowView.Pages[0]);
             if (pages[1]) AttachPage.Open(WindowView.Pages[1]);
             if (pages[2]) PositionPage.Open(WindowView.Pages[2]);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.BuildWindow", 2, $"ChestDecorUI.BuildWindow: returns {WindowView.Window} - pages {string.Join("/", pages)}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.BuildWindow", RuleLog.StatusSeconds, $"ChestDecorUI.BuildWindow: returns {WindowView.Window} - pages {string.Join("/", pages)}");
             return WindowView.Window;
         }
 
         /// <summary> Closes the window - a no-op while it is not open. </summary>
         internal static void Close()
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Close", 2, $"ChestDecorUI.Close: window open={WindowView != null}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Close", RuleLog.StatusSeconds, $"ChestDecorUI.Close: window open={WindowView != null}");
             // A second Close, for example from Tick after a close, finds IsOpen already false and
             // does nothing.
             if (!IsOpen)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Close:140", 2, $"ChestDecorUI.Close: returns - when !IsOpen: IsOpen={IsOpen}");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Close:140", RuleLog.StatusSeconds, $"ChestDecorUI.Close: returns - when !IsOpen: IsOpen={IsOpen}");
                 return;
             }
             // Teardown gets no fallback here; it releases the chest held in Decor.
@@ -341,7 +341,7 @@ namespace ChestDecor.Presentation.Editor
             // Only an open window is guarded and ticked.
             if (!IsOpen)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Tick:187", 2, $"ChestDecorUI.Tick: returns - when !IsOpen: IsOpen={IsOpen}");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorUI.Tick:187", RuleLog.StatusSeconds, $"ChestDecorUI.Tick: returns - when !IsOpen: IsOpen={IsOpen}");
                 return;
             }
             // A null reason means editing can go on; any other string names why the window must
@@ -693,13 +693,13 @@ namespace ChestDecor.Presentation.Editor
         /// <summary>Part row <paramref name="index"/>'s colour - the working colour when there is one, the original colour otherwise.</summary>
         private Color ColorOf(int index)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ColorOf", 2, $"ColorsPage.ColorOf(index={index})");
+            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ColorOf", RuleLog.StatusSeconds, $"ColorsPage.ColorOf(index={index})");
             PartColor picked;
             ChestDecorator.Slot slot = Decor.Slots[index];
             // A part with no working colour shows its original colour, so a Reset puts the swatch
             // back to the chest's own colour.
             Color result = _working.TryGetValue(slot.Key, out picked) ? picked.Rgb : slot.OriginalColor;
-            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ColorOf:62", 2, $"ColorsPage.ColorOf: returns {result}");
+            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ColorOf:62", RuleLog.StatusSeconds, $"ColorsPage.ColorOf: returns {result}");
             return result;
         }
 
@@ -709,7 +709,7 @@ namespace ChestDecor.Presentation.Editor
         /// </summary>
         private void ShowAll()
         {
-            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ShowAll", 2, $"ColorsPage.ShowAll: {_count} part row(s)");
+            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.ShowAll", RuleLog.StatusSeconds, $"ColorsPage.ShowAll: {_count} part row(s)");
             List<PartRowData> rows = new List<PartRowData>();
             // Only the first _count slots get a row; parts past MaxRows are not drawn.
             for (int i = 0; i < _count; i++)
@@ -730,8 +730,8 @@ namespace ChestDecor.Presentation.Editor
         /// </summary>
         private void Select(int index)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select", 2, $"ColorsPage.Select(index={index})");
-            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select:82", 2, $"ColorsPage.Select: returns - inputs (index={index})"); return; }
+            if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select", RuleLog.StatusSeconds, $"ColorsPage.Select(index={index})");
+            if (Decor == null) { if (RuleLog.IsOn()) ModLog.Every("ColorsPage.Select:82", RuleLog.StatusSeconds, $"ColorsPage.Select: returns - inputs (index={index})"); return; }
             // The index is clamped to the rows. For example, 12 with 10 rows selects row 9, and -1
             // selects row 0; with no rows the selection is 0.
             _selected = _count > 0 ? Mathf.Clamp(index, 0, _count - 1) : 0;
@@ -769,7 +769,7 @@ namespace ChestDecor.Presentation.Editor
 
             internal ChestDecorPageState(ChestDecorator decor)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorPageState.ChestDecorPageState", 2, $"ChestDecorPageState.ChestDecorPageState(decor={decor})");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorPageState.ChestDecorPageState", RuleLog.StatusSeconds, $"ChestDecorPageState.ChestDecorPageState(decor={decor})");
                 Saved = decor.LoadSaved();
                 string firstKey = null;
                 // A Dictionary's enumeration order is not defined, so the scan keeps the

@@ -60,7 +60,7 @@ namespace ChestDecor.Presentation.Editor
                 if (HotkeyPressed(out player)) TryOpen(player);
             }
             var result = ChestDecorUI.IsOpen;
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.Tick", 2.0, "DecorOpener.Tick: returns " + result + " - pending " + (_pending != null).ToString());
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.Tick", RuleLog.StatusSeconds, "DecorOpener.Tick: returns " + result + " - pending " + (_pending != null).ToString());
             return result;
         }
 
@@ -72,7 +72,7 @@ namespace ChestDecor.Presentation.Editor
             var pressed = player != null && ModSettings.Hotkey != null
                           && (ModSettings.Hotkey.Value.IsDown() || ModSettings.DecorPad.Down());
             if (pressed) ModLog.Verbose("DecorOpener: hotkey " + ModSettings.Hotkey.Value + " pressed");
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.HotkeyPressed", 2.0, "DecorOpener.HotkeyPressed: returns " + pressed + " - player " + (player != null).ToString());
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.HotkeyPressed", RuleLog.StatusSeconds, "DecorOpener.HotkeyPressed: returns " + pressed + " - player " + (player != null).ToString());
             return pressed;
         }
 
@@ -109,7 +109,7 @@ namespace ChestDecor.Presentation.Editor
                 Refuse(refusal, why);
                 decorator = null;
             }
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.DecoratorToOpen", 2.0, "DecorOpener.DecoratorToOpen: returns " + decorator + " - refused: " + (why ?? "no"));
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.DecoratorToOpen", RuleLog.StatusSeconds, "DecorOpener.DecoratorToOpen: returns " + decorator + " - refused: " + (why ?? "no"));
             return decorator;
         }
 
@@ -123,7 +123,7 @@ namespace ChestDecor.Presentation.Editor
             else if (!decorator.CanBeDecorated)                { refusal = "Only chests built by players can be customized."; why = "'" + container.name + "' was not built by a player"; }
             else if (!CanCustomize(container, player))         { refusal = "You don't have access to this chest."; why = "no access to '" + container.name + "'"; }
             else                                               { refusal = null; why = null; }
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.RefusalOf", 2.0, "DecorOpener.RefusalOf: returns " + (refusal ?? "null") + " - " + (why ?? "may open"));
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.RefusalOf", RuleLog.StatusSeconds, "DecorOpener.RefusalOf: returns " + (refusal ?? "null") + " - " + (why ?? "may open"));
             return refusal;
         }
 
@@ -170,7 +170,7 @@ namespace ChestDecor.Presentation.Editor
             ModLog.Verbose("DecorOpener: not opened - " + why);
             ChestDecorUI.Toast(toast);
             var open = ChestDecorUI.IsOpen;
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.Refuse:73", 2.0, "DecorOpener.Refuse: returns " + open);
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.Refuse:73", RuleLog.StatusSeconds, "DecorOpener.Refuse: returns " + open);
             return open;
         }
 
@@ -180,7 +180,7 @@ namespace ChestDecor.Presentation.Editor
             var peers = znet != null && znet.IsServer() ? znet.GetPeers() : null;
             // Solo needs a known peer list with no ready peer; an empty list counts as alone.
             var solo = peers != null && !peers.Any(peer => peer != null && peer.IsReady());
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.AloneInWorld:result", 2.0, "DecorOpener.AloneInWorld: returns " + solo + " (peer list " + (peers != null ? peers.Count : -1) + ")");
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.AloneInWorld:result", RuleLog.StatusSeconds, "DecorOpener.AloneInWorld: returns " + solo + " (peer list " + (peers != null ? peers.Count : -1) + ")");
             return solo;
         }
 
@@ -208,7 +208,7 @@ namespace ChestDecor.Presentation.Editor
                 var holder = decorator.LockHolderName();
                 decorator.Unlock();
                 Refuse((holder ?? "Another player") + " is already editing this chest.", "lost the lock race to " + (holder ?? "?"));
-                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.FinishOpen:95", 2.0, "DecorOpener.FinishOpen: returns - lock held by " + (holder ?? "nobody"));
+                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.FinishOpen:95", RuleLog.StatusSeconds, "DecorOpener.FinishOpen: returns - lock held by " + (holder ?? "nobody"));
                 return;
             }
             ChestDecorUI.Open(decorator);
@@ -229,14 +229,14 @@ namespace ChestDecor.Presentation.Editor
             var scene = ZNetScene.instance;
             // Without a scene the ID is 0, so leaving a world reads as a change back to 0.
             var id = scene != null ? scene.GetInstanceID() : 0;
-            if (id == _worldId) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:110", 2.0, "DecorOpener.WatchWorld: returns false - when id == _worldId: id=" + id + ", _worldId=" + _worldId); return false; }
+            if (id == _worldId) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:110", RuleLog.StatusSeconds, "DecorOpener.WatchWorld: returns false - when id == _worldId: id=" + id + ", _worldId=" + _worldId); return false; }
 
             // Example: 0 -> 1234 on first entry only records the baseline; 1234 -> 0 on leaving
             // has hadWorld true and clears the caches.
             var hadWorld = _worldId != 0;
             ModLog.Verbose("DecorOpener: world changed (scene id " + _worldId + " -> " + id + ")");
             _worldId = id;
-            if (!hadWorld) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:114", 2.0, "DecorOpener.WatchWorld: returns false - when !hadWorld: hadWorld=" + hadWorld); return false; } // the first one just sets the baseline
+            if (!hadWorld) { if (RuleLog.IsOn()) ModLog.Every("DecorOpener.WatchWorld:114", RuleLog.StatusSeconds, "DecorOpener.WatchWorld: returns false - when !hadWorld: hadWorld=" + hadWorld); return false; } // the first one just sets the baseline
 
             try
             {
@@ -282,26 +282,26 @@ namespace ChestDecor.Presentation.Editor
                 try
                 {
                     var canAct = (bool)TakeInputMethod.Invoke(player, null);
-                    if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:132", 2.0, "DecorOpener.PlayerCanAct: returns " + canAct);
+                    if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:132", RuleLog.StatusSeconds, "DecorOpener.PlayerCanAct: returns " + canAct);
                     return canAct;
                 }
                 catch (TargetInvocationException e)
                 { ModLog.Verbose("DecorOpener: TakeInput check failed: " + (e.InnerException?.Message)); }
             }
             var inChat = Chat.instance != null && Chat.instance.HasFocus();
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:136", 2.0, "DecorOpener.PlayerCanAct: returns " + !inChat);
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.PlayerCanAct:136", RuleLog.StatusSeconds, "DecorOpener.PlayerCanAct: returns " + !inChat);
             return !inChat;
         }
 
         /// <summary>The Container under the player's crosshair, or null.</summary>
         internal static Container GetLookedAtContainer(Player player)
         {
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer", 2.0, "DecorOpener.GetLookedAtContainer(player=" + player + ")");
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer", RuleLog.StatusSeconds, "DecorOpener.GetLookedAtContainer(player=" + player + ")");
             var hover = player.GetHoverObject();
             // GetComponentInParent also finds the container when the crosshair is on a child
             // object of the chest.
             var container = hover != null ? hover.GetComponentInParent<Container>() : null;
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer:143", 2.0, "DecorOpener.GetLookedAtContainer: returns " + container);
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.GetLookedAtContainer:143", RuleLog.StatusSeconds, "DecorOpener.GetLookedAtContainer: returns " + container);
             return container;
         }
 
@@ -323,7 +323,7 @@ namespace ChestDecor.Presentation.Editor
             if (!ModSettings.RequireAccess.Value)
             {
                 var result = container != null;
-                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:149", 2.0, "DecorOpener.CanCustomize: returns " + result);
+                if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:149", RuleLog.StatusSeconds, "DecorOpener.CanCustomize: returns " + result);
                 return result;
             }
             var asContainer = ContainerAccess(container, player);
@@ -334,7 +334,7 @@ namespace ChestDecor.Presentation.Editor
             var allowed = asContainer == false
                               ? noChest // the container refused: no access
                               : PrivateArea.CheckAccess(container.transform.position, 0f, false, false);
-            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:result", 2.0, "DecorOpener.CanCustomize: returns " + allowed + " (container access " + (asContainer == null ? "unknown" : asContainer.ToString()) + ")");
+            if (RuleLog.IsOn()) ModLog.Every("DecorOpener.CanCustomize:result", RuleLog.StatusSeconds, "DecorOpener.CanCustomize: returns " + allowed + " (container access " + (asContainer == null ? "unknown" : asContainer.ToString()) + ")");
             return allowed;
         }
 

@@ -44,7 +44,7 @@ namespace ChestDecor.Presentation.Editor
                 if (WalkedAway(out distance)) reason = "player walked away (" + distance + ")";
                 else if (!KeepLock())         reason = "editor lock taken over by another player";
             }
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.CloseReason", 2.0, "EditorGuards.CloseReason: returns " + (reason ?? "null (stays open)"));
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.CloseReason", RuleLog.StatusSeconds, "EditorGuards.CloseReason: returns " + (reason ?? "null (stays open)"));
             return reason;
         }
 
@@ -68,7 +68,7 @@ namespace ChestDecor.Presentation.Editor
             // with a limit of 6 gives true and the text "7.3 m > 6 m".
             var result = metres > limit;
             distance = metres.ToString("0.0") + " m > " + limit + " m";
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.WalkedAway", 2.0, "EditorGuards.WalkedAway: returns " + result + " - " + metres.ToString("0.0") + " m, max " + limit + " m");
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.WalkedAway", RuleLog.StatusSeconds, "EditorGuards.WalkedAway: returns " + result + " - " + metres.ToString("0.0") + " m, max " + limit + " m");
             return result;
         }
 
@@ -88,7 +88,7 @@ namespace ChestDecor.Presentation.Editor
                                 + "unsaved changes dropped (chest=" + ChestDecorUI.Decor.name + ")");
                 }
             }
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.KeepLock", 2.0, "EditorGuards.KeepLock: returns " + keep + " - next beat "
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.KeepLock", RuleLog.StatusSeconds, "EditorGuards.KeepLock: returns " + keep + " - next beat "
                              + $"in {(ChestDecorUI.NextBeatAt - Time.unscaledTime):0.0} s");
             return keep;
         }
@@ -161,13 +161,13 @@ namespace ChestDecor.Presentation.Editor
             // The && stops after a refused write, so no reload runs on a window that was just
             // closed.
             var result = CanWriteToChest() && AttachmentsUnchanged();
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.CanChangeAttachments:559", 2.0, "EditorGuards.CanChangeAttachments: returns " + result);
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.CanChangeAttachments:559", RuleLog.StatusSeconds, "EditorGuards.CanChangeAttachments: returns " + result);
             return result;
         }
 
         internal static string ChestName()
         {
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName", 2.0, "EditorGuards.ChestName: chest=" + (ChestDecorUI.Decor != null));
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName", RuleLog.StatusSeconds, "EditorGuards.ChestName: chest=" + (ChestDecorUI.Decor != null));
             var raw = ChestDecorUI.Decor != null && ChestDecorUI.Decor.Container != null
                 ? ChestDecorUI.Decor.Container.m_name
                 : "";
@@ -175,13 +175,13 @@ namespace ChestDecor.Presentation.Editor
             // "Chest".
             if (string.IsNullOrEmpty(raw))
             {
-                if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:261", 2.0, "EditorGuards.ChestName: returns \"Chest\" - no container name "
+                if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:261", RuleLog.StatusSeconds, "EditorGuards.ChestName: returns \"Chest\" - no container name "
                                  + $"(decor={ChestDecorUI.Decor != null})");
                 return "Chest";
             }
             // When the game has no Localization instance yet, the raw name is shown as it is.
             var name = Localization.instance != null ? Localization.instance.Localize(raw) : raw;
-            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:262", 2.0, "EditorGuards.ChestName: returns " + name);
+            if (RuleLog.IsOn()) ModLog.Every("EditorGuards.ChestName:262", RuleLog.StatusSeconds, "EditorGuards.ChestName: returns " + name);
             return name;
         }
     }

@@ -21,24 +21,24 @@ namespace ChestDecor.Presentation.Editor
         /// <summary>The cursor in the open window's panel coordinates.</summary>
         static Vector2 PanelPoint(IPanel panel)
         {
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint", 2.0, "EditorPointer.PanelPoint(panel=" + panel + ")");
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint", RuleLog.StatusSeconds, "EditorPointer.PanelPoint(panel=" + panel + ")");
             var screen = Input.mousePosition;
             // Input.mousePosition counts y from the bottom and the panel from the top, so y is
             // flipped first. Example: screen height 1080 and mouse y 100 give 980.
             var point = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", 2.0, "EditorPointer.PanelPoint: returns " + point);
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PanelPoint:50", RuleLog.StatusSeconds, "EditorPointer.PanelPoint: returns " + point);
             return point;
         }
 
         /// <summary>Whether the cursor is over the open window.</summary>
         internal static bool PointerOverWindow()
         {
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow", 2.0, "EditorPointer.PointerOverWindow: window open=" + (ChestDecorUI.WindowView != null));
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow", RuleLog.StatusSeconds, "EditorPointer.PointerOverWindow: window open=" + (ChestDecorUI.WindowView != null));
             // A window not attached to a panel has no coordinate space to test against, so the
             // result is false.
             if (!ChestDecorUI.IsOpen || ChestDecorUI.WindowView == null || ChestDecorUI.WindowView.Window.panel == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:57", 2.0, "EditorPointer.PointerOverWindow: returns false - "
+                if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:57", RuleLog.StatusSeconds, "EditorPointer.PointerOverWindow: returns false - "
                                  + "when !IsOpen || WindowView == null || "
                                  + $"WindowView.Window.panel == null: IsOpen={ChestDecorUI.IsOpen}, "
                                  + $"WindowView={ChestDecorUI.WindowView}");
@@ -48,20 +48,20 @@ namespace ChestDecor.Presentation.Editor
             // worldBound is the window's rectangle in panel space, the same space as the converted
             // pointer.
             var over = ChestDecorUI.WindowView.Window.worldBound.Contains(pointer);
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", 2.0, "EditorPointer.PointerOverWindow: returns " + over);
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.PointerOverWindow:59", RuleLog.StatusSeconds, "EditorPointer.PointerOverWindow: returns " + over);
             return over;
         }
 
         /// <summary>The element with the keyboard, while the window is open.</summary>
         internal static VisualElement Focused()
         {
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused", 2.0, "EditorPointer.Focused: window open=" + (ChestDecorUI.WindowView != null));
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused", RuleLog.StatusSeconds, "EditorPointer.Focused: window open=" + (ChestDecorUI.WindowView != null));
             var panel = ChestDecorUI.WindowView != null ? ChestDecorUI.WindowView.Window.panel : null;
             // The cast yields null when the focused item is not a VisualElement.
             var focused = panel != null && panel.focusController != null
                           ? panel.focusController.focusedElement as VisualElement
                           : null;
-            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", 2.0, "EditorPointer.Focused: returns " + focused);
+            if (RuleLog.IsOn()) ModLog.Every("EditorPointer.Focused:66", RuleLog.StatusSeconds, "EditorPointer.Focused: returns " + focused);
             return focused;
         }
 

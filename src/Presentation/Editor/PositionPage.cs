@@ -72,7 +72,7 @@ namespace ChestDecor.Presentation.Editor
             if(Decor==null||index<0||index>=ChestDecorUI.WorkAtt.Count)
             {
                 if(RuleLog.IsOn())
-                    ModLog.Every("PositionPage.Select:122",2,$"PositionPage.Select: returns - inputs (index={index})");
+                    ModLog.Every("PositionPage.Select:122", RuleLog.StatusSeconds, $"PositionPage.Select: returns - inputs (index={index})");
                 return;
             }
             SelectedIndex=index;
@@ -85,7 +85,7 @@ namespace ChestDecor.Presentation.Editor
         public void Remove(int index)
         {
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Remove",2,$"PositionPage.Remove(index={index})");
+                ModLog.Every("PositionPage.Remove", RuleLog.StatusSeconds, $"PositionPage.Remove(index={index})");
             AttachmentRemoval.Remove(index);
         }
 
@@ -249,14 +249,14 @@ namespace ChestDecor.Presentation.Editor
         internal static bool Refresh()
         {
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Refresh",2,$"PositionPage.Refresh: page open={_page!=null}, chest={Decor!=null}");
+                ModLog.Every("PositionPage.Refresh", RuleLog.StatusSeconds, $"PositionPage.Refresh: page open={_page!=null}, chest={Decor!=null}");
             // With the page closed this returns false; with the page open but no chest it returns
             // HasSelection without redrawing anything.
             if(_page==null||Decor==null)
             {
                 bool none=HasSelection&&_page!=null;
                 if(RuleLog.IsOn())
-                    ModLog.Every("PositionPage.Refresh:40",2,$"PositionPage.Refresh: returns {none}");
+                    ModLog.Every("PositionPage.Refresh:40", RuleLog.StatusSeconds, $"PositionPage.Refresh: returns {none}");
                 return none;
             }
             // Keeps the selection valid after the list changed, e.g. 3 items with SelectedIndex 5
@@ -270,7 +270,7 @@ namespace ChestDecor.Presentation.Editor
             _page.ShowStatus();
             bool selected=HasSelection;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Refresh:45",2,$"PositionPage.Refresh: returns {selected}");
+                ModLog.Every("PositionPage.Refresh:45", RuleLog.StatusSeconds, $"PositionPage.Refresh: returns {selected}");
             return selected;
         }
 
@@ -279,7 +279,7 @@ namespace ChestDecor.Presentation.Editor
         private void ShowItems()
         {
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.ShowItems",2,$"PositionPage.ShowItems: {ChestDecorUI.WorkAtt.Count} attachment(s)");
+                ModLog.Every("PositionPage.ShowItems", RuleLog.StatusSeconds, $"PositionPage.ShowItems: {ChestDecorUI.WorkAtt.Count} attachment(s)");
             // Names follow WorkAtt order, so the view's row index is the same index that Select,
             // Remove and SelectedIndex use.
             var names=new List<string>();
@@ -301,13 +301,13 @@ namespace ChestDecor.Presentation.Editor
         private static string NameOf(string prefab)
         {
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.NameOf",2,$"PositionPage.NameOf(prefab={prefab})");
+                ModLog.Every("PositionPage.NameOf", RuleLog.StatusSeconds, $"PositionPage.NameOf(prefab={prefab})");
             AttachEntry entry=AttachCatalog.Find(prefab);
             // Uses the catalog's display name when an entry with a non-empty one exists, otherwise
             // the raw prefab name.
             string name=entry!=null&&!string.IsNullOrEmpty(entry.DisplayName)?entry.DisplayName:prefab;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.NameOf:62",2,$"PositionPage.NameOf: returns {name}");
+                ModLog.Every("PositionPage.NameOf:62", RuleLog.StatusSeconds, $"PositionPage.NameOf: returns {name}");
             return name;
         }
 
@@ -349,7 +349,7 @@ namespace ChestDecor.Presentation.Editor
         {
             string r=$"{PlacementLimits.Low(b,k):0.00}..{PlacementLimits.High(b,k):0.00}";
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Range:319",2,$"PositionPage.Range: returns {r}");
+                ModLog.Every("PositionPage.Range:319", RuleLog.StatusSeconds, $"PositionPage.Range: returns {r}");
             return r;
         }
 
@@ -360,7 +360,7 @@ namespace ChestDecor.Presentation.Editor
             if(PlacementLimits.Allowed(a.Position,chest))
             {
                 if(RuleLog.IsOn())
-                    ModLog.Every("PositionPage.KeepInsideLimits:94",2,$"PositionPage.KeepInsideLimits: returns true - inputs (a={a}, chest={chest})");
+                    ModLog.Every("PositionPage.KeepInsideLimits:94", RuleLog.StatusSeconds, $"PositionPage.KeepInsideLimits: returns true - inputs (a={a}, chest={chest})");
                 return true;
             }
             Vector3 from=a.Position;
@@ -372,7 +372,7 @@ namespace ChestDecor.Presentation.Editor
             Decor.ShowAttachments(ChestDecorUI.WorkAtt);
             bool edited=PlacementLimits.Allowed(a.Position,chest);
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.KeepInsideLimits:99",2,$"PositionPage.KeepInsideLimits: returns {edited}");
+                ModLog.Every("PositionPage.KeepInsideLimits:99", RuleLog.StatusSeconds, $"PositionPage.KeepInsideLimits: returns {edited}");
             return edited;
         }
 
@@ -385,7 +385,7 @@ namespace ChestDecor.Presentation.Editor
             else if(axis<=RollAxis) value=Wrap360(a.Euler[axis-TiltAxis]);
             else value=a.Scale;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.ValueOf",2,$"PositionPage.ValueOf: returns {value} - axis={axis}, item={a}");
+                ModLog.Every("PositionPage.ValueOf", RuleLog.StatusSeconds, $"PositionPage.ValueOf: returns {value} - axis={axis}, item={a}");
             return value;
         }
 
@@ -397,7 +397,7 @@ namespace ChestDecor.Presentation.Editor
             float wrapped=degrees%FullTurn;
             float value=wrapped<0f?wrapped+FullTurn:wrapped;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Wrap360:449",2,$"PositionPage.Wrap360: returns {value}");
+                ModLog.Every("PositionPage.Wrap360:449", RuleLog.StatusSeconds, $"PositionPage.Wrap360: returns {value}");
             return value;
         }
     }

@@ -49,13 +49,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// <summary>The catalog entry for a prefab name, building the catalog first if needed.</summary>
         internal static AttachEntry Find(string prefab)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find", 2.0, $"AttachCatalog.Find(prefab={prefab})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find", RuleLog.StatusSeconds, $"AttachCatalog.Find(prefab={prefab})");
             // A null or empty name returns null without building.
-            if (string.IsNullOrEmpty(prefab)) { if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:94", 2.0, $"AttachCatalog.Find: returns null - inputs (prefab={prefab})"); return null; }
+            if (string.IsNullOrEmpty(prefab)) { if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:94", RuleLog.StatusSeconds, $"AttachCatalog.Find: returns null - inputs (prefab={prefab})"); return null; }
             EnsureBuilt();
             // The dictionary ignores case, so "Amber" and "amber" give the same entry.
             var found = _byName.TryGetValue(prefab, out var entry) ? entry : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:96", 2.0, $"AttachCatalog.Find: returns {found}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Find:96", RuleLog.StatusSeconds, $"AttachCatalog.Find: returns {found}");
             return found;
         }
 
@@ -77,11 +77,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // Case-insensitive substring test.
         internal static bool Contains(string text, string part)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains", 2.0, $"AttachCatalog.Contains(text={text}, part={part})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains", RuleLog.StatusSeconds, $"AttachCatalog.Contains(text={text}, part={part})");
             // Null or empty text gives false; an empty part matches any non-empty text, since
             // IndexOf of an empty string returns 0.
             var contains = !string.IsNullOrEmpty(text) && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains:176", 2.0, $"AttachCatalog.Contains: returns {contains}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.Contains:176", RuleLog.StatusSeconds, $"AttachCatalog.Contains: returns {contains}");
             return contains;
         }
 
@@ -106,7 +106,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static GameObject ResolvePrefab(string name)
         {
             var prefab = string.IsNullOrEmpty(name) ? null : CachedOrFound(name);
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.ResolvePrefab", 2.0, $"AttachCatalog.ResolvePrefab: returns {prefab} for '{name}'");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.ResolvePrefab", RuleLog.StatusSeconds, $"AttachCatalog.ResolvePrefab: returns {prefab} for '{name}'");
             return prefab;
         }
 
@@ -116,7 +116,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // looked up again.
             if (PrefabCache.TryGetValue(name, out var cached) && cached != null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.CachedOrFound:cached", 2.0, $"AttachCatalog.CachedOrFound: returns cached {cached} for '{name}'");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.CachedOrFound:cached", RuleLog.StatusSeconds, $"AttachCatalog.CachedOrFound: returns cached {cached} for '{name}'");
                 return cached;
             }
             var scene = ZNetScene.instance;
@@ -126,7 +126,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (found == null) found = ItemPrefabNamed(name);
             // Misses are not cached, so a name that is not found is searched again on every call.
             if (found != null) PrefabCache[name] = found;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.CachedOrFound:found", 2.0, $"AttachCatalog.CachedOrFound: returns {found} for '{name}', scene ready {scene != null}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.CachedOrFound:found", RuleLog.StatusSeconds, $"AttachCatalog.CachedOrFound: returns {found} for '{name}', scene ready {scene != null}");
             return found;
         }
 
@@ -136,7 +136,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var found = items != null
                 ? items.FirstOrDefault(go => go != null && string.Equals(go.name, name, StringComparison.OrdinalIgnoreCase))
                 : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.ItemPrefabNamed", 2.0, $"AttachCatalog.ItemPrefabNamed: returns {found} for '{name}' ({items?.Count ?? 0} items)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.ItemPrefabNamed", RuleLog.StatusSeconds, $"AttachCatalog.ItemPrefabNamed: returns {found} for '{name}' ({items?.Count ?? 0} items)");
             return found;
         }
 
@@ -159,7 +159,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // With no items there is nothing to list, and any earlier catalog is kept as it is.
             if (db == null || db.m_items == null || db.m_items.Count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:235", 2.0, "AttachCatalog.EnsureBuilt: returns - when db == null || db.m_items == null || "
+                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:235", RuleLog.StatusSeconds, "AttachCatalog.EnsureBuilt: returns - when db == null || db.m_items == null || "
                                                                                       + $"db.m_items.Count == 0: db={db}");
                 return;
             }
@@ -169,7 +169,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool sceneUnchanged = ZNetScene.instance == null || ZNetScene.instance == _builtForScene;
             if (_builtFor == db && _byName.Count > 0 && sceneUnchanged)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:240", 2.0, $"AttachCatalog.EnsureBuilt: returns - already built, {_byName.Count} entries");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCatalog.EnsureBuilt:240", RuleLog.StatusSeconds, $"AttachCatalog.EnsureBuilt: returns - already built, {_byName.Count} entries");
                 return;
             }
             _builtFor = db;

@@ -87,7 +87,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static void ClearCache()
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.ClearCache", 2.0, "AttachCost.ClearCache: dropping " + Loose.Count + " loose recipe(s)");
+                ModLog.Every("AttachCost.ClearCache", RuleLog.StatusSeconds, "AttachCost.ClearCache: dropping " + Loose.Count + " loose recipe(s)");
             // The recipes were made with CreateInstance and HideAndDontSave, so Unity does not
             // unload them by itself. They must be destroyed here before the dictionary drops its
             // references.
@@ -116,7 +116,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ok = CheckLoose(player, entry, out reason);
 
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.Evaluate", 2.0, "AttachCost.Evaluate: returns " + ok + " - entry=" + entry + ", cost " + entry?.Cost + ", reason=" + (reason ?? "<none>"));
+                ModLog.Every("AttachCost.Evaluate", RuleLog.StatusSeconds, "AttachCost.Evaluate: returns " + ok + " - entry=" + entry + ", cost " + entry?.Cost + ", reason=" + (reason ?? "<none>"));
             return ok;
         }
 
@@ -128,14 +128,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool CheckLoose(Player player, AttachEntry entry, out string reason)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.CheckLoose", 2.0, "AttachCost.CheckLoose(player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCost.CheckLoose", RuleLog.StatusSeconds, "AttachCost.CheckLoose(player=" + player + ", entry=" + entry + ")");
             Recipe loose = LooseRecipe(entry);
             bool ok = loose != null
                 ? AttachCostChecks.HaveRecipeItems(player, loose, false)
                 : Count(player, LooseName(entry)) >= LooseAmount(entry);
             reason = ok ? null : LooseReason(entry);
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.CheckLoose:result", 2.0, "AttachCost.CheckLoose: returns " + ok + " - reason " + (reason ?? "none") + " - inputs " + ("(player=" + player + ", entry=" + entry + ")"));
+                ModLog.Every("AttachCost.CheckLoose:result", RuleLog.StatusSeconds, "AttachCost.CheckLoose: returns " + ok + " - reason " + (reason ?? "none") + " - inputs " + ("(player=" + player + ", entry=" + entry + ")"));
             return ok;
         }
 
@@ -166,7 +166,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (Loose.TryGetValue(entry.Prefab, out cached) && cached != null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.LooseRecipe", 2.0, "AttachCost.LooseRecipe: returns the cached " + cached.name + " - entry=" + entry.Prefab);
+                    ModLog.Every("AttachCost.LooseRecipe", RuleLog.StatusSeconds, "AttachCost.LooseRecipe: returns the cached " + cached.name + " - entry=" + entry.Prefab);
                 return cached;
             }
 
@@ -229,31 +229,31 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool IsFree(Player player)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.IsFree", 2.0, "AttachCost.IsFree(player=" + player + ")");
+                ModLog.Every("AttachCost.IsFree", RuleLog.StatusSeconds, "AttachCost.IsFree(player=" + player + ")");
             if (ModSettings.FreeAttachments.Value)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:351", 2.0, "AttachCost.IsFree: returns true - inputs (player=" + player + ")");
+                    ModLog.Every("AttachCost.IsFree:351", RuleLog.StatusSeconds, "AttachCost.IsFree: returns true - inputs (player=" + player + ")");
                 return true;
             }
             if (NoCostMethod == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:352", 2.0, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
+                    ModLog.Every("AttachCost.IsFree:352", RuleLog.StatusSeconds, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
                 return false;
             }
             try
             {
                 bool result = (bool)NoCostMethod.Invoke(player, null);
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:353", 2.0, "AttachCost.IsFree: returns " + result);
+                    ModLog.Every("AttachCost.IsFree:353", RuleLog.StatusSeconds, "AttachCost.IsFree: returns " + result);
                 return result;
             }
             catch (Exception e)
             {
                 ModLog.Verbose("AttachCost.IsFree: " + e.GetType().FullName + ": " + e.Message + " while asking the player about free crafting - treating as not free");
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.IsFree:354", 2.0, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
+                    ModLog.Every("AttachCost.IsFree:354", RuleLog.StatusSeconds, "AttachCost.IsFree: returns false - inputs (player=" + player + ")");
                 return false;
             }
         }
@@ -265,29 +265,29 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static int Count(Player player, string sharedName)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.Count", 2.0, "AttachCost.Count(player=" + player + ", sharedName=" + sharedName + ")");
+                ModLog.Every("AttachCost.Count", RuleLog.StatusSeconds, "AttachCost.Count(player=" + player + ", sharedName=" + sharedName + ")");
             if (string.IsNullOrEmpty(sharedName))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCost.Count:360", 2.0, "AttachCost.Count: returns 0 - inputs (player=" + player + ", sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCost.Count:360", RuleLog.StatusSeconds, "AttachCost.Count: returns 0 - inputs (player=" + player + ", sharedName=" + sharedName + ")");
                 return 0;
             }
             Inventory inventory = player.GetInventory();
             int returnValue = inventory != null ? inventory.CountItems(sharedName, AnyQuality, true) : 0;
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.Count:362", 2.0, "AttachCost.Count: returns " + returnValue);
+                ModLog.Every("AttachCost.Count:362", RuleLog.StatusSeconds, "AttachCost.Count: returns " + returnValue);
             return returnValue;
         }
 
         internal static string LooseName(AttachEntry entry)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.LooseName", 2.0, "AttachCost.LooseName(entry=" + entry + ")");
+                ModLog.Every("AttachCost.LooseName", RuleLog.StatusSeconds, "AttachCost.LooseName(entry=" + entry + ")");
             switch (entry.Cost)
             {
                 case CostKind.Coins:
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseName:102", 2.0, "AttachCost.LooseName: returns $item_coins");
+                        ModLog.Every("AttachCost.LooseName:102", RuleLog.StatusSeconds, "AttachCost.LooseName: returns $item_coins");
                     return CoinsName;
                 case CostKind.Material:
                     // Returns null when CostItem lacks an ItemDrop or item data. Count then yields
@@ -299,7 +299,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 default:
                     string returnValue = entry.SharedName;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseName:108", 2.0, "AttachCost.LooseName: returns " + returnValue);
+                        ModLog.Every("AttachCost.LooseName:108", RuleLog.StatusSeconds, "AttachCost.LooseName: returns " + returnValue);
                     return returnValue;
             }
         }
@@ -311,22 +311,22 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static int LooseAmount(AttachEntry entry)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCost.LooseAmount", 2.0, "AttachCost.LooseAmount(entry=" + entry + ")");
+                ModLog.Every("AttachCost.LooseAmount", RuleLog.StatusSeconds, "AttachCost.LooseAmount(entry=" + entry + ")");
             switch (entry.Cost)
             {
                 case CostKind.Coins:
                     int price = entry.CoinPrice;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:118", 2.0, "AttachCost.LooseAmount: returns " + price);
+                        ModLog.Every("AttachCost.LooseAmount:118", RuleLog.StatusSeconds, "AttachCost.LooseAmount: returns " + price);
                     return price;
                 case CostKind.Material:
                     int amount = entry.CostAmount;
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:119", 2.0, "AttachCost.LooseAmount: returns " + amount);
+                        ModLog.Every("AttachCost.LooseAmount:119", RuleLog.StatusSeconds, "AttachCost.LooseAmount: returns " + amount);
                     return amount;
                 default:
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCost.LooseAmount:120", 2.0, "AttachCost.LooseAmount: returns 1 - inputs (entry=" + entry + ")");
+                        ModLog.Every("AttachCost.LooseAmount:120", RuleLog.StatusSeconds, "AttachCost.LooseAmount: returns 1 - inputs (entry=" + entry + ")");
                     return 1;
             }
         }

@@ -27,40 +27,40 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool CheckPiece(Player player, AttachEntry entry, out string reason)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.CheckPiece", 2.0, "AttachCostChecks.CheckPiece(player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCostChecks.CheckPiece", RuleLog.StatusSeconds, "AttachCostChecks.CheckPiece(player=" + player + ", entry=" + entry + ")");
             reason = null;
             Piece piece = entry.Piece;
-            if (piece == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:166", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
+            if (piece == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:166", RuleLog.StatusSeconds, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (ModSettings.RequireKnown.Value && !HavePiece(player, piece, "IsKnown"))
-            { reason = "Not discovered yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:171", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
+            { reason = "Not discovered yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:171", RuleLog.StatusSeconds, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (!HavePiece(player, piece, AttachCost.CanBuildMode))
-            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:178", 2.0, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
+            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckPiece:178", RuleLog.StatusSeconds, "AttachCostChecks.CheckPiece: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.CheckPiece:180", 2.0, "AttachCostChecks.CheckPiece: returns true - inputs (player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCostChecks.CheckPiece:180", RuleLog.StatusSeconds, "AttachCostChecks.CheckPiece: returns true - inputs (player=" + player + ", entry=" + entry + ")");
             return true;
         }
 
         internal static bool CheckRecipe(Player player, AttachEntry entry, out string reason)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.CheckRecipe", 2.0, "AttachCostChecks.CheckRecipe(player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCostChecks.CheckRecipe", RuleLog.StatusSeconds, "AttachCostChecks.CheckRecipe(player=" + player + ", entry=" + entry + ")");
             reason = null;
             Recipe recipe = entry.Recipe;
-            if (recipe == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:188", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
+            if (recipe == null) { reason = "Not available"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:188", RuleLog.StatusSeconds, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             // Knowledge is looked up by the entry's SharedName, not by a name read from the
             // recipe.
             if (ModSettings.RequireKnown.Value && !IsRecipeKnown(player, entry.SharedName))
-            { reason = "Recipe not known yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:193", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
+            { reason = "Recipe not known yet"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:193", RuleLog.StatusSeconds, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (!HaveRecipeItems(player, recipe))
-            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:200", 2.0, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
+            { reason = "Missing materials"; if (RuleLog.IsOn()) ModLog.Every("AttachCostChecks.CheckRecipe:200", RuleLog.StatusSeconds, "AttachCostChecks.CheckRecipe: returns false - inputs (player=" + player + ", entry=" + entry + ")"); return false; }
 
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.CheckRecipe:202", 2.0, "AttachCostChecks.CheckRecipe: returns true - inputs (player=" + player + ", entry=" + entry + ")");
+                ModLog.Every("AttachCostChecks.CheckRecipe:202", RuleLog.StatusSeconds, "AttachCostChecks.CheckRecipe: returns true - inputs (player=" + player + ", entry=" + entry + ")");
             return true;
         }
 
@@ -71,26 +71,26 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool IsRecipeKnown(Player player, string sharedName)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.IsRecipeKnown", 2.0, "AttachCostChecks.IsRecipeKnown(player=" + player + ", sharedName=" + sharedName + ")");
+                ModLog.Every("AttachCostChecks.IsRecipeKnown", RuleLog.StatusSeconds, "AttachCostChecks.IsRecipeKnown(player=" + player + ", sharedName=" + sharedName + ")");
             if (AttachCost.RecipeKnownMethod == null)
             {
                 WarnOnce("Player.IsRecipeKnown was not found, so 'Require Known Recipe' treats every recipe as unknown.");
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:215", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:215", RuleLog.StatusSeconds, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", sharedName=" + sharedName + ")");
                 return false;
             }
             try
             {
                 bool result = (bool)AttachCost.RecipeKnownMethod.Invoke(player, new object[] { sharedName });
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:218", 2.0, "AttachCostChecks.IsRecipeKnown: returns " + result);
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:218", RuleLog.StatusSeconds, "AttachCostChecks.IsRecipeKnown: returns " + result);
                 return result;
             }
             catch (Exception e)
             {
                 WarnOnce("Recipe known check failed, treating the recipe as unknown: " + e.Message);
                 if (RuleLog.IsOn())
-                    ModLog.Every("AttachCostChecks.IsRecipeKnown:222", 2.0, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", sharedName=" + sharedName + ")");
+                    ModLog.Every("AttachCostChecks.IsRecipeKnown:222", RuleLog.StatusSeconds, "AttachCostChecks.IsRecipeKnown: returns false - inputs (player=" + player + ", sharedName=" + sharedName + ")");
                 return false;
             }
         }
@@ -122,7 +122,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 {
                     bool returnValue = (bool)AttachCost.HaveRecipeItemsMethod.Invoke(player, AttachCostReflection.BuildArgs(AttachCost.HaveRecipeItemsMethod, recipe, AttachCost.CanBuildMode));
                     if (RuleLog.IsOn())
-                        ModLog.Every("AttachCostChecks.HaveRecipeItems:239", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + returnValue);
+                        ModLog.Every("AttachCostChecks.HaveRecipeItems:239", RuleLog.StatusSeconds, "AttachCostChecks.HaveRecipeItems: returns " + returnValue);
                     return returnValue;
                 }
                 catch (Exception e)
@@ -139,7 +139,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Also reached directly when the reflected method was not found.
             bool enough = HaveByHand(player, recipe.m_resources, skipIgnored);
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.HaveRecipeItems:243", 2.0, "AttachCostChecks.HaveRecipeItems: returns " + enough);
+                ModLog.Every("AttachCostChecks.HaveRecipeItems:243", RuleLog.StatusSeconds, "AttachCostChecks.HaveRecipeItems: returns " + enough);
             return enough;
         }
 
@@ -162,7 +162,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 returnValue = AskGameForPiece(player, piece, mode, canBuildMode);
             }
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.HavePiece", 2.0, "AttachCostChecks.HavePiece: returns " + returnValue + " - piece=" + piece.name + ", mode=" + mode + ", game method " + (AttachCost.HavePieceMethod != null));
+                ModLog.Every("AttachCostChecks.HavePiece", RuleLog.StatusSeconds, "AttachCostChecks.HavePiece: returns " + returnValue + " - piece=" + piece.name + ", mode=" + mode + ", game method " + (AttachCost.HavePieceMethod != null));
             return returnValue;
         }
 
@@ -226,7 +226,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             bool returnValue = missing == null;
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.HaveByHand", 2.0, "AttachCostChecks.HaveByHand: returns " + returnValue + " - missing " + (missing ?? "<none>") + ", " + (requirements != null ? requirements.Length : 0) + " requirement(s), skipIgnored=" + skipIgnored);
+                ModLog.Every("AttachCostChecks.HaveByHand", RuleLog.StatusSeconds, "AttachCostChecks.HaveByHand: returns " + returnValue + " - missing " + (missing ?? "<none>") + ", " + (requirements != null ? requirements.Length : 0) + " requirement(s), skipIgnored=" + skipIgnored);
             return returnValue;
         }
 
@@ -240,7 +240,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = req?.m_resItem != null && req.m_amount > 0
                 && (!skipIgnored || !IgnoredIngredients.IsIgnored(req));
             if (RuleLog.IsOn())
-                ModLog.Every("AttachCostChecks.Counts", 2.0, "AttachCostChecks.Counts: returns " + result + " - item " + (req?.m_resItem));
+                ModLog.Every("AttachCostChecks.Counts", RuleLog.StatusSeconds, "AttachCostChecks.Counts: returns " + result + " - item " + (req?.m_resItem));
             return result;
         }
     }

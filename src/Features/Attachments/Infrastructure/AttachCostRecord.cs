@@ -30,13 +30,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static List<PaidMaterial> CostOf(AttachEntry entry)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf", 2, $"AttachCostRecord.CostOf(entry={entry})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf", RuleLog.StatusSeconds, $"AttachCostRecord.CostOf(entry={entry})");
             // What this attachment charges, itemised: the listed requirements of its piece or
             // recipe, or else a loose cost (coins, a single material or the item itself).
             var result = new List<PaidMaterial>();
             if (entry == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:166", 2, $"AttachCostRecord.CostOf: returns {result}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:166", RuleLog.StatusSeconds, $"AttachCostRecord.CostOf: returns {result}");
                 return result;
             }
             switch (entry.Cost)
@@ -50,7 +50,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     break;
             }
 
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:190", 2, $"AttachCostRecord.CostOf: returns {result.Count} material(s) for {entry.Prefab} ({entry.Cost})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.CostOf:190", RuleLog.StatusSeconds, $"AttachCostRecord.CostOf: returns {result.Count} material(s) for {entry.Prefab} ({entry.Cost})");
             return result;
         }
 
@@ -64,7 +64,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var piece = entry.Piece != null ? entry.Piece.m_resources : null;
             var recipe = entry.Recipe != null ? entry.Recipe.m_resources : null;
             var requirements = entry.Cost == CostKind.Piece ? piece : recipe;
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.ListedRequirements", 2, $"AttachCostRecord.ListedRequirements: returns {(requirements != null ? requirements.Length : 0)} requirement(s) ({entry.Cost})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.ListedRequirements", RuleLog.StatusSeconds, $"AttachCostRecord.ListedRequirements: returns {(requirements != null ? requirements.Length : 0)} requirement(s) ({entry.Cost})");
             return requirements;
         }
 
@@ -87,16 +87,16 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     AddMaterial(result, entry.Prefab, 1);
                     break;
             }
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddLooseCost", 2, $"AttachCostRecord.AddLooseCost: {entry.Prefab} ({entry.Cost}) -> {result.Count} material(s)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddLooseCost", RuleLog.StatusSeconds, $"AttachCostRecord.AddLooseCost: {entry.Prefab} ({entry.Cost}) -> {result.Count} material(s)");
         }
 
         // Record each consumed ingredient of a requirement list, merged by prefab name.
         internal static void AddRequirements(List<PaidMaterial> list, Piece.Requirement[] requirements)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements", 2, $"AttachCostRecord.AddRequirements(list={list}, requirements={requirements})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements", RuleLog.StatusSeconds, $"AttachCostRecord.AddRequirements(list={list}, requirements={requirements})");
             if (requirements == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", 2, $"AttachCostRecord.AddRequirements: returns - inputs (list={list}, requirements={requirements})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddRequirements:196", RuleLog.StatusSeconds, $"AttachCostRecord.AddRequirements: returns - inputs (list={list}, requirements={requirements})");
                 return;
             }
             // Requirements are filtered first. Null requirements, missing items and zero or
@@ -117,12 +117,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static void AddMaterial(List<PaidMaterial> list, string prefab, int amount)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial", 2, $"AttachCostRecord.AddMaterial(list={list}, prefab={prefab}, amount={amount})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial", RuleLog.StatusSeconds, $"AttachCostRecord.AddMaterial(list={list}, prefab={prefab}, amount={amount})");
             // A null or empty name, or a zero or negative amount, leaves the list unchanged, so the merged
             // amounts stay positive.
             if (string.IsNullOrEmpty(prefab) || amount <= 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:209", RuleLog.StatusSeconds, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
                 return;
             }
             for (var i = 0; i < list.Count; i++)
@@ -133,7 +133,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     // The entry is replaced by a new PaidMaterial with the summed amount rather
                     // than being changed in place.
                     list[i] = new PaidMaterial(list[i].Prefab, list[i].Amount + amount);
-                    if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", 2, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
+                    if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.AddMaterial:215", RuleLog.StatusSeconds, $"AttachCostRecord.AddMaterial: returns - inputs (list={list}, prefab={prefab}, amount={amount})");
                     return;
                 }
             }
@@ -151,7 +151,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (attachment == null || !attachment.Paid)
             {
                 List<PaidMaterial> none = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:232", 2, $"AttachCostRecord.OwedMaterials: returns {none}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:232", RuleLog.StatusSeconds, $"AttachCostRecord.OwedMaterials: returns {none}");
                 return none;
             }
 
@@ -160,7 +160,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // A new list is returned, so removing or replacing items in it leaves the stored
                 // Cost list as it was.
                 var result = new List<PaidMaterial>(attachment.Cost);
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:233", 2, $"AttachCostRecord.OwedMaterials: returns {result}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:233", RuleLog.StatusSeconds, $"AttachCostRecord.OwedMaterials: returns {result}");
                 return result;
             }
 
@@ -173,12 +173,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // list and so hands out nothing.
                 ModLog.Warn("Could not refund attachment '" + attachment.Prefab + "': its cost was not stored (older save) and it is no longer in the catalog.");
                 List<PaidMaterial> none = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:240", 2, $"AttachCostRecord.OwedMaterials: returns {none}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:240", RuleLog.StatusSeconds, $"AttachCostRecord.OwedMaterials: returns {none}");
                 return none;
             }
 
             List<PaidMaterial> entryCost = CostOf(entry);
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:242", 2, $"AttachCostRecord.OwedMaterials: returns {entryCost}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostRecord.OwedMaterials:242", RuleLog.StatusSeconds, $"AttachCostRecord.OwedMaterials: returns {entryCost}");
             return entryCost;
         }
     }
@@ -297,7 +297,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 result = DescribeCost(entry);
             }
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Describe", 2, $"AttachCostText.Describe: returns '{result}' - entry={entry}, cost kind {entry?.Cost}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Describe", RuleLog.StatusSeconds, $"AttachCostText.Describe: returns '{result}' - entry={entry}, cost kind {entry?.Cost}");
             return result;
         }
 
@@ -356,7 +356,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         private static string FreeText()
         {
             var result = ChestDecorUI.T("chestdecor_cost_free");
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.FreeText", 2, "AttachCostText.FreeText: returns " + result);
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.FreeText", RuleLog.StatusSeconds, "AttachCostText.FreeText: returns " + result);
             return result;
         }
 
@@ -366,17 +366,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static string Loc(string key)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc", 2, "AttachCostText.Loc(key=" + key + ")");
+            if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc", RuleLog.StatusSeconds, "AttachCostText.Loc(key=" + key + ")");
             try
             {
                 var localised = Localization.instance.Localize(key);
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:339", 2, "AttachCostText.Loc: returns " + localised);
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:339", RuleLog.StatusSeconds, "AttachCostText.Loc: returns " + localised);
                 return localised;
             }
             catch (Exception ex)
             {
                 ModLog.Verbose("AttachCostText.Loc: " + ex.GetType().FullName + ": " + ex.Message + " while localising " + key + " - using the key as text");
-                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", 2, "AttachCostText.Loc: returns " + key);
+                if (RuleLog.IsOn()) ModLog.Every("AttachCostText.Loc:340", RuleLog.StatusSeconds, "AttachCostText.Loc: returns " + key);
                 return key;
             }
         }
@@ -428,16 +428,16 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // Test entries, matched on the prefab name and the shown name alike.
         internal static bool IsTestEntry(AttachEntry entry)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry", 2, $"AttachFilters.IsTestEntry(entry={entry})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry", RuleLog.StatusSeconds, $"AttachFilters.IsTestEntry(entry={entry})");
             // A null entry counts as neither test nor hidden, so this filter never removes it.
             if (entry == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:129", 2, $"AttachFilters.IsTestEntry: returns false - inputs (entry={entry})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:129", RuleLog.StatusSeconds, $"AttachFilters.IsTestEntry: returns false - inputs (entry={entry})");
                 return false;
             }
             var isTest = AttachCatalog.Contains(entry.Prefab, "test")
                 || AttachCatalog.Contains(entry.DisplayName, "test");
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", 2, $"AttachFilters.IsTestEntry: returns {isTest}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsTestEntry:130", RuleLog.StatusSeconds, $"AttachFilters.IsTestEntry: returns {isTest}");
             return isTest;
         }
 
@@ -445,10 +445,10 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // name alike.
         internal static bool IsHiddenEntry(AttachEntry entry)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry", 2, $"AttachFilters.IsHiddenEntry(entry={entry})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry", RuleLog.StatusSeconds, $"AttachFilters.IsHiddenEntry(entry={entry})");
             if (entry == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:153", 2, $"AttachFilters.IsHiddenEntry: returns false - inputs (entry={entry})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:153", RuleLog.StatusSeconds, $"AttachFilters.IsHiddenEntry: returns false - inputs (entry={entry})");
                 return false;
             }
             // Both names are normalised the same way as the tokens, so matching is a plain
@@ -458,7 +458,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Any stops at the first token that appears in either name.
             var hidden = System.Linq.Enumerable.Any(HiddenTokens(),
                 token => prefab.Contains(token) || shown.Contains(token));
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:returns", 2, $"AttachFilters.IsHiddenEntry: returns {hidden} - inputs (entry={entry})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.IsHiddenEntry:returns", RuleLog.StatusSeconds, $"AttachFilters.IsHiddenEntry: returns {hidden} - inputs (entry={entry})");
             return hidden;
         }
 
@@ -475,7 +475,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     System.Linq.Enumerable.Select(AttachCatalog.HiddenNames, AttachText.Normalize),
                     token => token.Length > 0));
             }
-            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.HiddenTokens", 2, $"AttachFilters.HiddenTokens: returns {AttachCatalog.HiddenTokenCache.Length} token(s)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachFilters.HiddenTokens", RuleLog.StatusSeconds, $"AttachFilters.HiddenTokens: returns {AttachCatalog.HiddenTokenCache.Length} token(s)");
             return AttachCatalog.HiddenTokenCache;
         }
     }
@@ -487,17 +487,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // handed out.
         internal static List<PaidMaterial> Refund(Player player, Vector3 position, ChestAttachment attachment)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund", 2, $"AttachHandOut.Refund(player={player}, position={position}, attachment={attachment})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund", RuleLog.StatusSeconds, $"AttachHandOut.Refund(player={player}, position={position}, attachment={attachment})");
             if (attachment == null)
             {
                 var none = new List<PaidMaterial>();
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", 2, $"AttachHandOut.Refund: returns {none}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:254", RuleLog.StatusSeconds, $"AttachHandOut.Refund: returns {none}");
                 return none;
             }
             // The owed list comes from OwedMaterials, and the prefab name serves only as the label
             // in warnings.
             var owed = Give(attachment.Prefab, AttachCostRecord.OwedMaterials(attachment), player, position);
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:255", 2, $"AttachHandOut.Refund: returns {owed}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Refund:255", RuleLog.StatusSeconds, $"AttachHandOut.Refund: returns {owed}");
             return owed;
         }
 
@@ -505,13 +505,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // still owed.
         internal static List<PaidMaterial> Give(string label, IList<PaidMaterial> owed, Player player, Vector3 position)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give", 2, $"AttachHandOut.Give(label={label}, owed={owed}, player={player}, position={position})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give", RuleLog.StatusSeconds, $"AttachHandOut.Give(label={label}, owed={owed}, player={player}, position={position})");
             // A first pass hands out everything owed.
             var unstacked = HandOut(label, owed, player, position);
             // Only what failed in the first pass is tried again, once. Anything failing twice is
             // returned for the caller to report or keep.
             if (unstacked.Count > 0) unstacked = HandOut(label, unstacked, player, position);
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give:270", 2, $"AttachHandOut.Give: returns {unstacked}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.Give:270", RuleLog.StatusSeconds, $"AttachHandOut.Give: returns {unstacked}");
             return unstacked;
         }
 
@@ -522,7 +522,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var unfitted = new List<PaidMaterial>();
             if (materials == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", 2, $"AttachHandOut.HandOut: returns {unfitted}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:276", RuleLog.StatusSeconds, $"AttachHandOut.HandOut: returns {unfitted}");
                 return unfitted;
             }
 
@@ -556,7 +556,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 if (handedOut < material.Amount) unfitted.Add(new PaidMaterial(material.Prefab, material.Amount - handedOut));
             }
 
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:303", 2, $"AttachHandOut.HandOut: returns {unfitted}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.HandOut:303", RuleLog.StatusSeconds, $"AttachHandOut.HandOut: returns {unfitted}");
             return unfitted;
         }
 
@@ -564,14 +564,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // lookup (AttachCatalog.ResolvePrefab); null for anything without an ItemDrop.
         internal static GameObject ResolveItemPrefab(string name)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab", 2, "AttachHandOut.ResolveItemPrefab(name=" + name + ")");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab", RuleLog.StatusSeconds, "AttachHandOut.ResolveItemPrefab(name=" + name + ")");
             // The object database is skipped while ObjectDB.instance is null.
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
             if (prefab == null) prefab = AttachCatalog.ResolvePrefab(name);
             // Anything without an ItemDrop component resolves to null, so HandOut treats it as no
             // longer existing. This includes an Item-kind cost whose own prefab is not an item.
             var item = prefab != null && prefab.GetComponent<ItemDrop>() != null ? prefab : null;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab:312", 2, $"AttachHandOut.ResolveItemPrefab: returns {item}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.ResolveItemPrefab:312", RuleLog.StatusSeconds, $"AttachHandOut.ResolveItemPrefab: returns {item}");
             return item;
         }
 
@@ -585,7 +585,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Clamped to at least 1, because a stack size of 0 would never reduce remaining in
             // SpawnDrop's loop.
             int maxStack = hasData ? Mathf.Max(1, itemDrop.m_itemData.m_shared.m_maxStackSize) : 1;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.MaxStack", 2, $"AttachHandOut.MaxStack: returns {maxStack} for {prefab.name} (item data {hasData})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.MaxStack", RuleLog.StatusSeconds, $"AttachHandOut.MaxStack: returns {maxStack} for {prefab.name} (item data {hasData})");
             return maxStack;
         }
 
@@ -597,7 +597,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             Vector3 position = player != null
                 ? player.transform.position + player.transform.forward * 0.8f + Vector3.up * 1.2f
                 : center + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.25f;
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.DropPosition", 2, $"AttachHandOut.DropPosition: returns {position} (player {player != null})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.DropPosition", RuleLog.StatusSeconds, $"AttachHandOut.DropPosition: returns {position} (player {player != null})");
             return position;
         }
 
@@ -608,7 +608,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // A null prefab or a non-positive amount spawns nothing and reports 0 handed out.
             if (prefab == null || amount <= 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:321", 2, $"AttachHandOut.SpawnDrop: returns 0 - inputs (label={label}, player={player}, center={center}, prefab={prefab}, amount={amount})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:321", RuleLog.StatusSeconds, $"AttachHandOut.SpawnDrop: returns 0 - inputs (label={label}, player={player}, center={center}, prefab={prefab}, amount={amount})");
                 return 0; }
             var spawned = 0;
             try
@@ -640,7 +640,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ModLog.Warn($"Refunding '{label}': handing out '{prefab.name}' failed after {spawned} of {amount} "
                     + $"({ex.GetType().FullName}: {ex.Message}) in AttachHandOut.SpawnDrop - the rest stays owed.");
             }
-            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:354", 2, $"AttachHandOut.SpawnDrop: returns {spawned}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.SpawnDrop:354", RuleLog.StatusSeconds, $"AttachHandOut.SpawnDrop: returns {spawned}");
             return spawned;
         }
     }

@@ -29,14 +29,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (player == null || entry == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:25", 2.0, $"AttachPayment.Pay: returns false - inputs (player={player}, entry={entry})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:25", RuleLog.StatusSeconds, $"AttachPayment.Pay: returns false - inputs (player={player}, entry={entry})");
                 return false;
             }
 
             // AttachCost.IsFree decides. When it is true, nothing is taken and nothing is checked.
             if (AttachCost.IsFree(player))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:26", 2.0, $"AttachPayment.Pay: returns true - inputs (player={player}, entry={entry})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:26", RuleLog.StatusSeconds, $"AttachPayment.Pay: returns true - inputs (player={player}, entry={entry})");
                 return true;
             }
 
@@ -44,7 +44,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 bool paid = PayCost(player, entry);
 
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:paid", 2.0, $"AttachPayment.Pay: returns {paid} - {entry.Prefab} ({entry.Cost})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Pay:paid", RuleLog.StatusSeconds, $"AttachPayment.Pay: returns {paid} - {entry.Prefab} ({entry.Cost})");
                 return paid;
             }
             catch (Exception ex)
@@ -77,7 +77,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     break;
             }
 
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayCost", 2.0, $"AttachPayment.PayCost: returns {paid} - {entry.Prefab} ({entry.Cost})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayCost", RuleLog.StatusSeconds, $"AttachPayment.PayCost: returns {paid} - {entry.Prefab} ({entry.Cost})");
             return paid;
         }
 
@@ -89,7 +89,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (recipe != null)
             {
                 bool consumed = Consume(player, recipe.m_resources);
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose:recipe", 2.0, $"AttachPayment.PayLoose: returns {consumed} - {entry.Prefab} through its recipe");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose:recipe", RuleLog.StatusSeconds, $"AttachPayment.PayLoose: returns {consumed} - {entry.Prefab} through its recipe");
                 return consumed;
             }
 
@@ -103,7 +103,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                         || TakeAndVerify(player,
                                new Dictionary<string, int> { { name, amount } },
                                () => player.GetInventory().RemoveItem(name, amount, -1, true));
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose", 2.0, $"AttachPayment.PayLoose: returns {paid} - {amount}x {name} (nothing to take {noCost})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.PayLoose", RuleLog.StatusSeconds, $"AttachPayment.PayLoose: returns {paid} - {amount}x {name} (nothing to take {noCost})");
             return paid;
         }
 
@@ -111,12 +111,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // them; when it did not, nothing is charged and nothing is attached.
         internal static bool Consume(Player player, Piece.Requirement[] requirements)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume", 2.0, $"AttachPayment.Consume(player={player}, requirements={requirements})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume", RuleLog.StatusSeconds, $"AttachPayment.Consume(player={player}, requirements={requirements})");
             // Null requirements mean nothing is owed. Requirements that all sum to nothing are
             // treated the same way just below.
             if (requirements == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:61", 2.0, $"AttachPayment.Consume: returns true - inputs (player={player}, "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:61", RuleLog.StatusSeconds, $"AttachPayment.Consume: returns true - inputs (player={player}, "
                 + $"requirements={requirements})");
                 return true;
             }
@@ -124,7 +124,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             Dictionary<string, int> needed = Needed(requirements);
             if (needed.Count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:64", 2.0, $"AttachPayment.Consume: returns true - inputs (player={player}, "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:64", RuleLog.StatusSeconds, $"AttachPayment.Consume: returns true - inputs (player={player}, "
                 + $"requirements={requirements})");
                 return true;
             }
@@ -132,7 +132,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // The take is wrapped in a lambda so TakeAndVerify can count the inventory before it
             // runs and again after.
             bool taken = TakeAndVerify(player, needed, () => TakeRequirements(player, requirements, needed));
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:taken", 2.0, $"AttachPayment.Consume: returns {taken} - {needed.Count} material(s)");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Consume:taken", RuleLog.StatusSeconds, $"AttachPayment.Consume: returns {taken} - {needed.Count} material(s)");
             return taken;
         }
 
@@ -147,7 +147,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 AttachCost.ConsumeMethod.Invoke(player,
                     AttachCostReflection.BuildArgs(AttachCost.ConsumeMethod, requirements, "CanBuild"));
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements:game", 2.0, $"AttachPayment.TakeRequirements: taken by the game's {AttachCost.ConsumeMethod.Name}, {needed.Count} material(s)");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements:game", RuleLog.StatusSeconds, $"AttachPayment.TakeRequirements: taken by the game's {AttachCost.ConsumeMethod.Name}, {needed.Count} material(s)");
                 return;
             }
 
@@ -156,17 +156,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             foreach (KeyValuePair<string, int> kv in needed)
                 player.GetInventory().RemoveItem(kv.Key, kv.Value, -1, true);
 
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements", 2.0, $"AttachPayment.TakeRequirements: {needed.Count} material(s) removed from the inventory");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeRequirements", RuleLog.StatusSeconds, $"AttachPayment.TakeRequirements: {needed.Count} material(s) removed from the inventory");
         }
 
         // The cost of what is being bought, by item name.
         internal static Dictionary<string, int> Needed(Piece.Requirement[] requirements)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed", 2.0, $"AttachPayment.Needed(requirements={requirements})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed", RuleLog.StatusSeconds, $"AttachPayment.Needed(requirements={requirements})");
             var needed = new Dictionary<string, int>();
             if (requirements == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:85", 2.0, $"AttachPayment.Needed: returns {needed}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:85", RuleLog.StatusSeconds, $"AttachPayment.Needed: returns {needed}");
                 return needed;
             }
 
@@ -185,7 +185,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 needed[item] = current + req.m_amount;
             }
 
-            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:95", 2.0, $"AttachPayment.Needed: returns {needed}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachPayment.Needed:95", RuleLog.StatusSeconds, $"AttachPayment.Needed: returns {needed}");
             return needed;
         }
 
@@ -218,7 +218,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
             if (!shortfall)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeAndVerify:118", 2.0, $"AttachPayment.TakeAndVerify: returns true - inputs (player={player}, "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.TakeAndVerify:118", RuleLog.StatusSeconds, $"AttachPayment.TakeAndVerify: returns true - inputs (player={player}, "
                 + $"needed={needed}, take={take})");
                 return true;
             }
@@ -245,7 +245,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // failure.
             if (AttachCost.ConsumeMethod == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", 2.0, "AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeMethod == null: "
+                if (RuleLog.IsOn()) ModLog.Every("AttachPayment.ConsumeIsPatchedByAnotherMod:135", RuleLog.StatusSeconds, "AttachPayment.ConsumeIsPatchedByAnotherMod: returns false - when ConsumeMethod == null: "
                 + $"ConsumeMethod={AttachCost.ConsumeMethod}");
                 return false;
             }

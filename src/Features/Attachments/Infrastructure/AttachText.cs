@@ -19,10 +19,10 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static string Localize(string key, string fallback)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize", 2.0, $"AttachText.Localize(key={key}, fallback={fallback})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize", RuleLog.StatusSeconds, $"AttachText.Localize(key={key}, fallback={fallback})");
             if (string.IsNullOrEmpty(key))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:412", 2.0, $"AttachText.Localize: returns {fallback}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:412", RuleLog.StatusSeconds, $"AttachText.Localize: returns {fallback}");
                 return fallback;
             }
 
@@ -31,13 +31,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 string text = Localization.instance.Localize(key);
 
                 string localized = string.IsNullOrEmpty(text) ? fallback : text;
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:416", 2.0, $"AttachText.Localize: returns {localized}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:416", RuleLog.StatusSeconds, $"AttachText.Localize: returns {localized}");
                 return localized;
             }
             catch (System.Exception ex)
             {
                 ModLog.Verbose($"AttachText.Localize: {ex.GetType().FullName}: {ex.Message} while localising {key} - using the fallback text");
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:418", 2.0, $"AttachText.Localize: returns {fallback}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Localize:418", RuleLog.StatusSeconds, $"AttachText.Localize: returns {fallback}");
                 return fallback;
             }
         }
@@ -46,7 +46,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // requirements, so two entries that read alike still get different keys.
         internal static string RowSignature(AttachEntry entry)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature", 2.0, $"AttachText.RowSignature(entry={entry})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature", RuleLog.StatusSeconds, $"AttachText.RowSignature(entry={entry})");
             var sb = new StringBuilder();
             sb.Append(entry.DisplayName).Append('|');
             // The icon's instance ID separates entries that share a display name but have
@@ -64,24 +64,24 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     sb.Append(r.m_resItem.gameObject.name).Append('x').Append(r.m_amount).Append(',');
                 }
             string signature = sb.ToString();
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature:437", 2.0, $"AttachText.RowSignature: returns {signature}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.RowSignature:437", RuleLog.StatusSeconds, $"AttachText.RowSignature: returns {signature}");
             return signature;
         }
 
         // Case- and punctuation-insensitive key: only letters and digits, lower-cased.
         internal static string Normalize(string text)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize", 2.0, $"AttachText.Normalize(text={text})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize", RuleLog.StatusSeconds, $"AttachText.Normalize(text={text})");
             if (string.IsNullOrEmpty(text))
             {
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:443", 2.0, $"AttachText.Normalize: returns \"\" - inputs (text={text})");
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:443", RuleLog.StatusSeconds, $"AttachText.Normalize: returns \"\" - inputs (text={text})");
                 return "";
             }
             var sb = new StringBuilder(text.Length);
             foreach (char c in text)
                 if (char.IsLetterOrDigit(c)) sb.Append(char.ToLowerInvariant(c));
             string normalized = sb.ToString();
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:448", 2.0, $"AttachText.Normalize: returns {normalized}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Normalize:448", RuleLog.StatusSeconds, $"AttachText.Normalize: returns {normalized}");
             return normalized;
         }
 
@@ -92,16 +92,16 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         /// </summary>
         internal static string Shorten(List<string> names, int max)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten", 2.0, $"AttachText.Shorten(names={names}, max={max})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten", RuleLog.StatusSeconds, $"AttachText.Shorten(names={names}, max={max})");
             if (names.Count <= max)
             {
                 string joined = string.Join(", ", names);
-                if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:454", 2.0, $"AttachText.Shorten: returns {joined}");
+                if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:454", RuleLog.StatusSeconds, $"AttachText.Shorten: returns {joined}");
                 return joined;
             }
 
             string shortened = string.Join(", ", names.GetRange(0, max)) + $" +{names.Count - max} more";
-            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:455", 2.0, $"AttachText.Shorten: returns {shortened}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachText.Shorten:455", RuleLog.StatusSeconds, $"AttachText.Shorten: returns {shortened}");
             return shortened;
         }
     }

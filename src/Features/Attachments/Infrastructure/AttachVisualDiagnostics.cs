@@ -96,7 +96,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         private static string GetTransformPath(Transform t, Transform root)
         {
-            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath", 2.0, $"AttachVisualDiagnostics.GetTransformPath(t={t}, root={root})");
+            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath", RuleLog.StatusSeconds, $"AttachVisualDiagnostics.GetTransformPath(t={t}, root={root})");
             var parts = new List<string>();
             // Walks up through the parents and stops after adding the root. Example: root Chest
             // with a renderer on Chest/Lid/Mesh collects Mesh, Lid, Chest, which reverses to
@@ -110,7 +110,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
             parts.Reverse();
             string path = string.Join("/", parts.ToArray());
-            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath:181", 2.0, $"AttachVisualDiagnostics.GetTransformPath: returns {path}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachVisualDiagnostics.GetTransformPath:181", RuleLog.StatusSeconds, $"AttachVisualDiagnostics.GetTransformPath: returns {path}");
             return path;
         }
     }

@@ -61,7 +61,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             model.Bounds = box;
             Cache[prefab] = model;
-            if (RuleLog.IsOn()) ModLog.Every("AttachVisuals.GetModel", 2.0, $"AttachVisuals.GetModel: {prefab.name} has {model.Parts.Count} part(s), bounds {box}");
+            if (RuleLog.IsOn()) ModLog.Every("AttachVisuals.GetModel", RuleLog.StatusSeconds, $"AttachVisuals.GetModel: {prefab.name} has {model.Parts.Count} part(s), bounds {box}");
             return model;
         }
 

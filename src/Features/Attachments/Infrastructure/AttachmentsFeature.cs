@@ -27,7 +27,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = ModSettings.On && ModSettings.AttachmentsEnable.Value;
 
             if (RuleLog.IsOn())
-                ModLog.Every("AttachmentsFeature.IsEnabled:18", 2.0, $"AttachmentsFeature.IsEnabled: returns {result}");
+                ModLog.Every("AttachmentsFeature.IsEnabled:18", RuleLog.StatusSeconds, $"AttachmentsFeature.IsEnabled: returns {result}");
 
             return result;
         }

@@ -187,7 +187,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             int byName = string.Compare(a.DisplayName, b.DisplayName, System.StringComparison.CurrentCultureIgnoreCase);
             var result = byName != 0 ? byName : string.Compare(a.Prefab, b.Prefab, System.StringComparison.OrdinalIgnoreCase);
-            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.CompareRows", 2.0, $"CatalogBuilder.CompareRows: returns {result} ({a.Prefab} / {b.Prefab})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.CompareRows", RuleLog.StatusSeconds, $"CatalogBuilder.CompareRows: returns {result} ({a.Prefab} / {b.Prefab})");
             return result;
         }
 
@@ -208,7 +208,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             else if (!AttachVisuals.GetModel(entry.Object).Valid)
                 result = "no physical model to show";
             else result = !entry.Qualified && !seenRows.Add(AttachText.RowSignature(entry)) ? string.Empty : null;
-            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.NotListedReason", 2.0, $"CatalogBuilder.NotListedReason: returns '{result ?? "<listed>"}' for {entry.Prefab}");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.NotListedReason", RuleLog.StatusSeconds, $"CatalogBuilder.NotListedReason: returns '{result ?? "<listed>"}' for {entry.Prefab}");
             return result;
         }
 
@@ -241,7 +241,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         private static int CountOf(List<AttachEntry> entries, AttachCategory category)
         {
             var result = entries.Count(e => (e.Categories & category) != 0);
-            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.CountOf", 2.0, $"CatalogBuilder.CountOf: returns {result} for {category}");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.CountOf", RuleLog.StatusSeconds, $"CatalogBuilder.CountOf: returns {result} for {category}");
             return result;
         }
 
@@ -251,7 +251,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // that carry the Food flag are counted.
             var result = (entry.Categories & AttachCategory.Food) != 0 && !string.IsNullOrEmpty(entry.Sources)
                          && entry.Sources.IndexOf(PreparedSource, System.StringComparison.OrdinalIgnoreCase) >= 0;
-            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.IsPrepared", 2.0, $"CatalogBuilder.IsPrepared: returns {result} for {entry.Prefab}");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogBuilder.IsPrepared", RuleLog.StatusSeconds, $"CatalogBuilder.IsPrepared: returns {result} for {entry.Prefab}");
             return result;
         }
     }

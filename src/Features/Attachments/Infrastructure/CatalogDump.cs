@@ -25,7 +25,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // A missing setting counts as off, so nothing is written.
             if (ModSettings.DumpCatalog == null || !ModSettings.DumpCatalog.Value)
             {
-                if (RuleLog.IsOn()) ModLog.Every("CatalogDump.WriteDump:27", 2.0, $"CatalogDump.WriteDump: returns - inputs (entries={entries})");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogDump.WriteDump:27", RuleLog.StatusSeconds, $"CatalogDump.WriteDump: returns - inputs (entries={entries})");
                 return;
             }
             try
@@ -77,7 +77,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             else if (e.Cost == CostKind.Material) result = e.CostAmount + "x " + (e.CostItem != null ? e.CostItem.name : "?");
             else if (e.Cost == CostKind.Piece) result = "build cost";
             else result = "recipe";
-            if (RuleLog.IsOn()) ModLog.Every("CatalogDump.CostText", 2.0, $"CatalogDump.CostText: returns {result} - prefab={e.Prefab}");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogDump.CostText", RuleLog.StatusSeconds, $"CatalogDump.CostText: returns {result} - prefab={e.Prefab}");
             return result;
         }
     }

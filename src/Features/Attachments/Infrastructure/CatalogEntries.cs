@@ -21,13 +21,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         internal static AttachEntry MakeItemEntry(GameObject go, ItemLookups lookups)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry", 2.0, $"ItemLookups.MakeItemEntry(go={go}, lookups={lookups})");
+            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry(go={go}, lookups={lookups})");
             // A null object gives a null drop, which goes to HasShared like any other. An entry is
             // built only when HasShared accepts it.
             var drop = go == null ? null : go.GetComponent<ItemDrop>();
             if (!CatalogRules.HasShared(drop))
             {
-                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:noItem", 2.0, $"ItemLookups.MakeItemEntry: returns null, not an item (go={go})");
+                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:noItem", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry: returns null, not an item (go={go})");
                 return null;
             }
             var shared = drop.m_itemData.m_shared;
@@ -46,14 +46,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var cats = gear | hits.Rules;
             if (cats == AttachCategory.None)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:noRule", 2.0, $"ItemLookups.MakeItemEntry: returns null, no rule matched (go={go})");
+                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:noRule", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry: returns null, no rule matched (go={go})");
                 return null;
             }
             var entry = BuildItemEntry(go, drop, cats, hits.Price, lookups.Recipes, qualified);
             // Source notes are joined with "; ", so ["a", "b"] becomes "a; b", and no notes give
             // an empty string.
             entry.Sources = string.Join("; ", hits.Sources);
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:returns", 2.0, $"ItemLookups.MakeItemEntry: returns {entry}");
+            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:returns", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry: returns {entry}");
             return entry;
         }
 
@@ -83,14 +83,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // An unqualified item without a recipe is still returned and added, but starts
             // unlisted.
             entry.Listed = crafted || qualified;
-            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.BuildItemEntry", 2.0, $"CatalogEntries.BuildItemEntry: returns {entry.Prefab} (cost {entry.Cost}, listed {entry.Listed}, " +
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.BuildItemEntry", RuleLog.StatusSeconds, $"CatalogEntries.BuildItemEntry: returns {entry.Prefab} (cost {entry.Cost}, listed {entry.Listed}, " +
                 $"batch {batch}, qualified {qualified})");
             return entry;
         }
 
         internal static AttachEntry MakePlantEntry(PlantInfo plant)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePlantEntry", 2.0, $"ItemLookups.MakePlantEntry(plant={plant})");
+            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePlantEntry", RuleLog.StatusSeconds, $"ItemLookups.MakePlantEntry(plant={plant})");
             // A plant entry is always Produce, qualified and listed, with a Material cost taken
             // from the plant's cost item and amount.
             return new AttachEntry
@@ -105,11 +105,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         internal static AttachEntry MakePieceEntry(GameObject go, bool listed)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePieceEntry", 2.0, $"ItemLookups.MakePieceEntry(go={go}, listed={listed})");
+            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePieceEntry", RuleLog.StatusSeconds, $"ItemLookups.MakePieceEntry(go={go}, listed={listed})");
             var piece = go.GetComponent<Piece>();
             if (piece == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePieceEntry:noPiece", 2.0, $"ItemLookups.MakePieceEntry: returns null, no Piece (go={go})");
+                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePieceEntry:noPiece", RuleLog.StatusSeconds, $"ItemLookups.MakePieceEntry: returns null, no Piece (go={go})");
                 return null;
             }
             // A piece entry is always Decor with a Piece cost; only Listed comes from the caller.
@@ -129,7 +129,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             var fallback = price > 0 ? CostKind.Coins : CostKind.Item;
             var result = crafted ? CostKind.Recipe : fallback;
-            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.CostOf", 2.0, $"CatalogEntries.CostOf: returns {result} (crafted {crafted}, price {price})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.CostOf", RuleLog.StatusSeconds, $"CatalogEntries.CostOf: returns {result} (crafted {crafted}, price {price})");
             return result;
         }
 
@@ -141,12 +141,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var drop = go.GetComponent<ItemDrop>();
             if (!CatalogRules.HasShared(drop))
             {
-                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemEntry:noItem", 2.0, $"CatalogEntries.ItemEntry: returns null, {go.name} is not an item");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemEntry:noItem", RuleLog.StatusSeconds, $"CatalogEntries.ItemEntry: returns null, {go.name} is not an item");
                 return null;
             }
             set.Prices.TryGetValue(go.name, out var price);
             var entry = BuildItemEntry(go, drop, cats, price, set.Recipes, qualified);
-            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemEntry", 2.0, $"CatalogEntries.ItemEntry: returns {entry.Prefab} ({cats}, price {price})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.ItemEntry", RuleLog.StatusSeconds, $"CatalogEntries.ItemEntry: returns {entry.Prefab} ({cats}, price {price})");
             return entry;
         }
 
@@ -181,7 +181,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 this.Entries = entries; this.ByName = byName; this.Prices = prices;
                 this.Recipes = recipes; this.Pieces = pieces;
-                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.EntrySet", 2.0, $"CatalogEntries.EntrySet: {entries.Count} entries, {pieces.Count} build-table pieces");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.EntrySet", RuleLog.StatusSeconds, $"CatalogEntries.EntrySet: {entries.Count} entries, {pieces.Count} build-table pieces");
             }
 
             /// <summary>
@@ -192,7 +192,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 Entries.Add(entry);
                 ByName[entry.Prefab] = entry;
-                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.EntrySet.Add", 2.0, $"CatalogEntries.EntrySet.Add: {entry.Prefab} ({entry.Categories}), {Entries.Count} entries");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.EntrySet.Add", RuleLog.StatusSeconds, $"CatalogEntries.EntrySet.Add: {entry.Prefab} ({entry.Categories}), {Entries.Count} entries");
             }
         }
 

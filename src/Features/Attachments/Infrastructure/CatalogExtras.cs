@@ -32,7 +32,7 @@ internal static class CatalogExtras
         var extras = ModSettings.ExtraDecorPrefabs.Value;
         if (string.IsNullOrWhiteSpace(extras))
         {
-            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtras:none", 2.0, $"CatalogExtras.AddExtras: nothing to add (Extra Decorative Prefabs = '{extras}')");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtras:none", RuleLog.StatusSeconds, $"CatalogExtras.AddExtras: nothing to add (Extra Decorative Prefabs = '{extras}')");
             return;                                                                    // no extras configured
         }
 
@@ -84,7 +84,7 @@ internal static class CatalogExtras
         if (set.ByName.TryGetValue(name, out var existing))
         {
             existing.Categories |= AttachCategory.Decor; //      already listed by another rule: just add Decor
-            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtra:listed", 2.0, $"CatalogExtras.AddExtra: {name} already listed, Decor added ({existing.Categories})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtra:listed", RuleLog.StatusSeconds, $"CatalogExtras.AddExtra: {name} already listed, Decor added ({existing.Categories})");
             return;
         }
 
@@ -92,7 +92,7 @@ internal static class CatalogExtras
         // build table becomes a piece entry that takes its Listed flag from that table.
         var entry = ExtraPiece(name, set.Pieces) ?? ExtraPrefab(name, set);
         if (entry != null) set.Add(entry);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtra", 2.0, $"CatalogExtras.AddExtra: {name} -> {entry?.Prefab ?? "not added"}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtra", RuleLog.StatusSeconds, $"CatalogExtras.AddExtra: {name} -> {entry?.Prefab ?? "not added"}");
     }
 
     /// <summary>The extra decor entry for a name kept from a build table, or null when it is not one.</summary>
@@ -101,7 +101,7 @@ internal static class CatalogExtras
         var isPiece = pieces.TryGetValue(name, out var piece);
         // The entry's visibility comes from the build table's own Listed flag for that piece.
         var entry = isPiece ? CatalogEntries.MakePieceEntry(piece.Object, piece.Listed) : null;
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.ExtraPiece", 2.0, $"CatalogExtras.ExtraPiece: returns {entry?.Prefab ?? "null"} (in a build table {isPiece})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.ExtraPiece", RuleLog.StatusSeconds, $"CatalogExtras.ExtraPiece: returns {entry?.Prefab ?? "null"} (in a build table {isPiece})");
         return entry;
     }
 
@@ -121,7 +121,7 @@ internal static class CatalogExtras
         // the prefab become an unlisted piece entry.
         var entry = CatalogEntries.ItemEntry(prefab, set, AttachCategory.Decor, false) ?? CatalogEntries.MakePieceEntry(prefab, false);
         if (entry == null) ModLog.Warn($"Extra decor prefab '{name}' is neither an item nor a piece, ignored.");
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.ExtraPrefab", 2.0, $"CatalogExtras.ExtraPrefab: returns {entry?.Prefab ?? "null"} for '{name}'");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.ExtraPrefab", RuleLog.StatusSeconds, $"CatalogExtras.ExtraPrefab: returns {entry?.Prefab ?? "null"} for '{name}'");
         return entry;
     }
 
@@ -139,7 +139,7 @@ internal static class CatalogExtras
         if (set.ByName.TryGetValue(go.name, out var existing))
         {
             TagKyItem(existing, go.name, set.Pieces, source);
-            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddKyItem:tagged", 2.0, $"CatalogExtras.AddKyItem: {go.name} already listed, tagged ({existing.Categories})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddKyItem:tagged", RuleLog.StatusSeconds, $"CatalogExtras.AddKyItem: {go.name} already listed, tagged ({existing.Categories})");
             return CatalogEntries.KyOutcome.Tagged;
         }
 
@@ -166,7 +166,7 @@ internal static class CatalogExtras
         // the factory set.
         entry.Sources = source;
         set.Add(entry);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddKyItem:added", 2.0, $"CatalogExtras.AddKyItem: {go.name} added (cost {entry.Cost}, listed {entry.Listed})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddKyItem:added", RuleLog.StatusSeconds, $"CatalogExtras.AddKyItem: {go.name} added (cost {entry.Cost}, listed {entry.Listed})");
         return CatalogEntries.KyOutcome.Added;
     }
 
@@ -184,7 +184,7 @@ internal static class CatalogExtras
         // listed only if a build table lists that piece, so an unlisted table piece stays hidden.
         existing.Listed |= !existing.IsPiece || buildable;
         existing.Sources = Join(existing.Sources, source);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.TagKyItem", 2.0, $"CatalogExtras.TagKyItem: {name} listed {existing.Listed} (piece {existing.IsPiece}, " +
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.TagKyItem", RuleLog.StatusSeconds, $"CatalogExtras.TagKyItem: {name} listed {existing.Listed} (piece {existing.IsPiece}, " +
                                                              $"buildable {buildable})");
     }
 
@@ -197,7 +197,7 @@ internal static class CatalogExtras
         var piece = go.GetComponent<Piece>();
         if (piece == null)
         {
-            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.KyPieceEntry:noPiece", 2.0, $"CatalogExtras.KyPieceEntry: returns null, {go.name} has no Piece");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.KyPieceEntry:noPiece", RuleLog.StatusSeconds, $"CatalogExtras.KyPieceEntry: returns null, {go.name} has no Piece");
             return null;
         }
         var isPiece = pieces.TryGetValue(go.name, out var info);
@@ -207,7 +207,7 @@ internal static class CatalogExtras
         var kyEntry = CatalogEntries.MakePieceEntry(go, listed);
         kyEntry.Categories = AttachCategory.KyItems;
         kyEntry.Qualified = true;                                                //      KY-Items: shown without the Full mode
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.KyPieceEntry", 2.0, $"CatalogExtras.KyPieceEntry: returns {go.name} (listed {listed}, in a build table {isPiece})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.KyPieceEntry", RuleLog.StatusSeconds, $"CatalogExtras.KyPieceEntry: returns {go.name} (listed {listed}, in a build table {isPiece})");
         return kyEntry;
     }
 
@@ -217,7 +217,7 @@ internal static class CatalogExtras
         // An empty or null first part yields just the second. For example, "sold by A" and
         // "KY-Items (M)" join to "sold by A; KY-Items (M)".
         var joined = string.IsNullOrEmpty(first) ? second : first + "; " + second;
-        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.Join:returns", 2.0, $"CatalogExtras.Join: returns {joined}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.Join:returns", RuleLog.StatusSeconds, $"CatalogExtras.Join: returns {joined}");
         return joined;
     }
 }

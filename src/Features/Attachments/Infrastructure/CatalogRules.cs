@@ -26,12 +26,12 @@ internal static class CatalogRules
     /// <summary>True for an item whose prefab name or display name is among the valuable names.</summary>
     internal static bool IsTraderValuable(GameObject go, ItemDrop.ItemData.SharedData shared)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsTraderValuable", 2.0, $"CatalogRules.IsTraderValuable(go={go}, shared={shared})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsTraderValuable", RuleLog.StatusSeconds, $"CatalogRules.IsTraderValuable(go={go}, shared={shared})");
         // Both the prefab name and the localized display name are normalized before the lookup,
         // and a match on either one is enough.
         var result = AttachCatalog.ValuableNames.Contains(AttachText.Normalize(go.name)) ||
                      AttachCatalog.ValuableNames.Contains(AttachText.Normalize(AttachText.Localize(shared.m_name, "")));
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsTraderValuable:returns", 2.0, $"CatalogRules.IsTraderValuable: returns {result}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsTraderValuable:returns", RuleLog.StatusSeconds, $"CatalogRules.IsTraderValuable: returns {result}");
         return result;
     }
 
@@ -39,7 +39,7 @@ internal static class CatalogRules
     /// that, its "Arrow*" / "Bolt*" name.</summary>
     internal static bool IsCraftableArrowOrBolt(string name, ItemDrop.ItemData.SharedData shared, Dictionary<string, Recipe> recipes)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsCraftableArrowOrBolt", 2.0, $"CatalogRules.IsCraftableArrowOrBolt(name={name}, shared={shared}, recipes={recipes})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsCraftableArrowOrBolt", RuleLog.StatusSeconds, $"CatalogRules.IsCraftableArrowOrBolt(name={name}, shared={shared}, recipes={recipes})");
         // Being craftable here means two things: the item type is Ammo, and a recipe is keyed by
         // the prefab name. Ammo with no recipe never passes.
         var craftable = shared.m_itemType.ToString() == "Ammo" && recipes.ContainsKey(name);
@@ -47,32 +47,32 @@ internal static class CatalogRules
         // "ArrowFire" with an empty ammo type still counts through its name.
         var ammo = IsArrowOrBoltType(shared.m_ammoType) || IsArrowOrBoltName(name);
         var result = craftable && ammo;
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsCraftableArrowOrBolt:returns", 2.0, $"CatalogRules.IsCraftableArrowOrBolt: returns {result}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsCraftableArrowOrBolt:returns", RuleLog.StatusSeconds, $"CatalogRules.IsCraftableArrowOrBolt: returns {result}");
         return result;
     }
 
     /// <summary>True for an eatable: its name matches a food word of <see cref="AttachCatalog.FoodWords"/> (meadows excluded), or it is a real food (has food stats).</summary>
     internal static bool IsFood(string name, ItemDrop.ItemData.SharedData shared)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsFood", 2.0, $"CatalogRules.IsFood(name={name}, shared={shared})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsFood", RuleLog.StatusSeconds, $"CatalogRules.IsFood(name={name}, shared={shared})");
         // Every "meadows" is cut out, in any case, before the food-word test, so that text can
         // never provide a food-word match. The food-stat test is unaffected.
         var foodName = Regex.Replace(name, "meadows", "", RegexOptions.IgnoreCase);
         // A name hit or real food stats each suffice alone, so a crop with no food stats can still
         // be food by its name.
         var result = AttachCatalog.FoodWords.Any(word => AttachCatalog.Contains(foodName, word)) || HasFoodStats(shared);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsFood:returns", 2.0, $"CatalogRules.IsFood: returns {result}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsFood:returns", RuleLog.StatusSeconds, $"CatalogRules.IsFood: returns {result}");
         return result;
     }
 
     /// <summary>True for a real consumable that restores food, stamina or eitr (crafting ingredients and crops do not).</summary>
     internal static bool HasFoodStats(ItemDrop.ItemData.SharedData shared)
     {
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasFoodStats", 2.0, $"CatalogRules.HasFoodStats(shared={shared})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasFoodStats", RuleLog.StatusSeconds, $"CatalogRules.HasFoodStats(shared={shared})");
         // A null shared block or a non-Consumable type returns false before Feeds reads any stat.
         var consumable = shared != null && shared.m_itemType.ToString() == "Consumable";
         var result = consumable && Feeds(shared);
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasFoodStats:returns", 2.0, $"CatalogRules.HasFoodStats: returns {result} (consumable {consumable})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasFoodStats:returns", RuleLog.StatusSeconds, $"CatalogRules.HasFoodStats: returns {result} (consumable {consumable})");
         return result;
     }
 
@@ -88,7 +88,7 @@ internal static class CatalogRules
         // "valuable".
         if (AttachCatalog.Contains(go.name, "gem") || IsTraderValuable(go, shared)) { found.Rules |= AttachCategory.Trader; found.Sources.Add("valuable"); }
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.NameRules", 2.0, $"CatalogRules.NameRules: {go.name} -> {found.Rules}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.NameRules", RuleLog.StatusSeconds, $"CatalogRules.NameRules: {go.name} -> {found.Rules}");
     }
 
     /// <summary>The trader term of an item or a build table piece: a trader price makes it a trader valuable and
@@ -99,12 +99,12 @@ internal static class CatalogRules
         // found.Price at 0.
         var isPriced = lookups.Prices.TryGetValue(name, out var price);
         found.Price = price;
-        if (!isPriced) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.TraderRules:unpriced", 2.0, $"CatalogRules.TraderRules: {name} has no trader price"); return; }
+        if (!isPriced) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.TraderRules:unpriced", RuleLog.StatusSeconds, $"CatalogRules.TraderRules: {name} has no trader price"); return; }
 
         found.Rules |= AttachCategory.Trader;
         // All sellers are joined with "/", for example "sold by A/B".
         if (lookups.Sellers.TryGetValue(name, out var sold)) found.Sources.Add("sold by " + string.Join("/", sold));
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.TraderRules", 2.0, $"CatalogRules.TraderRules: {name} costs {price} coins, sellers {sold?.Count ?? 0}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.TraderRules", RuleLog.StatusSeconds, $"CatalogRules.TraderRules: {name} costs {price} coins, sellers {sold?.Count ?? 0}");
     }
 
     /// <summary>The food term of an item or a build table piece: cast items, uncooked base foods and food words.
@@ -116,7 +116,7 @@ internal static class CatalogRules
         var cast = ApplyCast(name, lookups, found);
         if (((found.Rules & AttachCategory.Trophy) != 0) || cast)
         {
-            if (RuleLog.IsOn()) ModLog.Every("CatalogRules.FoodRules:notFood", 2.0, $"CatalogRules.FoodRules: {name} is never food (cast {cast}, rules {found.Rules})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogRules.FoodRules:notFood", RuleLog.StatusSeconds, $"CatalogRules.FoodRules: {name} is never food (cast {cast}, rules {found.Rules})");
             return;
         }
 
@@ -128,7 +128,7 @@ internal static class CatalogRules
         if (uncooked || IsFood(name, shared)) found.Rules |= AttachCategory.Food;
         if (uncooked) found.Sources.Add("uncooked base food (" + rawBase + ")");
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.FoodRules", 2.0, $"CatalogRules.FoodRules: {name} -> {found.Rules} (uncooked base {uncooked})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.FoodRules", RuleLog.StatusSeconds, $"CatalogRules.FoodRules: {name} -> {found.Rules} (uncooked base {uncooked})");
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal static class CatalogRules
         // limit of 8.
         if (lookups.MobDrops.TryGetValue(go.name, out var drops)) { found.Rules |= AttachCategory.Drop; found.Sources.Add("dropped by " + AttachText.Shorten(drops, 8)); }
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.DecorRules", 2.0, $"CatalogRules.DecorRules: {go.name} -> {found.Rules}");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.DecorRules", RuleLog.StatusSeconds, $"CatalogRules.DecorRules: {go.name} -> {found.Rules}");
     }
 
     /// <summary>
@@ -172,13 +172,13 @@ internal static class CatalogRules
     internal static bool Qualify(GameObject go, CatalogEntries.RuleHits found)
     {
         // With no rule bits set, this returns false at once, and no model lookup is made.
-        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:noRule", 2.0, $"CatalogRules.Qualify: returns false, no rule matched (go={go})"); return false; }
+        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:noRule", RuleLog.StatusSeconds, $"CatalogRules.Qualify: returns false, no rule matched (go={go})"); return false; }
 
         var visual = AttachVisuals.GetModel(go).Valid;
         // Clearing the rules and sources means a caller that reads found afterwards sees a
         // rejected object as matching nothing. The reason goes to the exclusion report.
         if (!visual) { AttachCatalog.Excluded.Add($"{go.name}: no physical model to show ({found.Rules})"); found.Rules = AttachCategory.None; found.Sources.Clear(); }
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:returns", 2.0, $"CatalogRules.Qualify: returns {visual} (go={go})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:returns", RuleLog.StatusSeconds, $"CatalogRules.Qualify: returns {visual} (go={go})");
         return visual;
     }
 
@@ -191,7 +191,7 @@ internal static class CatalogRules
         // neither list gives None.
         AttachCategory result = AttachCatalog.WeaponTypes.Contains(itemType) ? AttachCategory.Weapon : gear;
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.GearCategory", 2.0, $"CatalogRules.GearCategory: returns {result} (item type {itemType})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.GearCategory", RuleLog.StatusSeconds, $"CatalogRules.GearCategory: returns {result} (item type {itemType})");
         return result;
     }
 
@@ -201,7 +201,7 @@ internal static class CatalogRules
         // The null checks run in order, so a missing drop or missing item data returns false
         // before m_shared is read.
         var result = drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null;
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasShared", 2.0, $"CatalogRules.HasShared: returns {result} (drop={drop})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.HasShared", RuleLog.StatusSeconds, $"CatalogRules.HasShared: returns {result} (drop={drop})");
         return result;
     }
 
@@ -212,7 +212,7 @@ internal static class CatalogRules
         var type = ammoType ?? "";
         var result = AttachCatalog.Contains(type, "arrow") || AttachCatalog.Contains(type, "bolt");
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsArrowOrBoltType", 2.0, $"CatalogRules.IsArrowOrBoltType: returns {result} (ammo type '{type}')");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsArrowOrBoltType", RuleLog.StatusSeconds, $"CatalogRules.IsArrowOrBoltType: returns {result} (ammo type '{type}')");
         return result;
     }
 
@@ -224,7 +224,7 @@ internal static class CatalogRules
         var result = name.StartsWith("Arrow", System.StringComparison.OrdinalIgnoreCase) ||
                      name.StartsWith("Bolt", System.StringComparison.OrdinalIgnoreCase);
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsArrowOrBoltName", 2.0, $"CatalogRules.IsArrowOrBoltName: returns {result} (name {name})");
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.IsArrowOrBoltName", RuleLog.StatusSeconds, $"CatalogRules.IsArrowOrBoltName: returns {result} (name {name})");
         return result;
     }
 
@@ -235,7 +235,7 @@ internal static class CatalogRules
         // count as food by stats.
         var result = shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f;
 
-        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Feeds", 2.0, $"CatalogRules.Feeds: returns {result} (food {shared.m_food}, stamina {shared.m_foodStamina}, " +
+        if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Feeds", RuleLog.StatusSeconds, $"CatalogRules.Feeds: returns {result} (food {shared.m_food}, stamina {shared.m_foodStamina}, " +
                                                           $"eitr {shared.m_foodEitr})");
         return result;
     }

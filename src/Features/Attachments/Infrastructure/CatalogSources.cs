@@ -117,7 +117,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // The log message is assembled only when RuleLog.IsOn() returns true.
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.AddOnce", 2.0, "CatalogSources.AddOnce: " + key + " <- " + who + ", added " + added + ", " + names.Count + " now");
+                ModLog.Every("CatalogSources.AddOnce", RuleLog.StatusSeconds, "CatalogSources.AddOnce: " + key + " <- " + who + ", added " + added + ", " + names.Count + " now");
             }
         }
 
@@ -132,7 +132,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool nonPhysical = byName || SharedNameIsNonPhysical(item, prefabName);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.IsNonPhysicalTradeItem", 2.0, "CatalogSources.IsNonPhysicalTradeItem: "
+                ModLog.Every("CatalogSources.IsNonPhysicalTradeItem", RuleLog.StatusSeconds, "CatalogSources.IsNonPhysicalTradeItem: "
                     + "returns " + nonPhysical + " - item=" + item.m_name + ", prefab=" + prefabName + ", by name " + byName);
             }
             return nonPhysical;
@@ -196,7 +196,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.AddDropTable", 2.0, "CatalogSources.AddDropTable: returns " + added + " - prefab=" + prefab + ", drop table " + (drops != null));
+                ModLog.Every("CatalogSources.AddDropTable", RuleLog.StatusSeconds, "CatalogSources.AddDropTable: returns " + added + " - prefab=" + prefab + ", drop table " + (drops != null));
             }
             return added;
         }
@@ -209,7 +209,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = drop != null && drop.m_prefab != null && drop.m_chance > 0f && drop.m_amountMax > 0 && drop.m_prefab.GetComponent<ItemDrop>() != null;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.CanDropItem", 2.0, "CatalogSources.CanDropItem: returns " + result + " - prefab=" + (drop != null ? drop.m_prefab : null));
+                ModLog.Every("CatalogSources.CanDropItem", RuleLog.StatusSeconds, "CatalogSources.CanDropItem: returns " + result + " - prefab=" + (drop != null ? drop.m_prefab : null));
             }
             return result;
         }
@@ -219,7 +219,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.CollectRecipes", 2.0, "CatalogSources.CollectRecipes(db=" + db + ")");
+                ModLog.Every("CatalogSources.CollectRecipes", RuleLog.StatusSeconds, "CatalogSources.CollectRecipes(db=" + db + ")");
             }
             Dictionary<string, Recipe> result = new Dictionary<string, Recipe>(StringComparer.OrdinalIgnoreCase);
             // A database without a recipe array yields an empty map.
@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 Dictionary<string, Recipe> emptyRecipes = result;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CatalogSources.CollectRecipes:128", 2.0, "CatalogSources.CollectRecipes: returns " + emptyRecipes);
+                    ModLog.Every("CatalogSources.CollectRecipes:128", RuleLog.StatusSeconds, "CatalogSources.CollectRecipes: returns " + emptyRecipes);
                 }
                 return emptyRecipes;
             }
@@ -248,7 +248,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.CollectRecipes:returns", 2.0, "CatalogSources.CollectRecipes: returns " + result.Count + " craftable recipe(s)");
+                ModLog.Every("CatalogSources.CollectRecipes:returns", RuleLog.StatusSeconds, "CatalogSources.CollectRecipes: returns " + result.Count + " craftable recipe(s)");
             }
             return result;
         }
@@ -262,7 +262,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 && HasIcon(r.m_item) && !StationDisabled(r);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.IsCraftable", 2.0, "CatalogSources.IsCraftable: returns " + result + " - recipe=" + r);
+                ModLog.Every("CatalogSources.IsCraftable", RuleLog.StatusSeconds, "CatalogSources.IsCraftable: returns " + result + " - recipe=" + r);
             }
             return result;
         }
@@ -275,7 +275,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool result = shared != null && shared.m_icons != null && shared.m_icons.Length > 0;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.HasIcon", 2.0, "CatalogSources.HasIcon: returns " + result + " - item=" + item);
+                ModLog.Every("CatalogSources.HasIcon", RuleLog.StatusSeconds, "CatalogSources.HasIcon: returns " + result + " - item=" + item);
             }
             return result;
         }
@@ -317,7 +317,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CatalogSources.HasIngredients", 2.0, "CatalogSources.HasIngredients: returns " + result + " - "
+                ModLog.Every("CatalogSources.HasIngredients", RuleLog.StatusSeconds, "CatalogSources.HasIngredients: returns " + result + " - "
                     + (requirements != null ? requirements.Length : 0) + " requirement(s)");
             }
             return result;
@@ -379,7 +379,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CatalogSources.AddBuildPiece", 2.0, "CatalogSources.AddBuildPiece: returns false - " + pieceGo + " is no enabled piece");
+                    ModLog.Every("CatalogSources.AddBuildPiece", RuleLog.StatusSeconds, "CatalogSources.AddBuildPiece: returns false - " + pieceGo + " is no enabled piece");
                 }
                 return false;
             }

@@ -85,7 +85,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Serialize", 2.0, "ChestAttachment.Serialize(list=" + list + ")");
+                ModLog.Every("ChestAttachment.Serialize", RuleLog.StatusSeconds, "ChestAttachment.Serialize(list=" + list + ")");
             }
             // A null or empty list becomes the empty string, which Parse reads back as an empty
             // list.
@@ -93,7 +93,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.Serialize:80", 2.0, "ChestAttachment.Serialize: returns \"\" - inputs (list=" + list + ")");
+                    ModLog.Every("ChestAttachment.Serialize:80", RuleLog.StatusSeconds, "ChestAttachment.Serialize: returns \"\" - inputs (list=" + list + ")");
                 }
                 return "";
             }
@@ -104,7 +104,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             string clReturn = sb.ToString();
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Serialize:94", 2.0, "ChestAttachment.Serialize: returns " + clReturn);
+                ModLog.Every("ChestAttachment.Serialize:94", RuleLog.StatusSeconds, "ChestAttachment.Serialize: returns " + clReturn);
             }
             return clReturn;
         }
@@ -135,7 +135,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (a.Cost != null) sb.Append('|').Append(SerializeCost(a.Cost));
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.AppendEntry", 2.0, "ChestAttachment.AppendEntry: returns true - " + a.Prefab + ", cost recorded " + (a.Cost != null));
+                ModLog.Every("ChestAttachment.AppendEntry", RuleLog.StatusSeconds, "ChestAttachment.AppendEntry: returns true - " + a.Prefab + ", cost recorded " + (a.Cost != null));
             }
             return true;
         }
@@ -144,7 +144,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.SerializeCost", 2.0, "ChestAttachment.SerializeCost(cost=" + cost + ")");
+                ModLog.Every("ChestAttachment.SerializeCost", RuleLog.StatusSeconds, "ChestAttachment.SerializeCost(cost=" + cost + ")");
             }
             StringBuilder sb = new StringBuilder();
             foreach (PaidMaterial m in cost)
@@ -161,7 +161,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             string clReturn = sb.ToString();
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.SerializeCost:109", 2.0, "ChestAttachment.SerializeCost: returns " + clReturn);
+                ModLog.Every("ChestAttachment.SerializeCost:109", RuleLog.StatusSeconds, "ChestAttachment.SerializeCost: returns " + clReturn);
             }
             return clReturn;
         }
@@ -170,14 +170,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.ParseCost", 2.0, "ChestAttachment.ParseCost(text=" + text + ")");
+                ModLog.Every("ChestAttachment.ParseCost", RuleLog.StatusSeconds, "ChestAttachment.ParseCost(text=" + text + ")");
             }
             List<PaidMaterial> list = new List<PaidMaterial>();
             if (string.IsNullOrEmpty(text))
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.ParseCost:116", 2.0, "ChestAttachment.ParseCost: returns " + list);
+                    ModLog.Every("ChestAttachment.ParseCost:116", RuleLog.StatusSeconds, "ChestAttachment.ParseCost: returns " + list);
                 }
                 return list;
             }
@@ -197,7 +197,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.ParseCost:133", 2.0, "ChestAttachment.ParseCost: returns " + list);
+                ModLog.Every("ChestAttachment.ParseCost:133", RuleLog.StatusSeconds, "ChestAttachment.ParseCost: returns " + list);
             }
             return list;
         }
@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Clone", 2.0, "ChestAttachment.Clone: cost entries=" + (Cost != null ? Cost.Count : 0));
+                ModLog.Every("ChestAttachment.Clone", RuleLog.StatusSeconds, "ChestAttachment.Clone: cost entries=" + (Cost != null ? Cost.Count : 0));
             }
             // MemberwiseClone copies the Cost reference too; replacing it with a new list keeps
             // the two objects from sharing one list.
@@ -236,7 +236,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (Cost != null) chestAttachment.Cost = new List<PaidMaterial>(Cost);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Clone:49", 2.0, "ChestAttachment.Clone: returns " + chestAttachment);
+                ModLog.Every("ChestAttachment.Clone:49", RuleLog.StatusSeconds, "ChestAttachment.Clone: returns " + chestAttachment);
             }
             return chestAttachment;
         }
@@ -244,14 +244,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.CloneList", 2.0, "ChestAttachment.CloneList(source=" + source + ")");
+                ModLog.Every("ChestAttachment.CloneList", RuleLog.StatusSeconds, "ChestAttachment.CloneList(source=" + source + ")");
             }
             List<ChestAttachment> result = new List<ChestAttachment>();
             if (source == null)
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.CloneList:65", 2.0, "ChestAttachment.CloneList: returns " + result);
+                    ModLog.Every("ChestAttachment.CloneList:65", RuleLog.StatusSeconds, "ChestAttachment.CloneList: returns " + result);
                 }
                 return result;
             }
@@ -260,7 +260,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             foreach (ChestAttachment a in source) result.Add(a.Clone());
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.CloneList:67", 2.0, "ChestAttachment.CloneList: returns " + result);
+                ModLog.Every("ChestAttachment.CloneList:67", RuleLog.StatusSeconds, "ChestAttachment.CloneList: returns " + result);
             }
             return result;
         }
@@ -269,7 +269,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Append", 2.0, "ChestAttachment.Append(sb=" + sb + ", value=" + value + ")");
+                ModLog.Every("ChestAttachment.Append", RuleLog.StatusSeconds, "ChestAttachment.Append(sb=" + sb + ", value=" + value + ")");
             }
             // '0.####' rounds to four decimals and drops trailing zeros, e.g. 0.123456 writes as
             // 0.1235 and 2.0 as 2. Invariant culture keeps '.' as the decimal mark, so Read, also
@@ -291,7 +291,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ChestAttachment.Parse:145", 2.0, "ChestAttachment.Parse: returns " + result);
+                    ModLog.Every("ChestAttachment.Parse:145", RuleLog.StatusSeconds, "ChestAttachment.Parse: returns " + result);
                 }
                 return result;
             }
@@ -310,7 +310,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Parse:172", 2.0, "ChestAttachment.Parse: returns " + result);
+                ModLog.Every("ChestAttachment.Parse:172", RuleLog.StatusSeconds, "ChestAttachment.Parse: returns " + result);
             }
             return result;
         }
@@ -349,7 +349,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             };
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.ParseEntry", 2.0, "ChestAttachment.ParseEntry: returns " + result.Prefab + " - " + t.Length + " field(s), paid " + result.Paid);
+                ModLog.Every("ChestAttachment.ParseEntry", RuleLog.StatusSeconds, "ChestAttachment.ParseEntry: returns " + result.Prefab + " - " + t.Length + " field(s), paid " + result.Paid);
             }
             return result;
         }
@@ -363,7 +363,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             Vector3 clReturn = new Vector3(v[start], v[start + YOffset], v[start + ZOffset]);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Vec", 2.0, "ChestAttachment.Vec: returns " + clReturn + " - start " + start);
+                ModLog.Every("ChestAttachment.Vec", RuleLog.StatusSeconds, "ChestAttachment.Vec: returns " + clReturn + " - start " + start);
             }
             return clReturn;
         }
@@ -376,7 +376,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ChestAttachment.Read", 2.0, "ChestAttachment.Read(text=" + text + ")");
+                ModLog.Every("ChestAttachment.Read", RuleLog.StatusSeconds, "ChestAttachment.Read(text=" + text + ")");
             }
 
             // NumberStyles.Float accepts exponents; NaN and Infinity are rejected.

@@ -46,7 +46,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         internal ChestAttachmentView(ChestDecorator owner)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ChestAttachmentView", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ChestAttachmentView", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ChestAttachmentView(owner={owner})");
             _owner = owner;
         }
@@ -105,7 +105,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool part = r != null && r.enabled && !IsAttachment(r.transform);
             MeshFilter filter = part ? r.GetComponent<MeshFilter>() : null;
             Mesh mesh = filter != null ? filter.sharedMesh : null;
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ChestMesh", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ChestMesh", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ChestMesh: returns {(mesh != null ? mesh.name : "null")} - part {part}");
             return mesh;
         }
@@ -116,7 +116,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         private static Bounds Grown(Bounds bounds, Vector3 p)
         {
             bounds.Encapsulate(p);
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.Grown", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.Grown", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.Grown: returns {bounds}");
             return bounds;
         }
@@ -127,7 +127,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             // IsChildOf is also true for the container itself, not only for its descendants.
             bool result = _attachRoot != null && t != null && t.IsChildOf(_attachRoot);
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.IsAttachment:95", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.IsAttachment:95", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.IsAttachment: returns {result}");
             return result;
         }
@@ -136,7 +136,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // it may carry, the view shows it.
         internal void ShowAttachments(IList<ChestAttachment> list)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAttachments", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAttachments", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ShowAttachments(list={list})");
             // Example: holders show A, B, C and the new list is A, D. Slot 0 keeps A's holder and
             // is only re-placed, slot 1 is rebuilt for D, and TrimHolders destroys C.
@@ -145,7 +145,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // never gets a container.
             if (_showBuffer.Count == 0 && _attachHolders.Count == 0)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAttachments:43", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAttachments:43", RuleLog.StatusSeconds,
                     $"ChestAttachmentView.ShowAttachments: returns - inputs (list={list})");
                 return;
             }
@@ -189,7 +189,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Placement runs for reused holders too, so position, rotation and size changes apply
             // without a rebuild.
             PlaceHolder(_attachHolders[i], a);
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAt", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ShowAt", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ShowAt: holder {i} shows {a.Prefab}");
         }
 
@@ -223,11 +223,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // Creates the empty holder for all attachments the first time any are needed.
         private void EnsureAttachRoot()
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.EnsureAttachRoot", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.EnsureAttachRoot", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.EnsureAttachRoot: root exists={_attachRoot != null}");
             if (_attachRoot != null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.EnsureAttachRoot:77", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.EnsureAttachRoot:77", RuleLog.StatusSeconds,
                     "ChestAttachmentView.EnsureAttachRoot: returns - when _attachRoot != null: " +
                     $"_attachRoot={_attachRoot}");
                 return;
@@ -244,7 +244,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // rotation and size, or an empty holder when its prefab is not there.
         private Transform BuildHolder(ChestAttachment a)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.BuildHolder", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.BuildHolder", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.BuildHolder(a={a})");
             GameObject prefab = AttachCatalog.ResolvePrefab(a.Prefab);
             // The model is looked up only when the prefab resolved, so model is never null when
@@ -256,7 +256,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (prefab == null) LogMissingOnce(a.Prefab, "was not found (removed mod or renamed prefab?)");
             else if (!model.Valid) LogMissingOnce(a.Prefab, "has no model that can be shown");
             else result = AttachVisuals.Build(model, a.Prefab, _attachRoot, _attachRoot.gameObject.layer);
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.BuildHolder:end", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.BuildHolder:end", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.BuildHolder: returns {result} - {a.Prefab}");
             return result;
         }
@@ -273,11 +273,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         // Puts an attachment's holder at its own position, rotation and size.
         private static void PlaceHolder(Transform holder, ChestAttachment a)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.PlaceHolder", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.PlaceHolder", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.PlaceHolder(holder={holder}, a={a})");
             if (holder == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.PlaceHolder:114", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.PlaceHolder:114", RuleLog.StatusSeconds,
                     $"ChestAttachmentView.PlaceHolder: returns - inputs (holder={holder}, a={a})");
                 return;
             }
@@ -295,17 +295,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Returns a zero box at the origin when the attachment, its prefab or its model is
             // missing, so such an entry takes up no room. The box is around the holder's own
             // origin and does not include a.Position.
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ExtentOf(a={a})");
             Bounds r;
-            if (a == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:171", 2.0, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
+            if (a == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:171", RuleLog.StatusSeconds, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             var prefab = AttachCatalog.ResolvePrefab(a.Prefab);
-            if (prefab == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:174", 2.0, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
+            if (prefab == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:174", RuleLog.StatusSeconds, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             var model = AttachVisuals.GetModel(prefab);
-            if (!model.Valid) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:177", 2.0, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
+            if (!model.Valid) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:177", RuleLog.StatusSeconds, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             float scale = Mathf.Clamp(a.Scale, 0.05f, 2f);
             Bounds result = model.ExtentAround(Quaternion.Euler(a.Euler), scale);
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:181", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:181", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ExtentOf: returns {result}");
             return result;
         }
@@ -344,7 +344,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             ModLog.Verbose("ChestAttachmentView: default spot for '" + prefab + "' at " + a.Position.ToString("F3") +
                 ", size " + mscale.ToString("0.00") +
                 (a.Position == proposed ? "" : " (lowered from " + proposed.ToString("F3") + " by the placement limit)"));
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.CreateDefault:217", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.CreateDefault:217", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.CreateDefault: returns {a}");
             return a;
         }

@@ -110,7 +110,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             if (!IsPreparationRecipe(recipe))
             {
-                if (RuleLog.IsOn()) ModLog.Every("FoodSources.AddPreparationRecipe", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("FoodSources.AddPreparationRecipe", RuleLog.StatusSeconds,
                     $"FoodSources.AddPreparationRecipe: returns false - {recipe} is no preparation recipe");
                 return false;
             }
@@ -131,7 +131,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (!CatalogSources.IsCraftable(recipe) ||
                 !CatalogRules.HasFoodStats(recipe.m_item.m_itemData.m_shared))
             {
-                if (RuleLog.IsOn()) ModLog.Every("FoodSources.AddFoodRecipeIngredients", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("FoodSources.AddFoodRecipeIngredients", RuleLog.StatusSeconds,
                     $"FoodSources.AddFoodRecipeIngredients: returns 0 - {recipe} is no craftable food recipe");
                 return 0;
             }
@@ -176,7 +176,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (info != null && !CatalogRules.IsFood(result.gameObject.name, info))
                 cast = AttachCatalog.ArmorTypes.Contains(info.m_itemType.ToString())
                     ? AttachCategory.Armor : AttachCategory.Trophy;
-            if (RuleLog.IsOn()) ModLog.Every("FoodSources.CastCategory", 2.0, $"FoodSources.CastCategory: returns {cast} - result={result}, item data {info != null}");
+            if (RuleLog.IsOn()) ModLog.Every("FoodSources.CastCategory", RuleLog.StatusSeconds, $"FoodSources.CastCategory: returns {cast} - result={result}, item data {info != null}");
             return cast;
         }
 
@@ -186,7 +186,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Empty names are ignored, and a name already present keeps its first reason.
             bool added = !string.IsNullOrEmpty(name) && !result.ContainsKey(name);
             if (added) result[name] = why;
-            if (RuleLog.IsOn()) ModLog.Every("FoodSources.AddRawFood", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("FoodSources.AddRawFood", RuleLog.StatusSeconds,
                 $"FoodSources.AddRawFood: {name} added {added} - why={why}");
         }
 
@@ -198,7 +198,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             bool realItem = recipe != null && recipe.m_enabled && recipe.m_item != null &&
                 recipe.m_item.m_itemData?.m_shared != null;
             bool result = realItem && IsPreparationTable(recipe.m_craftingStation);
-            if (RuleLog.IsOn()) ModLog.Every("FoodSources.IsPreparationRecipe", 2.0, $"FoodSources.IsPreparationRecipe: returns {result} - recipe={recipe}, real item {realItem}");
+            if (RuleLog.IsOn()) ModLog.Every("FoodSources.IsPreparationRecipe", RuleLog.StatusSeconds, $"FoodSources.IsPreparationRecipe: returns {result} - recipe={recipe}, real item {realItem}");
             return result;
         }
 
@@ -208,7 +208,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Either the station's prefab name or its m_name may carry the word.
             bool result = station != null && (AttachText.Normalize(station.gameObject.name).Contains(PrepWord) ||
                                               AttachText.Normalize(station.m_name).Contains(PrepWord));
-            if (RuleLog.IsOn()) ModLog.Every("FoodSources.IsPreparationTable", 2.0, $"FoodSources.IsPreparationTable: returns {result} - station={station}");
+            if (RuleLog.IsOn()) ModLog.Every("FoodSources.IsPreparationTable", RuleLog.StatusSeconds, $"FoodSources.IsPreparationTable: returns {result} - station={station}");
             return result;
         }
     }

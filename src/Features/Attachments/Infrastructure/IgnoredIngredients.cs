@@ -50,7 +50,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (req == null || req.m_resItem == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("IgnoredIngredients.IsIgnored", 2.0, $"IgnoredIngredients.IsIgnored: returns False - req={req}");
+                    ModLog.Every("IgnoredIngredients.IsIgnored", RuleLog.StatusSeconds, $"IgnoredIngredients.IsIgnored: returns False - req={req}");
                 return false;
             }
             var tokens = Tokens();
@@ -59,7 +59,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // substring match.
             var ignored = tokens.Length > 0 && NamesOf(req.m_resItem).Any(tokens.Contains);
             if (RuleLog.IsOn())
-                ModLog.Every("IgnoredIngredients.IsIgnored", 2.0, $"IgnoredIngredients.IsIgnored: returns {ignored} - req={req}, {tokens.Length} token(s)");
+                ModLog.Every("IgnoredIngredients.IsIgnored", RuleLog.StatusSeconds, $"IgnoredIngredients.IsIgnored: returns {ignored} - req={req}, {tokens.Length} token(s)");
             return ignored;
         }
 
@@ -107,17 +107,17 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         private static string StripKey(string key)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("IgnoredIngredients.StripKey", 2.0, $"IgnoredIngredients.StripKey(key={key})");
+                ModLog.Every("IgnoredIngredients.StripKey", RuleLog.StatusSeconds, $"IgnoredIngredients.StripKey(key={key})");
             if (string.IsNullOrEmpty(key))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("IgnoredIngredients.StripKey:62", 2.0, $"IgnoredIngredients.StripKey: returns \"\" - inputs (key={key})");
+                    ModLog.Every("IgnoredIngredients.StripKey:62", RuleLog.StatusSeconds, $"IgnoredIngredients.StripKey: returns \"\" - inputs (key={key})");
                 return "";
             }
             var s = key.TrimStart('$');
             var outcome = s.StartsWith("item_", StringComparison.OrdinalIgnoreCase) ? s.Substring(5) : s;
             if (RuleLog.IsOn())
-                ModLog.Every("IgnoredIngredients.StripKey:65", 2.0, $"IgnoredIngredients.StripKey: returns {outcome}");
+                ModLog.Every("IgnoredIngredients.StripKey:65", RuleLog.StatusSeconds, $"IgnoredIngredients.StripKey: returns {outcome}");
             return outcome;
         }
 
@@ -134,7 +134,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 ? requirements.Where(r => !IsIgnored(r)).ToArray()
                 : requirements;
             if (RuleLog.IsOn())
-                ModLog.Every("IgnoredIngredients.Filter", 2.0, $"IgnoredIngredients.Filter: returns {(filtered != null ? filtered.Length : 0)} of {(requirements != null ? requirements.Length : 0)} " +
+                ModLog.Every("IgnoredIngredients.Filter", RuleLog.StatusSeconds, $"IgnoredIngredients.Filter: returns {(filtered != null ? filtered.Length : 0)} of {(requirements != null ? requirements.Length : 0)} " +
                                                                "requirement(s)");
             return filtered;
         }
@@ -149,7 +149,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (_tokens == null)
                 _tokens = BuildTokens();
             if (RuleLog.IsOn())
-                ModLog.Every("IgnoredIngredients.Tokens", 2.0, $"IgnoredIngredients.Tokens: returns {_tokens.Length} token(s), cached {cached}");
+                ModLog.Every("IgnoredIngredients.Tokens", RuleLog.StatusSeconds, $"IgnoredIngredients.Tokens: returns {_tokens.Length} token(s), cached {cached}");
             return _tokens;
         }
 

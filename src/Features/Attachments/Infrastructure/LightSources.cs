@@ -63,7 +63,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 && (NameIsLight(item.name, shownName) || type == "Torch"
                     || CarriedLight(item, type));
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.IsLightItem", 2.0, $"LightSources.IsLightItem: returns {isLight} - item {item}, type {type}, shown '{shownName}'");
+                ModLog.Every("LightSources.IsLightItem", RuleLog.StatusSeconds, $"LightSources.IsLightItem: returns {isLight} - item {item}, type {type}, shown '{shownName}'");
             return isLight;
         }
 
@@ -73,7 +73,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // only if its name matches.
             var carried = CarriedTypes.Contains(type) && HasLight(item);
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.CarriedLight", 2.0, $"LightSources.CarriedLight: returns {carried} - {item.name}, type {type}");
+                ModLog.Every("LightSources.CarriedLight", RuleLog.StatusSeconds, $"LightSources.CarriedLight: returns {carried} - {item.name}, type {type}");
             return carried;
         }
 
@@ -81,11 +81,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool IsLightPiece(GameObject piece, string shownName)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.IsLightPiece", 2.0, $"LightSources.IsLightPiece(piece={piece}, shownName={shownName})");
+                ModLog.Every("LightSources.IsLightPiece", RuleLog.StatusSeconds, $"LightSources.IsLightPiece(piece={piece}, shownName={shownName})");
             if (piece == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("LightSources.IsLightPiece:69", 2.0, $"LightSources.IsLightPiece: returns false - inputs (piece={piece}, shownName={shownName})");
+                    ModLog.Every("LightSources.IsLightPiece:69", RuleLog.StatusSeconds, $"LightSources.IsLightPiece: returns false - inputs (piece={piece}, shownName={shownName})");
                 return false;
             }
             // The Fireplace and Light searches include inactive children. The machine exclusion
@@ -95,7 +95,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     || HasLight(piece))
                 && !IsMachine(piece);
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.IsLightPiece:74", 2.0, $"LightSources.IsLightPiece: returns {isLight}");
+                ModLog.Every("LightSources.IsLightPiece:74", RuleLog.StatusSeconds, $"LightSources.IsLightPiece: returns {isLight}");
             return isLight;
         }
 
@@ -103,18 +103,18 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         private static bool HasLight(GameObject go)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.HasLight", 2.0, $"LightSources.HasLight(go={go})");
+                ModLog.Every("LightSources.HasLight", RuleLog.StatusSeconds, $"LightSources.HasLight(go={go})");
             // Directional and area lights do not count, and neither does a light with range 0. The
             // first qualifying Light ends the scan.
             foreach (var light in go.GetComponentsInChildren<Light>(true))
                 if (light != null && (light.type == LightType.Point || light.type == LightType.Spot) && light.range > 0f)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("LightSources.HasLight:85", 2.0, $"LightSources.HasLight: returns true - inputs (go={go})");
+                        ModLog.Every("LightSources.HasLight:85", RuleLog.StatusSeconds, $"LightSources.HasLight: returns true - inputs (go={go})");
                     return true;
                 }
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.HasLight:87", 2.0, $"LightSources.HasLight: returns false - inputs (go={go})");
+                ModLog.Every("LightSources.HasLight:87", RuleLog.StatusSeconds, $"LightSources.HasLight: returns false - inputs (go={go})");
             return false;
         }
 
@@ -124,7 +124,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // found is returned for the log.
             var machine = MachineTypes.FirstOrDefault(t => go.GetComponentInChildren(t, true) != null);
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.IsMachine", 2.0, $"LightSources.IsMachine: returns {machine != null} - {go.name} " +
+                ModLog.Every("LightSources.IsMachine", RuleLog.StatusSeconds, $"LightSources.IsMachine: returns {machine != null} - {go.name} " +
                                                             $"has {(machine != null ? machine.Name : "no machine part")}");
             return machine != null;
         }
@@ -146,7 +146,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // normalized name, so 'torch' anywhere in a name counts.
             var isLight = wiki || NameWords.Any(word => prefab.Contains(word) || shown.Contains(word));
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.NameIsLight", 2.0, $"LightSources.NameIsLight: returns {isLight} - prefab '{prefabName}', shown '{shownName}', wiki {wiki}");
+                ModLog.Every("LightSources.NameIsLight", RuleLog.StatusSeconds, $"LightSources.NameIsLight: returns {isLight} - prefab '{prefabName}', shown '{shownName}', wiki {wiki}");
             return isLight;
         }
 
@@ -156,7 +156,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // An empty name never matches, even if some known name normalized to empty.
             var isWiki = name.Length > 0 && _wikiTokens.Contains(name);
             if (RuleLog.IsOn())
-                ModLog.Every("LightSources.IsWikiName", 2.0, $"LightSources.IsWikiName: returns {isWiki} for '{name}'");
+                ModLog.Every("LightSources.IsWikiName", RuleLog.StatusSeconds, $"LightSources.IsWikiName: returns {isWiki} for '{name}'");
             return isWiki;
         }
 

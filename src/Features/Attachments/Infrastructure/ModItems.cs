@@ -81,10 +81,10 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool IsOwnGuid(string guid)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("Found.IsOwnGuid", 2.0, $"Found.IsOwnGuid(guid={guid})");
+                ModLog.Every("Found.IsOwnGuid", RuleLog.StatusSeconds, $"Found.IsOwnGuid(guid={guid})");
             var isOwn = !string.IsNullOrEmpty(guid) && string.Equals(guid, "com.velvemex.chestdecor", StringComparison.OrdinalIgnoreCase);
             if (RuleLog.IsOn())
-                ModLog.Every("Found.IsOwnGuid:58", 2.0, $"Found.IsOwnGuid: returns {isOwn}");
+                ModLog.Every("Found.IsOwnGuid:58", RuleLog.StatusSeconds, $"Found.IsOwnGuid: returns {isOwn}");
             return isOwn;
         }
 

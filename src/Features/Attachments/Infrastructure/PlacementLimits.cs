@@ -34,7 +34,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // For example, a chest with min x 1.0 gives 0.9.
             var outcome = chest.min[axis] - Margin;
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.Low:29", 2.0, $"PlacementLimits.Low: returns {outcome}");
+                ModLog.Every("PlacementLimits.Low:29", RuleLog.StatusSeconds, $"PlacementLimits.Low: returns {outcome}");
             return outcome;
         }
 
@@ -43,7 +43,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         {
             var outcome = chest.max[axis] + Margin;
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.High:35", 2.0, $"PlacementLimits.High: returns {outcome}");
+                ModLog.Every("PlacementLimits.High:35", RuleLog.StatusSeconds, $"PlacementLimits.High: returns {outcome}");
             return outcome;
         }
 
@@ -51,7 +51,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool TooDeep(Vector3 p, Bounds chest)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.TooDeep", 2.0, $"PlacementLimits.TooDeep(p={p}, chest={chest})");
+                ModLog.Every("PlacementLimits.TooDeep", RuleLog.StatusSeconds, $"PlacementLimits.TooDeep(p={p}, chest={chest})");
             for (var axis = 0; axis < Axes; axis++)
             {
                 // The inner box is the chest shrunk by Margin; a chest spanning 0 to 1 gives 0.1
@@ -62,7 +62,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 if (low >= high)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("PlacementLimits.TooDeep:42", 2.0, $"PlacementLimits.TooDeep: returns false - inputs (p={p}, chest={chest})");
+                        ModLog.Every("PlacementLimits.TooDeep:42", RuleLog.StatusSeconds, $"PlacementLimits.TooDeep: returns false - inputs (p={p}, chest={chest})");
                     return false;
                 }
                 // Eps widens each inner edge, so a point at 0.1003 against an inner low of 0.1
@@ -70,12 +70,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 if (p[axis] <= low + Eps || p[axis] >= high - Eps)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("PlacementLimits.TooDeep:43", 2.0, $"PlacementLimits.TooDeep: returns false - inputs (p={p}, chest={chest})");
+                        ModLog.Every("PlacementLimits.TooDeep:43", RuleLog.StatusSeconds, $"PlacementLimits.TooDeep: returns false - inputs (p={p}, chest={chest})");
                     return false;
                 }
             }
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.TooDeep:45", 2.0, $"PlacementLimits.TooDeep: returns true - inputs (p={p}, chest={chest})");
+                ModLog.Every("PlacementLimits.TooDeep:45", RuleLog.StatusSeconds, $"PlacementLimits.TooDeep: returns true - inputs (p={p}, chest={chest})");
             return true;
         }
 
@@ -83,11 +83,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static Vector3 ClampToRange(Vector3 p, Bounds chest)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.ClampToRange", 2.0, $"PlacementLimits.ClampToRange(p={p}, chest={chest})");
+                ModLog.Every("PlacementLimits.ClampToRange", RuleLog.StatusSeconds, $"PlacementLimits.ClampToRange(p={p}, chest={chest})");
             for (var axis = 0; axis < Axes; axis++)
                 p[axis] = Mathf.Clamp(p[axis], Low(chest, axis), High(chest, axis));
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.ClampToRange:54", 2.0, $"PlacementLimits.ClampToRange: returns {p}");
+                ModLog.Every("PlacementLimits.ClampToRange:54", RuleLog.StatusSeconds, $"PlacementLimits.ClampToRange: returns {p}");
             return p;
         }
 
@@ -101,7 +101,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // from the clamp does not count as a change.
             var allowed = ClampToRange(p, chest) == p && !TooDeep(p, chest);
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.Allowed:114", 2.0, $"PlacementLimits.Allowed: returns {allowed}");
+                ModLog.Every("PlacementLimits.Allowed:114", RuleLog.StatusSeconds, $"PlacementLimits.Allowed: returns {allowed}");
             return allowed;
         }
 
@@ -114,14 +114,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static Vector3 Clamp(Vector3 p, Bounds chest, int changedAxis, Vector3 previous)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.Clamp", 2.0, $"PlacementLimits.Clamp(p={p}, chest={chest}, changedAxis={changedAxis}, previous={previous})");
+                ModLog.Every("PlacementLimits.Clamp", RuleLog.StatusSeconds, $"PlacementLimits.Clamp(p={p}, chest={chest}, changedAxis={changedAxis}, previous={previous})");
             // The range clamp runs first so that the depth test sees a point already inside the
             // outer band.
             p = ClampToRange(p, chest);
             if (!TooDeep(p, chest))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:70", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                    ModLog.Every("PlacementLimits.Clamp:70", RuleLog.StatusSeconds, $"PlacementLimits.Clamp: returns {p}");
                 return p;
             }
             // changedAxis must be 0, 1 or 2; the Bounds and Vector3 indexers throw for anything
@@ -143,7 +143,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // Once on the edge, TooDeep is false for that axis.
                 p[fix] = next;
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:83", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                    ModLog.Every("PlacementLimits.Clamp:83", RuleLog.StatusSeconds, $"PlacementLimits.Clamp: returns {p}");
                 return p;
             }
         }
@@ -152,12 +152,12 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static Vector3 Clamp(Vector3 p, Bounds chest)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("PlacementLimits.Clamp", 2.0, $"PlacementLimits.Clamp(p={p}, chest={chest})");
+                ModLog.Every("PlacementLimits.Clamp", RuleLog.StatusSeconds, $"PlacementLimits.Clamp(p={p}, chest={chest})");
             p = ClampToRange(p, chest);
             if (!TooDeep(p, chest))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:92", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                    ModLog.Every("PlacementLimits.Clamp:92", RuleLog.StatusSeconds, $"PlacementLimits.Clamp: returns {p}");
                 return p;
             }
             // TooDeep was true, so every inner box here is non-empty. The loop finds the nearest
@@ -189,7 +189,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             p[axis] = snap;
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("PlacementLimits.Clamp:112", 2.0, $"PlacementLimits.Clamp: returns {p}");
+                    ModLog.Every("PlacementLimits.Clamp:112", RuleLog.StatusSeconds, $"PlacementLimits.Clamp: returns {p}");
                 return p;
             }
         }

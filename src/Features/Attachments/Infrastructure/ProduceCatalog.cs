@@ -51,7 +51,7 @@ internal static class ProduceCatalog
   /// </summary>
   internal static ProduceInfo Collect(ObjectDB db, List<string> excluded)
   {
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect", 2d, $"ProduceCatalog.Collect(db={db}, excluded={excluded})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect", RuleLog.StatusSeconds, $"ProduceCatalog.Collect(db={db}, excluded={excluded})");
     var info = new ProduceInfo();
     // The fixed names go in first so they count as produce even when no scene prefab yields them.
     info.Items.UnionWith(KnownItems);
@@ -61,7 +61,7 @@ internal static class ProduceCatalog
     // names and no plants.
     if (scene == null || scene.m_prefabs == null)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect:72", 2d, $"ProduceCatalog.Collect: returns the {info.Items.Count} known items only, no scene yet");
+      if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect:72", RuleLog.StatusSeconds, $"ProduceCatalog.Collect: returns the {info.Items.Count} known items only, no scene yet");
       return info;
     }
 
@@ -79,7 +79,7 @@ internal static class ProduceCatalog
     // Every prefab is offered to the wild pass, and IsWildCandidate turns away the ones carrying a
     // Plant.
     foreach (var prefab in scene.m_prefabs) ProduceWild.AddWildPlant(prefab, run);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect:267", 2d, $"ProduceCatalog.Collect: returns {info.Plants.Count} plant(s), {info.Items.Count} items, "
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collect:267", RuleLog.StatusSeconds, $"ProduceCatalog.Collect: returns {info.Plants.Count} plant(s), {info.Items.Count} items, "
       + $"{info.Seeds.Count} seeds");
     return info;
   }
@@ -92,7 +92,7 @@ internal static class ProduceCatalog
     var plant = prefab != null ? prefab.GetComponent<Plant>() : null;
     if (plant == null)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.ReadSapling:noPlant", 2d, $"ProduceCatalog.ReadSapling: returns null, {prefab} is not a plant");
+      if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.ReadSapling:noPlant", RuleLog.StatusSeconds, $"ProduceCatalog.ReadSapling: returns null, {prefab} is not a plant");
       return null;
     }
 
@@ -113,7 +113,7 @@ internal static class ProduceCatalog
     // Excluded entries read as "prefab name: reason".
     if (excluded != null) run.Excluded.Add($"{prefab.name}: {excluded}");
     var kept = excluded == null ? sapling : null;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.ReadSapling", 2d, $"ProduceCatalog.ReadSapling: returns {kept?.Prefab.name ?? "null"} (tree {sapling.Tree}, "
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.ReadSapling", RuleLog.StatusSeconds, $"ProduceCatalog.ReadSapling: returns {kept?.Prefab.name ?? "null"} (tree {sapling.Tree}, "
       + $"left out: {excluded ?? "no"})");
     return kept;
   }
@@ -139,7 +139,7 @@ internal static class ProduceCatalog
       excluded = "nothing that can be picked grows from it (not produce)";
     }
 
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.LeftOut", 2d, $"ProduceCatalog.LeftOut: returns '{excluded ?? "<kept>"}' for {sapling.Prefab.name}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.LeftOut", RuleLog.StatusSeconds, $"ProduceCatalog.LeftOut: returns '{excluded ?? "<kept>"}' for {sapling.Prefab.name}");
     return excluded;
   }
 
@@ -165,7 +165,7 @@ internal static class ProduceCatalog
       }
     }
 
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.FindGrown", 2d, $"ProduceCatalog.FindGrown: {sapling.Prefab.name} -> tree {sapling.Tree}, grown {sapling.Grown}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.FindGrown", RuleLog.StatusSeconds, $"ProduceCatalog.FindGrown: {sapling.Prefab.name} -> tree {sapling.Tree}, grown {sapling.Grown}");
   }
 
   /// <summary> Records what the saplings give via their pickables, and their cost items
@@ -212,7 +212,7 @@ internal static class ProduceCatalog
       run.Excluded.Add($"{sapling.Prefab.name}: no physical model to show (plant)");
     }
 
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.AddSaplingPlant", 2d, $"ProduceCatalog.AddSaplingPlant: {sapling.Prefab.name} shown as {grown} (visible {visible}, {note})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.AddSaplingPlant", RuleLog.StatusSeconds, $"ProduceCatalog.AddSaplingPlant: {sapling.Prefab.name} shown as {grown} (visible {visible}, {note})");
   }
 
   /// <summary> The catalogue entry for a kept sapling: named by its piece, its plant or
@@ -234,7 +234,7 @@ internal static class ProduceCatalog
       CostItem = plantCost,
       Source = (sapling.Tree ? "tree sapling " : "sapling ") + sapling.Prefab.name + "; " + note
     };
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.SaplingInfo", 2d, $"ProduceCatalog.SaplingInfo: returns '{info.SharedName}' for {sapling.Prefab.name}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.SaplingInfo", RuleLog.StatusSeconds, $"ProduceCatalog.SaplingInfo: returns '{info.SharedName}' for {sapling.Prefab.name}");
     return info;
   }
 
@@ -250,7 +250,7 @@ internal static class ProduceCatalog
     // note.
     var added = complete && run.Taken.Add(plant.Object.name);
     if (added) run.Info.Plants.Add(plant);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.AddPlant", 2d, $"ProduceCatalog.AddPlant: {plant.Object} added {added} (complete {complete})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.AddPlant", RuleLog.StatusSeconds, $"ProduceCatalog.AddPlant: {plant.Object} added {added} (complete {complete})");
   }
 
   /// <summary> The per-run state of a catalogue build: what was taken, the result, and
@@ -282,7 +282,7 @@ internal static class ProduceCatalog
       var setting = ModSettings.IncludeTreeSaplings;
       // A missing setting counts as on.
       IncludeTreeSaplings = setting == null || setting.Value;
-      if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collection", 2d, $"ProduceCatalog.Collection: wood {wood}, tree saplings {IncludeTreeSaplings}");
+      if (RuleLog.IsOn()) ModLog.Every("ProduceCatalog.Collection", RuleLog.StatusSeconds, $"ProduceCatalog.Collection: wood {wood}, tree saplings {IncludeTreeSaplings}");
     }
   }
 

@@ -29,12 +29,12 @@ internal sealed class ProduceInfo
   /// whose name holds "seed" - never one that is listed as not produce. </summary>
   internal bool IsProduce(string prefabName, ItemDrop.ItemData.SharedData? shared)
   {
-    if (RuleLog.IsOn()) ModLog.Every("ProduceInfo.IsProduce", 2d, $"ProduceInfo.IsProduce(prefabName={prefabName}, shared={shared})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceInfo.IsProduce", RuleLog.StatusSeconds, $"ProduceInfo.IsProduce(prefabName={prefabName}, shared={shared})");
     // Empty or null names are rejected before any lookup. The NotProduce check comes before both
     // the sets and the seed rule, so it wins over them.
     var produce = !string.IsNullOrEmpty(prefabName) && !NotProduce.Contains(prefabName)
       && (IsKnown(prefabName) || IsOtherSeed(prefabName, shared));
-    if (RuleLog.IsOn()) ModLog.Every("ProduceInfo.IsProduce:result", 2d, $"ProduceInfo.IsProduce: returns {produce} - inputs (prefabName={prefabName}, shared={shared})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceInfo.IsProduce:result", RuleLog.StatusSeconds, $"ProduceInfo.IsProduce: returns {produce} - inputs (prefabName={prefabName}, shared={shared})");
     return produce;
   }
 

@@ -29,7 +29,7 @@ internal static class ProduceItems
     // seed.
     amount = requirement != null ? requirement.m_amount : 0;
     var item = requirement != null ? requirement.m_resItem.gameObject : null;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstRequirement", 2d, $"ProduceItems.FirstRequirement: returns {item} x{amount} (piece={piece})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstRequirement", RuleLog.StatusSeconds, $"ProduceItems.FirstRequirement: returns {item} x{amount} (piece={piece})");
     return item;
   }
 
@@ -39,7 +39,7 @@ internal static class ProduceItems
   {
     // The cheap null and amount tests run before IgnoredIngredients is asked.
     var real = req != null && req.m_resItem != null && req.m_amount > 0 && !IgnoredIngredients.IsIgnored(req);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IsRealRequirement", 2d, $"ProduceItems.IsRealRequirement: returns {real} ({req?.m_resItem})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IsRealRequirement", RuleLog.StatusSeconds, $"ProduceItems.IsRealRequirement: returns {real} ({req?.m_resItem})");
     return real;
   }
 
@@ -52,7 +52,7 @@ internal static class ProduceItems
     // fallback is returned as it is, even if empty.
     if (!string.IsNullOrEmpty(pieceName)) name = pieceName;
     else if (!string.IsNullOrEmpty(plantName)) name = plantName;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstName", 2d, $"ProduceItems.FirstName: returns {name} - piece={pieceName}, plant={plantName}, fallback={fallback}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstName", RuleLog.StatusSeconds, $"ProduceItems.FirstName: returns {name} - piece={pieceName}, plant={plantName}, fallback={fallback}");
     return name;
   }
 
@@ -65,7 +65,7 @@ internal static class ProduceItems
     // harvest's icon, then the cost's icon.
     if (icon == null) icon = IconOf(harvest);
     if (icon == null) icon = IconOf(cost);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstIcon", 2d, $"ProduceItems.FirstIcon: returns {icon} (harvest {harvest}, cost {cost})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.FirstIcon", RuleLog.StatusSeconds, $"ProduceItems.FirstIcon: returns {icon} (harvest {harvest}, cost {cost})");
     return icon;
   }
 
@@ -74,7 +74,7 @@ internal static class ProduceItems
   {
     var drop = item != null ? item.GetComponent<ItemDrop>() : null;
     var shared = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.SharedOf", 2d, $"ProduceItems.SharedOf: returns {shared?.m_name ?? "null"} for {item}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.SharedOf", RuleLog.StatusSeconds, $"ProduceItems.SharedOf: returns {shared?.m_name ?? "null"} for {item}");
     return shared;
   }
 
@@ -83,7 +83,7 @@ internal static class ProduceItems
   {
     var name = SharedOf(item)?.m_name;
     var result = string.IsNullOrEmpty(name) ? null : name;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.ItemNameOf", 2d, $"ProduceItems.ItemNameOf: returns {result} for {item}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.ItemNameOf", RuleLog.StatusSeconds, $"ProduceItems.ItemNameOf: returns {result} for {item}");
     return result;
   }
 
@@ -93,7 +93,7 @@ internal static class ProduceItems
     var icons = SharedOf(item)?.m_icons;
     // Only the first icon is used, and an empty icon array gives null.
     var icon = icons != null && icons.Length > 0 ? icons[0] : null;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IconOf", 2d, $"ProduceItems.IconOf: returns {icon} for {item}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IconOf", RuleLog.StatusSeconds, $"ProduceItems.IconOf: returns {icon} for {item}");
     return icon;
   }
 
@@ -105,7 +105,7 @@ internal static class ProduceItems
     // stamina or eitr values is positive.
     var consumable = shared != null && shared.m_itemType.ToString() == "Consumable";
     var food = consumable && (shared.m_food > 0 || shared.m_foodStamina > 0 || shared.m_foodEitr > 0);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IsFood", 2d, $"ProduceItems.IsFood: returns {food} for {item} (consumable {consumable})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.IsFood", RuleLog.StatusSeconds, $"ProduceItems.IsFood: returns {food} for {item} (consumable {consumable})");
     return food;
   }
 
@@ -114,7 +114,7 @@ internal static class ProduceItems
   {
     // A null or empty text gives false before IndexOf runs.
     var hit = !string.IsNullOrEmpty(text) && text.IndexOf(part, System.StringComparison.OrdinalIgnoreCase) >= 0;
-    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.Contains", 2d, $"ProduceItems.Contains: returns {hit} (text={text}, part={part})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceItems.Contains", RuleLog.StatusSeconds, $"ProduceItems.Contains: returns {hit} (text={text}, part={part})");
     return hit;
   }
 }

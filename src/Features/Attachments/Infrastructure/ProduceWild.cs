@@ -30,7 +30,7 @@ internal static class ProduceWild
     // name.
     if (plant && pick == null) AddDecorativeBush(prefab, run);
     else if (plant) AddPickablePlant(prefab, pick, isBush, run);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddWildPlant", 2d, $"ProduceWild.AddWildPlant: {prefab} -> plant {plant} (bush {isBush}, pickable {pick != null})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddWildPlant", RuleLog.StatusSeconds, $"ProduceWild.AddWildPlant: {prefab} -> plant {plant} (bush {isBush}, pickable {pick != null})");
   }
 
   /// <summary> Whether a scene prefab is still eligible - not null, not taken already,
@@ -59,7 +59,7 @@ internal static class ProduceWild
   private static bool IsBushName(string name)
   {
     var bush = ProduceItems.Contains(name, "bush") || ProduceItems.Contains(name, "shrub");
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.IsBushName", 2d, $"ProduceWild.IsBushName: returns {bush} for {name}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.IsBushName", RuleLog.StatusSeconds, $"ProduceWild.IsBushName: returns {bush} for {name}");
     return bush;
   }
 
@@ -70,7 +70,7 @@ internal static class ProduceWild
     // For a non-bush, a Pickable counts only when it sits on the prefab itself. For a bush,
     // children are searched too, including inactive ones.
     if (pick == null && isBush) pick = prefab.GetComponentInChildren<Pickable>(true);
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildPick", 2d, $"ProduceWild.WildPick: returns {pick} for {prefab.name} (bush {isBush})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildPick", RuleLog.StatusSeconds, $"ProduceWild.WildPick: returns {pick} for {prefab.name} (bush {isBush})");
     return pick;
   }
 
@@ -106,7 +106,7 @@ internal static class ProduceWild
       }
     }
 
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddDecorativeBush", 2d, $"ProduceWild.AddDecorativeBush: {prefab.name} (item or creature {creature})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddDecorativeBush", RuleLog.StatusSeconds, $"ProduceWild.AddDecorativeBush: {prefab.name} (item or creature {creature})");
   }
 
   /// <summary> Adds a plant with a pickable when it is wanted: its cost is its harvest
@@ -127,7 +127,7 @@ internal static class ProduceWild
     var exclusion = wanted ? WildExclusion(prefab, plantCost) : null;
     if (exclusion != null) run.Excluded.Add(exclusion);
     else if (wanted) ProduceCatalog.AddPlant(run, WildInfo(prefab, harvest, plantCost, fruit));
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddPickablePlant", 2d, $"ProduceWild.AddPickablePlant: {prefab.name} gives {harvestName} (wanted {wanted}, fruit {fruit})");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.AddPickablePlant", RuleLog.StatusSeconds, $"ProduceWild.AddPickablePlant: {prefab.name} gives {harvestName} (wanted {wanted}, fruit {fruit})");
   }
 
   /// <summary> Whether a plant belongs in the catalogue at all: a bush by name, or one
@@ -166,7 +166,7 @@ internal static class ProduceWild
   {
     // A null harvestName, from a pickable without an item prefab, gives false.
     var gives = harvestName != null && (run.Info.Items.Contains(harvestName) || run.Info.Seeds.Contains(harvestName));
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.GivesProduce", 2d, $"ProduceWild.GivesProduce: returns {gives} for {harvestName}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.GivesProduce", RuleLog.StatusSeconds, $"ProduceWild.GivesProduce: returns {gives} for {harvestName}");
     return gives;
   }
 
@@ -188,7 +188,7 @@ internal static class ProduceWild
         ? "wild; planting cost is its fruit, " + harvest.name
         : "wild bush without a seed or fruit: 1 Wood"
     };
-    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildInfo", 2d, $"ProduceWild.WildInfo: returns '{info.SharedName}' for {prefab.name}");
+    if (RuleLog.IsOn()) ModLog.Every("ProduceWild.WildInfo", RuleLog.StatusSeconds, $"ProduceWild.WildInfo: returns '{info.SharedName}' for {prefab.name}");
     return info;
   }
 }

@@ -32,7 +32,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // Both the master switch and the free-camera setting must be on.
             var enabled = ModSettings.On && ModSettings.FreeCameraEnabled.Value;
 
-            if (RuleLog.IsOn()) ModLog.Every("CameraFeature.IsEnabled:17", 2, $"CameraFeature.IsEnabled: returns {enabled}");
+            if (RuleLog.IsOn()) ModLog.Every("CameraFeature.IsEnabled:17", RuleLog.StatusSeconds, $"CameraFeature.IsEnabled: returns {enabled}");
             return enabled;
         }
 

@@ -3,6 +3,7 @@
  * vector with an axis for each pair of opposing keys. Any tells whether the record holds any look,
  * key or scroll input worth acting on.
  */
+using ChestDecor.Core;
 using KydlCore.Common;
 using UnityEngine;
 
@@ -33,9 +34,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 Axis(KeyCode.D, KeyCode.RightArrow, KeyCode.A, KeyCode.LeftArrow),
                 Axis(KeyCode.W, KeyCode.UpArrow, KeyCode.S, KeyCode.DownArrow),
                 Axis(KeyCode.E, KeyCode.None, KeyCode.Q, KeyCode.None));
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraInput.ReadKeys:359", 2.0, string.Format("CameraInput.ReadKeys: returns {0}", r));
+                ModLog.Every("CameraInput.ReadKeys:359", RuleLog.StatusSeconds, string.Format("CameraInput.ReadKeys: returns {0}", r));
             }
 
             return r;
@@ -47,9 +48,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             float m = (Input.GetKey(minus) || Input.GetKey(minusAlt)) ? 1f : 0f;
             // Opposing keys cancel: holding D and A together gives 1 - 1 = 0, and D alone gives 1.
             float axis = p - m;
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraInput.Axis", 2.0, string.Format("CameraInput.Axis: returns {0} ({1} / {2})", axis, plus, minus));
+                ModLog.Every("CameraInput.Axis", RuleLog.StatusSeconds, string.Format("CameraInput.Axis: returns {0} ({1} / {2})", axis, plus, minus));
             }
 
             return axis;

@@ -5,6 +5,7 @@
  * in a bisection along a direction to find the point that sits a given gap outside the chest's
  * bounding box.
  */
+using ChestDecor.Core;
 using KydlCore.Common;
 using UnityEngine;
 
@@ -29,9 +30,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
         /// lifts it. Independent of the distance.</summary>
         internal static Vector3 Offset(float yaw, float pitch)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.Offset", 2.0, string.Format("CameraOrbit.Offset(yaw={0}, pitch={1})", yaw, pitch));
+                ModLog.Every("CameraOrbit.Offset", RuleLog.StatusSeconds, string.Format("CameraOrbit.Offset(yaw={0}, pitch={1})", yaw, pitch));
             }
 
             float y = yaw * Mathf.Deg2Rad;
@@ -41,9 +42,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // 0), and pitch 90 points straight up. The length is always 1, since
             // cos²·(sin²+cos²)+sin² = 1.
             Vector3 o = new Vector3(-Mathf.Sin(y) * cos, Mathf.Sin(p), -Mathf.Cos(y) * cos);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.Offset:29", 2.0, string.Format("CameraOrbit.Offset: returns {0}", o));
+                ModLog.Every("CameraOrbit.Offset:29", RuleLog.StatusSeconds, string.Format("CameraOrbit.Offset: returns {0}", o));
             }
 
             return o;
@@ -54,9 +55,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
         {
             // Inverts the horizontal part of Offset: (-1, 0, 0) gives atan2(1, 0) = 90 degrees.
             float yaw = Mathf.Atan2(-offset.x, -offset.z) * Mathf.Rad2Deg;
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.YawOf:62", 2.0, string.Format("CameraOrbit.YawOf: returns {0}", yaw));
+                ModLog.Every("CameraOrbit.YawOf:62", RuleLog.StatusSeconds, string.Format("CameraOrbit.YawOf: returns {0}", yaw));
             }
 
             return yaw;
@@ -65,9 +66,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
         /// <summary>The pitch read off an offset, held within the pitch limits.</summary>
         internal static float PitchOf(Vector3 offset)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.PitchOf", 2.0, string.Format("CameraOrbit.PitchOf(offset={0})", offset));
+                ModLog.Every("CameraOrbit.PitchOf", RuleLog.StatusSeconds, string.Format("CameraOrbit.PitchOf(offset={0})", offset));
             }
 
             float length = offset.magnitude;
@@ -75,9 +76,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // 0.00001 has no direction and gets pitch 0. The ratio is clamped so that rounding
             // just past ±1 cannot make Asin return NaN.
             float r = length < 0.00001f ? 0f : ClampPitch(Mathf.Asin(Mathf.Clamp(offset.y / length, -1f, 1f)) * Mathf.Rad2Deg);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.PitchOf:41", 2.0, string.Format("CameraOrbit.PitchOf: returns {0}", r));
+                ModLog.Every("CameraOrbit.PitchOf:41", RuleLog.StatusSeconds, string.Format("CameraOrbit.PitchOf: returns {0}", r));
             }
 
             return r;
@@ -86,9 +87,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
         internal static float ClampPitch(float pitch)
         {
             float c = Mathf.Clamp(pitch, MinPitch, MaxPitch);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.ClampPitch:92", 2.0, string.Format("CameraOrbit.ClampPitch: returns {0}", c));
+                ModLog.Every("CameraOrbit.ClampPitch:92", RuleLog.StatusSeconds, string.Format("CameraOrbit.ClampPitch: returns {0}", c));
             }
 
             return c;
@@ -99,9 +100,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // A max below MinDistance is raised to it, so the result is never below 1. Distance 7
             // with max 5 gives 5; distance 0.2 with max 0.5 gives 1.
             float c = Mathf.Clamp(distance, MinDistance, Mathf.Max(MinDistance, max));
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.ClampDistance:100", 2.0, string.Format("CameraOrbit.ClampDistance: returns {0}", c));
+                ModLog.Every("CameraOrbit.ClampDistance:100", RuleLog.StatusSeconds, string.Format("CameraOrbit.ClampDistance: returns {0}", c));
             }
 
             return c;
@@ -109,9 +110,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
         internal static float BoxDistance(Bounds box, Vector3 p)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.BoxDistance", 2.0, string.Format("CameraOrbit.BoxDistance(box={0}, p={1})", box, p));
+                ModLog.Every("CameraOrbit.BoxDistance", RuleLog.StatusSeconds, string.Format("CameraOrbit.BoxDistance(box={0}, p={1})", box, p));
             }
 
             float d2 = 0f;
@@ -130,9 +131,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             }
 
             float r = Mathf.Sqrt(d2);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.BoxDistance:59", 2.0, string.Format("CameraOrbit.BoxDistance: returns {0}", r));
+                ModLog.Every("CameraOrbit.BoxDistance:59", RuleLog.StatusSeconds, string.Format("CameraOrbit.BoxDistance: returns {0}", r));
             }
 
             return r;
@@ -142,9 +143,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
         /// comes within <paramref name="gap"/> of the box.</summary>
         internal static float ReachFor(Bounds box, Vector3 dir, float gap)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.ReachFor", 2.0, string.Format("CameraOrbit.ReachFor(box={0}, dir={1}, gap={2})", box, dir, gap));
+                ModLog.Every("CameraOrbit.ReachFor", RuleLog.StatusSeconds, string.Format("CameraOrbit.ReachFor(box={0}, dir={1}, gap={2})", box, dir, gap));
             }
 
             float inside = 0f;
@@ -167,9 +168,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // After 32 halvings the bracket is far below a millimetre, and returning the outer end
             // puts the camera at or just beyond the gap. With gap 0 or less, no midpoint is ever
             // closer than gap, so the result shrinks towards 0.
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraOrbit.ReachFor:78", 2.0, string.Format("CameraOrbit.ReachFor: returns {0}", outside));
+                ModLog.Every("CameraOrbit.ReachFor:78", RuleLog.StatusSeconds, string.Format("CameraOrbit.ReachFor: returns {0}", outside));
             }
 
             return outside;

@@ -6,6 +6,7 @@
  * ViewPitch and ViewZoom, which the next call compares against, and StoppedBy holds the last
  * blocking reason so each change of state is logged once.
  */
+using ChestDecor.Core;
 using KydlCore.Common;
 using UnityEngine;
 
@@ -31,10 +32,10 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
             // Returns null only when Stay gives up, and Stay has then also disengaged the camera.
             Vector3? r = free ? (Vector3?)pos : (PlacePart(yaw, pitch, zoom, why) ?? Stay(max, why));
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
                 string shown = r.HasValue ? r.Value.ToString() : "null";
-                ModLog.Every("CameraPlacement.Place", 2.0, string.Format("CameraPlacement.Place: returns {0} (whole move free {1}, why: {2})", shown, free, why));
+                ModLog.Every("CameraPlacement.Place", RuleLog.StatusSeconds, string.Format("CameraPlacement.Place: returns {0} (whole move free {1}, why: {2})", shown, free, why));
             }
 
             return r;
@@ -62,10 +63,10 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 r = turn;
             }
 
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
                 string shown = r.HasValue ? r.Value.ToString() : "null";
-                ModLog.Every("CameraPlacement.PlacePart", 2.0, string.Format("CameraPlacement.PlacePart: returns {0} (turned {1})", shown, turned));
+                ModLog.Every("CameraPlacement.PlacePart", RuleLog.StatusSeconds, string.Format("CameraPlacement.PlacePart: returns {0} (turned {1})", shown, turned));
             }
 
             return r;
@@ -95,10 +96,10 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 r = null;
             }
 
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
                 string shown = r.HasValue ? r.Value.ToString() : "null";
-                ModLog.Every("CameraPlacement.Stay", 2.0, string.Format("CameraPlacement.Stay: returns {0} (zoom {1:0.0})", shown, zoom));
+                ModLog.Every("CameraPlacement.Stay", RuleLog.StatusSeconds, string.Format("CameraPlacement.Stay: returns {0} (zoom {1:0.0})", shown, zoom));
             }
 
             return r;
@@ -106,15 +107,15 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
         private static bool Moved(float yaw, float pitch, float zoom)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraPlacement.Moved", 2.0, string.Format("CameraPlacement.Moved(yaw={0}, pitch={1}, zoom={2})", yaw, pitch, zoom));
+                ModLog.Every("CameraPlacement.Moved", RuleLog.StatusSeconds, string.Format("CameraPlacement.Moved(yaw={0}, pitch={1}, zoom={2})", yaw, pitch, zoom));
             }
 
             bool r = !Mathf.Approximately(yaw, FreeCamera.ViewYaw) || !Mathf.Approximately(pitch, FreeCamera.ViewPitch) || !Mathf.Approximately(zoom, FreeCamera.ViewZoom);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraPlacement.Moved:207", 2.0, string.Format("CameraPlacement.Moved: returns {0}", r));
+                ModLog.Every("CameraPlacement.Moved:207", RuleLog.StatusSeconds, string.Format("CameraPlacement.Moved: returns {0}", r));
             }
 
             return r;
@@ -140,9 +141,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // Only the change from stopped to free is logged.
             if (FreeCamera.StoppedBy == null)
             {
-                if (Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CameraPlacement.Free:219", 2.0, "CameraPlacement.Free: returns - when StoppedBy == null: StoppedBy=" + FreeCamera.StoppedBy);
+                    ModLog.Every("CameraPlacement.Free:219", RuleLog.StatusSeconds, "CameraPlacement.Free: returns - when StoppedBy == null: StoppedBy=" + FreeCamera.StoppedBy);
                 }
 
                 return;
@@ -158,9 +159,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // wall logs once.
             if (why == FreeCamera.StoppedBy)
             {
-                if (Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CameraPlacement.Stopped:227", 2.0, "CameraPlacement.Stopped: returns - inputs (why=" + why + ")");
+                    ModLog.Every("CameraPlacement.Stopped:227", RuleLog.StatusSeconds, "CameraPlacement.Stopped: returns - inputs (why=" + why + ")");
                 }
 
                 return;
@@ -198,9 +199,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
                         FreeCamera.ViewYaw = yaw;
                         FreeCamera.ViewPitch = p;
                         FreeCamera.ViewZoom = dist;
-                        if (Core.RuleLog.IsOn())
+                        if (RuleLog.IsOn())
                         {
-                            ModLog.Every("CameraPlacement.FindFreeSpot:265", 2.0, string.Format("CameraPlacement.FindFreeSpot: returns true - inputs (spot={0}, ", spot) + string.Format("yaw={0}, ", yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
+                            ModLog.Every("CameraPlacement.FindFreeSpot:265", RuleLog.StatusSeconds, string.Format("CameraPlacement.FindFreeSpot: returns true - inputs (spot={0}, ", spot) + string.Format("yaw={0}, ", yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
                         }
 
                         return true;
@@ -209,9 +210,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             }
 
             pos = Vector3.zero;
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraPlacement.FindFreeSpot:268", 2.0, string.Format("CameraPlacement.FindFreeSpot: returns false - inputs (spot={0}, yaw={1}, ", spot, yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
+                ModLog.Every("CameraPlacement.FindFreeSpot:268", RuleLog.StatusSeconds, string.Format("CameraPlacement.FindFreeSpot: returns false - inputs (spot={0}, yaw={1}, ", spot, yaw) + string.Format("pitch={0}, zoom={1})", pitch, zoom));
             }
 
             return false;

@@ -6,6 +6,7 @@
  * centre in either direction, or if a collider lies within the clearance radius, and it returns a
  * readable reason. Colliders of the chest and the player never block.
  */
+using ChestDecor.Core;
 using KydlCore.Common;
 using UnityEngine;
 
@@ -41,17 +42,17 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // Box is in the root's local space, and Centre is the box centre in world space, used
             // as one end of the line-of-sight rays.
             Centre = root.TransformPoint(box.center);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Set", 2.0, string.Format("CameraSpot.Set(root={0}, box={1}, player={2})", root, box, player));
+                ModLog.Every("CameraSpot.Set", RuleLog.StatusSeconds, string.Format("CameraSpot.Set(root={0}, box={1}, player={2})", root, box, player));
             }
         }
 
         internal bool TryPlace(float yaw, float pitch, float zoom, out Vector3 pos, out string why)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.TryPlace", 2.0, string.Format("CameraSpot.TryPlace(yaw={0}, pitch={1}, zoom={2})", yaw, pitch, zoom));
+                ModLog.Every("CameraSpot.TryPlace", RuleLog.StatusSeconds, string.Format("CameraSpot.TryPlace(yaw={0}, pitch={1}, zoom={2})", yaw, pitch, zoom));
             }
 
             // The world-space orbit direction is turned into the chest's local frame, so the gap
@@ -66,9 +67,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             if (zones != null && zones.GetGroundHeight(pos, out float ground) && pos.y < ground + CameraOrbit.Clearance)
             {
                 why = "the terrain (" + (pos.y - ground).ToString("0.00") + " m above it)";
-                if (Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CameraSpot.TryPlace:300", 2.0, string.Format("CameraSpot.TryPlace: returns false - inputs (yaw={0}, pitch={1}, ", yaw, pitch) + string.Format("zoom={0})", zoom));
+                    ModLog.Every("CameraSpot.TryPlace:300", RuleLog.StatusSeconds, string.Format("CameraSpot.TryPlace: returns false - inputs (yaw={0}, pitch={1}, ", yaw, pitch) + string.Format("zoom={0})", zoom));
                 }
 
                 return false;
@@ -78,9 +79,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // inside. The first non-null reason wins, and null means the spot is free.
             why = Blocker(Centre, pos) ?? Blocker(pos, Centre) ?? Crowded(pos);
             bool r = why == null;
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.TryPlace:303", 2.0, string.Format("CameraSpot.TryPlace: returns {0}", r));
+                ModLog.Every("CameraSpot.TryPlace:303", RuleLog.StatusSeconds, string.Format("CameraSpot.TryPlace: returns {0}", r));
             }
 
             return r;
@@ -88,9 +89,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
         private string Blocker(Vector3 from, Vector3 to)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Blocker", 2.0, string.Format("CameraSpot.Blocker(from={0}, to={1})", from, to));
+                ModLog.Every("CameraSpot.Blocker", RuleLog.StatusSeconds, string.Format("CameraSpot.Blocker(from={0}, to={1})", from, to));
             }
 
             Vector3 ray = to - from;
@@ -98,9 +99,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // A ray of near-zero length has no direction to normalise, so it counts as unblocked.
             if (length < MinRayLength)
             {
-                if (Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    ModLog.Every("CameraSpot.Blocker:312", 2.0, string.Format("CameraSpot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
+                    ModLog.Every("CameraSpot.Blocker:312", RuleLog.StatusSeconds, string.Format("CameraSpot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
                 }
 
                 return null;
@@ -115,18 +116,18 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 if (Counts(Hits[a].collider))
                 {
                     string s = Describe(Hits[a].collider) + " between the camera and the chest";
-                    if (Core.RuleLog.IsOn())
+                    if (RuleLog.IsOn())
                     {
-                        ModLog.Every("CameraSpot.Blocker:315", 2.0, "CameraSpot.Blocker: returns " + s);
+                        ModLog.Every("CameraSpot.Blocker:315", RuleLog.StatusSeconds, "CameraSpot.Blocker: returns " + s);
                     }
 
                     return s;
                 }
             }
 
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Blocker:316", 2.0, string.Format("CameraSpot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
+                ModLog.Every("CameraSpot.Blocker:316", RuleLog.StatusSeconds, string.Format("CameraSpot.Blocker: returns null - inputs (from={0}, to={1})", from, to));
             }
 
             return null;
@@ -134,9 +135,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
         private string Crowded(Vector3 pos)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Crowded", 2.0, string.Format("CameraSpot.Crowded(pos={0})", pos));
+                ModLog.Every("CameraSpot.Crowded", RuleLog.StatusSeconds, string.Format("CameraSpot.Crowded(pos={0})", pos));
             }
 
             int found = Physics.OverlapSphereNonAlloc(pos, CameraOrbit.Clearance, Overlaps, Mask(), QueryTriggerInteraction.Ignore);
@@ -145,18 +146,18 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 if (Counts(Overlaps[a]))
                 {
                     string s = Describe(Overlaps[a]) + " closer than " + (CameraOrbit.Clearance * 100f).ToString("0") + " cm to the camera";
-                    if (Core.RuleLog.IsOn())
+                    if (RuleLog.IsOn())
                     {
-                        ModLog.Every("CameraSpot.Crowded:325", 2.0, "CameraSpot.Crowded: returns " + s);
+                        ModLog.Every("CameraSpot.Crowded:325", RuleLog.StatusSeconds, "CameraSpot.Crowded: returns " + s);
                     }
 
                     return s;
                 }
             }
 
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Crowded:326", 2.0, string.Format("CameraSpot.Crowded: returns null - inputs (pos={0})", pos));
+                ModLog.Every("CameraSpot.Crowded:326", RuleLog.StatusSeconds, string.Format("CameraSpot.Crowded: returns null - inputs (pos={0})", pos));
             }
 
             return null;
@@ -167,9 +168,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // Null colliders and anything under the chest's or the player's hierarchy are ignored,
             // so the chest cannot block its own view.
             bool r = c != null && !c.transform.IsChildOf(Root) && !c.transform.IsChildOf(Player);
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Counts:710", 2.0, string.Format("CameraSpot.Counts: returns {0}", r));
+                ModLog.Every("CameraSpot.Counts:710", RuleLog.StatusSeconds, string.Format("CameraSpot.Counts: returns {0}", r));
             }
 
             return r;
@@ -177,9 +178,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
         private static int Mask()
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Mask", 2.0, string.Format("CameraSpot.Mask: cached mask={0}", _blockMask));
+                ModLog.Every("CameraSpot.Mask", RuleLog.StatusSeconds, string.Format("CameraSpot.Mask: cached mask={0}", _blockMask));
             }
 
             // Zero marks the mask as not yet built; it is computed from the named layers and then
@@ -189,9 +190,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 _blockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
             }
 
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Mask:336", 2.0, string.Format("CameraSpot.Mask: returns {0}", _blockMask));
+                ModLog.Every("CameraSpot.Mask:336", RuleLog.StatusSeconds, string.Format("CameraSpot.Mask: returns {0}", _blockMask));
             }
 
             return _blockMask;
@@ -199,9 +200,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
 
         private static string Describe(Collider c)
         {
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Describe", 2.0, string.Format("CameraSpot.Describe(c={0})", c));
+                ModLog.Every("CameraSpot.Describe", RuleLog.StatusSeconds, string.Format("CameraSpot.Describe(c={0})", c));
             }
 
             Piece piece = c.GetComponentInParent<Piece>();
@@ -210,9 +211,9 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // removed, so "Wall(Clone)" reads as 'Wall' (layer piece).
             string name = piece != null ? piece.name : c.transform.root.name;
             string s = "'" + name.Replace("(Clone)", "") + "' (layer " + LayerMask.LayerToName(c.gameObject.layer) + ")";
-            if (Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                ModLog.Every("CameraSpot.Describe:345", 2.0, "CameraSpot.Describe: returns " + s);
+                ModLog.Every("CameraSpot.Describe:345", RuleLog.StatusSeconds, "CameraSpot.Describe: returns " + s);
             }
 
             return s;

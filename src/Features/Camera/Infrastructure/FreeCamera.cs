@@ -168,7 +168,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             if (position.HasValue)
                 cam.SetPositionAndRotation(position.Value, Quaternion.LookRotation(Current.Centre - position.Value, Vector3.up));
             if (RuleLog.IsOn())
-                ModLog.Every("FreeCamera.Apply", 2.0, "FreeCamera.Apply: camera " + (position.HasValue ? "placed at " + position.Value : "left to the game")
+                ModLog.Every("FreeCamera.Apply", RuleLog.StatusSeconds, "FreeCamera.Apply: camera " + (position.HasValue ? "placed at " + position.Value : "left to the game")
                                                    + $" (idle: {idle ?? "no"}, engaged {IsEngaged})");
         }
 
@@ -193,7 +193,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                 _looking = false;
                 reason = "camera off or free fly";
             }
-            if (RuleLog.IsOn()) ModLog.Every("FreeCamera.StandDown", 2.0, $"FreeCamera.StandDown: returns {reason ?? "<drive>"} (cam={cam})");
+            if (RuleLog.IsOn()) ModLog.Every("FreeCamera.StandDown", RuleLog.StatusSeconds, $"FreeCamera.StandDown: returns {reason ?? "<drive>"} (cam={cam})");
             return reason;
         }
 
@@ -217,7 +217,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             input.Scroll = overWindow ? 0f : Input.mouseScrollDelta.y;
             input.Fast = ShiftHeld();
             if (RuleLog.IsOn())
-                ModLog.Every("FreeCamera.ReadInput", 2.0, $"FreeCamera.ReadInput: look {input.Look}, keys {input.Keys}, scroll {input.Scroll}, "
+                ModLog.Every("FreeCamera.ReadInput", RuleLog.StatusSeconds, $"FreeCamera.ReadInput: look {input.Look}, keys {input.Keys}, scroll {input.Scroll}, "
                                                           + $"reset {input.Reset} (typing {typing}, over the window {overWindow})");
         }
 
@@ -258,7 +258,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             bool engaged = IsEngaged || input.Any && Engage(cam, Current, max);
             Vector3? position = engaged ? Move(input, max) : null;
             if (RuleLog.IsOn())
-                ModLog.Every("FreeCamera.Drive", 2.0, $"FreeCamera.Drive: returns {(position.HasValue ? position.Value.ToString() : "null")} (engaged {engaged}, input {input.Any})");
+                ModLog.Every("FreeCamera.Drive", RuleLog.StatusSeconds, $"FreeCamera.Drive: returns {(position.HasValue ? position.Value.ToString() : "null")} (engaged {engaged}, input {input.Any})");
             return position;
         }
 
@@ -280,7 +280,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             float zoom = CameraOrbit.ClampDistance(ViewZoom - (input.Scroll * ZoomStep * fast + input.Keys.z * speed * fast * dt), max);
             Vector3? position = CameraPlacement.Place(yaw, pitch, zoom, max);
             if (RuleLog.IsOn())
-                ModLog.Every("FreeCamera.Move", 2.0, $"FreeCamera.Move: returns {(position.HasValue ? position.Value.ToString() : "null")} for yaw {yaw:0}, pitch {pitch:0}, "
+                ModLog.Every("FreeCamera.Move", RuleLog.StatusSeconds, $"FreeCamera.Move: returns {(position.HasValue ? position.Value.ToString() : "null")} for yaw {yaw:0}, pitch {pitch:0}, "
                                                      + $"zoom {zoom:0.0}");
             return position;
         }
@@ -303,7 +303,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
                             + $"camera stays (zoom={zoom}, yaw={yaw}, pitch={pitch})");
                 ChestDecorUI.Toast(ChestDecorUI.T("chestdecor_toast_no_camera_room"));
                 IsEngaged = false;
-                if (RuleLog.IsOn()) ModLog.Every("FreeCamera.Engage:245", 2.0, $"FreeCamera.Engage: returns false - inputs (cam={cam}, spot={spot}, max={max})");
+                if (RuleLog.IsOn()) ModLog.Every("FreeCamera.Engage:245", RuleLog.StatusSeconds, $"FreeCamera.Engage: returns false - inputs (cam={cam}, spot={spot}, max={max})");
                 return false;
             }
             IsEngaged = true;

@@ -132,7 +132,7 @@ namespace ChestDecor.Features.Colours.Domain
             // Math.Round without a mode rounds exact halves to even. Only the bucket matters, not
             // the direction.
             var r = (int)Math.Round(v * WeldPrecision);
-            if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Round", 2, $"MeshIslands.Round: returns {r} - v={v}");
+            if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Round", RuleLog.StatusSeconds, $"MeshIslands.Round: returns {r} - v={v}");
 
             return r;
         }
@@ -148,7 +148,7 @@ namespace ChestDecor.Features.Colours.Domain
                 i = parent[i];
             }
 
-            if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Find", 2, $"MeshIslands.Find: returns {i}");
+            if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Find", RuleLog.StatusSeconds, $"MeshIslands.Find: returns {i}");
             return i;
         }
 
@@ -164,7 +164,7 @@ namespace ChestDecor.Features.Colours.Domain
                 parent[ra] = rb;
             }
 
-            if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Union", 2, $"MeshIslands.Union: {a} ({ra}) + {b} ({rb})");
+            if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Union", RuleLog.StatusSeconds, $"MeshIslands.Union: {a} ({ra}) + {b} ({rb})");
         }
 
         private sealed class Box
@@ -187,7 +187,7 @@ namespace ChestDecor.Features.Colours.Domain
                 _maxX = Math.Max(_maxX, x);
                 _maxY = Math.Max(_maxY, y);
                 _maxZ = Math.Max(_maxZ, z);
-                if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Box.Add", 2, $"MeshIslands.Box.Add: ({x}, {y}, {z})");
+                if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Box.Add", RuleLog.StatusSeconds, $"MeshIslands.Box.Add: ({x}, {y}, {z})");
             }
 
             internal float Diagonal()
@@ -198,7 +198,7 @@ namespace ChestDecor.Features.Colours.Domain
                 // The Euclidean length of the box's extent. A box holding a single point gives 0.
                 var diagonal = (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-                if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Box.Diagonal", 2, $"MeshIslands.Box.Diagonal: returns {diagonal}");
+                if (RuleLog.IsOn()) RuleLog.Every("MeshIslands.Box.Diagonal", RuleLog.StatusSeconds, $"MeshIslands.Box.Diagonal: returns {diagonal}");
                 return diagonal;
             }
         }

@@ -52,7 +52,7 @@ namespace ChestDecor.Features.Colours.Domain
         {
             var s = string.Format(CultureInfo.InvariantCulture, "separation {0:F2}, ratio {1:F1}, smaller share {2:P0}", Separation, Ratio, MinShare);
 
-            if (RuleLog.IsOn()) RuleLog.Every("SplitResult.ToString", 2, $"SplitResult.ToString: returns '{s}' - counts A {CountA}, B {CountB}");
+            if (RuleLog.IsOn()) RuleLog.Every("SplitResult.ToString", RuleLog.StatusSeconds, $"SplitResult.ToString: returns '{s}' - counts A {CountA}, B {CountB}");
             return s;
         }
     }
@@ -204,7 +204,7 @@ namespace ChestDecor.Features.Colours.Domain
             var t = Math.Max(0f, Math.Min(1f, (x - a) / (b - a)));
             float smooth = t * t * (3f - 2f * t);
 
-            if (RuleLog.IsOn()) RuleLog.Every("TwoMeansSplit.Smooth", 2, $"TwoMeansSplit.Smooth: returns {smooth} - x={x}");
+            if (RuleLog.IsOn()) RuleLog.Every("TwoMeansSplit.Smooth", RuleLog.StatusSeconds, $"TwoMeansSplit.Smooth: returns {smooth} - x={x}");
             return smooth;
         }
 
@@ -371,7 +371,7 @@ namespace ChestDecor.Features.Colours.Domain
             // Squared distance. Callers compare it or take its square root themselves.
             var squared = dx * dx + dy * dy;
 
-            if (RuleLog.IsOn()) RuleLog.Every("TwoMeansSplit.Dist2", 2, $"TwoMeansSplit.Dist2: returns {squared}");
+            if (RuleLog.IsOn()) RuleLog.Every("TwoMeansSplit.Dist2", RuleLog.StatusSeconds, $"TwoMeansSplit.Dist2: returns {squared}");
             return squared;
         }
     }

@@ -21,13 +21,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
         internal static string Serialize(IDictionary<string, PartColor> colors)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize), 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize), RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(Serialize) + "(colors={0})", new object[] { colors });
             // null and an empty map both serialize to an empty string.
             if (colors == null || colors.Count == 0)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize) + ":25", 2.0,
+                    ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize) + ":25", RuleLog.StatusSeconds,
                         nameof(ChestColorData) + "." + nameof(Serialize) + ": returns \"\" - inputs (colors={0})", new object[] { colors });
                 return "";
             }
@@ -51,7 +51,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             }
             string ret = sb.ToString();
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize) + ":38", 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(Serialize) + ":38", RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(Serialize) + ": returns {0}", new object[] { ret });
             return ret;
         }
@@ -59,13 +59,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
         internal static Dictionary<string, PartColor> Parse(string data)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse), 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse), RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(Parse) + "(data={0})", new object[] { data });
             var colors = new Dictionary<string, PartColor>();
             if (string.IsNullOrEmpty(data))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":45", 2.0,
+                    ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":45", RuleLog.StatusSeconds,
                         nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { colors });
                 return colors;
             }
@@ -97,7 +97,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             }
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":67", 2.0,
+                    ModLog.Every(nameof(ChestColorData) + "." + nameof(Parse) + ":67", RuleLog.StatusSeconds,
                         nameof(ChestColorData) + "." + nameof(Parse) + ": returns {0}", new object[] { colors });
                 return colors;
             }
@@ -106,13 +106,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
         internal static bool SameColors(IDictionary<string, PartColor> a, IDictionary<string, PartColor> b)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(SameColors), 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(SameColors), RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(SameColors) + "(a={0}, b={1})", new object[] { a, b });
             // Serialize sorts keys and drops alpha, so maps that differ only in insertion order or
             // alpha compare equal, as do null and an empty map.
             var ret = string.Equals(Serialize(a), Serialize(b), StringComparison.Ordinal);
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(SameColors) + ":73", 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(SameColors) + ":73", RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(SameColors) + ": returns {0}", new object[] { ret });
             return ret;
         }
@@ -120,7 +120,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         internal static Dictionary<string, PartColor> Clone(IDictionary<string, PartColor> source)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(Clone), 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(Clone), RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(Clone) + "(source={0})", new object[] { source });
             // A new dictionary with the same entries, so later additions or removals on either
             // side do not affect the other; null gives an empty map.
@@ -128,7 +128,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 ? new Dictionary<string, PartColor>()
                 : new Dictionary<string, PartColor>(source);
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestColorData) + "." + nameof(Clone) + ":79", 2.0,
+                ModLog.Every(nameof(ChestColorData) + "." + nameof(Clone) + ":79", RuleLog.StatusSeconds,
                     nameof(ChestColorData) + "." + nameof(Clone) + ": returns {0}", new object[] { ret });
             return ret;
         }

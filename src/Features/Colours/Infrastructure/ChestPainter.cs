@@ -44,7 +44,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
     internal ChestPainter(List<ChestDecoratorRendererInfo> renderers, Dictionary<string, ZoneMap> zones)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ChestPainter", 2, $"ChestPainter.ChestPainter(renderers={renderers}, zones={zones})");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ChestPainter", RuleLog.StatusSeconds, $"ChestPainter.ChestPainter(renderers={renderers}, zones={zones})");
       _renderers = renderers;
       _zones = zones;
     }
@@ -64,7 +64,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
           info.Renderer.sharedMaterials = Recoloured(info, colors, replacements, usedOriginals);
 
       var cloneCount = FreeUnused(usedOriginals);
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.Paint", 2, $"ChestPainter.Paint: {_renderers.Count} renderer(s), {usedOriginals.Count} material(s) recoloured, "
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.Paint", RuleLog.StatusSeconds, $"ChestPainter.Paint: {_renderers.Count} renderer(s), {usedOriginals.Count} material(s) recoloured, "
             + $"{cloneCount} clone(s) freed");
     }
 
@@ -85,7 +85,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         mats[i] = m;
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.Recoloured", 2, "ChestPainter.Recoloured: returns " + (mats != null ? "a recoloured" : "the original") + " set - " + info.Renderer.name);
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.Recoloured", RuleLog.StatusSeconds, "ChestPainter.Recoloured: returns " + (mats != null ? "a recoloured" : "the original") + " set - " + info.Renderer.name);
       return mats ?? info.Original;
     }
 
@@ -101,7 +101,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         replacements[original] = replacement;
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ReplacementOf", 2, $"ChestPainter.ReplacementOf: returns {replacement} for '{key}'");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ReplacementOf", RuleLog.StatusSeconds, $"ChestPainter.ReplacementOf: returns {replacement} for '{key}'");
       return replacement;
     }
 
@@ -137,14 +137,14 @@ namespace ChestDecor.Features.Colours.Infrastructure
     // A zoned material gets a baked texture; any other material with a chosen colour gets a tinted clone.
     private Material BuildReplacement(string key, Material original, IDictionary<string, PartColor> colors)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement", 2, $"ChestPainter.BuildReplacement(key={key}, original={original}, colors={colors})");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement", RuleLog.StatusSeconds, $"ChestPainter.BuildReplacement(key={key}, original={original}, colors={colors})");
 
       // A multi-part material fans out into one slot per colour - each recolours its own island of this
       // shared texture, the untouched islands looking exactly as they did before.
       if (_zones.TryGetValue(key, out var zoneMap))
       {
         var zonal = ZoneReplacement(key, original, zoneMap, colors);
-        if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:zones", 2, $"ChestPainter.BuildReplacement: returns {zonal} - '{key}' has zones");
+        if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:zones", RuleLog.StatusSeconds, $"ChestPainter.BuildReplacement: returns {zonal} - '{key}' has zones");
         return zonal;
       }
 
@@ -152,7 +152,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // original material.
       if (!colors.TryGetValue(key, out var c))
       {
-        if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:104", 2, $"ChestPainter.BuildReplacement: returns null - inputs (key={key}, "
+        if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:104", RuleLog.StatusSeconds, $"ChestPainter.BuildReplacement: returns null - inputs (key={key}, "
             + $"original={original}, colors={colors})");
         return null;
       }
@@ -161,7 +161,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       var material = GetClone(original);
       ConfigureClone(material, original, c);
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:108", 2, $"ChestPainter.BuildReplacement: returns {material}");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BuildReplacement:108", RuleLog.StatusSeconds, $"ChestPainter.BuildReplacement: returns {material}");
       return material;
     }
 
@@ -189,7 +189,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         ConfigureBaked(material, original, map, base0, trim1);
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ZoneReplacement", 2, $"ChestPainter.ZoneReplacement: returns {material} - '{key}' base {base0 is not null}, "
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ZoneReplacement", RuleLog.StatusSeconds, $"ChestPainter.ZoneReplacement: returns {material} - '{key}' base {base0 is not null}, "
             + $"trim {trim1 is not null}");
       return material;
     }
@@ -199,7 +199,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // Returns null when the key is absent, which ZoneReplacement reads as that half being left
       // alone.
       var color = colors.TryGetValue(key, out var c) ? c : (PartColor?)null;
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ColorOf", 2, "ChestPainter.ColorOf: returns " + (color.HasValue ? color.Value.ToString() : "null") + " for '" + key + "'");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ColorOf", RuleLog.StatusSeconds, "ChestPainter.ColorOf: returns " + (color.HasValue ? color.Value.ToString() : "null") + " for '" + key + "'");
       return color;
     }
 
@@ -207,7 +207,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
     // repaint rebakes its pixels.
     private void ConfigureBaked(Material clone, Material original, ZoneMap map, PartColor? zone0, PartColor? zone1)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ConfigureBaked", 2, $"ChestPainter.ConfigureBaked(clone={clone}, original={original}, map={map}, zone0={zone0}, "
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ConfigureBaked", RuleLog.StatusSeconds, $"ChestPainter.ConfigureBaked(clone={clone}, original={original}, map={map}, zone0={zone0}, "
             + $"zone1={zone1})");
 
       if (!_baked.TryGetValue(original, out var baked) || baked == null)
@@ -251,7 +251,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
     // Tinting an untextured material still colours it; tinting a textured one with a hue colours the artwork.
     private static void ConfigureClone(Material clone, Material original, PartColor part)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ConfigureClone", 2, $"ChestPainter.ConfigureClone(clone={clone}, original={original}, part={part})");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ConfigureClone", RuleLog.StatusSeconds, $"ChestPainter.ConfigureClone(clone={clone}, original={original}, part={part})");
 
       var a = original.GetColor("_Color").a;
       var color = part.Rgb;
@@ -280,13 +280,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
       if (_bakeBuffer == null || _bakeBuffer.Length != length)
         _bakeBuffer = new Color32[length];
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BakeBuffer", 2, $"ChestPainter.BakeBuffer: returns {_bakeBuffer.Length} pixel(s)");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.BakeBuffer", RuleLog.StatusSeconds, $"ChestPainter.BakeBuffer: returns {_bakeBuffer.Length} pixel(s)");
       return _bakeBuffer;
     }
 
     private Material GetClone(Material original)
     {
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.GetClone", 2, $"ChestPainter.GetClone(original={original})");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.GetClone", RuleLog.StatusSeconds, $"ChestPainter.GetClone(original={original})");
 
       // A clone destroyed elsewhere compares equal to null and is rebuilt.
       if (!_clones.TryGetValue(original, out var clone) || clone == null)
@@ -297,7 +297,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         _clones[original] = clone;
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.GetClone:183", 2, $"ChestPainter.GetClone: returns {clone}");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPainter.GetClone:183", RuleLog.StatusSeconds, $"ChestPainter.GetClone: returns {clone}");
       return clone;
     }
 

@@ -93,7 +93,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         ScanMaterials(run, r);
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ScanRenderer", 2, $"ChestPartScanner.ScanRenderer: returns {meshRenderer} - {r.name}");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ScanRenderer", RuleLog.StatusSeconds, $"ChestPartScanner.ScanRenderer: returns {meshRenderer} - {r.name}");
       return meshRenderer;
     }
 
@@ -140,7 +140,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         run.Log?.AppendLine($"    [{i}] '{m.name}' shader '{ShaderNameOf(m)}' {DescribeMainTex(m)} -> part '{key}'{note}");
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ScanMaterial", 2, "ChestPartScanner.ScanMaterial: returns " + (key ?? "null") + " for slot " + i);
+      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ScanMaterial", RuleLog.StatusSeconds, "ChestPartScanner.ScanMaterial: returns " + (key ?? "null") + " for slot " + i);
       return key;
     }
 
@@ -173,7 +173,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         run.Slots.Add(slot);
       }
 
-      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.AddSlots", 2, $"ChestPartScanner.AddSlots: returns '{note}' for '{key}'");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.AddSlots", RuleLog.StatusSeconds, $"ChestPartScanner.AddSlots: returns '{note}' for '{key}'");
       return note;
     }
 
@@ -228,7 +228,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       var returnValue = mesh ? mesh.name : "?"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.MeshNameOf: returns {returnValue}"); return returnValue;
     }
 
-    internal static string ShaderNameOf(Material m) { var returnValue = m.shader ? m.shader.name : "?"; if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ShaderNameOf:218", 2, $"ChestPartScanner.ShaderNameOf: returns {returnValue}"); return returnValue; }
+    internal static string ShaderNameOf(Material m) { var returnValue = m.shader ? m.shader.name : "?"; if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ShaderNameOf:218", RuleLog.StatusSeconds, $"ChestPartScanner.ShaderNameOf: returns {returnValue}"); return returnValue; }
 
     // Describes the material's artwork for the part-scan log; no decision is made here.
     internal static string DescribeMainTex(Material m)
@@ -244,7 +244,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
     private static Color Opaque(Color c)
     {
       c.a = 1f;
-      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.Opaque", 2, $"ChestPartScanner.Opaque: returns {c}");
+      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.Opaque", RuleLog.StatusSeconds, $"ChestPartScanner.Opaque: returns {c}");
       return c;
     }
 
@@ -252,7 +252,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
     internal static string ZoneKey(string materialKey, int zone)
     {
       var key = materialKey + "#" + zone;
-      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ZoneKey:253", 2, "ChestPartScanner.ZoneKey: returns " + key);
+      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ZoneKey:253", RuleLog.StatusSeconds, "ChestPartScanner.ZoneKey: returns " + key);
       return key;
     }
 

@@ -22,7 +22,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
     public bool IsEnabled()
     {
       // Both settings must be on; turning either one off disables the feature.
-      var returnValue = ModSettings.On && ModSettings.ColoursEnable.Value; if (RuleLog.IsOn()) ModLog.Every("ColoursFeature.IsEnabled:17", 2, $"ColoursFeature.IsEnabled: returns {returnValue}"); return returnValue;
+      var returnValue = ModSettings.On && ModSettings.ColoursEnable.Value; if (RuleLog.IsOn()) ModLog.Every("ColoursFeature.IsEnabled:17", RuleLog.StatusSeconds, $"ColoursFeature.IsEnabled: returns {returnValue}"); return returnValue;
     }
 
     // Only the architecture phase belongs here; applying to an object is the coordinator's job, because it

@@ -50,7 +50,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                     if (key == entry.Key + PartSuffix) part = entry.Value;
             }
 
-            if (RuleLog.IsOn()) ModLog.Every("GeometryParts.PartName", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("GeometryParts.PartName", RuleLog.StatusSeconds,
                 $"GeometryParts.PartName: returns {part ?? "<none>"} - material={m}");
             return part;
         }
@@ -70,7 +70,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 // A renderer that no longer qualifies but holds two materials, the second a
                 // decoration one, was split before, so it still counts as two-part.
                 bool already = mats.Length == 2 && PartName(mats[DecorSubMesh]) != null;
-                if (RuleLog.IsOn()) ModLog.Every("GeometryParts.Apply", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("GeometryParts.Apply", RuleLog.StatusSeconds,
                     $"GeometryParts.Apply: returns {already} - '{r.name}' not listed or already split");
                 return already;
             }
@@ -95,7 +95,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             bool canSplit = hasMesh && oneKnown
                          && Parts.ContainsKey(ChestPartScanner.KeyOf(mats[BodySubMesh]));
 
-            if (RuleLog.IsOn()) ModLog.Every("GeometryParts.CanSplit", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("GeometryParts.CanSplit", RuleLog.StatusSeconds,
                 $"GeometryParts.CanSplit: returns {canSplit} - mesh {hasMesh}, one material {oneKnown}");
             return canSplit;
         }

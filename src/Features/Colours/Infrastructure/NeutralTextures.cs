@@ -86,7 +86,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             var tex = source as Texture2D;
             if (tex == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.TryGet:notTexture2D", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.TryGet:notTexture2D", RuleLog.StatusSeconds,
                     $"NeutralTextures.TryGet: returns false, not a Texture2D - source={source}");
                 return false;
             }
@@ -97,14 +97,14 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // build failed, is a new one built.
             if (entry == null && !Failed.Contains(id)) entry = TryBuild(tex, id);
 
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.TryGet:returns", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.TryGet:returns", RuleLog.StatusSeconds,
                 $"NeutralTextures.TryGet: returns {entry != null} (failed before {Failed.Contains(id)}) - source={source}");
             return entry != null;
         }
 
         internal static void Clear()
         {
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Clear", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Clear", RuleLog.StatusSeconds,
                 $"NeutralTextures.Clear: dropping {Cache.Count} cached neutral texture(s)");
             foreach (var entry in Cache.Values)
                 if (entry != null && entry.Texture != null) UnityEngine.Object.Destroy(entry.Texture);
@@ -116,7 +116,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         /// texture, so textures that are not readable can be read too.</summary>
         internal static Color32[] ReadPixels(Texture2D source, int maxSize, out int w, out int h)
         {
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.ReadPixels", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.ReadPixels", RuleLog.StatusSeconds,
                 $"NeutralTextures.ReadPixels(source={source}, maxSize={maxSize})");
             // Scale factor, never above 1: a 2048x512 texture gives f 0.5 and a 1024x256
             // read-back; a 4x2 one gives f 1, and MinSide then raises it to 4x4.
@@ -141,7 +141,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 read = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 read.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 Color32[] pixels = read.GetPixels32();
-                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.ReadPixels:result", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.ReadPixels:result", RuleLog.StatusSeconds,
                     $"NeutralTextures.ReadPixels: returns {pixels.Length} pixels - size={w}x{h}");
                 return pixels;
             }
@@ -159,13 +159,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
         {
             if (!Cache.TryGetValue(id, out NeutralTextureEntry entry))
             {
-                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Cached:miss", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Cached:miss", RuleLog.StatusSeconds,
                     $"NeutralTextures.Cached: returns null, texture {id} not cached yet");
                 return null;
             }
             if (entry != null && entry.Texture != null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Cached:hit", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Cached:hit", RuleLog.StatusSeconds,
                     $"NeutralTextures.Cached: returns the copy of texture {id} (gain {entry.Gain:F2})");
                 return entry;
             }
@@ -183,7 +183,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             {
                 var built = Build(tex);
                 Cache[id] = built;
-                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.TryBuild", 2.0,
+                if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.TryBuild", RuleLog.StatusSeconds,
                     $"NeutralTextures.TryBuild: returns the new copy of {tex.name} (id {id})");
                 return built;
             }
@@ -227,7 +227,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             ModLog.Verbose($"Full colour mode: built neutral texture for '{source.name}' ({w}x{h}, avg {mean:F3}, gain {gain:F2})");
 
             var result = new NeutralTextureEntry { Texture = neutral, Gain = gain };
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Build", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Build", RuleLog.StatusSeconds,
                 $"NeutralTextures.Build: returns {result} - visible={count}, mean={mean:F3}, outMean={outMean:F3}");
             return result;
         }
@@ -244,7 +244,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 // is 53.
                 lumas[i] = (byte)((LumaRed * c.r + LumaGreen * c.g + LumaBlue * c.b) >> LumaShift);
             }
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Lumas", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Lumas", RuleLog.StatusSeconds,
                 $"NeutralTextures.Lumas: returns {lumas.Length} brightness values");
             return lumas;
         }
@@ -257,7 +257,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             count = 0;
             for (int i = 0; i < pixels.Length; i++)
                 if (pixels[i].a >= AlphaCutoff) { hist[lumas[i]]++; count++; }
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Histogram", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Histogram", RuleLog.StatusSeconds,
                 $"NeutralTextures.Histogram: returns {Levels} levels, {count} of {pixels.Length} texels visible");
             return hist;
         }
@@ -270,7 +270,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // Example: hist[0] = 3 and hist[255] = 1 with value v / 255 give 1; divided by a count
             // of 4, that is a mean of 0.25.
             for (int i = 0; i < Levels; i++) sum += hist[i] * value(i);
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.WeightedMean", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.WeightedMean", RuleLog.StatusSeconds,
                 $"NeutralTextures.WeightedMean: returns {sum:F3}");
             return sum;
         }
@@ -294,7 +294,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 // cast to byte in range.
                 lut[v] = (byte)Mathf.Clamp(Mathf.RoundToInt(o * MaxByte), 0, MaxByte);
             }
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Lookup", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Lookup", RuleLog.StatusSeconds,
                 $"NeutralTextures.Lookup: returns a {Levels}-level table (mean {mean:F3}, flat {flat})");
             return lut;
         }
@@ -306,7 +306,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // x is never negative here, so the denominator is at least Knee; with Knee 1/3, x 1
             // gives 0.75 and x 3 gives 0.9.
             float o = x / (x + Knee);
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Response", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Response", RuleLog.StatusSeconds,
                 $"NeutralTextures.Response: returns {o:F3} for relative brightness {x:F3}");
             return o;
         }
@@ -322,7 +322,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 // transparent areas transparent.
                 result[i] = new Color32(b, b, b, pixels[i].a);
             }
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Apply", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.Apply", RuleLog.StatusSeconds,
                 $"NeutralTextures.Apply: returns {result.Length} neutral texels");
             return result;
         }
@@ -344,7 +344,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // Generates the mipmaps from the new pixels, then drops the CPU-side copy, so this
             // texture can no longer be read back.
             clone.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.MakeTexture", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("NeutralTextures.MakeTexture", RuleLog.StatusSeconds,
                 $"NeutralTextures.MakeTexture: returns {clone.name} ({w}x{h})");
             return clone;
         }

@@ -18,7 +18,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
         public PartColor(UnityEngine.Color rgb, ColorMode mode)
         {
-            if (RuleLog.IsOn()) ModLog.Every("PartColor.PartColor", 2.0,
+            if (RuleLog.IsOn()) ModLog.Every("PartColor.PartColor", RuleLog.StatusSeconds,
                 $"PartColor.PartColor(rgb={rgb}, mode={mode})");
             // Alpha is forced to 1: (1, 0, 0, 0.5) is stored as (1, 0, 0, 1) and compares equal to
             // opaque red.
@@ -31,21 +31,21 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // Compares Rgb and Mode with their default equality, matching the tuple hashed in
             // GetHashCode.
             bool equal = (Rgb, Mode).Equals((other.Rgb, other.Mode));
-            ModLog.Every("PartColor.Equals", 2.0, $"PartColor.Equals: returns {equal}");
+            ModLog.Every("PartColor.Equals", RuleLog.StatusSeconds, $"PartColor.Equals: returns {equal}");
             return equal;
         }
 
         public override bool Equals(object obj)
         {
             bool equal = obj is PartColor p && Equals(p);
-            ModLog.Every("PartColor.Equals(object)", 2.0, $"PartColor.Equals(object): returns {equal}");
+            ModLog.Every("PartColor.Equals(object)", RuleLog.StatusSeconds, $"PartColor.Equals(object): returns {equal}");
             return equal;
         }
 
         public override int GetHashCode()
         {
             int hash = (Rgb, Mode).GetHashCode();
-            ModLog.Every("PartColor.GetHashCode", 2.0, $"PartColor.GetHashCode: returns {hash}");
+            ModLog.Every("PartColor.GetHashCode", RuleLog.StatusSeconds, $"PartColor.GetHashCode: returns {hash}");
             return hash;
         }
 
@@ -53,14 +53,14 @@ namespace ChestDecor.Features.Colours.Infrastructure
         {
             // Both operators defer to Equals, so they never disagree with it.
             bool equal = left.Equals(right);
-            ModLog.Every("PartColor.operator==", 2.0, $"PartColor.operator==: returns {equal}");
+            ModLog.Every("PartColor.operator==", RuleLog.StatusSeconds, $"PartColor.operator==: returns {equal}");
             return equal;
         }
 
         public static bool operator !=(PartColor left, PartColor right)
         {
             bool differ = !left.Equals(right);
-            ModLog.Every("PartColor.operator!=", 2.0, $"PartColor.operator!=: returns {differ}");
+            ModLog.Every("PartColor.operator!=", RuleLog.StatusSeconds, $"PartColor.operator!=: returns {differ}");
             return differ;
         }
     }

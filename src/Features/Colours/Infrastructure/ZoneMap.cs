@@ -338,7 +338,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         /// zone's own brightness; otherwise the picked colour tints the source.</summary>
         internal void Bake(PartColor? zone0, PartColor? zone1, Color baseMul, Color32[] output)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.Bake", 2, $"ZoneMap.Bake(zone0={zone0}, zone1={zone1}, baseMul={baseMul}, output={output})");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.Bake", RuleLog.StatusSeconds, $"ZoneMap.Bake(zone0={zone0}, zone1={zone1}, baseMul={baseMul}, output={output})");
 
             var has0 = zone0.HasValue;
             var has1 = zone1.HasValue;
@@ -372,7 +372,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
         private Color ZoneColor(int zone, bool has, ColorMode mode, Color rgb, Color src, int luma, Color baseMul)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor", 2, $"ZoneMap.ZoneColor(zone={zone}, has={has}, mode={mode}, rgb={rgb}, src={src}, luma={luma}, " +
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor", RuleLog.StatusSeconds, $"ZoneMap.ZoneColor(zone={zone}, has={has}, mode={mode}, rgb={rgb}, src={src}, luma={luma}, " +
                                                                      $"baseMul={baseMul})");
 
             // With no colour picked, the source is multiplied by baseMul. This is the only branch
@@ -381,7 +381,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             {
                 Color multiplied = new Color(src.r * baseMul.r, src.g * baseMul.g, src.b * baseMul.b);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", 2, $"ZoneMap.ZoneColor: returns {multiplied}");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:328", RuleLog.StatusSeconds, $"ZoneMap.ZoneColor: returns {multiplied}");
                 return multiplied;
             }
 
@@ -394,13 +394,13 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 var gain = _gain[zone] * _curve[zone][luma];
                 Color rgb2 = new Color(rgb.r * gain, rgb.g * gain, rgb.b * gain);
 
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:333", 2, $"ZoneMap.ZoneColor: returns {rgb2}");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:333", RuleLog.StatusSeconds, $"ZoneMap.ZoneColor: returns {rgb2}");
                 return rgb2;
             }
 
             Color tinted = new Color(src.r * rgb.r, src.g * rgb.g, src.b * rgb.b);
 
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", 2, $"ZoneMap.ZoneColor: returns {tinted}");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneColor:335", RuleLog.StatusSeconds, $"ZoneMap.ZoneColor: returns {tinted}");
             // Multiplicative tint: a source of (0.8,0.8,0.8) tinted by (1,0,0) becomes (0.8,0,0).
             // Dark source texels stay dark.
             return tinted;
@@ -412,7 +412,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             // gives 255.
             var rounded = (byte)(Mathf.Clamp01(v) * ByteMax + 0.5f);
 
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ToByte:524", 2, $"ZoneMap.ToByte: returns {rounded}");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ToByte:524", RuleLog.StatusSeconds, $"ZoneMap.ToByte: returns {rounded}");
             return rounded;
         }
 
@@ -464,7 +464,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
         private static void WritePng(string path, Color32[] pixels, int w, int h)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.WritePng", 2, $"ZoneMap.WritePng(path={path}, pixels={pixels}, w={w}, h={h})");
+            if (RuleLog.IsOn()) ModLog.Every("ZoneMap.WritePng", RuleLog.StatusSeconds, $"ZoneMap.WritePng(path={path}, pixels={pixels}, w={w}, h={h})");
 
             // A temporary uncompressed RGBA texture without mipmaps. pixels must hold exactly w*h
             // entries for SetPixels32.
@@ -506,7 +506,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 _g += w * p.g;
                 _b += w * p.b;
                 Weight += w;
-                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneStats.Add", 2, $"ZoneMap.ZoneStats.Add: luma {luma}, weight {w:F3}, zone weight now {Weight:F1}");
+                if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ZoneStats.Add", RuleLog.StatusSeconds, $"ZoneMap.ZoneStats.Add: luma {luma}, weight {w:F3}, zone weight now {Weight:F1}");
             }
 
             internal Color Average()

@@ -39,7 +39,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
 
         internal ChestAttachmentAccounts(ChestDecorator owner)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentAccounts.ChestAttachmentAccounts", 2f, $"ChestAttachmentAccounts.ChestAttachmentAccounts(owner={owner})");
+            if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentAccounts.ChestAttachmentAccounts", RuleLog.StatusSeconds, $"ChestAttachmentAccounts.ChestAttachmentAccounts(owner={owner})");
             _owner = owner;
         }
         /// <summary>

@@ -257,7 +257,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             if (_scanned)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.EnsureScanned:154", 2f, $"ChestDecorator.EnsureScanned: returns - when _scanned: _scanned={_scanned}");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.EnsureScanned:154", RuleLog.StatusSeconds, $"ChestDecorator.EnsureScanned: returns - when _scanned: _scanned={_scanned}");
                 return;
             }
 
@@ -280,7 +280,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal static string ZoneKey(string materialKey, int zone)
         {
             string key = ChestPartScanner.ZoneKey(materialKey, zone);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ZoneKey:314", 2f, $"ChestDecorator.ZoneKey: returns {key}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ZoneKey:314", RuleLog.StatusSeconds, $"ChestDecorator.ZoneKey: returns {key}");
             return key;
         }
         /// <summary>
@@ -288,12 +288,12 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         /// </summary>
         public void Apply(IDictionary<string, PartColor> colors)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Apply", 2f, $"ChestDecorator.Apply(colors={colors})");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Apply", RuleLog.StatusSeconds, $"ChestDecorator.Apply(colors={colors})");
             // Before any scan, an empty or null set has nothing to paint, so the scan is put off;
             // once scanned, even an empty set goes on to the painter.
             if (!_scanned && (colors == null || colors.Count == 0))
             {
-                if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Apply:174", 2f, $"ChestDecorator.Apply: returns - inputs (colors={colors})");
+                if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Apply:174", RuleLog.StatusSeconds, $"ChestDecorator.Apply: returns - inputs (colors={colors})");
                 return;
             }
 
@@ -307,7 +307,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         public Dictionary<string, PartColor> LoadSaved()
         {
             Dictionary<string, PartColor> set = _data.LoadColours();
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.LoadSaved", 2f, $"ChestDecorator.LoadSaved: returns {set.Count} colour(s)");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.LoadSaved", RuleLog.StatusSeconds, $"ChestDecorator.LoadSaved: returns {set.Count} colour(s)");
             return set;
         }
 
@@ -318,7 +318,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         public void ApplySaved()
         {
             string raw = _data.RawColours();
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ApplySaved", 2f, $"ChestDecorator.ApplySaved: readable={raw != null}, editing={_editing}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ApplySaved", RuleLog.StatusSeconds, $"ChestDecorator.ApplySaved: readable={raw != null}, editing={_editing}");
             // Unreadable colour data also skips ApplySavedAttachments below, so neither colours
             // nor attachments are shown by this call.
             if (raw is null)
@@ -342,7 +342,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             LockResult result = _lock.TryLock(player, out string busy);
             LockAttempt attempt = new LockAttempt(result, busy);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.TryLock:615", 2f, $"ChestDecorator.TryLock: returns {result} (holder {busy ?? "<none>"})");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.TryLock:615", RuleLog.StatusSeconds, $"ChestDecorator.TryLock: returns {result} (holder {busy ?? "<none>"})");
             return attempt;
         }
 
@@ -353,7 +353,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             // False when there is no lock object.
             bool holds = _lock != null && _lock.HoldsLock();
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.HoldsLock:620", 2f, $"ChestDecorator.HoldsLock: returns {holds}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.HoldsLock:620", RuleLog.StatusSeconds, $"ChestDecorator.HoldsLock: returns {holds}");
             return holds;
         }
 
@@ -362,7 +362,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             string name = _lock != null
                 ? _lock.LockHolderName()
                 : null;
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.LockHolderName:625", 2f, $"ChestDecorator.LockHolderName: returns {name}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.LockHolderName:625", RuleLog.StatusSeconds, $"ChestDecorator.LockHolderName: returns {name}");
             return name;
         }
 
@@ -373,7 +373,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         public bool Heartbeat()
         {
             bool held = _lock != null && _lock.Heartbeat();
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Heartbeat:630", 2f, $"ChestDecorator.Heartbeat: returns {held}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.Heartbeat:630", RuleLog.StatusSeconds, $"ChestDecorator.Heartbeat: returns {held}");
             return held;
         }
 
@@ -395,7 +395,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal List<ChestAttachment> LoadSavedAttachments()
         {
             List<ChestAttachment> list = _data.LoadAttachments();
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.LoadSavedAttachments", 2f, $"ChestDecorator.LoadSavedAttachments: returns {list.Count} attachment(s)");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.LoadSavedAttachments", RuleLog.StatusSeconds, $"ChestDecorator.LoadSavedAttachments: returns {list.Count} attachment(s)");
             return list;
         }
 
@@ -406,7 +406,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         private void ApplySavedAttachments()
         {
             string raw = _data.RawAttach();
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ApplySavedAttachments", 2f, $"ChestDecorator.ApplySavedAttachments: readable={raw != null}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ApplySavedAttachments", RuleLog.StatusSeconds, $"ChestDecorator.ApplySavedAttachments: readable={raw != null}");
             if (raw is null)
             {
                 ModLog.Verbose($"ChestDecorator.ApplySavedAttachments: returns nothing to show (raw={raw})");
@@ -435,7 +435,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal bool SaveAttachments(IList<ChestAttachment> list)
         {
             bool saved = _data.SaveAttachments(list);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.SaveAttachments", 2f, $"ChestDecorator.SaveAttachments: returns {saved} (list={list})");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.SaveAttachments", RuleLog.StatusSeconds, $"ChestDecorator.SaveAttachments: returns {saved} (list={list})");
             return saved;
         }
         /// <summary>
@@ -471,7 +471,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         /// </summary>
         public void EndEdit()
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.EndEdit", 2f, $"ChestDecorator.EndEdit: was editing={_editing}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.EndEdit", RuleLog.StatusSeconds, $"ChestDecorator.EndEdit: was editing={_editing}");
             _editing = false;
             // Re-reads the ZDO, which both picks up other players' saves and replaces any preview
             // that was never saved.
@@ -516,7 +516,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         private bool IsAttachment(Transform t)
         {
             bool attachment = _view != null && _view.IsAttachment(t);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.IsAttachment:585", 2f, $"ChestDecorator.IsAttachment: returns {attachment}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.IsAttachment:585", RuleLog.StatusSeconds, $"ChestDecorator.IsAttachment: returns {attachment}");
             return attachment;
         }
         /// <summary>
@@ -524,7 +524,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         /// </summary>
         internal void ShowAttachments(IList<ChestAttachment> list)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ShowAttachments", 2f, $"ChestDecorator.ShowAttachments(list={list})");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ShowAttachments", RuleLog.StatusSeconds, $"ChestDecorator.ShowAttachments(list={list})");
             // The view brings the spawned attachments in step with the list.
             _view.ShowAttachments(list);
         }
@@ -534,7 +534,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal Bounds ExtentOf(ChestAttachment a)
         {
             Bounds extent = _view.ExtentOf(a);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ExtentOf:602", 2f, $"ChestDecorator.ExtentOf: returns {extent}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.ExtentOf:602", RuleLog.StatusSeconds, $"ChestDecorator.ExtentOf: returns {extent}");
             return extent;
         }
         /// <summary>
@@ -545,7 +545,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             // The view builds the attachment; this only forwards to it.
             ChestAttachment attachment = _view.CreateDefault(prefab, index);
-            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.CreateDefault:610", 2f, $"ChestDecorator.CreateDefault: returns {attachment}");
+            if (RuleLog.IsOn()) ModLog.Every("ChestDecorator.CreateDefault:610", RuleLog.StatusSeconds, $"ChestDecorator.CreateDefault: returns {attachment}");
             return attachment;
         }
     }

@@ -41,7 +41,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal ChestEditLock(ChestDecorator owner)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(ChestEditLock), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(ChestEditLock), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(ChestEditLock) + "(owner={0})", new object[] { owner });
             _owner = owner;
         }
@@ -49,7 +49,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         private static long NowMs()
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(NowMs), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(NowMs), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(NowMs) + ": znet={0}", new object[] { ZNet.instance != null });
             // Uses the network clock when a ZNet exists, so peers compare heartbeats on one time
             // base, and local realtime otherwise; for example 12.345 s becomes 12345 ms.
@@ -57,7 +57,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 ? ZNet.instance.GetTimeSeconds()
                 : Time.realtimeSinceStartup) * 1000.0);
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(NowMs) + ":43", 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(NowMs) + ":43", RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(NowMs) + ": returns {0}", new object[] { ret });
             return ret;
         }
@@ -65,7 +65,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         private static bool HeldByOther(ZDO zdo, long me, out string holder)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(HeldByOther) + "(zdo={0}, me={1})", new object[] { zdo, me });
             holder = null;
             long who = zdo.GetLong(LockIdKey, 0L);
@@ -73,7 +73,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             if (who == 0L || who == me)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":52", 2.0,
+                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":52", RuleLog.StatusSeconds,
                         nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns false - inputs (zdo={0}, me={1})", new object[] { zdo, me });
                 return false;
             }
@@ -86,7 +86,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             if (age > LockTimeoutSeconds || age < -LockTimeoutSeconds)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":56", 2.0,
+                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":56", RuleLog.StatusSeconds,
                         nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns false - inputs (zdo={0}, me={1})", new object[] { zdo, me });
                 return false;
             }
@@ -97,7 +97,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             if (string.IsNullOrEmpty(holder))
                 holder = "another player";
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":60", 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HeldByOther) + ":60", RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(HeldByOther) + ": returns true - inputs (zdo={0}, me={1})", new object[] { zdo, me });
             return true;
         }
@@ -105,7 +105,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         private void WriteLock(ZDO zdo, long id, string name)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(WriteLock), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(WriteLock), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(WriteLock) + "(zdo={0}, id={1}, name={2})", new object[] { zdo, id, name });
             zdo.Set(LockIdKey, id);
             zdo.Set(LockBeatKey, NowMs());
@@ -117,7 +117,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal ChestDecorator.LockResult TryLock(Player player, out string holder)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(TryLock), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(TryLock), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(TryLock) + "(player={0})", new object[] { player });
             holder = null;
             // A zero ID stands for no player or no valid chest data, and yields Unavailable
@@ -131,7 +131,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                     ? ChestDecorator.LockResult.Busy
                     : Claim(player, me, out holder));
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(TryLock) + ":" + ret, 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(TryLock) + ":" + ret, RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(TryLock) + ": returns {0} - player id {1}, holder {2}", new object[] { ret, me, holder ?? "<none>" });
             return ret;
         }
@@ -160,7 +160,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal bool HoldsLock()
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HoldsLock), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HoldsLock), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(HoldsLock) + ": lockId={0}, zdo valid={1}",
                     new object[] { _lockId, _owner.ValidZdo });
             // Checks only that the stored ID still matches ours, not the heartbeat age, so an
@@ -168,7 +168,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool ret =
                 _lockId != 0L && _owner.ValidZdo && _owner.NView.GetZDO().GetLong(LockIdKey, 0L) == _lockId;
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HoldsLock) + ":100", 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(HoldsLock) + ":100", RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(HoldsLock) + ": returns {0}", new object[] { ret });
             return ret;
         }
@@ -176,13 +176,13 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal string LockHolderName()
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": lockId={0}, zdo valid={1}",
                     new object[] { _lockId, _owner.ValidZdo });
             if (!_owner.ValidZdo)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName) + ":107", 2.0,
+                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName) + ":107", RuleLog.StatusSeconds,
                         nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": returns null - when !_owner.ValidZdo: _owner.ValidZdo={0}", new object[] { _owner.ValidZdo });
                 return null;
             }
@@ -191,7 +191,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             string ret = HeldByOther(_owner.NView.GetZDO(), _lockId, out string holder)
                 ? holder : null;
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName) + ":108", 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(LockHolderName) + ":108", RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(LockHolderName) + ": returns {0}", new object[] { ret });
             return ret;
         }
@@ -199,14 +199,14 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         internal bool Heartbeat()
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat), 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat), RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": lockId={0}, zdo valid={1}",
                     new object[] { _lockId, _owner.ValidZdo });
             // There is nothing to renew if no lock was claimed or the chest data is gone.
             if (_lockId == 0L || !_owner.ValidZdo)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":115", 2.0,
+                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":115", RuleLog.StatusSeconds,
                         nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns false - when _lockId == 0L || !_owner.ValidZdo: _lockId={0}, _owner.ValidZdo={1}", new object[] { _lockId, _owner.ValidZdo });
                 return false;
             }
@@ -216,7 +216,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             {
                 _lockId = 0L;
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":120", 2.0,
+                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":120", RuleLog.StatusSeconds,
                         nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns false - another player took the chest over, lockId reset to {0}", new object[] { _lockId });
                 return false;
             }
@@ -225,7 +225,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             _owner.NView.ClaimOwnership();
             WriteLock(_owner.NView.GetZDO(), _lockId, null);
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":125", 2.0,
+                ModLog.Every(nameof(ChestEditLock) + "." + nameof(Heartbeat) + ":125", RuleLog.StatusSeconds,
                     nameof(ChestEditLock) + "." + nameof(Heartbeat) + ": returns true - lock {0} renewed", new object[] { _lockId });
             return true;
         }
@@ -239,7 +239,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             if (me == 0L)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":133", 2.0,
+                    ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":133", RuleLog.StatusSeconds,
                         nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns - when me == 0L: me={0}", new object[] { me });
                 return;
             }
@@ -248,7 +248,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 if (!_owner.ValidZdo)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":137", 2.0,
+                        ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":137", RuleLog.StatusSeconds,
                             nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns - when !_owner.ValidZdo: _owner.ValidZdo={0}", new object[] { _owner.ValidZdo });
                     return;
                 }
@@ -258,7 +258,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
                 if (zdo.GetLong(LockIdKey, 0L) != me)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":139", 2.0,
+                        ModLog.Every(nameof(ChestEditLock) + "." + nameof(Unlock) + ":139", RuleLog.StatusSeconds,
                             nameof(ChestEditLock) + "." + nameof(Unlock) + ": returns - when zdo.GetLong(LockIdKey, 0L) != me: LockIdKey={0}, me={1}", new object[] { LockIdKey, me });
                     return;
                 }

@@ -27,14 +27,14 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             if (view == null || !view.IsValid() || container.GetComponentInParent<Piece>() == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("ContainerAttacher." + nameof(Attach) + ":skipped", 2.0,
+                    ModLog.Every("ContainerAttacher." + nameof(Attach) + ":skipped", RuleLog.StatusSeconds,
                         "ContainerAttacher." + nameof(Attach) + ": returns, not a placed chest (container={0}, candidate={1})",
                         new object[] { container, candidate });
                 return;
             }
             container.gameObject.AddComponent<ChestDecorator>();
             if (RuleLog.IsOn())
-                ModLog.Every("ContainerAttacher." + nameof(Attach), 2.0,
+                ModLog.Every("ContainerAttacher." + nameof(Attach), RuleLog.StatusSeconds,
                     "ContainerAttacher." + nameof(Attach) + ": decorator added to " + container.name);
         }
 
@@ -45,7 +45,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool incinerator = container.GetComponentInParent<Incinerator>() != null;
             bool ret = !IsVehicle(container) && !incinerator && !IsCargoCrate(container);
             if (RuleLog.IsOn())
-                ModLog.Every("ContainerAttacher." + nameof(IsChest), 2.0,
+                ModLog.Every("ContainerAttacher." + nameof(IsChest), RuleLog.StatusSeconds,
                     "ContainerAttacher." + nameof(IsChest) + ": returns {0} (incinerator {1}) - container={2}", new object[] { ret, incinerator, container });
             return ret;
         }
@@ -56,7 +56,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             bool cart = container.m_wagon != null || container.GetComponentInParent<Vagon>() != null;
             bool ret = cart || container.GetComponentInParent<Ship>() != null;
             if (RuleLog.IsOn())
-                ModLog.Every("ContainerAttacher." + nameof(IsVehicle), 2.0,
+                ModLog.Every("ContainerAttacher." + nameof(IsVehicle), RuleLog.StatusSeconds,
                     "ContainerAttacher." + nameof(IsVehicle) + ": returns {0} (cart {1}) - container={2}", new object[] { ret, cart, container });
             return ret;
         }
@@ -70,7 +70,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
             string name = piece != null ? piece.gameObject.name : container.gameObject.name;
             bool ret = name.IndexOf("cargocrate", StringComparison.OrdinalIgnoreCase) >= 0;
             if (RuleLog.IsOn())
-                ModLog.Every("ContainerAttacher." + nameof(IsCargoCrate), 2.0,
+                ModLog.Every("ContainerAttacher." + nameof(IsCargoCrate), RuleLog.StatusSeconds,
                     "ContainerAttacher." + nameof(IsCargoCrate) + ": returns {0} for '{1}'", new object[] { ret, name });
             return ret;
         }

@@ -23,7 +23,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         {
             bool ret = ModSettings.On;
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(DecorationFeature) + "." + nameof(IsEnabled) + ":17", 2.0,
+                ModLog.Every(nameof(DecorationFeature) + "." + nameof(IsEnabled) + ":17", RuleLog.StatusSeconds,
                     nameof(DecorationFeature) + "." + nameof(IsEnabled) + ": returns {0}", new object[] { ret });
             return ret;
         }

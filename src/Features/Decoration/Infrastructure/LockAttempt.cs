@@ -13,7 +13,7 @@ namespace ChestDecor.Features.Decoration.Infrastructure
         public LockAttempt(ChestDecorator.LockResult result, string holder)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(LockAttempt) + "." + nameof(LockAttempt), 2.0,
+                ModLog.Every(nameof(LockAttempt) + "." + nameof(LockAttempt), RuleLog.StatusSeconds,
                     nameof(LockAttempt) + "." + nameof(LockAttempt) + "(result={0}, holder={1})", new object[] { result, holder });
             Result = result;
             Holder = holder;
