@@ -154,16 +154,16 @@ namespace ChestDecor
                 float d = dl * dl + dc * dc;
                 if (d > best) { best = d; s1 = i; }
             }
-            float a1l = lumaF[s1], a1c = chroma[s1];
+            float aLuma = lumaF[s1], aChroma = chroma[s1];
             best = -1f;
             for (int i = 0; i < n; i++)
             {
                 if (!pos[i]) continue;
-                float dl = lumaF[i] - a1l, dc = chroma[i] - a1c;
+                float dl = lumaF[i] - aLuma, dc = chroma[i] - aChroma;
                 float d = dl * dl + dc * dc;
                 if (d > best) { best = d; s2 = i; }
             }
-            float c1l = lumaF[s2], c1c = chroma[s2];
+            float bLuma = lumaF[s2], bChroma = chroma[s2];
 
             // A few rounds of k-means on (luminance, weighted chroma). Two iterations are not
             // enough for textures where most of the picture shows one colour.
@@ -174,8 +174,8 @@ namespace ChestDecor
                 for (int i = 0; i < n; i++)
                 {
                     if (!pos[i]) continue;
-                    float dla = lumaF[i] - a1l, dca = chroma[i] - a1c;
-                    float dlb = lumaF[i] - c1l, dcb = chroma[i] - c1c;
+                    float dla = lumaF[i] - aLuma, dca = chroma[i] - aChroma;
+                    float dlb = lumaF[i] - bLuma, dcb = chroma[i] - bChroma;
                     if (dla * dla + dca * dca <= dlb * dlb + dcb * dcb)
                     {
                         sumLa += lumaF[i]; sumCa += chroma[i]; na++;
@@ -193,8 +193,8 @@ namespace ChestDecor
                 }
                 float nal = (float)(sumLa / na), nac = (float)(sumCa / na);
                 float nbl = (float)(sumLb / nb), nbc = (float)(sumCb / nb);
-                float move = Mathf.Abs(nal - a1l) + Mathf.Abs(nac - a1c) + Mathf.Abs(nbl - c1l) + Mathf.Abs(nbc - c1c);
-                a1l = nal; a1c = nac; c1l = nbl; c1c = nbc;
+                float move = Mathf.Abs(nal - aLuma) + Mathf.Abs(nac - aChroma) + Mathf.Abs(nbl - bLuma) + Mathf.Abs(nbc - bChroma);
+                aLuma = nal; aChroma = nac; bLuma = nbl; bChroma = nbc;
                 // Converged when the total centre movement over both coordinates is below 0.0001;
                 // at most 20 rounds.
                 if (move < 0.0001f)
@@ -209,15 +209,15 @@ namespace ChestDecor
             for (int i = 0; i < n; i++)
             {
                 if (!pos[i]) continue;
-                float dla = lumaF[i] - a1l, dca = chroma[i] - a1c;
-                float dlb = lumaF[i] - c1l, dcb = chroma[i] - c1c;
+                float dla = lumaF[i] - aLuma, dca = chroma[i] - aChroma;
+                float dlb = lumaF[i] - bLuma, dcb = chroma[i] - bChroma;
                 float da = dla * dla + dca * dca;
                 float dbb = dlb * dlb + dcb * dcb;
                 if (da <= dbb) { sse += da; na2++; }
                 else { sse += dbb; nb2++; }
             }
             double rms = Math.Sqrt(sse / posCount);
-            float dLum = c1l - a1l, dChr = c1c - a1c;
+            float dLum = bLuma - aLuma, dChr = bChroma - aChroma;
             float sep = Mathf.Sqrt(dLum * dLum + dChr * dChr);
             // Example: separation 0.4 with RMS 0.1 gives ratio 4, which passes the minimum of 3;
             // RMS is floored at 1e-4 to avoid dividing by zero.
@@ -235,19 +235,19 @@ namespace ChestDecor
             if (na2 < nb2)
             {
                 // Swaps the centres so that zone 0 is always the larger cluster.
-                float t; t = c1l; c1l = a1l; a1l = t; t = c1c; c1c = a1c; a1c = t;
+                float t; t = bLuma; bLuma = aLuma; aLuma = t; t = bChroma; bChroma = aChroma; aChroma = t;
             }
 
             // Continuous weight by projecting onto the line between the two zone means: only the
             // transition band between them is split.
-            float dirL = c1l - a1l, dirC = c1c - a1c;
+            float dirL = bLuma - aLuma, dirC = bChroma - aChroma;
             float lenSq = dirL * dirL + dirC * dirC;
             var w1 = new float[n];
             for (int i = 0; i < n; i++)
             {
                 // t is 0 at the base centre and 1 at the trim centre; lenSq is nonzero because
                 // separation passed the 0.25 minimum.
-                float t = ((lumaF[i] - a1l) * dirL + (chroma[i] - a1c) * dirC) / lenSq;
+                float t = ((lumaF[i] - aLuma) * dirL + (chroma[i] - aChroma) * dirC) / lenSq;
                 // Weight eases from 0 to 1 between t 0.35 and 0.65; pixels outside that band
                 // belong fully to one zone.
                 w1[i] = Smooth(0.35f, 0.65f, t);

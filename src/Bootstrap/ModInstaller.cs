@@ -59,7 +59,9 @@ namespace ChestDecor.Bootstrap
             }
             // && short-circuits: if the page or any feature failed, Refresh is skipped here and
             // first runs on the next setting change.
-            var installed = ok && all && Refresh(); if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Install: returns {installed}"); } return installed;
+            var installed = ok && all && Refresh();
+            if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Install: returns {installed}"); }
+            return installed;
         }
 
         internal bool Refresh()
@@ -80,7 +82,9 @@ namespace ChestDecor.Bootstrap
             var r = Features.StopAll();
             bool pages = HubTabs.UnregisterModPage();
             if (Current == this) { Current = null; }
-            var removed = r.IsSuccess && pages; if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: returns {removed}"); } return removed;
+            var removed = r.IsSuccess && pages;
+            if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: returns {removed}"); }
+            return removed;
         }
     }
 }

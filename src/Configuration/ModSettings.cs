@@ -220,7 +220,9 @@ namespace ChestDecor.Configuration
             // it runs once per Bind.
             HookChanges();
             ModLog.Verbose($"Config: bound (Enable Mod {EnableMod.Value}, hotkey {Hotkey.Value}, max attachments {MaxAttachments.Value}, colours {ColoursEnable.Value}, attachments {AttachmentsEnable.Value}, camera {FreeCameraEnabled.Value}, debug log {DebugLog.Value})");
-            var bound = EnableMod != null && Hotkey != null && FreeCameraLookSpeed != null && DebugLog != null; ModLog.Verbose($"ModSettings.Bind: returns {bound}"); return bound;
+            var bound = EnableMod != null && Hotkey != null && FreeCameraLookSpeed != null && DebugLog != null;
+            ModLog.Verbose($"ModSettings.Bind: returns {bound}");
+            return bound;
         }
 
         private static void BindColours(ConfigFile c)

@@ -203,13 +203,18 @@ namespace ChestDecor.Features.Colours.Infrastructure
     {
       if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf(t={t}, root={root})");
 
-      if (t == root) { var returnTrue = t.name; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {returnTrue}"); return returnTrue; }
+      if (t == root)
+      {
+        if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {t.name}");
+        return t.name;
+      }
       var path = t.name;
       // Walks up to root but leaves it out: for Lid under Body under the root, the result is
       // "Body/Lid". A transform outside root walks up to the top of the hierarchy.
       for (var p = t.parent; p != null && p != root; p = p.parent)
         path = p.name + "/" + path;
-      var returnValue = path; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {returnValue}"); return returnValue;
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PathOf: returns {path}");
+      return path;
     }
 
     internal static string MeshNameOf(Renderer r)
@@ -225,19 +230,32 @@ namespace ChestDecor.Features.Colours.Infrastructure
         var mf = r.GetComponent<MeshFilter>();
         if (mf != null) mesh = mf.sharedMesh;
       }
-      var returnValue = mesh ? mesh.name : "?"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.MeshNameOf: returns {returnValue}"); return returnValue;
+      var name = mesh ? mesh.name : "?";
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.MeshNameOf: returns {name}");
+      return name;
     }
 
-    internal static string ShaderNameOf(Material m) { var returnValue = m.shader ? m.shader.name : "?"; if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ShaderNameOf:218", RuleLog.StatusSeconds, $"ChestPartScanner.ShaderNameOf: returns {returnValue}"); return returnValue; }
+    internal static string ShaderNameOf(Material m)
+    {
+      var name = m.shader ? m.shader.name : "?";
+      if (RuleLog.IsOn()) ModLog.Every("ChestPartScanner.ShaderNameOf:218", RuleLog.StatusSeconds, $"ChestPartScanner.ShaderNameOf: returns {name}");
+      return name;
+    }
 
     // Describes the material's artwork for the part-scan log; no decision is made here.
     internal static string DescribeMainTex(Material m)
     {
       if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex(m={m})");
 
-      if (!m.HasProperty("_MainTex")) { var returnTrue = "(no _MainTex)"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns \"(no _MainTex)\" - inputs (m={m})"); return returnTrue; }
+      if (!m.HasProperty("_MainTex"))
+      {
+        if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns \"(no _MainTex)\" - inputs (m={m})");
+        return "(no _MainTex)";
+      }
       var tex = m.GetTexture("_MainTex");
-      var returnValue = tex ? "_MainTex '" + tex.name + "' " + tex.width + "x" + tex.height : "(_MainTex empty)"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns {returnValue}"); return returnValue;
+      var description = tex ? "_MainTex '" + tex.name + "' " + tex.width + "x" + tex.height : "(_MainTex empty)";
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns {description}");
+      return description;
     }
 
     // The captured original must not carry an exaggerated alpha; that is only a draw hint.
@@ -264,7 +282,9 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // stripped in a loop: "Wood (Instance) (Instance)" gives "Wood".
       while (name.EndsWith(" (Instance)", StringComparison.Ordinal))
         name = name.Substring(0, name.Length - " (Instance)".Length);
-      var returnValue = name.Trim(); if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.StripInstance: returns {returnValue}"); return returnValue;
+      var stripped = name.Trim();
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.StripInstance: returns {stripped}");
+      return stripped;
     }
 
     internal static string KeyOf(Material m)
@@ -273,9 +293,10 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
       // Lower-cases the name and turns ';' and '=' into '_', so a key contains neither:
       // "Chest;Trim (Instance)" becomes "chest_trim".
-      var returnValue = StripInstance(m.name).ToLowerInvariant()
+      var key = StripInstance(m.name).ToLowerInvariant()
           .Replace(';', '_').Replace('=', '_');
-      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.KeyOf: returns {returnValue}"); return returnValue;
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.KeyOf: returns {key}");
+      return key;
     }
 
     internal static string PrettyName(string materialName)
@@ -284,9 +305,14 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
       // "chest_wood (Instance)" becomes "Chest wood"; a name left empty becomes "Part".
       var n = StripInstance(materialName).Replace('_', ' ').Trim();
-      if (n.Length == 0) { var returnTrue = "Part"; if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns \"Part\" - inputs (materialName={materialName})"); return returnTrue; }
-      var returnValue = char.ToUpperInvariant(n[0]) + n.Substring(1);
-      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns {returnValue}"); return returnValue;
+      if (n.Length == 0)
+      {
+        if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns \"Part\" - inputs (materialName={materialName})");
+        return "Part";
+      }
+      var pretty = char.ToUpperInvariant(n[0]) + n.Substring(1);
+      if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.PrettyName: returns {pretty}");
+      return pretty;
     }
   }
 }

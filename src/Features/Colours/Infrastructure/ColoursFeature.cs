@@ -22,7 +22,9 @@ namespace ChestDecor.Features.Colours.Infrastructure
     public bool IsEnabled()
     {
       // Both settings must be on; turning either one off disables the feature.
-      var returnValue = ModSettings.On && ModSettings.ColoursEnable.Value; if (RuleLog.IsOn()) ModLog.Every("ColoursFeature.IsEnabled:17", RuleLog.StatusSeconds, $"ColoursFeature.IsEnabled: returns {returnValue}"); return returnValue;
+      var enabled = ModSettings.On && ModSettings.ColoursEnable.Value;
+      if (RuleLog.IsOn()) ModLog.Every("ColoursFeature.IsEnabled:17", RuleLog.StatusSeconds, $"ColoursFeature.IsEnabled: returns {enabled}");
+      return enabled;
     }
 
     // Only the architecture phase belongs here; applying to an object is the coordinator's job, because it
