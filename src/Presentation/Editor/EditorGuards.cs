@@ -58,7 +58,7 @@ namespace ChestDecor.Presentation.Editor
             {
                 // NextDistanceLogAt lives on ChestDecorUI, so the five-second throttle is shared
                 // across calls and reset only there.
-                ChestDecorUI.NextDistanceLogAt = Time.unscaledTime + 5f;
+                ChestDecorUI.NextDistanceLogAt = Time.unscaledTime + ChestDecorUI.DistanceLogSeconds;
                 var camera = FreeCamera.IsArmed ? "armed" : "off";
                 ModLog.Verbose("ChestDecorUI: open, player " + metres.ToString("0.0")
                                + " m from the chest (closes beyond " + limit + " m), free camera "

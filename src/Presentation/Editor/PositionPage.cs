@@ -215,7 +215,7 @@ namespace ChestDecor.Presentation.Editor
                 // Any axis above RollAxis is the size, limited to 0.05..2, the same range
                 // RefreshSliders gives its slider; e.g. 3.0 is stored as 2.0 and the method
                 // returns false.
-                a.Scale=Mathf.Clamp(value,0.05f,2f);
+                a.Scale=Mathf.Clamp(value,ChestAttachment.MinScale,ChestAttachment.MaxScale);
                 shown=Mathf.Approximately(a.Scale,value);
             }
             ModLog.Verbose($"PositionPage: item {SelectedIndex} size {a.Scale:0.00}, rotation {a.Euler:F0}, position unchanged {a.Position:F3}");
@@ -332,14 +332,14 @@ namespace ChestDecor.Presentation.Editor
                     high=PlacementLimits.High(chest,k);
                 }
                 else if(k<=RollAxis){ low=0f; high=FullTurn; }
-                else{ low=0.05f; high=2f; }
+                else{ low=ChestAttachment.MinScale; high=ChestAttachment.MaxScale; }
                 // Without a selection each slider is parked in the middle of its range, e.g. 180
                 // for a rotation and 1.025 for the size.
                 float value=selected?ValueOf(ChestDecorUI.WorkAtt[SelectedIndex],k):(low+high)*0.5f;
                 _view.SetSlider(k,low,high,value);
             }
             if(selected)
-                ModLog.Verbose($"PositionPage: sliders for item {SelectedIndex} ('{ChestDecorUI.WorkAtt[SelectedIndex].Prefab}'), chest bounds {chest.size:F2} m, middle ranges x {Range(chest,0)}, y {Range(chest,1)}, z {Range(chest,2)} (the same at every rotation and size), position {ChestDecorUI.WorkAtt[SelectedIndex].Position:F3}");
+                ModLog.Verbose($"PositionPage: sliders for item {SelectedIndex} ('{ChestDecorUI.WorkAtt[SelectedIndex].Prefab}'), chest bounds {chest.size:F2} m, middle ranges x {Range(chest,XAxis)}, y {Range(chest,YAxis)}, z {Range(chest,ZAxis)} (the same at every rotation and size), position {ChestDecorUI.WorkAtt[SelectedIndex].Position:F3}");
         }
 
         /// <summary>

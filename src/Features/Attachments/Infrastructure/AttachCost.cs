@@ -204,7 +204,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             {
                 // Null before ObjectDB exists. LooseRecipe then builds nothing, and CheckLoose
                 // counts CoinsName instead.
-                item = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
+                item = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(AttachPayment.CoinsPrefab) : null;
                 amount = entry.CoinPrice;
             }
             else if (entry.Cost == CostKind.Material)

@@ -78,7 +78,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             switch (entry.Cost)
             {
                 case CostKind.Coins:
-                    AddMaterial(result, "Coins", entry.CoinPrice);
+                    AddMaterial(result, AttachPayment.CoinsPrefab, entry.CoinPrice);
                     break;
                 case CostKind.Material:
                     AddMaterial(result, entry.CostItem != null ? entry.CostItem.name : null, entry.CostAmount);
@@ -316,7 +316,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                     break;
                 case CostKind.Material:
                     var name = AttachCost.LooseName(entry);
-                    result = entry.CostAmount + "x " + (string.IsNullOrEmpty(name) ? "?" : Loc(name));
+                    result = entry.CostAmount + "x " + (string.IsNullOrEmpty(name) ? AttachCost.UnknownName : Loc(name));
                     break;
                 default:
                     // Uses Requirements, which chooses piece or recipe by IsPiece and applies the
@@ -355,7 +355,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         private static string FreeText()
         {
-            var result = ChestDecorUI.T("chestdecor_cost_free");
+            var result = ChestDecorUI.T(AttachCost.FreeKey);
             if (RuleLog.IsOn()) ModLog.Every("AttachCostText.FreeText", RuleLog.StatusSeconds, "AttachCostText.FreeText: returns " + result);
             return result;
         }
@@ -595,8 +595,8 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // Without one, each stack gets its own random offset within 0.25 of a point one unit
             // above center.
             Vector3 position = player != null
-                ? player.transform.position + player.transform.forward * 0.8f + Vector3.up * 1.2f
-                : center + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.25f;
+                ? player.transform.position + player.transform.forward * AttachPayment.DropForward + Vector3.up * AttachPayment.DropHeight
+                : center + Vector3.up + UnityEngine.Random.insideUnitSphere * AttachPayment.DropSpread;
             if (RuleLog.IsOn()) ModLog.Every("AttachHandOut.DropPosition", RuleLog.StatusSeconds, $"AttachHandOut.DropPosition: returns {position} (player {player != null})");
             return position;
         }

@@ -74,7 +74,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             // prints as "recipe".
             if (e.Cost == CostKind.Coins) result = e.CoinPrice + " coins";
             else if (e.Cost == CostKind.Item) result = "the item itself";
-            else if (e.Cost == CostKind.Material) result = e.CostAmount + "x " + (e.CostItem != null ? e.CostItem.name : "?");
+            else if (e.Cost == CostKind.Material) result = e.CostAmount + "x " + (e.CostItem != null ? e.CostItem.name : AttachCost.UnknownName);
             else if (e.Cost == CostKind.Piece) result = "build cost";
             else result = "recipe";
             if (RuleLog.IsOn()) ModLog.Every("CatalogDump.CostText", RuleLog.StatusSeconds, $"CatalogDump.CostText: returns {result} - prefab={e.Prefab}");

@@ -160,7 +160,7 @@ internal static class CatalogRules
         if (lookups.Produce != null && lookups.Produce.IsProduce(go.name, shared)) found.Rules |= AttachCategory.Produce;
         // The source note lists the dropping monsters, shortened by AttachText.Shorten with a
         // limit of 8.
-        if (lookups.MobDrops.TryGetValue(go.name, out var drops)) { found.Rules |= AttachCategory.Drop; found.Sources.Add("dropped by " + AttachText.Shorten(drops, 8)); }
+        if (lookups.MobDrops.TryGetValue(go.name, out var drops)) { found.Rules |= AttachCategory.Drop; found.Sources.Add("dropped by " + AttachText.Shorten(drops, CatalogEntries.MaxDropNames)); }
 
         if (RuleLog.IsOn()) ModLog.Every("CatalogRules.DecorRules", RuleLog.StatusSeconds, $"CatalogRules.DecorRules: {go.name} -> {found.Rules}");
     }

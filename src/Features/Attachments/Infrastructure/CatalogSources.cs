@@ -127,7 +127,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool IsNonPhysicalTradeItem(Trader.TradeItem item, string prefabName)
         {
             // A match in either the trade entry's name or the prefab name is enough on its own.
-            bool byName = AttachText.Normalize(item.m_name).Contains("pocket") || AttachText.Normalize(prefabName).Contains("pocket");
+            bool byName = AttachText.Normalize(item.m_name).Contains(AttachCatalog.NonPhysicalWord) || AttachText.Normalize(prefabName).Contains(AttachCatalog.NonPhysicalWord);
             // The || short-circuits, so the shared data is read only when neither name matched.
             bool nonPhysical = byName || SharedNameIsNonPhysical(item, prefabName);
             if (RuleLog.IsOn())
@@ -146,7 +146,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             try
             {
                 ItemDrop.ItemData.SharedData shared = item.m_prefab.m_itemData != null ? item.m_prefab.m_itemData.m_shared : null;
-                result = shared != null && AttachText.Normalize(shared.m_name).Contains("pocket");
+                result = shared != null && AttachText.Normalize(shared.m_name).Contains(AttachCatalog.NonPhysicalWord);
             }
             catch (Exception ex)
             {

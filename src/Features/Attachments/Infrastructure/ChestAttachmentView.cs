@@ -285,7 +285,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             holder.localRotation = Quaternion.Euler(a.Euler);
             // Scale is clamped to 0.05–2, the same range ExtentOf uses, so the measured box
             // matches the model as shown.
-            holder.localScale = Vector3.one * Mathf.Clamp(a.Scale, 0.05f, 2f);
+            holder.localScale = Vector3.one * Mathf.Clamp(a.Scale, ChestAttachment.MinScale, ChestAttachment.MaxScale);
         }
 
         // The box one attachment occupies: its own model at its own scale,
@@ -303,7 +303,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (prefab == null) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:174", RuleLog.StatusSeconds, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
             var model = AttachVisuals.GetModel(prefab);
             if (!model.Valid) { r = new Bounds(Vector3.zero, Vector3.zero); if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:177", RuleLog.StatusSeconds, $"ChestAttachmentView.ExtentOf: returns {r}"); return r; }
-            float scale = Mathf.Clamp(a.Scale, 0.05f, 2f);
+            float scale = Mathf.Clamp(a.Scale, ChestAttachment.MinScale, ChestAttachment.MaxScale);
             Bounds result = model.ExtentAround(Quaternion.Euler(a.Euler), scale);
             if (RuleLog.IsOn()) ModLog.Every("ChestAttachmentView.ExtentOf:181", RuleLog.StatusSeconds,
                 $"ChestAttachmentView.ExtentOf: returns {result}");
@@ -325,7 +325,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             if (metaPrefab != null) { var pm = AttachVisuals.GetModel(metaPrefab); if (pm.Valid) proto = pm.Bounds.size; }
             float maxDim = Mathf.Max(proto.x, Mathf.Max(proto.y, Mathf.Max(proto.z, 0.01f)));
             float targetWidth = Mathf.Max(0.25f, Mathf.Min(chestBounds.size.x, chestBounds.size.z) * 0.55f);
-            float mscale = Mathf.Clamp(Mathf.Min(1f, targetWidth / maxDim), 0.05f, 1f);
+            float mscale = Mathf.Clamp(Mathf.Min(1f, targetWidth / maxDim), ChestAttachment.MinScale, 1f);
             a.Scale = mscale;
             int maxAttach = Features.Decoration.Infrastructure.ChestDecorator.MaxAttachments;
             // Spreads slots evenly across the chest's width around its centre. For example, with 3

@@ -120,7 +120,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // and 0 when it lies between them. The squared gaps add up to the Euclidean distance,
             // which is 0 inside the box. Box (0,0,0)-(1,1,1) with p = (2, 0.5, 3) gives gaps 1, 0,
             // 2 and a distance of √5 ≈ 2.24.
-            for (int a = 0; a < 3; ++a)
+            for (int a = 0; a < Axes; ++a)
             {
                 Vector3 bmin = box.min;
                 float lo = Mathf.Max(bmin[a] - p[a], 0f);

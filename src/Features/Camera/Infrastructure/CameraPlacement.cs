@@ -126,7 +126,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             // Logs only when the zoom crosses a half-metre step. Doubled and floored, 2.4 and 2.6
             // give 4 and 5, so moving between them logs, while going from 2.1 to 2.4 stays silent.
             // This check must run before the stored zoom is replaced.
-            if (!Mathf.Approximately(Mathf.Floor(zoom * 2f), Mathf.Floor(FreeCamera.ViewZoom * 2f)))
+            if (!Mathf.Approximately(Mathf.Floor(zoom * FreeCamera.ZoomLogSteps), Mathf.Floor(FreeCamera.ViewZoom * FreeCamera.ZoomLogSteps)))
             {
                 ModLog.Verbose("FreeCamera: zoom " + zoom.ToString("0.0") + " m from the chest");
             }
@@ -175,16 +175,14 @@ namespace ChestDecor.Features.Camera.Infrastructure
         /// for a spot the camera may take; the first one found becomes the view.</summary>
         internal static bool FindFreeSpot(CameraSpot spot, float yaw, float pitch, float zoom, out Vector3 pos)
         {
-            const float PitchStep = 5f;
-            const float ZoomStep = 0.5f;
             // Walks inward by 0.5 m down to MinDistance and, at each distance, upward by 5 degrees
             // up to MaxPitch, taking the first spot TryPlace accepts. Pitch 70 tries 70, 75, 80
             // and 85 before stepping in. From zoom 10 and pitch -60 the worst case is 19 distances
             // times 30 pitches, 570 placements, each with raycasts. A zoom below about 1 m tries
             // nothing and returns false.
-            for (float dist = zoom; dist >= CameraOrbit.MinDistance - 0.001f; dist -= ZoomStep)
+            for (float dist = zoom; dist >= CameraOrbit.MinDistance - FreeCamera.Tolerance; dist -= FreeCamera.SearchZoomStep)
             {
-                for (float tilt = pitch; tilt <= CameraOrbit.MaxPitch + 0.001f; tilt += PitchStep)
+                for (float tilt = pitch; tilt <= CameraOrbit.MaxPitch + FreeCamera.Tolerance; tilt += FreeCamera.SearchPitchStep)
                 {
                     float p = Mathf.Min(tilt, CameraOrbit.MaxPitch);
                     if (spot.TryPlace(yaw, p, dist, out pos, out string _))

@@ -219,7 +219,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
           name = map.TextureName + "_ChestDecorBaked",
           hideFlags = HideFlags.HideAndDontSave,
         };
-        var source = original.GetTexture("_MainTex");
+        var source = original.GetTexture(ChestDecorator.MainTexProperty);
         // Sampling settings are copied from the original artwork so the baked texture wraps and
         // filters the same way; without artwork a new texture's defaults stay.
         if (source != null)
@@ -233,7 +233,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       }
 
       var pixels = BakeBuffer(map.Pixels.Length);
-      var frameColor = original.GetColor("_Color");
+      var frameColor = original.GetColor(ChestDecorator.ColorProperty);
       // The material's tint is handed to Bake with alpha forced to 1: a _Color of (0.8, 0.6, 0.4,
       // 0.5) goes in as (0.8, 0.6, 0.4, 1).
       map.Bake(zone0, zone1, new Color(frameColor.r, frameColor.g, frameColor.b, 1f), pixels);
@@ -242,10 +242,10 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // With its default arguments, Apply uploads the pixels and also rebuilds the mip chain.
       baked.Apply();
 
-      clone.SetTexture("_MainTex", baked);
+      clone.SetTexture(ChestDecorator.MainTexProperty, baked);
       // The tint's colour now lives in the texture, so the clone is tinted white and keeps only
       // the original alpha; the example above gets (1, 1, 1, 0.5).
-      clone.SetColor("_Color", new Color(1f, 1f, 1f, frameColor.a));
+      clone.SetColor(ChestDecorator.ColorProperty, new Color(1f, 1f, 1f, frameColor.a));
     }
 
     // Tinting an untextured material still colours it; tinting a textured one with a hue colours the artwork.
@@ -253,26 +253,26 @@ namespace ChestDecor.Features.Colours.Infrastructure
     {
       if (RuleLog.IsOn()) ModLog.Every("ChestPainter.ConfigureClone", RuleLog.StatusSeconds, $"ChestPainter.ConfigureClone(clone={clone}, original={original}, part={part})");
 
-      var a = original.GetColor("_Color").a;
+      var a = original.GetColor(ChestDecorator.ColorProperty).a;
       var color = part.Rgb;
 
       // On a reused clone the else branch sets the original artwork back, undoing a neutral twin
       // that an earlier Full-mode pass left in place.
-      var hasMainTex = original.HasProperty("_MainTex");
-      var mainTex = hasMainTex ? original.GetTexture("_MainTex") : null;
+      var hasMainTex = original.HasProperty(ChestDecorator.MainTexProperty);
+      var mainTex = hasMainTex ? original.GetTexture(ChestDecorator.MainTexProperty) : null;
 
       // In Full mode, artwork that has a neutral grayscale twin is swapped for it and the colour scaled by its
       // gain, so the artwork's own hue does not tint the chosen colour. Any other artwork is kept as it is.
       if (part.Mode == ColorMode.Full && mainTex != null && NeutralTextures.TryGet(mainTex, out var neutral))
       {
-        clone.SetTexture("_MainTex", neutral.Texture);
+        clone.SetTexture(ChestDecorator.MainTexProperty, neutral.Texture);
         // For example, a chosen (0.5, 0.2, 0.1) with a gain of 2 becomes (1.0, 0.4, 0.2).
         color = new Color(color.r * neutral.Gain, color.g * neutral.Gain, color.b * neutral.Gain, 1f);
       }
       else if (hasMainTex)
-        clone.SetTexture("_MainTex", mainTex);
+        clone.SetTexture(ChestDecorator.MainTexProperty, mainTex);
 
-      clone.SetColor("_Color", new Color(color.r, color.g, color.b, a));
+      clone.SetColor(ChestDecorator.ColorProperty, new Color(color.r, color.g, color.b, a));
     }
 
     private static Color32[] BakeBuffer(int length)

@@ -127,7 +127,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // Materials without _Color are skipped because recolouring works through that property.
       if (m == null)
         run.Log?.AppendLine($"    [{i}] <no material>");
-      else if (!m.HasProperty("_Color"))
+      else if (!m.HasProperty(ChestDecorator.ColorProperty))
         run.Log?.AppendLine($"    [{i}] '{m.name}' shader '{ShaderNameOf(m)}' -> SKIPPED "
             + "(no _Color property)");
       else
@@ -153,7 +153,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
       // A material that GeometryParts names is never split into zones, and with SplitParts off no
       // material is.
       if (ModSettings.SplitParts.Value && partName == null)
-        zones = ZoneMap.TryGetSplit(m.HasProperty("_MainTex") ? m.GetTexture("_MainTex") : null);
+        zones = ZoneMap.TryGetSplit(m.HasProperty(ChestDecorator.MainTexProperty) ? m.GetTexture(ChestDecorator.MainTexProperty) : null);
 
       var note = "";
       if (zones != null)
@@ -167,7 +167,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         {
           Key = key,
           DisplayName = partName ?? PrettyName(m.name),
-          OriginalColor = Opaque(m.GetColor("_Color")),
+          OriginalColor = Opaque(m.GetColor(ChestDecorator.ColorProperty)),
         };
         run.SlotByKey[key] = slot;
         run.Slots.Add(slot);
@@ -247,12 +247,12 @@ namespace ChestDecor.Features.Colours.Infrastructure
     {
       if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex(m={m})");
 
-      if (!m.HasProperty("_MainTex"))
+      if (!m.HasProperty(ChestDecorator.MainTexProperty))
       {
         if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns \"(no _MainTex)\" - inputs (m={m})");
         return "(no _MainTex)";
       }
-      var tex = m.GetTexture("_MainTex");
+      var tex = m.GetTexture(ChestDecorator.MainTexProperty);
       var description = tex ? "_MainTex '" + tex.name + "' " + tex.width + "x" + tex.height : "(_MainTex empty)";
       if (RuleLog.IsOn()) ModLog.Verbose($"ChestPartScanner.DescribeMainTex: returns {description}");
       return description;

@@ -410,7 +410,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         {
             // Clamps to 0..1, then rounds half up. For example, 0.5 gives 127.5+0.5=128, and 1.2
             // gives 255.
-            var rounded = (byte)(Mathf.Clamp01(v) * ByteMax + 0.5f);
+            var rounded = (byte)(Mathf.Clamp01(v) * ByteMax + HalfStep);
 
             if (RuleLog.IsOn()) ModLog.Every("ZoneMap.ToByte:524", RuleLog.StatusSeconds, $"ZoneMap.ToByte: returns {rounded}");
             return rounded;
