@@ -12,6 +12,7 @@ using ChestDecor.Bootstrap;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Colours.Infrastructure;
+using ChestDecor.Features.Decoration.Infrastructure;
 using ChestDecor.Presentation.Editor;
 using KydlCore.Common;
 using UnityEngine;
@@ -247,7 +248,7 @@ namespace ChestDecor.Configuration
                 "The Attach items and Position items pages of the decorate window (attach decorations to a chest). Off: the pages are hidden; attachments already on chests stay visible. Needs EnableMod to be on as well.");
             // AcceptableValueRange keeps stored values within 1 to 8.
             MaxAttachments = c.Bind("Attachments", "Max Attachments Per Chest", DefaultMaxAttachments,
-                new ConfigDescription("How many items can be attached to one chest.", new AcceptableValueRange<int>(1, 8)));
+                new ConfigDescription("How many items can be attached to one chest.", new AcceptableValueRange<int>(1, ChestDecorator.HardMaxAttachments)));
             FreeAttachments = c.Bind("Attachments", "Free Attachments", false,
                 "Attaching costs nothing. Mostly useful for admins / testing. Items attached while this is on are remembered as free and are never refunded, even after you turn it off. Items that were paid for are still refunded (exactly what was paid) when removed.");
             RequireKnown = c.Bind("Attachments", "Require Known Recipe", true,
