@@ -21,13 +21,13 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         internal static AttachEntry MakeItemEntry(GameObject go, ItemLookups lookups)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry(go={go}, lookups={lookups})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakeItemEntry", RuleLog.StatusSeconds, $"CatalogEntries.MakeItemEntry(go={go}, lookups={lookups})");
             // A null object gives a null drop, which goes to HasShared like any other. An entry is
             // built only when HasShared accepts it.
             var drop = go == null ? null : go.GetComponent<ItemDrop>();
             if (!CatalogRules.HasShared(drop))
             {
-                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:noItem", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry: returns null, not an item (go={go})");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakeItemEntry:noItem", RuleLog.StatusSeconds, $"CatalogEntries.MakeItemEntry: returns null, not an item (go={go})");
                 return null;
             }
             var shared = drop.m_itemData.m_shared;
@@ -46,14 +46,14 @@ namespace ChestDecor.Features.Attachments.Infrastructure
             var cats = gear | hits.Rules;
             if (cats == AttachCategory.None)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:noRule", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry: returns null, no rule matched (go={go})");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakeItemEntry:noRule", RuleLog.StatusSeconds, $"CatalogEntries.MakeItemEntry: returns null, no rule matched (go={go})");
                 return null;
             }
             var entry = BuildItemEntry(go, drop, cats, hits.Price, lookups.Recipes, qualified);
             // Source notes are joined with "; ", so ["a", "b"] becomes "a; b", and no notes give
             // an empty string.
             entry.Sources = string.Join("; ", hits.Sources);
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakeItemEntry:returns", RuleLog.StatusSeconds, $"ItemLookups.MakeItemEntry: returns {entry}");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakeItemEntry:returns", RuleLog.StatusSeconds, $"CatalogEntries.MakeItemEntry: returns {entry}");
             return entry;
         }
 
@@ -90,7 +90,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         internal static AttachEntry MakePlantEntry(PlantInfo plant)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePlantEntry", RuleLog.StatusSeconds, $"ItemLookups.MakePlantEntry(plant={plant})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakePlantEntry", RuleLog.StatusSeconds, $"CatalogEntries.MakePlantEntry(plant={plant})");
             // A plant entry is always Produce, qualified and listed, with a Material cost taken
             // from the plant's cost item and amount.
             return new AttachEntry
@@ -105,11 +105,11 @@ namespace ChestDecor.Features.Attachments.Infrastructure
 
         internal static AttachEntry MakePieceEntry(GameObject go, bool listed)
         {
-            if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePieceEntry", RuleLog.StatusSeconds, $"ItemLookups.MakePieceEntry(go={go}, listed={listed})");
+            if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakePieceEntry", RuleLog.StatusSeconds, $"CatalogEntries.MakePieceEntry(go={go}, listed={listed})");
             var piece = go.GetComponent<Piece>();
             if (piece == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ItemLookups.MakePieceEntry:noPiece", RuleLog.StatusSeconds, $"ItemLookups.MakePieceEntry: returns null, no Piece (go={go})");
+                if (RuleLog.IsOn()) ModLog.Every("CatalogEntries.MakePieceEntry:noPiece", RuleLog.StatusSeconds, $"CatalogEntries.MakePieceEntry: returns null, no Piece (go={go})");
                 return null;
             }
             // A piece entry is always Decor with a Piece cost; only Listed comes from the caller.

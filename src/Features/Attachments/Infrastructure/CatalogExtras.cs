@@ -33,7 +33,7 @@ internal static class CatalogExtras
         if (string.IsNullOrWhiteSpace(extras))
         {
             if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtras:none", RuleLog.StatusSeconds, $"CatalogExtras.AddExtras: nothing to add (Extra Decorative Prefabs = '{extras}')");
-            return;                                                                    // no extras configured
+            return; // no extras configured
         }
 
         // Bundles the caller's collections so the helpers can read prices, recipes and pieces and
@@ -47,7 +47,7 @@ internal static class CatalogExtras
             if (name.Length > 0) AddExtra(name, set);
         }
 
-        ModLog.Verbose($"CatalogEntries: Extra Decorative Prefabs '{extras}' - {entries.Count} entr(ies) now");
+        ModLog.Verbose($"CatalogExtras: Extra Decorative Prefabs '{extras}' - {entries.Count} entr(ies) now");
     }
 
     /// <summary>Adds the KY-Items models as attach entries, and tags every already listed entry whose name they share
@@ -58,10 +58,10 @@ internal static class CatalogExtras
         // Returns tagged plus added. For example, 10 collected prefabs with 3 tagged and 5 added
         // log 2 left out and return 8.
         var set = new CatalogEntries.EntrySet(entries, byName, prices, recipes, pieces);
-        var grips = ModItems.Collect();
+        var modItems = ModItems.Collect();
         var tagged = 0;
         var added = 0;
-        foreach (var pair in grips)
+        foreach (var pair in modItems)
         {
             // Each prefab resolves to exactly one outcome, so the three counters always sum to the
             // number collected.
@@ -70,8 +70,8 @@ internal static class CatalogExtras
             added += outcome == CatalogEntries.KyOutcome.Added ? 1 : 0;
         }
 
-        ModLog.Verbose($"CatalogEntries: KY-Items - {tagged} already listed entr(ies) tagged, {added} " +
-                       $"added, {grips.Count - tagged - added} left out");
+        ModLog.Verbose($"CatalogExtras: KY-Items - {tagged} already listed entr(ies) tagged, {added} " +
+                       $"added, {modItems.Count - tagged - added} left out");
         return tagged + added;
     }
 
@@ -83,7 +83,7 @@ internal static class CatalogExtras
         // cost, visibility and sources stay as the earlier rule set them.
         if (set.ByName.TryGetValue(name, out var existing))
         {
-            existing.Categories |= AttachCategory.Decor; //      already listed by another rule: just add Decor
+            existing.Categories |= AttachCategory.Decor; // already listed by another rule: just add Decor
             if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.AddExtra:listed", RuleLog.StatusSeconds, $"CatalogExtras.AddExtra: {name} already listed, Decor added ({existing.Categories})");
             return;
         }
@@ -145,7 +145,7 @@ internal static class CatalogExtras
 
         // Without a model there is nothing to hang on a chest, so the prefab is left out and the
         // reason is recorded for the exclusion report.
-        var hasModel = ChestDecor.Features.Attachments.Infrastructure.AttachVisuals.GetModel(go).Valid;
+        var hasModel = AttachVisuals.GetModel(go).Valid;
         if (!hasModel)
         {
             AttachCatalog.Excluded.Add($"{go.name}: KY-Items from {item.Mod}, but no physical model to show");
@@ -178,7 +178,7 @@ internal static class CatalogExtras
         // Flags are only ever added here, never removed, so tagging twice leaves the entry
         // unchanged apart from a second source note.
         existing.Categories |= AttachCategory.KyItems;
-        existing.Qualified = true;                                                     // carries a rule, so it is not hidden behind the Full mode
+        existing.Qualified = true; // carries a rule, so it is not hidden behind the Full mode
         var buildable = pieces.TryGetValue(name, out var piece) && piece != null && piece.Listed;
         // Listed can only turn on. An item entry always becomes listed. A piece entry becomes
         // listed only if a build table lists that piece, so an unlisted table piece stays hidden.
@@ -206,7 +206,7 @@ internal static class CatalogExtras
         var listed = isPiece ? info.Listed : CatalogSources.HasIngredients(piece.m_resources);
         var kyEntry = CatalogEntries.MakePieceEntry(go, listed);
         kyEntry.Categories = AttachCategory.KyItems;
-        kyEntry.Qualified = true;                                                //      KY-Items: shown without the Full mode
+        kyEntry.Qualified = true; // KY-Items: shown without the Full mode
         if (RuleLog.IsOn()) ModLog.Every("CatalogExtras.KyPieceEntry", RuleLog.StatusSeconds, $"CatalogExtras.KyPieceEntry: returns {go.name} (listed {listed}, in a build table {isPiece})");
         return kyEntry;
     }

@@ -81,22 +81,22 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         internal static bool IsOwnGuid(string guid)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("Found.IsOwnGuid", RuleLog.StatusSeconds, $"Found.IsOwnGuid(guid={guid})");
+                ModLog.Every("ModItems.IsOwnGuid", RuleLog.StatusSeconds, $"ModItems.IsOwnGuid(guid={guid})");
             var isOwn = !string.IsNullOrEmpty(guid) && string.Equals(guid, "com.velvemex.chestdecor", StringComparison.OrdinalIgnoreCase);
             if (RuleLog.IsOn())
-                ModLog.Every("Found.IsOwnGuid:58", RuleLog.StatusSeconds, $"Found.IsOwnGuid: returns {isOwn}");
+                ModLog.Every("ModItems.IsOwnGuid:58", RuleLog.StatusSeconds, $"ModItems.IsOwnGuid: returns {isOwn}");
             return isOwn;
         }
 
         internal static bool IsUserGuid(string guid)
         {
             if (RuleLog.IsOn())
-                ModLog.Verbose($"Found.IsUserGuid(guid={guid})");
+                ModLog.Verbose($"ModItems.IsUserGuid(guid={guid})");
             // Own entries are rejected before KyItems is asked, so this mod's GUID never counts as
             // a user GUID, whatever the registry says.
             var isUser = !IsOwnGuid(guid) && KydlCore.Features.Items.Contracts.KyItems.IsUserGuid(guid);
             if (RuleLog.IsOn())
-                ModLog.Verbose($"Found.IsUserGuid: returns {isUser}");
+                ModLog.Verbose($"ModItems.IsUserGuid: returns {isUser}");
             return isUser;
         }
     }
