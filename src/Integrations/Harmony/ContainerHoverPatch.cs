@@ -48,10 +48,10 @@ namespace ChestDecor.Integrations.Harmony
         {
             if(RuleLog.IsOn())
                 ModLog.Every("ContainerHoverPatch.Postfix", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix(__instance={__instance}, __result={__result})");
-            if(!ModSettings.AnyEditorPage||!ModSettings.ShowHoverHint.Value){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:31", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(!ModSettings.AnyEditorPage||!ModSettings.ShowHoverHint.Value){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:31", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, __result="+__result+")"); return; }
             Player player=Player.m_localPlayer;
-            if(player==null){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:34", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
-            if(!ShowFor(__instance,player)){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:35", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, "+"__result="+__result+")"); return; }
+            if(player==null){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:34", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, __result="+__result+")"); return; }
+            if(!ShowFor(__instance,player)){ if(RuleLog.IsOn()) ModLog.Every("ContainerHoverPatch.Postfix:35", RuleLog.StatusSeconds, $"ContainerHoverPatch.Postfix: returns - inputs (__instance={__instance}, __result="+__result+")"); return; }
             // The hint begins with a newline, so it appears as its own line under the game's text.
             __result+=Hint();
         }
@@ -102,10 +102,9 @@ namespace ChestDecor.Integrations.Harmony
                 _hintKey=shortcut;
                 _hint="\n[<color=yellow><b>"+shortcut+"</b></color>] Decorate chest";
             }
-            string hint=_hint;
             if(RuleLog.IsOn())
-                ModLog.Every("ContainerHoverPatch.Hint:65", RuleLog.StatusSeconds, $"ContainerHoverPatch.Hint: returns {hint}");
-            return hint;
+                ModLog.Every("ContainerHoverPatch.Hint:65", RuleLog.StatusSeconds, $"ContainerHoverPatch.Hint: returns {_hint}");
+            return _hint;
         }
     }
 }

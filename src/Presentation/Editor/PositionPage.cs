@@ -268,10 +268,9 @@ namespace ChestDecor.Presentation.Editor
             _page.ShowItems();
             _page.RefreshSliders();
             _page.ShowStatus();
-            bool selected=HasSelection;
             if(RuleLog.IsOn())
-                ModLog.Every("PositionPage.Refresh:45", RuleLog.StatusSeconds, $"PositionPage.Refresh: returns {selected}");
-            return selected;
+                ModLog.Every("PositionPage.Refresh:45", RuleLog.StatusSeconds, $"PositionPage.Refresh: returns {HasSelection}");
+            return HasSelection;
         }
 
         // ------------------------------------------------------------------- //
