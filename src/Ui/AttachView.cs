@@ -40,9 +40,9 @@ namespace ChestDecor.Ui
         internal string Text { get; }
     }
 
-    // The select for items tab: the category buttons + one search field, the item
-    // board (a fixed pool of board rows, shown per need), and the paging. Nothing plays
-    // or decides (the contract).
+    // The Attach items tab: the category buttons + one search field, the item
+    // board (a fixed pool of board rows, shown per need), and the paging. It runs
+    // nothing and decides nothing.
     internal sealed class AttachView
     {
         private const float SectionGap = 6f, BarGap = 8f;

@@ -27,8 +27,8 @@ namespace ChestDecor.Ui
     }
 
     // The colours tab plus its chrome: a pickable part list, the shared colour picker
-    // (with recent colours), the mode toggle, and Preview/Save/Revert. Nothing plays or
-    // decides (the contract).
+    // (with recent colours), the mode toggle, and Preview/Save/Revert. It runs nothing
+    // and decides nothing.
     internal sealed class ColorsView
     {
         private const float ResetButtonWidth = 100f;

@@ -13,10 +13,10 @@ using UnityEngine.UIElements;
 
 namespace ChestDecor.Ui
 {
-    // The chest window: the chest's name + a tab bar (Colours / Select for items /
-    // Position) over three mutually exclusive pages — one selectable view at a time (the
-    // contract). The chrome and the three pages are built once; switching tabs only
-    // shows and hides them. It runs nothing and decides nothing (the contract).
+    // The chest window: the chest's name + a tab bar (Colours / Attach items /
+    // Position items) over three mutually exclusive pages — one selectable view at a time.
+    // The chrome and the three pages are built once; switching tabs only
+    // shows and hides them. It runs nothing and decides nothing.
     internal sealed class DecorWindowView
     {
         private const float HeaderPadVertical = 8f, HeaderPadHorizontal = 18f, HeaderNameGap = 6f;
