@@ -203,7 +203,7 @@ namespace ChestDecor
                 var rawFood = CatalogSources.CollectRawFood(db, out var castInfo);
                 var produce = ProduceCatalog.Collect(db, Excluded);
 
-                var looks = new CatalogEntries.ItemLookups
+                var lookups = new CatalogEntries.ItemLookups
                 {
                     Prices = prices, Recipes = recipes, MobDrops = mobDrops,
                     Sellers = sellers, Produce = produce, RawFood = rawFood, CastItems = castInfo
@@ -214,7 +214,7 @@ namespace ChestDecor
                 {
                     // Items come first, so an item and a build piece with the same prefab name are
                     // listed once, as the item.
-                    var entry = CatalogEntries.MakeItemEntry(go, looks);
+                    var entry = CatalogEntries.MakeItemEntry(go, lookups);
                     if (entry == null || entry.Categories == 0) continue;
                     // The first entry made for a prefab name wins; later duplicates are dropped,
                     // compared without case.
