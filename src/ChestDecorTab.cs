@@ -1,8 +1,3 @@
-using System;
-using KydlCore.Common;
-using KydlCore.Features.Hub.Contracts;
-using Object = UnityEngine.Object;
-
 namespace ChestDecor
 {
     /// <summary>Which tab of the decorate sheet is shown.</summary>

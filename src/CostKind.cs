@@ -1,10 +1,3 @@
-using System;
-using BepInEx;
-using KydlCore.Common;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-
 namespace ChestDecor
 {
     /// <summary>Kind of a cost entry.</summary>

@@ -5,7 +5,6 @@
  * Refresh on every setting change. Uninstall stops every feature and removes the page.
  */
 using BepInEx.Configuration;
-using ChestDecor.Configuration;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Camera.Infrastructure;

@@ -8,7 +8,6 @@
 using System;
 using System.IO;
 using BepInEx;
-using BepInEx.Configuration;
 using ChestDecor.Configuration;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;

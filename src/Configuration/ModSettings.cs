@@ -11,7 +11,6 @@ using BepInEx.Configuration;
 using ChestDecor.Bootstrap;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;
-using ChestDecor.Features.Colours.Infrastructure;
 using ChestDecor.Features.Decoration.Infrastructure;
 using ChestDecor.Presentation.Editor;
 using KydlCore.Common;

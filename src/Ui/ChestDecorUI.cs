@@ -1,10 +1,4 @@
-using System;
-using BepInEx.Configuration;
-using KydlCore.Common;
-using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
 
 namespace ChestDecor.Ui
 {

@@ -11,7 +11,6 @@ namespace ChestDecor.Ui;
 using System;
 using System.Collections.Generic;
 using KydlCore.Ui;
-using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>

@@ -9,7 +9,6 @@ using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Decoration.Infrastructure;
 using HarmonyLib;
 using KydlCore.Common;
-using UnityEngine;
 
 namespace ChestDecor.Integrations.Harmony
 {

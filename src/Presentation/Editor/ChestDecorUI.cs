@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Camera.Infrastructure;
@@ -780,7 +779,7 @@ namespace ChestDecor.Presentation.Editor
                     if (firstKey == null || string.CompareOrdinal(key, firstKey) < 0) firstKey = key;
                 }
                 // No saved keys leaves firstKey null, and FirstMode stays null.
-                FirstMode = firstKey == null ? (ColorMode?)null : Saved[firstKey].Mode;
+                FirstMode = firstKey == null ? null : Saved[firstKey].Mode;
             }
         }
     }

@@ -6,7 +6,6 @@
  * attachments, reloading the window's copies when they changed elsewhere. All of them read and
  * write ChestDecorUI's shared state (Decor, SavedAtt, WorkAtt and the throttle times).
  */
-using System.Linq;
 using ChestDecor.Configuration;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;
@@ -14,7 +13,6 @@ using ChestDecor.Features.Camera.Infrastructure;
 using ChestDecor.Features.Decoration.Infrastructure;
 using KydlCore.Common;
 using UnityEngine;
-using UnityEngine.UIElements;
 
 namespace ChestDecor.Presentation.Editor
 {

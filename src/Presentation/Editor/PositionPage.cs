@@ -8,7 +8,6 @@
  * Revert and Refresh both redraw the item list, the slider ranges and values, and the unsaved
  * marker from whatever WorkAtt currently holds.
  */
-using System;
 using System.Collections.Generic;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Infrastructure;

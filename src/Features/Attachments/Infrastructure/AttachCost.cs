@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using ChestDecor.Configuration;
 using ChestDecor.Core;
-using ChestDecor.Features.Attachments.Domain;
 using UnityEngine;
 using KydlCore.Common;
 

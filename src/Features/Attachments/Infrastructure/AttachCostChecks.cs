@@ -11,8 +11,6 @@
 using System;
 using ChestDecor.Configuration;
 using ChestDecor.Core;
-using ChestDecor.Features.Attachments.Domain;
-using UnityEngine;
 using KydlCore.Common;
 
 namespace ChestDecor.Features.Attachments.Infrastructure

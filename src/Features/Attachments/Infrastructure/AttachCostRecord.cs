@@ -532,7 +532,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
                 // spawned nor returned.
                 if (string.IsNullOrEmpty(material.Prefab) || material.Amount <= 0) continue;
 
-                GameObject prefab = null;
+                GameObject prefab;
                 // A lookup that throws keeps the whole amount owed, so Give retries it.
                 try { prefab = ResolveItemPrefab(material.Prefab); }
                 catch (Exception lookupEx)

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using KydlCore.Common;
 using ChestDecor.Core;
-using ChestDecor.Features.Attachments.Domain;
 
 namespace ChestDecor.Features.Attachments.Infrastructure
 {

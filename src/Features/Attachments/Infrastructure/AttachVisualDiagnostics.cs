@@ -20,7 +20,7 @@ namespace ChestDecor.Features.Attachments.Infrastructure
         private static Mesh DiagnoseMesh(Renderer r, List<string> reasons)
         {
             Mesh mesh = null;
-            string reason = null;
+            string reason;
 
             // A MeshRenderer keeps its mesh on a MeshFilter on the same object. The reason is
             // chosen up front but is added only if the mesh turns out null.

@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using KydlCore.Common;
-using ChestDecor.Configuration;
 using ChestDecor.Features.Attachments.Domain;
 
 namespace ChestDecor.Features.Attachments.Infrastructure

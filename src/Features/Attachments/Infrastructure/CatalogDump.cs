@@ -7,11 +7,9 @@
  */
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using ChestDecor.Configuration;
 using ChestDecor.Core;
-using ChestDecor.Features.Attachments.Domain;
 using KydlCore.Common;
 
 namespace ChestDecor.Features.Attachments.Infrastructure

@@ -9,7 +9,6 @@
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Linq;
-using ChestDecor.Configuration;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Domain;
 using KydlCore.Common;

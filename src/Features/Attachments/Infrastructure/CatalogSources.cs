@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using ChestDecor.Core;
 using ChestDecor.Features.Attachments.Domain;
 using KydlCore.Common;

@@ -12,7 +12,6 @@ using System.Linq;
 using UnityEngine;
 using KydlCore.Common;
 using ChestDecor.Core;
-using ChestDecor.Features.Attachments;
 using ChestDecor.Features.Decoration.Infrastructure;
 
 namespace ChestDecor.Features.Attachments.Infrastructure

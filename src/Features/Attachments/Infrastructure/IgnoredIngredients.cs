@@ -11,7 +11,6 @@ using System.Linq;
 using ChestDecor.Configuration;
 using ChestDecor.Core;
 using KydlCore.Common;
-using UnityEngine;
 
 namespace ChestDecor.Features.Attachments.Infrastructure
 {

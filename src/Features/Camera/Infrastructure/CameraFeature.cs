@@ -4,7 +4,6 @@
  */
 using ChestDecor.Configuration;
 using ChestDecor.Core;
-using ChestDecor.Integrations.Harmony;
 using KydlCore.Common;
 using KydlCore.Core;
 

@@ -31,7 +31,7 @@ namespace ChestDecor.Features.Camera.Infrastructure
             }
 
             // Returns null only when Stay gives up, and Stay has then also disengaged the camera.
-            Vector3? r = free ? (Vector3?)pos : (PlacePart(yaw, pitch, zoom, why) ?? Stay(max, why));
+            Vector3? r = free ? pos : (PlacePart(yaw, pitch, zoom, why) ?? Stay(max, why));
             if (RuleLog.IsOn())
             {
                 string shown = r.HasValue ? r.Value.ToString() : "null";

@@ -7,9 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
-using ChestDecor.Configuration;
 using ChestDecor.Core;
-using KydlCore.Common;
 using System.Diagnostics.CodeAnalysis;
 
 namespace ChestDecor.Features.Colours.Domain
@@ -57,7 +55,7 @@ namespace ChestDecor.Features.Colours.Domain
 
                 // Two unions connect all three corners of the triangle into one set.
                 Union(weldedTo, indices[i], indices[i + 1]);
-                Union(weldedTo, indices[i + 1], indices[i + 2]);
+                Union(weldedTo, indices[i + 1], indices[i + LastCorner]);
             }
 
             // one bounding box per island, and one over the whole mesh to stand next to it.

@@ -6,9 +6,7 @@
  * turns each point's position along the A-to-B line into a smoothed 0..1 trim weight.
  */
 using System;
-using ChestDecor.Configuration;
 using ChestDecor.Core;
-using KydlCore.Common;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 

@@ -6,7 +6,6 @@
 using System;
 using ChestDecor.Core;
 using KydlCore.Common;
-using UnityEngine;
 
 namespace ChestDecor.Features.Colours.Infrastructure
 {

@@ -110,14 +110,14 @@ namespace ChestDecor.Features.Colours.Infrastructure
         internal int Zones { get; private set; } = 1;
 
         /// <summary>Mean RGB of each part. Index 0 = part 1 (the body), index 1 = part 2.</summary>
-        internal readonly Color[] Average = new Color[2];
+        internal readonly Color[] Average = new Color[ZoneCount];
 
         /// <summary>
         /// Per zone: 256 curve values indexed by luma, and one gain. Both are filled by SplitZones
         /// and read by ZoneColor in Full mode.
         /// </summary>
-        private readonly float[][] _curve = new float[2][];
-        private readonly float[] _gain = new float[2];
+        private readonly float[][] _curve = new float[ZoneCount][];
+        private readonly float[] _gain = new float[ZoneCount];
         /// <summary>
         /// Brightness byte per texel, in the same order as Pixels. It indexes the zone curves.
         /// </summary>
@@ -182,7 +182,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
 
             // Only a clear split qualifies. Anything decided as uniform - the common case - is null,
             // so the caller bakes a plain tint from the original pixels, untouched.
-            var result = map != null && map.Zones == 2 ? map : null;
+            var result = map != null && map.Zones == ZoneCount ? map : null;
 
             if (RuleLog.IsOn()) ModLog.Verbose($"ZoneMap.TryGetSplit: returns {result}");
             return result;
@@ -270,7 +270,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
         {
             // Each solid texel goes into both histograms with complementary weights (1-w1 and w1).
             // The two zone weights therefore add up to the solid texel count.
-            var hist = new ZoneStats[2] { new ZoneStats(), new ZoneStats() };
+            var hist = new ZoneStats[ZoneCount] { new ZoneStats(), new ZoneStats() };
 
             for (var i = 0; i < solid.Length; i++)
             {
@@ -283,7 +283,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
                 hist[1].Add(map.Pixels[i], map._luma[i], w1[i]);
             }
 
-            for (var z = 0; z < 2; z++)
+            for (var z = 0; z < ZoneCount; z++)
             {
                 // A zone too light to average ends the split here. Finish still logs it, and Zones
                 // stays 1.
@@ -302,7 +302,7 @@ namespace ChestDecor.Features.Colours.Infrastructure
             }
 
             // This is the only place a map becomes two-zone, which is what TryGetSplit looks for.
-            map.Zones = 2;
+            map.Zones = ZoneCount;
 
             var solidCount = split.SolidCount;
 
@@ -312,8 +312,8 @@ namespace ChestDecor.Features.Colours.Infrastructure
                         "#" + ColorUtility.ToHtmlStringRGB(map.Average[0]) + ", " +
                         $"trim {hist[1].Weight / solidCount:P0} avg #" + ColorUtility.ToHtmlStringRGB(map.Average[1]) + ")", w1);
 
-            ModLog.Verbose($"ZoneMap.SplitZones: returns {map.Zones == 2} - {map.Zones} zones");
-            return map.Zones == 2;
+            ModLog.Verbose($"ZoneMap.SplitZones: returns {map.Zones == ZoneCount} - {map.Zones} zones");
+            return map.Zones == ZoneCount;
         }
 
         // One summary line per source texture (once, when its map is first built) - which texture was

@@ -10,8 +10,6 @@
 using System.Collections.Generic;
 using ChestDecor.Features.Attachments.Domain;
 using ChestDecor.Features.Attachments.Infrastructure;
-using ChestDecor.Features.Colours.Infrastructure;
-using ChestDecor.Features.Decoration.Infrastructure;
 using UnityEngine;
 using KydlCore.Common;
 using ChestDecor.Core;

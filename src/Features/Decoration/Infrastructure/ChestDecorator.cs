@@ -7,12 +7,9 @@
  * runs the cost pass. BeginEdit pauses the poll and EndEdit reloads from the ZDO. OnDestroy stops
  * the poll, releases the lock and frees material clones.
  */
-using System;
 using System.Collections.Generic;
-using ChestDecor.Features.Attachments.Domain;
 using ChestDecor.Features.Attachments.Infrastructure;
 using ChestDecor.Features.Colours.Infrastructure;
-using ChestDecor.Features.Decoration.Infrastructure;
 using UnityEngine;
 using KydlCore.Common;
 using ChestDecor.Configuration;

@@ -7,7 +7,6 @@
  * is more than LockTimeoutSeconds old, or that far ahead of the clock, counts as free, so a holder
  * that disappears without unlocking blocks others for at most that long.
  */
-using ChestDecor.Configuration;
 using ChestDecor.Core;
 using KydlCore.Common;
 using System;
