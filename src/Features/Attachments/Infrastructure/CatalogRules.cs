@@ -171,7 +171,7 @@ internal static class CatalogRules
     internal static bool Qualify(GameObject go, CatalogEntries.RuleHits found)
     {
         // With no rule bits set, this returns false at once, and no model lookup is made.
-        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:noRule", RuleLog.StatusSeconds, $"CatalogRules.Qualify: returns false, no rule matched (go={go})"); return false; }
+        if (found.Rules == AttachCategory.None) { if (RuleLog.IsOn()) ModLog.Every("CatalogRules.Qualify:noRule", RuleLog.StatusSeconds, $"CatalogRules.Qualify: returns False, no rule matched (go={go})"); return false; }
 
         var visual = AttachVisuals.GetModel(go).Valid;
         // Clearing the rules and sources means a caller that reads found afterwards sees a
